@@ -1,0 +1,4 @@
+#nullable enable
+namespace Aperture.NodeGraph.Core.Models;
+
+public record ColorHint() : WidgetHint("color");
