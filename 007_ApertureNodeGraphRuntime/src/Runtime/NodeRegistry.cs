@@ -225,12 +225,12 @@ public sealed class NodeRegistry : INodeRegistry, IDisposable
             Category: category,
             Subcategory: subcategory,
             Description: description,
-            Icon: icon,
+            IconDataUri: icon,
             PackageId: packageId,
             Inputs: PortIdGenerator.Stamp(sample.Inputs, sample.NodeTypeId, "in"),
             Outputs: PortIdGenerator.Stamp(sample.Outputs, sample.NodeTypeId, "out"),
             RequiredEntitlement: attr?.RequiredEntitlement,
-            ProjectId: null,
+            SourcePath: null,
             Kind: kind);
     }
 

@@ -71,3 +71,19 @@ namespace Aperture.NodeGraph.Core.Models
         }
     }
 }
+
+namespace Aperture.NodeGraph.Core.Models
+{
+    /// <summary>
+    /// The kind of a host category word (<see cref="BimLayerNaming.Kind"/>). <see cref="Terrain"/> names the
+    /// ground kind and <see cref="Category"/> the mass kind (a building category) where callers use those words.
+    /// </summary>
+    public enum BimCategoryKind
+    {
+        Other,
+        Ground,
+        Mass,
+        Terrain = Ground,
+        Category = Mass,
+    }
+}

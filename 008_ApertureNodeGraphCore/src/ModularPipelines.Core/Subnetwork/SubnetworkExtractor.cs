@@ -131,19 +131,19 @@ public static class SubnetworkExtractor
                     usedInputNames.Add(outer);
                     var (t, l) = ResolvePortType(innerNodes, e.To.NodeId, e.To.Port, PortDirection.Input, portTypeResolver);
                     exposedInputs.Add(new PortExposure(
-                        OuterName: outer,
-                        InnerNodeId: e.To.NodeId,
-                        InnerPort: e.To.Port,
-                        PortType: t,
-                        IsList: l));
+                        outerName: outer,
+                        innerNodeId: e.To.NodeId,
+                        innerPort: e.To.Port,
+                        portType: t,
+                        isList: l));
                 }
                 // Rewrite the outer edge: To = (subnetId, outerName).
                 rewired.Add(new EdgeDef(
-                    Id: e.Id,
-                    From: e.From.NodeId,
-                    FromPort: e.From.Port,
-                    To: newSubnetId,
-                    ToPort: outer));
+                    id: e.Id,
+                    fromNode: e.From.NodeId,
+                    fromPort: e.From.Port,
+                    toNode: newSubnetId,
+                    toPort: outer));
             }
 
             // Outputs: one per unique (innerNode, outputPort) seen on any boundary-crossing→output edge.
@@ -159,18 +159,18 @@ public static class SubnetworkExtractor
                     usedOutputNames.Add(outer);
                     var (t, l) = ResolvePortType(innerNodes, e.From.NodeId, e.From.Port, PortDirection.Output, portTypeResolver);
                     exposedOutputs.Add(new PortExposure(
-                        OuterName: outer,
-                        InnerNodeId: e.From.NodeId,
-                        InnerPort: e.From.Port,
-                        PortType: t,
-                        IsList: l));
+                        outerName: outer,
+                        innerNodeId: e.From.NodeId,
+                        innerPort: e.From.Port,
+                        portType: t,
+                        isList: l));
                 }
                 rewired.Add(new EdgeDef(
-                    Id: e.Id,
-                    From: newSubnetId,
-                    FromPort: outer,
-                    To: e.To.NodeId,
-                    ToPort: e.To.Port));
+                    id: e.Id,
+                    fromNode: newSubnetId,
+                    fromPort: outer,
+                    toNode: e.To.NodeId,
+                    toPort: e.To.Port));
             }
         }
         else if (inwardEdges.Count + outwardEdges.Count > 0)
@@ -188,8 +188,8 @@ public static class SubnetworkExtractor
         kept.Edges.Clear();
         foreach (var n in keptNodes) kept.Nodes.Add(n);
 
-        var subnetNode = new NodeInstanceDef(newSubnetId, TypeId: "core.subnetwork",
-            DisplayName: displayName ?? "Subnetwork");
+        var subnetNode = new NodeInstanceDef(newSubnetId, typeId: "core.subnetwork",
+            displayName: displayName ?? "Subnetwork");
         subnetNode.SetPosition(cx, cy);
         subnetNode.Subnetwork = new SubnetworkBody
         {
@@ -318,3 +318,13 @@ public static class SubnetworkExtractor
         public IReadOnlyList<string> Warnings { get; init; } = Array.Empty<string>();
     }
 }
+
+/// <summary>Which side of a node a port is on.</summary>
+public enum PortDirection
+{
+    Input,
+    Output,
+}
+
+/// <summary>Resolves a node type's port to its type and list-ness; null when unknown.</summary>
+public delegate (string PortType, bool IsList)? PortTypeResolver(string typeId, string port, PortDirection direction);

@@ -76,9 +76,9 @@ public static class SubnetworkInliner
         {
             var newId = idRemap[src.Id];
             var clone = new NodeInstanceDef(
-                Id: newId,
-                TypeId: src.TypeId,
-                DisplayName: src.DisplayName);
+                id: newId,
+                typeId: src.TypeId,
+                displayName: src.DisplayName);
 
             clone.SetPosition(src.Position.X, src.Position.Y);
             foreach (var (k, v) in src.Parameters)
@@ -97,11 +97,11 @@ public static class SubnetworkInliner
         foreach (var e in body.InlineGraph.Edges)
         {
             newGraph.Edges.Add(new EdgeDef(
-                Id: Guid.NewGuid().ToString(),
-                From: idRemap[e.From.NodeId],
-                FromPort: e.From.Port,
-                To: idRemap[e.To.NodeId],
-                ToPort: e.To.Port));
+                id: Guid.NewGuid().ToString(),
+                fromNode: idRemap[e.From.NodeId],
+                fromPort: e.From.Port,
+                toNode: idRemap[e.To.NodeId],
+                toPort: e.To.Port));
         }
 
         // Rewire edges that targeted the subnet's exposure ports. Map each to the
@@ -121,22 +121,22 @@ public static class SubnetworkInliner
             {
                 newGraph.Edges.Remove(e);
                 outgoing.Add(new EdgeDef(
-                    Id: e.Id,
-                    From: idRemap[outExp.InnerNodeId],
-                    FromPort: outExp.InnerPort,
-                    To: e.To.NodeId,
-                    ToPort: e.To.Port));
+                    id: e.Id,
+                    fromNode: idRemap[outExp.InnerNodeId],
+                    fromPort: outExp.InnerPort,
+                    toNode: e.To.NodeId,
+                    toPort: e.To.Port));
                 rewired++;
             }
             else if (toIsSubnet && exposedIn.TryGetValue(e.To.Port, out var inExp))
             {
                 newGraph.Edges.Remove(e);
                 outgoing.Add(new EdgeDef(
-                    Id: e.Id,
-                    From: e.From.NodeId,
-                    FromPort: e.From.Port,
-                    To: idRemap[inExp.InnerNodeId],
-                    ToPort: inExp.InnerPort));
+                    id: e.Id,
+                    fromNode: e.From.NodeId,
+                    fromPort: e.From.Port,
+                    toNode: idRemap[inExp.InnerNodeId],
+                    toPort: inExp.InnerPort));
                 rewired++;
             }
             else

@@ -26,21 +26,21 @@ public sealed class FormDisplayModeNode : INode, IFormInputNode
     /// <inheritdoc />
     public IReadOnlyList<PortDefinition> Inputs { get; } =
     [
-        new PortDefinition("Label",  "Text",    IsInput: false, Optional: true),
-        new PortDefinition("Enabled","Boolean", IsInput: false, Optional: true),
-        new PortDefinition("Visible","Boolean", IsInput: false, Optional: true),
-        new PortDefinition("default","Text",    IsInput: false, Optional: true),
-        new PortDefinition("Validate",   "Object", IsInput: false, Optional: true),
-        new PortDefinition("Style",      "Style",  IsInput: false, Optional: true),
+        new PortDefinition("Label",  "Text",    IsOptional: true),
+        new PortDefinition("Enabled","Boolean", IsOptional: true),
+        new PortDefinition("Visible","Boolean", IsOptional: true),
+        new PortDefinition("default","Text",    IsOptional: true),
+        new PortDefinition("Validate",   "Object", IsOptional: true),
+        new PortDefinition("Style",      "Style",  IsOptional: true),
         // No "Options" input — the modes enumerate from Rhino on every execute.
     ];
 
     /// <inheritdoc />
     public IReadOnlyList<PortDefinition> Outputs { get; } =
     [
-        new PortDefinition("Value",   "Text",     IsInput: false, Optional: false),
-        new PortDefinition("Control", "Control",  IsInput: false, Optional: false),
-        new PortDefinition("fragment", "FormFragment", IsInput: false, Optional: false),
+        new PortDefinition("Value",   "Text",     IsOptional: false),
+        new PortDefinition("Control", "Control",  IsOptional: false),
+        new PortDefinition("fragment", "FormFragment", IsOptional: false),
     ];
 
     /// <inheritdoc />
@@ -77,17 +77,17 @@ public sealed class FormDisplayModeNode : INode, IFormInputNode
 
         var fragment = new FormFragment(
             NodeId: ctx.NodeId,
-            NodeTypeId: NodeTypeId,
-            Kind: "control",
+            TypeId: NodeTypeId,
+            Role: "control",
             Value: value,
-            Props: new Dictionary<string, object?>
+            Params: new Dictionary<string, object?>
             {
                 ["label"]    = label,
                 ["options"]  = modes,
                 ["helpText"] = ctx.Get<string>("HelpText", ""),
             },
             Meta: FormNodeHelpers.BuildMeta(enabled, visible, ctx),
-            Children: Array.Empty<FormFragment>());
+            Children: Array.Empty<FormFragment>(), AddCommand: null);
 
         return NodeResult.Ok(new Dictionary<string, object?>
         {

@@ -22,19 +22,19 @@ public sealed class FormOutputNode : INode, IFormOutputNode
     /// <inheritdoc />
     public IReadOnlyList<PortDefinition> Inputs { get; } =
     [
-        new PortDefinition("value",   "Object", IsInput: false, Optional: true),
-        new PortDefinition("Label",   "Text",   IsInput: false, Optional: true),
-        new PortDefinition("Enabled", "Boolean",IsInput: false, Optional: true),
-        new PortDefinition("Visible", "Boolean",IsInput: false, Optional: true),
-        new PortDefinition("Validate",    "Object", IsInput: false, Optional: true),
-        new PortDefinition("Style",       "Style",  IsInput: false, Optional: true),
+        new PortDefinition("value",   "Object", IsOptional: true),
+        new PortDefinition("Label",   "Text",   IsOptional: true),
+        new PortDefinition("Enabled", "Boolean",IsOptional: true),
+        new PortDefinition("Visible", "Boolean",IsOptional: true),
+        new PortDefinition("Validate",    "Object", IsOptional: true),
+        new PortDefinition("Style",       "Style",  IsOptional: true),
     ];
 
     /// <inheritdoc />
     public IReadOnlyList<PortDefinition> Outputs { get; } =
     [
-        new PortDefinition("Control", "Control", IsInput: false, Optional: false),
-        new PortDefinition("fragment", "FormFragment", IsInput: false, Optional: false),
+        new PortDefinition("Control", "Control", IsOptional: false),
+        new PortDefinition("fragment", "FormFragment", IsOptional: false),
     ];
 
     /// <inheritdoc />
@@ -72,17 +72,17 @@ public sealed class FormOutputNode : INode, IFormOutputNode
 
         var fragment = new FormFragment(
             NodeId: ctx.NodeId,
-            NodeTypeId: NodeTypeId,
-            Kind: "control",
+            TypeId: NodeTypeId,
+            Role: "control",
             Value: displayText,
-            Props: new Dictionary<string, object?>
+            Params: new Dictionary<string, object?>
             {
                 ["label"] = label,
                 ["displayText"] = displayText,
                 ["helpText"] = ctx.Get<string>("HelpText", ""),
             },
             Meta: FormNodeHelpers.BuildMeta(enabled, visible, ctx),
-            Children: Array.Empty<FormFragment>());
+            Children: Array.Empty<FormFragment>(), AddCommand: null);
 
         return NodeResult.Ok(new Dictionary<string, object?>
         {

@@ -20,7 +20,7 @@ public sealed class FormRootNode : INode
             ctx.NodeId, NodeTypeId, "root", null,
             new Dictionary<string, object?> { ["formId"] = ctx.NodeId },
             new Dictionary<string, object?> { ["enabled"] = true, ["visible"] = true },
-            children);
+            children, null);
         return NodeResult.Ok(new Dictionary<string, object?> { ["fragment"] = root });
     }
 

@@ -30,7 +30,7 @@ public sealed class FormSectionNode : INode
                 ["collapsed"] = ctx.Get<bool>("Collapsed", false),
             },
             FormNodeHelpers.BuildMeta(enabled, visible, ctx),
-            children);
+            children, null);
 
         return NodeResult.Ok(new Dictionary<string, object?> { ["fragment"] = fragment });
     }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text.Json;
-using Aperture.NodeGraph.Core.Formatting;
 using Aperture.NodeGraph.Core.Interfaces;
 using Aperture.NodeGraph.Core.Models;
 
@@ -52,7 +51,7 @@ public sealed class FormTextNode : INode, IFormInputNode
                 ["maxLength"] = maxLength,
             },
             FormNodeHelpers.BuildMeta(enabled, visible, ctx),
-            Array.Empty<FormFragment>());
+            Array.Empty<FormFragment>(), null);
 
         return NodeResult.Ok(new Dictionary<string, object?>
         {

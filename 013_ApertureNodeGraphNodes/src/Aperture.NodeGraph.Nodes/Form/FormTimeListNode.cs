@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
-using Aperture.NodeGraph.Core.Formatting;
 using Aperture.NodeGraph.Core.Interfaces;
 using Aperture.NodeGraph.Core.Models;
 
@@ -144,7 +143,7 @@ public sealed class FormTimeListNode : INode, IFormInputNode
                 ["helpText"]            = ctx.Get<string?>("HelpText", ""),
             },
             FormNodeHelpers.BuildMeta(enabled, visible, ctx),
-            Array.Empty<FormFragment>());
+            Array.Empty<FormFragment>(), null);
 
         return NodeResult.Ok(new Dictionary<string, object?>
         {

@@ -17,19 +17,19 @@ namespace Aperture.NodeGraph.Nodes.Form
 
         public IReadOnlyList<PortDefinition> Inputs  { get; } = new[]
         {
-            new PortDefinition("Label",    "Text",    IsRequired: false, AllowDefault: true),
-            new PortDefinition("Variant",  "Text",    IsRequired: false, AllowDefault: true),
-            new PortDefinition("Enabled",  "Boolean", IsRequired: false, AllowDefault: true),
-            new PortDefinition("Visible",  "Boolean", IsRequired: false, AllowDefault: true),
-            new PortDefinition("default",  "Boolean", IsRequired: false, AllowDefault: true),
-            new PortDefinition("Validate", "Object",  IsRequired: false, AllowDefault: true),
-            new PortDefinition("Style",    "Style",   IsRequired: false, AllowDefault: true),
+            new PortDefinition("Label",    "Text",    IsOptional: true),
+            new PortDefinition("Variant",  "Text",    IsOptional: true),
+            new PortDefinition("Enabled",  "Boolean", IsOptional: true),
+            new PortDefinition("Visible",  "Boolean", IsOptional: true),
+            new PortDefinition("default",  "Boolean", IsOptional: true),
+            new PortDefinition("Validate", "Object",  IsOptional: true),
+            new PortDefinition("Style",    "Style",   IsOptional: true),
         };
         public IReadOnlyList<PortDefinition> Outputs { get; } = new[]
         {
-            new PortDefinition("Value",    "Boolean",     IsRequired: false, AllowDefault: false),
-            new PortDefinition("Control",  "Control",     IsRequired: false, AllowDefault: false),
-            new PortDefinition("fragment", "FormFragment",IsRequired: false, AllowDefault: false)
+            new PortDefinition("Value",    "Boolean",     IsOptional: true),
+            new PortDefinition("Control",  "Control",     IsOptional: true),
+            new PortDefinition("fragment", "FormFragment",IsOptional: true)
         };
 
         public NodeResult Execute(NodeExecutionContext ctx)
@@ -56,7 +56,7 @@ namespace Aperture.NodeGraph.Nodes.Form
             var fragment  = new Core.Models.FormFragment(
                 ctx.NodeId, NodeTypeId, "control", val,
                 args,
-                FormNodeHelpers.BuildMeta(enabled, visible, ctx));
+                FormNodeHelpers.BuildMeta(enabled, visible, ctx), [], null);
             return NodeResult.Ok(new() { ["Value"] = val, ["Control"] = control, ["fragment"] = fragment });
         }
     }

@@ -17,19 +17,19 @@ namespace Aperture.NodeGraph.Nodes.Form
 
         public IReadOnlyList<PortDefinition> Inputs  { get; } = new[]
         {
-            new PortDefinition("LicenseGate",   "Boolean", IsRequired: false, AllowDefault: true),
-            new PortDefinition("ProgressSource","Number",  IsRequired: false, AllowDefault: true),
-            new PortDefinition("Label",         "Text",    IsRequired: false, AllowDefault: true),
-            new PortDefinition("Enabled",       "Boolean", IsRequired: false, AllowDefault: true),
-            new PortDefinition("Visible",       "Boolean", IsRequired: false, AllowDefault: true),
-            new PortDefinition("Validate",      "Object",  IsRequired: false, AllowDefault: true),
-            new PortDefinition("Style",         "Style",   IsRequired: false, AllowDefault: true),
+            new PortDefinition("LicenseGate",   "Boolean", IsOptional: true),
+            new PortDefinition("ProgressSource","Number",  IsOptional: true),
+            new PortDefinition("Label",         "Text",    IsOptional: true),
+            new PortDefinition("Enabled",       "Boolean", IsOptional: true),
+            new PortDefinition("Visible",       "Boolean", IsOptional: true),
+            new PortDefinition("Validate",      "Object",  IsOptional: true),
+            new PortDefinition("Style",         "Style",   IsOptional: true),
         };
         public IReadOnlyList<PortDefinition> Outputs { get; } = new[]
         {
-            new PortDefinition("Trigger",  "Boolean",     IsRequired: false, AllowDefault: false),
-            new PortDefinition("Control",  "Control",     IsRequired: false, AllowDefault: false),
-            new PortDefinition("fragment", "FormFragment",IsRequired: false, AllowDefault: false)
+            new PortDefinition("Trigger",  "Boolean",     IsOptional: true),
+            new PortDefinition("Control",  "Control",     IsOptional: true),
+            new PortDefinition("fragment", "FormFragment",IsOptional: true)
         };
 
         public NodeResult Execute(NodeExecutionContext ctx)
@@ -50,7 +50,7 @@ namespace Aperture.NodeGraph.Nodes.Form
             var fragment = new Core.Models.FormFragment(
                 ctx.NodeId, NodeTypeId, "action", null,
                 new Dictionary<string, object?> { ["label"] = label, ["buttonStyle"] = btnStyle },
-                FormNodeHelpers.BuildMeta(enabled, visible, ctx));
+                FormNodeHelpers.BuildMeta(enabled, visible, ctx), [], null);
             return NodeResult.Ok(new() { ["Trigger"] = true, ["Control"] = control, ["fragment"] = fragment });
         }
     }

@@ -24,7 +24,7 @@ namespace Aperture.NodeGraph.Nodes.License
             return NodeResult.Ok(new() { ["Url"] = url });
         }
 
-        public IReadOnlyList<PortDefinition> Inputs  { get; } = new[] { new PortDefinition("Trigger","Boolean", IsRequired:false,AllowDefault:true) };
-        public IReadOnlyList<PortDefinition> Outputs { get; } = new[] { new PortDefinition("Url","String",IsRequired:false,AllowDefault:false) };
+        public IReadOnlyList<PortDefinition> Inputs  { get; } = new[] { new PortDefinition("Trigger","Boolean", IsOptional: true) };
+        public IReadOnlyList<PortDefinition> Outputs { get; } = new[] { new PortDefinition("Url","String",IsOptional: true) };
     }
 }

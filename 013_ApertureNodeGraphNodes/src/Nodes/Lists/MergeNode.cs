@@ -52,10 +52,10 @@ namespace Aperture.NodeGraph.Nodes.Lists
         }
 
         public IReadOnlyList<PortDefinition> Inputs  { get; } =
-            _keys.Select(k => new PortDefinition(k, "Object", IsRequired: false, AllowDefault: true)).ToArray();
+            _keys.Select(k => new PortDefinition(k, "Object", IsOptional: true)).ToArray();
         public IReadOnlyList<PortDefinition> Outputs { get; } = new[]
         {
-            new PortDefinition("Result", "Object", IsRequired: true, AllowDefault: false)
+            new PortDefinition("Result", "Object", IsOptional: false)
         };
     }
 }

@@ -23,12 +23,12 @@ namespace Aperture.NodeGraph.Nodes.Logic
 
         public IReadOnlyList<PortDefinition> Inputs  { get; } = new[]
         {
-            new PortDefinition("A","Boolean",IsRequired:false,AllowDefault:true, DefaultValue:false),
-            new PortDefinition("B","Boolean",IsRequired:false,AllowDefault:true, DefaultValue:false)
+            new PortDefinition("A","Boolean",IsOptional: true, Default:false),
+            new PortDefinition("B","Boolean",IsOptional: true, Default:false)
         };
         public IReadOnlyList<PortDefinition> Outputs { get; } = new[]
         {
-            new PortDefinition("Result","Boolean",IsRequired:false,AllowDefault:false)
+            new PortDefinition("Result","Boolean",IsOptional: true)
         };
     }
 }

@@ -22,11 +22,11 @@ namespace Aperture.NodeGraph.Nodes.Logic
 
         public IReadOnlyList<PortDefinition> Inputs  { get; } = new[]
         {
-            new PortDefinition("Value","Boolean",IsRequired:false,AllowDefault:true, DefaultValue:false)
+            new PortDefinition("Value","Boolean",IsOptional: true, Default:false)
         };
         public IReadOnlyList<PortDefinition> Outputs { get; } = new[]
         {
-            new PortDefinition("Result","Boolean",IsRequired:false,AllowDefault:false)
+            new PortDefinition("Result","Boolean",IsOptional: true)
         };
     }
 }

@@ -12,7 +12,11 @@ public sealed record McpConsentSnapshot(
     bool   HasPending,
     string? ToolName,
     string? Summary,
-    int    QueueDepth);
+    int    QueueDepth)
+{
+    /// <summary>Nothing pending.</summary>
+    public static McpConsentSnapshot Default { get; } = new(false, null, null, 0);
+}
 
 /// <summary>
 /// One-way bridge that lets Aperture.Runtime (which owns McpConsentGate) surface its

@@ -349,6 +349,7 @@ public sealed class GraphDefinition
             tNode.Preview = n.Preview;
             tNode.Enabled = n.Enabled;
             tNode.Subnetwork = n.Subnetwork;
+            tNode.Name = n.Name;
             topoDef.Nodes.Add(tNode);
         }
         topoDef.Edges.AddRange(Edges);

@@ -34,17 +34,17 @@ public sealed class FormColorNode : INode, IFormInputNode
         };
 
         var fragment = new FormFragment(
-            id: ctx.NodeId,
-            type: NodeTypeId,
-            slot: "control",
-            value: selected,
-            data: new Dictionary<string, object?>
+            NodeId: ctx.NodeId,
+            TypeId: NodeTypeId,
+            Role: "control",
+            Value: selected,
+            Params: new Dictionary<string, object?>
             {
                 ["label"] = label,
                 ["helpText"] = helpText,
             },
-            meta: FormNodeHelpers.BuildMeta(enabled, visible, ctx),
-            children: Array.Empty<FormFragment>()
+            Meta: FormNodeHelpers.BuildMeta(enabled, visible, ctx),
+            Children: Array.Empty<FormFragment>(), AddCommand: null
         );
 
         return NodeResult.Ok(new Dictionary<string, object?>

@@ -43,13 +43,13 @@ public sealed class FormCustomNode : INode, IFormInputNode
         paramsValue["label"] = label;
 
         var fragment = new FormFragment(
-            id: ctx.NodeId,
-            type: typeId,
-            slot: "control",
-            value: parsed,
-            data: paramsValue,
-            meta: FormNodeHelpers.BuildMeta(enabled, visible, ctx),
-            children: Array.Empty<FormFragment>()
+            NodeId: ctx.NodeId,
+            TypeId: typeId,
+            Role: "control",
+            Value: parsed,
+            Params: paramsValue,
+            Meta: FormNodeHelpers.BuildMeta(enabled, visible, ctx),
+            Children: Array.Empty<FormFragment>(), AddCommand: null
         );
 
         return NodeResult.Ok(new Dictionary<string, object?>

@@ -105,11 +105,11 @@ public sealed class FormDateListNode : INode, IFormInputNode
         };
 
         var fragment = new FormFragment(
-            id: ctx.NodeId,
-            type: NodeTypeId,
-            slot: "control",
-            value: datesString,
-            data: new Dictionary<string, object?>
+            NodeId: ctx.NodeId,
+            TypeId: NodeTypeId,
+            Role: "control",
+            Value: datesString,
+            Params: new Dictionary<string, object?>
             {
                 ["label"] = label,
                 ["dates"] = dates,
@@ -117,8 +117,8 @@ public sealed class FormDateListNode : INode, IFormInputNode
                 ["selectedDateIndices"] = selectedIndicesList,
                 ["helpText"] = helpText,
             },
-            meta: FormNodeHelpers.BuildMeta(enabled, visible, ctx),
-            children: Array.Empty<FormFragment>()
+            Meta: FormNodeHelpers.BuildMeta(enabled, visible, ctx),
+            Children: Array.Empty<FormFragment>(), AddCommand: null
         );
 
         return NodeResult.Ok(new Dictionary<string, object?>
