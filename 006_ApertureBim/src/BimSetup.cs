@@ -3,6 +3,9 @@ using System.Text.Json;
 
 namespace Aperture.Bim;
 
+/// <summary>How <see cref="BimSetupStore.Save"/> lands: over one of the user's own setups, as a copy under a free id, or under a new id.</summary>
+public enum BimSetupSaveMode { SaveAsNew, UpdateExisting, CopyOfBase }
+
 /// <summary>
 /// A ruleset a user has named and saved for reuse across projects: JSON on disk, a named list of rules with a description.
 /// </summary>
@@ -126,12 +129,12 @@ public static class BimSetupStore
         string target;
         switch (mode)
         {
-            case BimSetupSaveMode.Update:
+            case BimSetupSaveMode.UpdateExisting:
                 if (!IsValidId(id) || !File.Exists(PathFor(folder, id)))
                     return BimSetupResult.Fail("Only one of your own setups can be updated.", id ?? "");
                 target = id;
                 break;
-            case BimSetupSaveMode.Copy:
+            case BimSetupSaveMode.CopyOfBase:
                 target = FreeId(SlugOf(label), folder, FolderOf(shippedRoot));
                 break;
             default: // SaveAsNew
@@ -161,7 +164,7 @@ public static class BimSetupStore
         var setup = IsValidId(id) ? Read(PathFor(FolderOf(userRoot), id), false, out _) : null;
         if (setup == null) return BimSetupResult.Fail("Only one of your own setups can be renamed.", id ?? "");
 
-        var saved = Save(userRoot, null, newName, setup.Description, setup.Rules, BimSetupSaveMode.Update, id);
+        var saved = Save(userRoot, null, newName, setup.Description, setup.Rules, BimSetupSaveMode.UpdateExisting, id);
         return saved.Ok ? saved with { Message = $"Renamed to '{newName.Trim()}'." } : saved;
     }
 
@@ -189,7 +192,7 @@ public static class BimSetupStore
             return BimSetupResult.Fail(why, "");
 
         var name = readName.Length > 0 ? readName : Path.GetFileNameWithoutExtension(path) ?? "Imported setup";
-        var saved = Save(userRoot, shippedRoot, name, description, rules, BimSetupSaveMode.Copy);
+        var saved = Save(userRoot, shippedRoot, name, description, rules, BimSetupSaveMode.CopyOfBase);
         return saved.Ok && why.Length > 0 ? saved with { Message = $"{saved.Message} {why}" } : saved;
     }
 

@@ -10,5 +10,4 @@ Console.WriteLine($"Licence stand-in listening on {server.Start(port)}");
 
 var done = new TaskCompletionSource();
 Console.CancelKeyPress += (_, e) => { e.Cancel = true; done.TrySetResult(); };
-_ = Task.Run(() => { while (Console.In.Read() >= 0) { } done.TrySetResult(); });
 await done.Task;

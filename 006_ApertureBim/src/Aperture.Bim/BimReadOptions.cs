@@ -3,6 +3,9 @@ using System.Collections.Generic;
 
 namespace Aperture.Bim;
 
+/// <summary>How much geometry a host returns per element.</summary>
+public enum BimDetail { Coarse, Medium, Fine }
+
 /// <summary>What the SDK should return.</summary>
 public sealed class BimReadOptions
 {

@@ -3,6 +3,9 @@ using System.IO;
 
 namespace Aperture.Bim;
 
+/// <summary>Refuse, save over the document's own file, or save to another file.</summary>
+public enum BimSaveMode { Refuse, InPlace, SaveAs }
+
 /// <summary>
 /// How bim_save should save, decided without a host.
 ///

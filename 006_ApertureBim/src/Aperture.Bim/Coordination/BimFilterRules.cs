@@ -4,11 +4,32 @@ using System.Globalization;
 
 namespace Aperture.Bim;
 
+/// <summary>What a condition asks of an element. The lower-cased name is the rule file's <c>kind</c>.</summary>
+public enum BimFilterKind { Everything, Model, Category, Family, Level, Workset, Phase, DesignOption, SelectionSet, View, Parameter }
+
+/// <summary>How a condition compares. The lower-cased name is the rule file's <c>op</c>.</summary>
+public enum BimFilterOp { Is, Contains, BeginsWith, EndsWith, Greater, AtLeast, Less, AtMost, HasAnyValue }
+
+/// <summary>What a host knows of one element, for <see cref="BimFilterRules.Match"/>; a fact it has no value for is empty.</summary>
+public interface IBimElementFacts
+{
+    string Source { get; }
+    string Category { get; }
+    string FamilyType { get; }
+    string Level { get; }
+    string Workset { get; }
+    string Phase { get; }
+    string DesignOption { get; }
+    bool InSelectionSet(string name);
+    bool VisibleInView(string view);
+    string? Parameter(string name);
+}
+
 /// <summary>
 /// One condition of a rule: a fact of the element compared against an operand, optionally negated.
 /// </summary>
 public sealed record BimFilterCondition(
-    BimFilterKind Kind, string Field, string Argument, BimFilterOp Op = BimFilterOp.Equals, bool Negate = false)
+    BimFilterKind Kind, string Field, string Argument, BimFilterOp Op = BimFilterOp.Is, bool Negate = false)
 {
     /// <summary>True when the condition needs no per-element view or parameter read.</summary>
     public bool IsQuick => Kind is not (BimFilterKind.View or BimFilterKind.Parameter);
@@ -40,7 +61,7 @@ public sealed record BimFilterRule(string Id, IReadOnlyList<BimFilterCondition> 
 
     /// <summary>A rule of a single equality condition.</summary>
     public static BimFilterRule One(string id, BimFilterKind kind, string argument, string category) =>
-        new(id, new[] { new BimFilterCondition(kind, "", argument, BimFilterOp.Equals, false) }, category);
+        new(id, new[] { new BimFilterCondition(kind, "", argument, BimFilterOp.Is, false) }, category);
 
     /// <summary>Rules are equal when id, category and every condition, in order, are equal.</summary>
     public bool Equals(BimFilterRule? other)
@@ -155,7 +176,7 @@ public static class BimFilterRules
     /// and a parameter operand is a value for the named parameter.</summary>
     private static bool Positive(BimFilterCondition c, IBimElementFacts facts)
     {
-        if (c.Kind == BimFilterKind.Any) return true;
+        if (c.Kind == BimFilterKind.Everything) return true;
 
         if (c.Kind == BimFilterKind.SelectionSet)
             // An empty argument names nothing, and names no set -- it never holds, exactly as an empty quick operand.
@@ -168,21 +189,21 @@ public static class BimFilterRules
         {
             if (string.IsNullOrWhiteSpace(c.Field)) return false;
             var value = facts.Parameter(c.Field.Trim());
-            if (c.Op == BimFilterOp.HasValue) return !string.IsNullOrWhiteSpace(value);
+            if (c.Op == BimFilterOp.HasAnyValue) return !string.IsNullOrWhiteSpace(value);
             return value is not null && Compare(value, c.Argument, c.Op);
         }
 
         var fact = FactOf(c.Kind, facts);
-        if (c.Op == BimFilterOp.HasValue) return !string.IsNullOrWhiteSpace(fact);
+        if (c.Op == BimFilterOp.HasAnyValue) return !string.IsNullOrWhiteSpace(fact);
         if (string.IsNullOrWhiteSpace(c.Argument)) return false;
         return Compare(fact, c.Argument, c.Op);
     }
 
     private static string FactOf(BimFilterKind kind, IBimElementFacts f) => kind switch
     {
-        BimFilterKind.Source       => f.Source,
+        BimFilterKind.Model        => f.Source,
         BimFilterKind.Category     => f.Category,
-        BimFilterKind.FamilyType   => f.FamilyType,
+        BimFilterKind.Family       => f.FamilyType,
         BimFilterKind.Level        => f.Level,
         BimFilterKind.Workset      => f.Workset,
         BimFilterKind.Phase        => f.Phase,
@@ -197,7 +218,7 @@ public static class BimFilterRules
 
         switch (op)
         {
-            case BimFilterOp.Equals:     return string.Equals(fact, operandTrimmed, StringComparison.OrdinalIgnoreCase);
+            case BimFilterOp.Is:         return string.Equals(fact, operandTrimmed, StringComparison.OrdinalIgnoreCase);
             case BimFilterOp.Contains:   return fact.Contains(operandTrimmed, StringComparison.OrdinalIgnoreCase);
             case BimFilterOp.BeginsWith: return fact.StartsWith(operandTrimmed, StringComparison.OrdinalIgnoreCase);
             case BimFilterOp.EndsWith:   return fact.EndsWith(operandTrimmed, StringComparison.OrdinalIgnoreCase);
@@ -213,9 +234,9 @@ public static class BimFilterRules
         return op switch
         {
             BimFilterOp.Greater        => order > 0,
-            BimFilterOp.GreaterOrEqual => order >= 0,
+            BimFilterOp.AtLeast        => order >= 0,
             BimFilterOp.Less           => order < 0,
-            BimFilterOp.LessOrEqual    => order <= 0,
+            BimFilterOp.AtMost         => order <= 0,
             _                          => false,
         };
     }

@@ -149,7 +149,7 @@ public static class BimFilterRulesJson
     private static BimFilterCondition? ConditionOf(JsonElement c)
     {
         if (!TryParseKind(Str(c, "kind"), out var kind)) return null;
-        var op = BimFilterOp.Equals;
+        var op = BimFilterOp.Is;
         var opText = Str(c, "op");
         if (opText.Length > 0 && !TryParseOp(opText, out op)) return null;
 

@@ -1,5 +1,8 @@
 namespace Aperture.Bim
 {
+	/// <summary>The host side that marks, or clears, the stale state on the sheets a study stamped.</summary>
+	public interface IBimStaleMarker { }
+
 	/// <summary>
 	/// A request to mark, or clear, the stale state on the sheets a study stamped. It is plain data, so it can be built by one
 	/// side and read by another without either referencing the other's types.

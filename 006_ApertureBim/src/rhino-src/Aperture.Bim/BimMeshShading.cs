@@ -18,7 +18,7 @@ public static class BimMeshShading
         if (mesh == null || mesh.Faces.Count == 0) return;
         try
         {
-            mesh.Unweld(SharpEdgeRadians, applyToAllVertices: true);
+            mesh.Unweld(SharpEdgeRadians, modifyNormals: true);
         }
         catch
         {

@@ -1,4 +1,6 @@
 namespace Aperture.Bim;
+/// <summary>What <see cref="BimAutoUpdateRule.Decide"/> answers: push, or the reason not to.</summary>
+public enum BimAutoUpdateVerdict { NotWanted, NoSheet, NotStale, AlreadyRequested, OverBudget, Push }
 /// <summary>Pushing to the sheet on model change: the whole decision, with no host in it.</summary>
 public static class BimAutoUpdateRule
 {

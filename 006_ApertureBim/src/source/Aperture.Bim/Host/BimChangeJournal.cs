@@ -2,6 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 namespace Aperture.Bim;
+/// <summary>How one element changed.</summary>
+public enum BimChangeKind { Added, Modified, Deleted }
+/// <summary>How the host's transaction behind a round of changes ended.</summary>
+public enum BimChangeOp { Committed, RolledBack, Undone, Redone }
 /// <summary>One round of changes announced for one model.</summary>
 public sealed class BimChangeNotice
 {

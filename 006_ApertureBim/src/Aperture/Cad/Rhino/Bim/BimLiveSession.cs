@@ -1,5 +1,8 @@
 namespace Aperture.Bim;
 
+/// <summary>Where a live-follow session stands; Paused is a Following that waits for the host.</summary>
+public enum BimLiveState { Stopped, Following, Paused, Failed }
+
 /// <summary>
 /// The state of one live-follow session, and the decisions that move it between states.
 ///
