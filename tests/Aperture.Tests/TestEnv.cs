@@ -1,5 +1,6 @@
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using Aperture.NodeGraph.Conduit;
 using Aperture.NodeGraph.Core.Interfaces;
 using Aperture.NodeGraph.Core.Models;
 using Aperture.NodeGraph.Runtime;
@@ -43,14 +44,17 @@ internal static class Plugin
     public static readonly string Dir = typeof(Plugin).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
         .First(a => a.Key == "PluginDir").Value!;
 
-    private static readonly Lazy<NodeRegistry> _registry = new(() =>
+    private static readonly Lazy<NodeGraphPlugin> _ng = new(() =>
     {
-        var r = new NodeRegistry();
-        r.LoadFromDirectory(Dir);
-        return r;
+        var ng = NodeGraphPlugin.Initialise();
+        ng.Registry.LoadFromDirectory(Dir);
+        return ng;
     });
 
-    public static NodeRegistry Registry => _registry.Value;
+    /// <summary>The node-graph host, its registry loaded from the plug-in folder.</summary>
+    public static NodeGraphPlugin Ng => _ng.Value;
+
+    public static NodeRegistry Registry => Ng.Registry;
 
     /// <summary>A runtime over <paramref name="g"/>, solved once.</summary>
     public static GraphRuntime Solve(GraphDefinition g, INodeRegistry? registry = null)

@@ -57,8 +57,8 @@ public static class GraphMutationGateway
         EventStreamHub.Publish(
             "nodeEnabledChanged",
             new { nodeId, enabled },
-            eventOrigin: eventOrigin,
-            originConfidence: "primary");
+            origin: eventOrigin,
+            category: "primary");
 
         plugin.RaiseGraphChanged(GraphChangeKind.Data);
         error = string.Empty;
@@ -94,8 +94,8 @@ public static class GraphMutationGateway
         EventStreamHub.Publish(
             "nodeDisplayNameChanged",
             new { nodeId, displayName },
-            eventOrigin: "canvas",
-            originConfidence: "primary");
+            origin: "canvas",
+            category: "primary");
 
         plugin.RaiseGraphChanged(GraphChangeKind.Layout);
         error = string.Empty;
@@ -139,8 +139,8 @@ public static class GraphMutationGateway
         EventStreamHub.Publish(
             "groupAdded",
             new { group = group },
-            eventOrigin: eventOrigin,
-            originConfidence: "primary");
+            origin: eventOrigin,
+            category: "primary");
         plugin.RaiseGraphChanged(GraphChangeKind.Layout);
         error = string.Empty;
         return true;
@@ -169,8 +169,8 @@ public static class GraphMutationGateway
             EventStreamHub.Publish(
                 "groupRemoved",
                 new { groupId },
-                eventOrigin: eventOrigin,
-                originConfidence: "primary");
+                origin: eventOrigin,
+                category: "primary");
             plugin.RaiseGraphChanged(GraphChangeKind.Layout);
         }
 
@@ -207,8 +207,8 @@ public static class GraphMutationGateway
         EventStreamHub.Publish(
             "noteAdded",
             new { note = note },
-            eventOrigin: eventOrigin,
-            originConfidence: "primary");
+            origin: eventOrigin,
+            category: "primary");
         plugin.RaiseGraphChanged(GraphChangeKind.Layout);
         error = string.Empty;
         return true;
@@ -237,8 +237,8 @@ public static class GraphMutationGateway
             EventStreamHub.Publish(
                 "noteRemoved",
                 new { noteId },
-                eventOrigin: eventOrigin,
-                originConfidence: "primary");
+                origin: eventOrigin,
+                category: "primary");
             plugin.RaiseGraphChanged(GraphChangeKind.Layout);
         }
 
@@ -293,8 +293,8 @@ public static class GraphMutationGateway
             EventStreamHub.Publish(
                 "nodeMoved",
                 new { moves = authoringMoves.Select(m => new { nodeId = m.Item1, x = m.Item2, y = m.Item3 }).ToArray() },
-                eventOrigin: authoringEventOrigin,
-                originConfidence: "primary");
+                origin: authoringEventOrigin,
+                category: "primary");
         }
 
         if (runtimeMoves.Count == 0 || authoringMoves.Count > 0)
@@ -338,7 +338,7 @@ public static class GraphMutationGateway
         INode? probe = null;
         if (rebuild is not null && authoring is not null)
         {
-            if (!plugin.Registry.TryCreate(nodeDef.TypeId, ref probe))
+            if (!plugin.Registry.TryCreate(nodeDef.TypeId, out probe))
             {
                 error = $"Unknown node type '{nodeDef.TypeId}'.";
                 return false;

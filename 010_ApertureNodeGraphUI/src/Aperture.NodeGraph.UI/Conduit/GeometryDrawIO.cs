@@ -116,7 +116,7 @@ internal static class GeometryDrawer {
         }
         switch (value) {
             case Point3d p: return new BoundingBox(p, p);
-            case Line ln: return new BoundingBox(ln.From, ln.To);
+            case Line ln: return ln.BoundingBox;
             case Box bx: return bx.BoundingBox;
             case GeometryBase gb: return gb.GetBoundingBox(false);
             default: return BoundingBox.Empty;

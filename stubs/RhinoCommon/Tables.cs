@@ -1,0 +1,83 @@
+// Stand-in for RhinoCommon (Rhino 8): the document's object, layer and view tables, held in memory. Not the real
+// library. The document keeps what it is given (geometry is not copied; attributes are). Views draw nothing: a
+// redraw runs the enabled display conduits against a recording pipeline, which the view keeps until the next redraw.
+using System.Collections;
+using Rhino.Display;
+using Rhino.Geometry;
+
+namespace Rhino.DocObjects.Tables;
+
+public sealed class ObjectTable : IEnumerable<RhinoObject>
+{
+    private readonly RhinoDoc _doc;
+    private readonly List<RhinoObject> _objects = new();
+
+    internal ObjectTable(RhinoDoc doc) => _doc = doc;
+
+    public int Count => _objects.Count;
+
+    public Guid AddMesh(Mesh mesh, ObjectAttributes? attributes = null) => Add(mesh, attributes);
+    public Guid AddCurve(Curve curve, ObjectAttributes? attributes = null) => Add(curve, attributes);
+
+    /// <summary>Removes the object; false when the document does not hold it.</summary>
+    public bool Delete(Guid objectId, bool quiet)
+    {
+        if (_objects.RemoveAll(o => o.Id == objectId) == 0) return false;
+        _doc.Modified = true;
+        return true;
+    }
+
+    private Guid Add(GeometryBase? geometry, ObjectAttributes? attributes)
+    {
+        if (geometry is null || !geometry.IsValid) return Guid.Empty;
+        var obj = new RhinoObject(Guid.NewGuid(), geometry, attributes?.Duplicate() ?? new ObjectAttributes());
+        _objects.Add(obj);
+        _doc.Modified = true;
+        return obj.Id;
+    }
+
+    public IEnumerator<RhinoObject> GetEnumerator() => _objects.GetEnumerator();
+    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+}
+
+public sealed class LayerTable : IEnumerable<Layer>
+{
+    private readonly RhinoDoc _doc;
+    private readonly List<Layer> _layers = new();
+
+    internal LayerTable(RhinoDoc doc) => _doc = doc;
+
+    public int Count => _layers.Count;
+    public Layer this[int index] => _layers[index];
+
+    /// <summary>Adds the layer and returns its index; -1 when it has no name or a sibling already has its name.</summary>
+    public int Add(Layer layer)
+    {
+        if (string.IsNullOrWhiteSpace(layer.Name) || _layers.Any(l =>
+                l.ParentLayerId == layer.ParentLayerId && string.Equals(l.Name, layer.Name, StringComparison.OrdinalIgnoreCase)))
+            return -1;
+        if (layer.Id == Guid.Empty) layer.Id = Guid.NewGuid();
+        layer.Index = _layers.Count;
+        layer.Table = this;
+        _layers.Add(layer);
+        _doc.Modified = true;
+        return layer.Index;
+    }
+
+    /// <summary>The index of the layer whose full path ("Parent::Child") is <paramref name="layerPath"/>, ignoring case.</summary>
+    public int FindByFullPath(string layerPath, int notFoundReturnValue) =>
+        _layers.FindIndex(l => string.Equals(l.FullPath, layerPath, StringComparison.OrdinalIgnoreCase)) is var i and >= 0
+            ? i
+            : notFoundReturnValue;
+
+    public IEnumerator<Layer> GetEnumerator() => _layers.GetEnumerator();
+    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+}
+
+public sealed class ViewTable
+{
+    public RhinoView ActiveView { get; } = new();
+
+    /// <summary>Draws the views on the UI thread (at once when there is none).</summary>
+    public void Redraw() => RhinoApp.InvokeOnUiThread((Action)ActiveView.Draw);
+}
