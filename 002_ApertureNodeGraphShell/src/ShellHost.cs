@@ -5,7 +5,6 @@ using Aperture.NodeGraph.Core;
 using Aperture.NodeGraph.Core.History;
 using Aperture.NodeGraph.Core.Interfaces;
 using Aperture.NodeGraph.Core.Models;
-using Aperture.NodeGraph.Core.Nodes;
 using Aperture.NodeGraph.Core.Progress;
 using Aperture.NodeGraph.Core.License;
 using Aperture.NodeGraph.Core.Subnetwork;
@@ -99,7 +98,7 @@ public sealed class ShellHost : IDisposable
                 if (_repoManaged)
                 {
                     authoringForCompare = _graph.Clone();
-                    GraphTemplateNormalizer.NormalizeForTemplate(authoringForCompare, normalizeRepoArchetypes: true);
+                    GraphTemplateNormalizer.NormalizeForTemplate(authoringForCompare, clearFormValues: true);
                 }
                 report.HistoryHeadDrift = headGraph.CanonicalHash() != authoringForCompare.CanonicalHash();
                 if (report.HistoryHeadDrift)
@@ -241,7 +240,7 @@ public sealed class ShellHost : IDisposable
             if (savedFormValues != null && savedFormValues.Count > 0)
                 newRt.MergeFormValues(savedFormValues);
             using (DiagLog.Time("SyncToCanvas light pass (form-first)"))
-                newRt.ExecuteSkipHeavy(skipHeavy: true);
+                newRt.ExecuteSkipHeavy(deferHeavyNodes: true);
 
             // Also enqueue so the matching heavy pass schedules through the
             // queue and overwrites snapshots. The heat gate means the heavy
@@ -544,7 +543,7 @@ public sealed class ShellHost : IDisposable
         // just drop form values — they live in the document, not the commit.
         var forCommit = _graph.Clone();
         if (_repoManaged)
-            GraphTemplateNormalizer.NormalizeForTemplate(forCommit, normalizeRepoArchetypes: true);
+            GraphTemplateNormalizer.NormalizeForTemplate(forCommit, clearFormValues: true);
         else if (forCommit.FormValues.Count > 0)
             forCommit.SetFormValues(new Dictionary<string, object>());
 
@@ -632,7 +631,7 @@ public sealed class ShellHost : IDisposable
 
         var graph = _graph.Clone();
         if (_repoManaged)
-            GraphTemplateNormalizer.NormalizeForTemplate(graph, normalizeRepoArchetypes: true);
+            GraphTemplateNormalizer.NormalizeForTemplate(graph, clearFormValues: true);
         else if (graph.FormValues.Count > 0)
             graph.SetFormValues(new Dictionary<string, object>());
 
@@ -916,7 +915,7 @@ public sealed class ShellHost : IDisposable
         // from live node outputs.
         runtime = new GraphRuntime(flatGraph, registry);
         using (DiagLog.Time($"      runtime.Execute {shellName}"))
-            runtime.ExecuteSkipHeavy(skipHeavy: true);
+            runtime.ExecuteSkipHeavy(deferHeavyNodes: true);
 
         // Determine form schema: synthetic from ng.form.root, or explicit form.schema.json
         using (DiagLog.Time($"      FormDeriver.Derive {shellName}"))
@@ -1107,14 +1106,14 @@ public sealed class ShellHost : IDisposable
             }
             else
             {
-                minQuiet = Math.Min(minQuiet, info.Kind == Aperture.NodeGraph.Core.Interfaces.DocEventKinds.Layer
+                minQuiet = Math.Min(minQuiet, info.Kind == Aperture.NodeGraph.Core.Interfaces.DocEventKinds.LayerTable
                     ? DefaultLayerQuietMs : DefaultGeomQuietMs);
             }
         }
         if (minQuiet == int.MaxValue)
             return; // no declared listener wants this kind (or all filtered out)
-        if (info.Kind == Aperture.NodeGraph.Core.Interfaces.DocEventKinds.Layer)
-            ScheduleDocEventCheck(ref _layerEvalTimer, minQuiet, Aperture.NodeGraph.Core.Interfaces.DocEventKinds.Layer);
+        if (info.Kind == Aperture.NodeGraph.Core.Interfaces.DocEventKinds.LayerTable)
+            ScheduleDocEventCheck(ref _layerEvalTimer, minQuiet, Aperture.NodeGraph.Core.Interfaces.DocEventKinds.LayerTable);
         else
             ScheduleDocEventCheck(ref _geomEvalTimer, minQuiet, Aperture.NodeGraph.Core.Interfaces.DocEventKinds.Geometry);
     }
@@ -1336,7 +1335,7 @@ public sealed class ShellHost : IDisposable
     {
         _hReleasedAfterDrops = () =>
         {
-            ScheduleDocEventCheck(ref _layerEvalTimer, DefaultLayerQuietMs, DocEventKinds.Layer);
+            ScheduleDocEventCheck(ref _layerEvalTimer, DefaultLayerQuietMs, DocEventKinds.LayerTable);
             ScheduleDocEventCheck(ref _geomEvalTimer, DefaultGeomQuietMs, DocEventKinds.Geometry);
         };
         Aperture.NodeGraph.Core.DocEventSuppression.ReleasedAfterDrops += _hReleasedAfterDrops;
@@ -1384,7 +1383,7 @@ public sealed class ShellHost : IDisposable
         {
             _docOpenInProgress = false;
             _docEventSignatures.Clear();
-            ScheduleDocEventCheck(ref _layerEvalTimer, DefaultLayerQuietMs, DocEventKinds.Layer);
+            ScheduleDocEventCheck(ref _layerEvalTimer, DefaultLayerQuietMs, DocEventKinds.LayerTable);
             ScheduleDocEventCheck(ref _geomEvalTimer, DefaultGeomQuietMs, DocEventKinds.Geometry);
         };
         RhinoDoc.EndOpenDocument += _hEndOpen;
@@ -1394,7 +1393,7 @@ public sealed class ShellHost : IDisposable
         // Baseline signatures against the document as it is now.
         try
         {
-            CheckDocEventNodes(DocEventKinds.Layer);
+            CheckDocEventNodes(DocEventKinds.LayerTable);
             CheckDocEventNodes(DocEventKinds.Geometry);
         }
         catch { }
@@ -1437,7 +1436,7 @@ public sealed class ShellHost : IDisposable
 
     private void OnLayerTableEvent(object? sender, Rhino.DocObjects.Tables.LayerTableEventArgs e)
     {
-        var info = new DocEventInfo(DocEventKinds.Layer, Guid.Empty, 0u, null);
+        var info = new DocEventInfo(DocEventKinds.LayerTable, Guid.Empty, 0u, null);
         RouteDocEvent(in info);
     }
 
@@ -1505,7 +1504,7 @@ public sealed class ShellHost : IDisposable
         if (liveGraph == null)
             return;
 
-        var isMove = kind == GraphChangeKind.Move;
+        var isMove = kind == GraphChangeKind.Layout;
         if (!_graph.Nodes.Any(n => n.IsSubnetwork))
             _graph = liveGraph;
 
@@ -1615,7 +1614,7 @@ public sealed class ShellHost : IDisposable
 
         // Force only form-reactive nodes dirty (not parameters — avoids re-serialization loop).
         rt.ForceDirtyFormRefreshables();
-        rt.ExecuteSkipHeavy(skipHeavy: false);
+        rt.ExecuteSkipHeavy(deferHeavyNodes: false);
 
         // Recompute form schema from the just-executed graph for the form panel.
         var newForm = FormDeriver.Derive(gDef, rt);
@@ -1852,7 +1851,7 @@ public sealed class ShellHost : IDisposable
                     DiagLog.Info($"[ReplaceGraphInShell] formSnapshot keys=[{string.Join(", ", formSnapshot.Keys.Select(k => $"{k[..Math.Min(8, k.Length)]}…={formSnapshot[k]?.GetType().Name ?? "null"}:{formSnapshot[k]?.ToString()?.Length ?? 0}ch"))}]");
                     _ng.ActiveRuntime!.MergeFormValues(formSnapshot);
                 }
-                _ng.ActiveRuntime!.ExecuteSkipHeavy(skipHeavy: true);
+                _ng.ActiveRuntime!.ExecuteSkipHeavy(deferHeavyNodes: true);
                 _queue.Enqueue();
             }
             finally
@@ -1875,7 +1874,7 @@ public sealed class ShellHost : IDisposable
             if (formSnapshot != null)
 
                 _runtime.MergeFormValues(formSnapshot);
-            _runtime.ExecuteSkipHeavy(skipHeavy: true);
+            _runtime.ExecuteSkipHeavy(deferHeavyNodes: true);
             var oldBridge = _bridge;
             _bridge = new FormBridge(_runtime, _queue);
             Renderer.UpdateBridge(_bridge);
@@ -2123,7 +2122,7 @@ public sealed class ShellHost : IDisposable
                 newRt.SeedFormDefaults(flat);
                 if (liveValues is { Count: > 0 })
                     newRt.MergeFormValues(liveValues);
-                newRt.ExecuteSkipHeavy(skipHeavy: false);
+                newRt.ExecuteSkipHeavy(deferHeavyNodes: false);
 
                 _runtime = newRt;
             }
@@ -2154,7 +2153,7 @@ public sealed class ShellHost : IDisposable
 
             // Shell reloaded cleanly — drop the "didn't load" banner if it
             // was showing.
-            _ = Aperture.NodeGraph.Core.Diagnostics.ShellNoticeHub.Clear();
+            Aperture.NodeGraph.Core.Diagnostics.ShellNoticeHub.Clear();
             DiagLog.Info($"[Shell] Hot-reloaded graph: {Path.GetFileName(_shellDir)}");
         }
         catch (Exception ex)
@@ -2163,7 +2162,7 @@ public sealed class ShellHost : IDisposable
             if (!ReferenceEquals(_bridge, preBridge) && preBridge != null) _bridge = preBridge;
             DiagLog.Error($"[Shell] Graph reload FAILED for '{Path.GetFileName(_shellDir)}' — " +
                 $"keeping the previously loaded graph. {ex.Message}", null);
-            _ = Aperture.NodeGraph.Core.Diagnostics.ShellNoticeHub.Raise(
+            Aperture.NodeGraph.Core.Diagnostics.ShellNoticeHub.Raise(
                 preSchema.Title,
                 $"Couldn't load the latest changes to “{preSchema.Title}” — " +
                 $"still using the last working version. {ShortReason(ex)}");
@@ -2475,7 +2474,7 @@ public sealed class ShellHost : IDisposable
             if (_repoManaged)
             {
                 var templateClone = _graph.Clone();
-                var n = GraphTemplateNormalizer.NormalizeForTemplate(templateClone, normalizeRepoArchetypes: true);
+                var n = GraphTemplateNormalizer.NormalizeForTemplate(templateClone, clearFormValues: true);
                 if (n > 0)
                     DiagLog.Info($"[Shell] '{Schema.Title}' normalized {n} machine/session value(s) out of the repo template before flush.");
                 docToWrite = templateClone;
@@ -2794,7 +2793,7 @@ public sealed class ShellHost : IDisposable
         NodeComponentDescriptor? descriptor = null;
         foreach (var node in graph.Nodes)
         {
-            if (!seenTypes.Add(node.TypeId) || !_registry.TryGetDescriptor(node.TypeId, ref descriptor) || descriptor == null)
+            if (!seenTypes.Add(node.TypeId) || !_registry.TryGetDescriptor(node.TypeId, out descriptor) || descriptor == null)
                 continue;
             if (descriptor.SourcePath != null && File.Exists(descriptor.SourcePath))
             {
@@ -2823,7 +2822,7 @@ public sealed class ShellHost : IDisposable
         NodeComponentDescriptor? descriptor = null;
         foreach (var script in manifest.Scripts)
         {
-            if (!_registry.TryGetDescriptor(script.TypeId, ref descriptor))
+            if (!_registry.TryGetDescriptor(script.TypeId, out descriptor))
                 continue;
             if (descriptor?.SourcePath != null && File.Exists(descriptor.SourcePath)
                 && NodeManifest.ComputeHash(File.ReadAllText(descriptor.SourcePath)) != script.SourceHash)

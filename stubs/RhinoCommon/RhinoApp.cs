@@ -1,11 +1,13 @@
 // Stand-in for RhinoCommon (Rhino 8): the application, its UI thread, units and constants. Not the real library.
 // The UI thread is whichever thread a host claims (RunUiLoop, or ClaimUiThread + ProcessUiQueue); work invoked onto
 // it from other threads waits in a queue until the host drains it. While no thread has claimed it, invoked work runs
-// at once on the calling thread. No command engine is here: RunScript records the script and runs nothing.
+// at once on the calling thread. There is no main window. RunScript runs a loaded plug-in's command by its English
+// name (a leading "-" runs it scripted, "_" is ignored) on the active document; Rhino's own commands are not here.
 using System.Collections.Concurrent;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Text;
+using Rhino.Commands;
 
 namespace Rhino;
 
@@ -39,13 +41,23 @@ public static class RhinoApp
         Wake.Set();
     }
 
-    /// <summary>Echoes the script and returns false: no Rhino command runs here.</summary>
+    /// <summary>Runs the plug-in command the script names; false (after saying so) when no loaded plug-in has it.</summary>
     public static bool RunScript(string script, bool echo)
     {
         if (echo) WriteLine("Command: " + script);
-        WriteLine("Unknown command: " + script);
-        return false;
+        var name = script.Trim();
+        var command = Command.Find(name.TrimStart('-', '_'));
+        if (command is null)
+        {
+            WriteLine("Unknown command: " + script);
+            return false;
+        }
+        command.Run(RhinoDoc.ActiveDoc!, name.StartsWith('-') ? RunMode.Scripted : RunMode.Interactive);
+        return true;
     }
+
+    /// <summary>The handle of Rhino's main window; zero, as there is none.</summary>
+    public static IntPtr MainWindowHandle() => IntPtr.Zero;
 
     // ── For hosts: the UI thread ─────────────────────────────────
 

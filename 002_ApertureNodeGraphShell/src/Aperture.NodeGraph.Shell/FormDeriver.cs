@@ -19,7 +19,7 @@ namespace Aperture.NodeGraph.Shell
             var schema = new FormSchema
             {
                 FormId = ReadParam<string>(rootNode, "FormId")
-                         ?? Guid.NewGuid().ToString("N").Substring(0, 8),
+                         ?? rootNode.Id,
                 Title = ReadParam<string>(rootNode, "Title") ?? "Untitled",
                 Icon  = ReadParam<string>(rootNode, "Icon"),
                 Version = "1.0"

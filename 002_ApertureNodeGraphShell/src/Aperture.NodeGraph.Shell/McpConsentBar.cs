@@ -154,14 +154,14 @@ public sealed class McpConsentBar : Panel, IDisposable
         {
             var mark = entry.Kind switch
             {
-                DiffKind.NodeRemove or DiffKind.EdgeRemove => "✕",
-                DiffKind.NodeAdd or DiffKind.EdgeAdd => "+",
+                DiffKind.RemoveNode or DiffKind.RemoveEdge => "✕",
+                DiffKind.AddNode or DiffKind.AddEdge => "+",
                 _ => "↔",
             };
             var color = entry.Kind switch
             {
-                DiffKind.NodeRemove or DiffKind.EdgeRemove => RemoveColor,
-                DiffKind.NodeAdd or DiffKind.EdgeAdd => AddColor,
+                DiffKind.RemoveNode or DiffKind.RemoveEdge => RemoveColor,
+                DiffKind.AddNode or DiffKind.AddEdge => AddColor,
                 _ => ModifyColor,
             };
             var text = entry.ParamName != null
@@ -189,7 +189,7 @@ public sealed class McpConsentBar : Panel, IDisposable
         var pendingMap = new System.Collections.Generic.Dictionary<(string entityId, string paramName), string>();
         foreach (var entry in change.Diff)
         {
-            if (entry.Kind == DiffKind.ParamSet && entry.ParamName != null && entry.NewValue != null)
+            if (entry.Kind == DiffKind.ModifyNode && entry.ParamName != null && entry.NewValue != null)
                 pendingMap[(entry.EntityId, entry.ParamName)] = entry.NewValue;
         }
         bridge?.SetPendingProposals(pendingMap);

@@ -18,8 +18,8 @@ public static class ShellLibrary {
     /// </summary>
     public record ShellEntry(string Name, string Dir);
 
-    /// <summary>The empty graph content used for newly-created shells.</summary>
-    private const string MinimalGraphJson = """{"nodes":[],"edges":[]}""";
+    /// <summary>The empty graph content used for newly-created shells: a form root whose id ({0}) is the form's id.</summary>
+    private const string MinimalGraphJson = """{"nodes":[{"id":"{0}","typeId":"core.form.root","displayName":"Form","parameters":{"Title":"{1}"}}],"edges":[]}""";
 
     /// <summary>
     /// The Aperture data directory inside <c>%AppData%</c> (per-user, machine-local).
@@ -90,7 +90,8 @@ public static class ShellLibrary {
             candidate = Path.Combine(parentDir, $"{safeName}-{n++}.shell");
 
         Directory.CreateDirectory(candidate);
-        File.WriteAllText(Path.Combine(candidate, "graph.ngraph"), MinimalGraphJson);
+        File.WriteAllText(Path.Combine(candidate, "graph.ngraph"), MinimalGraphJson
+            .Replace("{0}", Guid.NewGuid().ToString()).Replace("{1}", JsonEncodedText.Encode(Path.GetFileNameWithoutExtension(candidate)).ToString()));
         DiagLog.Info($"[ShellLibrary] Created new shell: {candidate}");
         return candidate;
     }

@@ -39,11 +39,11 @@ public sealed class ShellTool : ITool {
         };
     }
 
-    public Task<ToolResponse> ExecuteAsync(ToolRequest request, CancellationToken ct = default) {
+    public async Task<ToolResponse> ExecuteAsync(ToolRequest request, CancellationToken ct = default) {
         try {
             var bridge = _host.ActiveBridge;
             if (bridge == null)
-                return Task.FromResult(ToolResponse.Fail("Shell not initialized — bridge is null."));
+                return ToolResponse.Fail("Shell not initialized — bridge is null.");
 
             // 1. Set parameters from request
             foreach (var param in _config.Parameters) {
@@ -55,9 +55,8 @@ public sealed class ShellTool : ITool {
                 }
             }
 
-            // 2. Trigger Execute
-            if (!string.IsNullOrEmpty(_config.TriggerNodeId))
-                bridge.TriggerExecute(_config.TriggerNodeId!);
+            // 2. Trigger Execute, and wait for that solve so the outputs below are its own
+            await bridge.TriggerExecuteAsync(string.IsNullOrEmpty(_config.TriggerNodeId) ? null : _config.TriggerNodeId).WaitAsync(ct);
 
             // 3. Read named outputs.
             var outputs = new Dictionary<string, object?>();
@@ -70,10 +69,10 @@ public sealed class ShellTool : ITool {
             outputs["shell"] = _host.Schema.Title;
             outputs["trigger"] = _config.TriggerNodeId;
 
-            return Task.FromResult(ToolResponse.Ok(outputs));
+            return ToolResponse.Ok(outputs);
         }
         catch (Exception ex) {
-            return Task.FromResult(ToolResponse.Fail(ex.Message));
+            return ToolResponse.Fail(ex.Message);
         }
     }
 

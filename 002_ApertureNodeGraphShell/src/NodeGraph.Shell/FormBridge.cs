@@ -161,7 +161,8 @@ public sealed class FormBridge : IDisposable
         }
         else if (control.NodeId is not null && control.Parameter is not null)
         {
-            _runtime.SetNodeParameter(control.NodeId, control.Parameter, value);
+            if (!TrySetFormValue(control.NodeId, control.Parameter, value))
+                _runtime.SetNodeParameter(control.NodeId, control.Parameter, value);
         }
         else
         {
@@ -174,9 +175,18 @@ public sealed class FormBridge : IDisposable
     public void SetNodeParameters(string nodeId, IEnumerable<(string port, object? value)> values)
     {
         foreach (var (port, value) in values)
-            _runtime.SetNodeParameter(nodeId, port, value);
+            if (!TrySetFormValue(nodeId, port, value))
+                _runtime.SetNodeParameter(nodeId, port, value);
         ExecuteRuntime();
         OnParameterChanged?.Invoke();
+    }
+
+    // A form-input node's "Value" is form-owned: it is written as a form value, not a parameter.
+    private bool TrySetFormValue(string nodeId, string port, object? value)
+    {
+        if (port != "Value" || _runtime.TryGetNode(nodeId) is not IFormInputNode) return false;
+        _runtime.SetFormValue(nodeId, value, FormValueOrigin.Ui);
+        return true;
     }
 
     public void ToggleParameter(FormAction action)
@@ -324,7 +334,7 @@ public sealed class FormBridge : IDisposable
                 var upstream = _runtime.TryGetNode(edge.From.NodeId);
                 if (upstream is IFormInputNode)
                 {
-                    _runtime.SetFormValue(edge.From.NodeId, value, FormValueOrigin.FromForm);
+                    _runtime.SetFormValue(edge.From.NodeId, value, FormValueOrigin.Ui);
                     hasFormInput = true;
                 }
                 else
@@ -361,6 +371,13 @@ public sealed class FormBridge : IDisposable
     {
         if (triggerNodeId is not null) TriggerRuntime(triggerNodeId);
         else ExecuteRuntime();
+    }
+
+    /// <summary>As <see cref="TriggerExecute"/>, completing once that run (queued or direct) has finished.</summary>
+    public Task TriggerExecuteAsync(string? triggerNodeId = null)
+    {
+        if (_queue is null) { TriggerExecute(triggerNodeId); return Task.CompletedTask; }
+        return triggerNodeId is null ? _queue.EnqueueAsync() : _queue.EnqueueTriggerAsync(triggerNodeId);
     }
 
     /// <summary>Serialize a list of dicts to JSON and write to a node parameter.</summary>
