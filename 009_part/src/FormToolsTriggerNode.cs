@@ -69,7 +69,7 @@ public sealed class TriggerNodeTool : ITool
         {
             // Bypass simulation gate so capture buttons fire even while the Shell panel
             // keeps simulation on (which the shadow study preview loop relies on).
-            runtime.TriggerNode(nodeId, bypassSimulation: true);
+            runtime.TriggerNode(nodeId);
             done.Wait(TimeSpan.FromSeconds(60));
         }
         finally

@@ -128,7 +128,7 @@ public sealed class SetFormValueTool : ITool
         var done = new ManualResetEventSlim(false);
         RhinoApp.InvokeOnUiThread(new Action(() =>
         {
-            try   { runtime.SetFormValue(flatNodeId, value, FormValueOrigin.AgentTool); }
+            try   { runtime.SetFormValue(flatNodeId, value, FormValueOrigin.Mcp); }
             catch (Exception qEx) { err = qEx.Message; }
             finally { done.Set(); }
         }));

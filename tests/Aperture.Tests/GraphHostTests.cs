@@ -2,6 +2,7 @@ using Aperture.NodeGraph.Conduit;
 using Aperture.NodeGraph.Core.Interfaces;
 using Aperture.NodeGraph.Core.Models;
 using Aperture.NodeGraph.Runtime;
+using Aperture.NodeGraph.Shell;
 using Rhino;
 using Rhino.Geometry;
 using Xunit;
@@ -70,32 +71,36 @@ public class GraphHostTests
     [Fact]
     public void MutationGatewayKeepsFlatRuntimeAndNestedGraphInStep()
     {
+        // A shell whose form sits beside a subnetwork, active on the canvas as the plug-in syncs it.
         var inner = new GraphDefinition("inner");
         inner.AddNode("core.logic.not", "Not", 0, 0, nodeId: "a");
-        var authoring = new GraphDefinition("outer");
-        authoring.AddNode("core.subnetwork", "Sub", 0, 0, nodeId: "sn").Subnetwork = new SubnetworkBody { InlineGraph = inner };
+        var dir = ShellTests.WriteShell(TestEnv.NewDir(), "Gateway");
+        var path = Path.Combine(dir, "graph.ngraph");
+        var g = GraphDefinition.LoadFromPath(path);
+        g.AddNode("core.subnetwork", "Sub", 0, 0, nodeId: "sn").Subnetwork = new SubnetworkBody { InlineGraph = inner };
+        g.SaveToPath(path);
+        ShellRegistrar.TryLoadShellPublic(dir);
+        var host = ShellRegistrar.AllHosts.Values.Single(h => h.ShellDir == dir);
         var ng = Plugin.Ng;
-        ng.GetAuthoringGraph = () => authoring;
-        Assert.True(ng.ReplaceGraph(Aperture.NodeGraph.Core.Subnetwork.FlatExpander.Expand(authoring), out _));
+        ShellRegistrar.SwitchActiveShell(host, ng);
         string[] view = ["sn"];
         NodeInstanceDef? Flat(string id) => ng.ActiveRuntime!.Graph.Nodes.FirstOrDefault(n => n.Id == id);
+        GraphDefinition Nested() => host.AuthoringGraph.Nodes.Single(n => n.Id == "sn").Subnetwork!.InlineGraph!;
 
         Assert.True(GraphMutationGateway.TryAddNode(ng, new NodeInstanceDef("b", "core.logic.not"), out _, view));
         Assert.True(GraphMutationGateway.TryAddEdge(ng, "a", "Result", "b", "Value", out _, out _, view));
         Assert.True(GraphMutationGateway.TryRenameNode(ng, "b", "Second", out _, view));
-        Assert.NotNull(Flat("sn/b"));
         Assert.Equal("Second", Flat("sn/b")!.DisplayName);
-        Assert.Equal("Second", inner.Nodes.Single(n => n.Id == "b").DisplayName);
+        Assert.Equal("Second", Nested().Nodes.Single(n => n.Id == "b").DisplayName);
         Assert.Contains(ng.ActiveRuntime!.Graph.Edges, e => e.From.NodeId == "sn/a" && e.To.NodeId == "sn/b");
-        Assert.Contains(inner.Edges, e => e.From.NodeId == "a" && e.To.NodeId == "b");
+        Assert.Contains(Nested().Edges, e => e.From.NodeId == "a" && e.To.NodeId == "b");
         Assert.False(GraphMutationGateway.TryAddNode(ng, new NodeInstanceDef("b", "core.logic.not"), out var dup, view));
         Assert.Contains("already exists", dup);
 
         Assert.True(GraphMutationGateway.TryRemoveNode(ng, "b", out _, view));
         Assert.Null(Flat("sn/b"));
-        Assert.DoesNotContain(inner.Nodes, n => n.Id == "b");
-        Assert.Empty(ng.ActiveRuntime!.Graph.Edges);
-        ng.GetAuthoringGraph = null;
+        Assert.DoesNotContain(Nested().Nodes, n => n.Id == "b");
+        Assert.DoesNotContain(ng.ActiveRuntime!.Graph.Edges, e => e.To.NodeId == "sn/b");
     }
 
     private sealed class BoxNode : INode

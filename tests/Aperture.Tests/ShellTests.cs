@@ -62,9 +62,11 @@ public class ShellTests
         var root = TestEnv.NewDir();
         WriteShell(root, "Tooled", schema);
         var tools = new List<Aperture.Core.Interfaces.ITool>();
+        var registry = Plugin.Registry;
+        var registrar = ShellRegistrar.OnRegisterTool;
         ShellRegistrar.OnRegisterTool = tools.Add;
-        try { ShellRegistrar.LoadShells(Plugin.Registry, [root]); }
-        finally { ShellRegistrar.OnRegisterTool = null; }
+        try { ShellRegistrar.LoadShells(registry, [root]); }
+        finally { ShellRegistrar.OnRegisterTool = registrar; }
 
         var tool = Assert.Single(tools, t => t.Name == "greet");
         var args = new Dictionary<string, object?> { ["who"] = System.Text.Json.JsonDocument.Parse("\"Ada\"").RootElement };

@@ -1,5 +1,8 @@
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Runtime.Loader;
+using Aperture.NodeGraph.Shell;
+using Rhino.PlugIns;
 using Aperture.NodeGraph.Conduit;
 using Aperture.NodeGraph.Core.Interfaces;
 using Aperture.NodeGraph.Core.Models;
@@ -38,24 +41,60 @@ internal static class TestEnv
     }
 }
 
-/// <summary>The plug-in folder the build writes, and its node assemblies loaded by the registry as the plug-in loads them.</summary>
+/// <summary>
+/// The plug-in, started once as Rhino starts it: Aperture.dll loaded from a copy of the build's plug-in folder (with
+/// a test shell beside the shipped ones), created and loaded through the host entry, its MCP server on a free port.
+/// </summary>
 internal static class Plugin
 {
-    public static readonly string Dir = typeof(Plugin).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
+    public static readonly string BuildDir = typeof(Plugin).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
         .First(a => a.Key == "PluginDir").Value!;
+    public static readonly string Dir = Path.Combine(TestEnv.Home, "plugin");
+    public static readonly int Port = FreePort();
+    public static string Url(string path) { _ = Loaded; return $"http://localhost:{Port}/{path}"; }
 
-    private static readonly Lazy<NodeGraphPlugin> _ng = new(() =>
+    public const string StartupShellSchema = """
+        { "formId": "startup-shell", "title": "Startup",
+          "tool": { "name": "startup_greet", "description": "Sets the name of the startup shell",
+                    "parameters": [ { "name": "who", "type": "string", "nodeId": "name", "parameter": "Value" } ],
+                    "outputs": [ { "name": "name", "nodeId": "name", "port": "Value" } ] } }
+        """;
+
+    private static readonly Lazy<PlugIn> _plugin = new(Start);
+    public static PlugIn Loaded => _plugin.Value;
+
+    public static int FreePort()
     {
-        var ng = NodeGraphPlugin.Initialise();
-        ng.Registry.LoadFromDirectory(Dir);
-        return ng;
-    });
+        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        l.Start();
+        try { return ((System.Net.IPEndPoint)l.LocalEndpoint).Port; }
+        finally { l.Stop(); }
+    }
 
-    /// <summary>The node-graph host, its registry loaded from the plug-in folder.</summary>
-    public static NodeGraphPlugin Ng => _ng.Value;
+    private static PlugIn Start()
+    {
+        foreach (var file in Directory.GetFiles(BuildDir, "*", SearchOption.AllDirectories))
+        {
+            var target = Path.Combine(Dir, Path.GetRelativePath(BuildDir, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+            File.Copy(file, target, true);
+        }
+        ShellTests.WriteShell(Path.Combine(Dir, "shells"), "Startup", StartupShellSchema);
+        Environment.SetEnvironmentVariable("APERTURE_MCP_PORT", Port.ToString());
+        AssemblyLoadContext.Default.Resolving += (ctx, name) =>
+            File.Exists(Path.Combine(Dir, name.Name + ".dll")) ? ctx.LoadFromAssemblyPath(Path.Combine(Dir, name.Name + ".dll")) : null;
+
+        var assembly = Assembly.LoadFrom(Path.Combine(Dir, "Aperture.dll"));
+        var plugin = (PlugIn)Activator.CreateInstance(assembly.GetExportedTypes().Single(t => t.IsSubclassOf(typeof(PlugIn))))!;
+        Assert.Equal(LoadReturnCode.Success, plugin.LoadPlugIn(out _));
+        Assert.True(SpinWait.SpinUntil(() => ShellRegistrar.IsLoaded, TimeSpan.FromSeconds(60)), "the shells load");
+        return plugin;
+    }
+
+    /// <summary>The node-graph host of the started plug-in, its registry loaded from the plug-in folder.</summary>
+    public static NodeGraphPlugin Ng { get { _ = Loaded; return NodeGraphPlugin.Instance!; } }
 
     public static NodeRegistry Registry => Ng.Registry;
-
     /// <summary>A runtime over <paramref name="g"/>, solved once.</summary>
     public static GraphRuntime Solve(GraphDefinition g, INodeRegistry? registry = null)
     {

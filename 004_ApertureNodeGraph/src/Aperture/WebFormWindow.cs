@@ -13,7 +13,6 @@ using Aperture.Core;
 using Aperture.NodeGraph.Core;
 using Aperture.NodeGraph.Core.License;
 using Aperture.NodeGraph.Core.Models;
-using Aperture.NodeGraph.Core.Serialization;
 using Aperture.NodeGraph.Runtime;
 using Aperture.NodeGraph.Conduit;
 

@@ -50,7 +50,7 @@ internal sealed class MessageRouter
                 if (result.Writes.Count > 0)
                     _runtime.ApplyActionWrites(nodeId!, result.Writes);
                 if (result.NewValue is not null)
-                    _runtime.SetFormValue(nodeId!, result.NewValue, FormValueOrigin.FormAction);
+                    _runtime.SetFormValue(nodeId!, result.NewValue, FormValueOrigin.Action);
                 else if (result.Resolve)
                     _runtime.RequestResolve(nodeId!);
 
@@ -96,7 +96,7 @@ internal sealed class MessageRouter
         {
             try
             {
-                _bridge.CreateNodeAndWire(typeId, newNodeId, null, hostNodeId, port, outputPortName: "fragment");
+                _bridge.CreateNodeAndWire(typeId, newNodeId, null, hostNodeId, port, wireFromPort: "fragment");
             }
             catch (Exception ex)
             {
@@ -172,7 +172,7 @@ internal sealed class MessageRouter
             case "license-activation-reopen": OnReopenActivation(); break;
             case "license-accept-eula":       OnAcceptEula(); break;
             case "license-open-eula":         OnOpenEula(); break;
-            case "license-recheck":           LicenseManager.RecheckInBackground(forceOnline: true); break;
+            case "license-recheck":           LicenseManager.RecheckInBackground(userInitiated: true); break;
             default: DiagLog.Info("[WebForm] Unknown message action: " + msg.Action); break;
         }
     }
@@ -193,7 +193,7 @@ internal sealed class MessageRouter
         bool viewOnly = msg.Data.TryGetProperty("viewOnly", out var voEl)
             && voEl.ValueKind == JsonValueKind.True;
 
-        try   { _runtime.SetFormValue(nodeId, value, viewOnly ? FormValueOrigin.ViewOnly : FormValueOrigin.UiEdit); }
+        try   { _runtime.SetFormValue(nodeId, value, viewOnly ? FormValueOrigin.View : FormValueOrigin.Ui); }
         catch (Exception ex) { DiagLog.Error("[WebForm] set-value failed", ex); }
     }
 
@@ -203,7 +203,7 @@ internal sealed class MessageRouter
         string? nodeId = nidEl.GetString();
         if (nodeId is null) return;
         string? name = msg.Data.TryGetProperty("name", out var nameEl) ? nameEl.GetString() : null;
-        try { _runtime.SetFormValue(nodeId, name, FormValueOrigin.UiEdit); }
+        try { _runtime.SetFormValue(nodeId, name, FormValueOrigin.Ui); }
         catch (Exception ex) { DiagLog.Error("[WebForm] set-city failed", ex); }
     }
 
@@ -356,7 +356,7 @@ internal sealed class MessageRouter
             {
                 var elements = ReadJsonArray(_runtime, nodeId);
                 elements.Add(DefaultLayerElement());
-                _runtime.SetFormValue(nodeId, BuildJsonArray(elements), FormValueOrigin.UiEdit);
+                _runtime.SetFormValue(nodeId, BuildJsonArray(elements), FormValueOrigin.Ui);
             }
             catch (Exception ex) { DiagLog.Error("[WebForm] array-add-item failed", ex); }
         });
@@ -377,7 +377,7 @@ internal sealed class MessageRouter
             {
                 var elements = ReadJsonArray(_runtime, nodeId);
                 if (index < elements.Count) elements.RemoveAt(index);
-                _runtime.SetFormValue(nodeId, BuildJsonArray(elements), FormValueOrigin.UiEdit);
+                _runtime.SetFormValue(nodeId, BuildJsonArray(elements), FormValueOrigin.Ui);
             }
             catch (Exception ex) { DiagLog.Error("[WebForm] array-remove-item failed", ex); }
         });
@@ -404,7 +404,7 @@ internal sealed class MessageRouter
                     elements.RemoveAt(fromIndex);
                     elements.Insert(toIndex, item);
                 }
-                _runtime.SetFormValue(nodeId, BuildJsonArray(elements), FormValueOrigin.UiEdit);
+                _runtime.SetFormValue(nodeId, BuildJsonArray(elements), FormValueOrigin.Ui);
             }
             catch (Exception ex) { DiagLog.Error("[WebForm] array-reorder-item failed", ex); }
         });

@@ -11,7 +11,6 @@ using Aperture.Core;
 using Aperture.Core.Dispatch;
 using Aperture.Core.Interfaces;
 using Aperture.Core.Models;
-using Aperture.MCP.Tools;
 using Aperture.NodeGraph.Conduit;
 using Rhino;
 namespace Aperture.Plugin;
@@ -151,6 +150,8 @@ public sealed class McpServerHost : IDisposable
         RegisterTool(new SolverStatusTool());
 
         RegisterTool(new CaptureFreezeSnapshotTool());
+        RegisterTool(new UiThreadDiagnosticsTool());
+        RegisterTool(new DispatchStatusTool());
 
         RegisterTool(new ApertureOpenTool());
 
@@ -811,7 +812,7 @@ public sealed class McpServerHost : IDisposable
             {
                 var changeSet = BuildDiff(toolName, argsEl);
                 var decision = await McpChangeGate.Instance.ProposeAsync(changeSet);
-                if (decision != ConsentResult.Approved)
+                if (decision != ConsentResult.Granted)
                 {
                     var reason = decision == ConsentResult.Rejected ? "user_rejected" : "queue_flushed";
                     return MakeResult(id, new
@@ -886,50 +887,50 @@ public sealed class McpServerHost : IDisposable
             case "nodegraph_remove_node":
                 var nodeId = args.TryGetProperty("nodeId", out var nEl) ? nEl.GetString() ?? "" : "";
                 var nodeName = ResolveNodeLabel(nodeId);
-                diff.Add(new DiffEntry { Kind = DiffKind.NodeRemoved, EntityId = nodeId, Label = nodeName });
+                diff.Add(new DiffEntry { Kind = DiffKind.RemoveNode, EntityId = nodeId, Label = nodeName });
                 summary = nodeName;
                 break;
 
             case "nodegraph_remove_edge":
                 var edgeId = args.TryGetProperty("edgeId", out var eEl) ? eEl.GetString() ?? "" : "";
-                diff.Add(new DiffEntry { Kind = DiffKind.EdgeRemoved, EntityId = edgeId, Label = $"edge {edgeId[..Math.Min(8, edgeId.Length)]}" });
+                diff.Add(new DiffEntry { Kind = DiffKind.RemoveEdge, EntityId = edgeId, Label = $"edge {edgeId[..Math.Min(8, edgeId.Length)]}" });
                 summary = "Remove edge";
                 break;
 
             case "nodegraph_clear":
                 summary = "Clear entire graph";
-                diff.Add(new DiffEntry { Kind = DiffKind.NodeRemoved, EntityId = "", Label = "All nodes and edges" });
+                diff.Add(new DiffEntry { Kind = DiffKind.RemoveNode, EntityId = "", Label = "All nodes and edges" });
                 break;
 
             case "nodegraph_extract_subnetwork":
                 var extractNodeId = args.TryGetProperty("nodeId", out var eNodeEl) ? eNodeEl.GetString() ?? "" : "";
                 var extractNodeName = ResolveNodeLabel(extractNodeId);
-                diff.Add(new DiffEntry { Kind = DiffKind.SubnetworkExtracted, EntityId = extractNodeId, Label = extractNodeName });
+                diff.Add(new DiffEntry { Kind = DiffKind.SubnetExtract, EntityId = extractNodeId, Label = extractNodeName });
                 summary = extractNodeName;
                 break;
 
             case "nodegraph_inline_subnetwork":
                 var inlineNodeId = args.TryGetProperty("nodeId", out var iNodeEl) ? iNodeEl.GetString() ?? "" : "";
                 var inlineNodeName = ResolveNodeLabel(inlineNodeId);
-                diff.Add(new DiffEntry { Kind = DiffKind.SubnetworkInlined, EntityId = inlineNodeId, Label = inlineNodeName });
+                diff.Add(new DiffEntry { Kind = DiffKind.SubnetInline, EntityId = inlineNodeId, Label = inlineNodeName });
                 summary = inlineNodeName;
                 break;
 
             case "nodegraph_remove_group":
                 var groupId = args.TryGetProperty("groupId", out var gEl) ? gEl.GetString() ?? "" : "";
-                diff.Add(new DiffEntry { Kind = DiffKind.NodeRemoved, EntityId = groupId, Label = $"group {groupId[..Math.Min(8, groupId.Length)]}" });
+                diff.Add(new DiffEntry { Kind = DiffKind.RemoveNode, EntityId = groupId, Label = $"group {groupId[..Math.Min(8, groupId.Length)]}" });
                 summary = "Remove group";
                 break;
 
             case "nodegraph_remove_note":
                 var noteId = args.TryGetProperty("noteId", out var noEl) ? noEl.GetString() ?? "" : "";
-                diff.Add(new DiffEntry { Kind = DiffKind.NodeRemoved, EntityId = noteId, Label = $"note {noteId[..Math.Min(8, noteId.Length)]}" });
+                diff.Add(new DiffEntry { Kind = DiffKind.RemoveNode, EntityId = noteId, Label = $"note {noteId[..Math.Min(8, noteId.Length)]}" });
                 summary = "Remove note";
                 break;
 
             case "graph_commit":
                 summary = "Commit graph";
-                diff.Add(new DiffEntry { Kind = DiffKind.GraphCommitted, EntityId = "", Label = "Commit graph" });
+                diff.Add(new DiffEntry { Kind = DiffKind.ModifyNode, EntityId = "", Label = "Commit graph" });
                 break;
 
             case "nodegraph_set_parameter":
@@ -938,7 +939,7 @@ public sealed class McpServerHost : IDisposable
                 var spVal = args.TryGetProperty("value", out var pvEl) ? pvEl.ToString() : "";
                 var spNameHint = ResolveNodeLabel(spNodeId);
                 var spValPreview = spVal.Length > 60 ? spVal[..60] + "…" : spVal;
-                diff.Add(new DiffEntry { Kind = DiffKind.ParameterChanged, EntityId = spNodeId, Label = $"{spNameHint} · {spParam} = {spValPreview}" });
+                diff.Add(new DiffEntry { Kind = DiffKind.ModifyNode, EntityId = spNodeId, Label = $"{spNameHint} · {spParam} = {spValPreview}" });
                 summary = $"{spNameHint} · {spParam}";
                 break;
 
@@ -947,7 +948,7 @@ public sealed class McpServerHost : IDisposable
                 var sfvVal = args.TryGetProperty("value", out var sfvValEl) ? sfvValEl.ToString() : "";
                 var sfvName = ResolveNodeLabel(sfvNodeId);
                 var sfvPreview = sfvVal.Length > 60 ? sfvVal[..60] + "…" : sfvVal;
-                diff.Add(new DiffEntry { Kind = DiffKind.ParameterChanged, EntityId = sfvNodeId, Label = $"{sfvName} = {sfvPreview}" });
+                diff.Add(new DiffEntry { Kind = DiffKind.ModifyNode, EntityId = sfvNodeId, Label = $"{sfvName} = {sfvPreview}" });
                 summary = sfvName;
                 break;
 
@@ -956,7 +957,7 @@ public sealed class McpServerHost : IDisposable
                 var csName = ResolveNodeLabel(csNodeId);
                 var csCode = args.TryGetProperty("code", out var csCodeEl) ? csCodeEl.GetString() ?? "" : "";
                 var csPreview = csCode.Length > 60 ? csCode[..60] + "…" : csCode;
-                diff.Add(new DiffEntry { Kind = DiffKind.ParameterChanged, EntityId = csNodeId, Label = csName, NewValue = csPreview });
+                diff.Add(new DiffEntry { Kind = DiffKind.ModifyNode, EntityId = csNodeId, Label = csName, NewValue = csPreview });
                 summary = csName;
                 break;
         }
