@@ -6,7 +6,7 @@ using Rhino.Geometry;
 
 namespace Rhino.Display;
 
-public class DisplayModeDescription
+public partial class DisplayModeDescription
 {
     // The modes a fresh Rhino 8 install registers.
     private static readonly string[] BuiltIn =
@@ -16,10 +16,10 @@ public class DisplayModeDescription
 
     public string EnglishName { get; }
 
-    public static DisplayModeDescription[] GetDisplayModes() => BuiltIn.Select(n => new DisplayModeDescription(n)).ToArray();
+    public static DisplayModeDescription[] GetDisplayModes() => Registry.ToArray();
 }
 
-public class RhinoView
+public partial class RhinoView
 {
     public RhinoViewport ActiveViewport { get; } = new();
 
@@ -28,13 +28,13 @@ public class RhinoView
 
     internal void Draw()
     {
-        var pipeline = new DisplayPipeline();
+        var pipeline = new DisplayPipeline { Viewport = ActiveViewport };
         DisplayConduit.DrawEnabled(pipeline);
         DisplayPipeline = pipeline;
     }
 }
 
-public class RhinoViewport
+public partial class RhinoViewport
 {
     public Point3d CameraTarget { get; private set; }
 
@@ -83,7 +83,7 @@ public class DisplayConduit
     }
 }
 
-public class DrawEventArgs : EventArgs
+public partial class DrawEventArgs : EventArgs
 {
     internal DrawEventArgs(DisplayPipeline display) => Display = display;
     public DisplayPipeline Display { get; }
@@ -118,7 +118,7 @@ public class DisplayMaterial
 /// <summary>One call made on a pipeline: the method's name and the arguments it was given.</summary>
 public sealed record DrawCall(string Method, params object?[] Args);
 
-public class DisplayPipeline
+public partial class DisplayPipeline
 {
     private readonly List<DrawCall> _calls = new();
 

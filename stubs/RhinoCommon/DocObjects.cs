@@ -6,7 +6,7 @@ using Rhino.Geometry;
 
 namespace Rhino.DocObjects;
 
-public class RhinoObject
+public partial class RhinoObject
 {
     internal RhinoObject(RhinoDoc document, Guid id, GeometryBase geometry, ObjectAttributes attributes)
     {
@@ -38,6 +38,7 @@ public class RhinoObject
 public enum ObjectType : uint
 {
     None = 0, Curve = 0x4, Brep = 0x10, Mesh = 0x20, Annotation = 0x200, TextDot = 0x2000, Hatch = 0x10000,
+    AnyObject = 0xFFFFFFFF,
 }
 
 /// <summary>A reference to a document object, as a pick gives it.</summary>
@@ -53,7 +54,7 @@ public class RhinoObjectEventArgs : EventArgs
     public RhinoObject TheObject { get; }
 }
 
-public class RhinoReplaceObjectEventArgs : EventArgs
+public partial class RhinoReplaceObjectEventArgs : EventArgs
 {
     internal RhinoReplaceObjectEventArgs(RhinoObject newObject) => NewRhinoObject = newObject;
     public RhinoObject NewRhinoObject { get; }
@@ -78,7 +79,7 @@ public class RhinoTransformObjectsEventArgs : EventArgs
     public RhinoObject[] Objects { get; }
 }
 
-public class ObjectAttributes
+public partial class ObjectAttributes
 {
     private Dictionary<string, string> _userStrings = new();
 
@@ -103,7 +104,7 @@ public class ObjectAttributes
     }
 }
 
-public class Layer
+public partial class Layer
 {
     internal LayerTable? Table { get; set; }
 

@@ -20,7 +20,7 @@ public record struct Point3f(float X, float Y, float Z);
 
 public record struct Vector3f(float X, float Y, float Z);
 
-public record struct Vector3d(double X, double Y, double Z)
+public partial record struct Vector3d(double X, double Y, double Z)
 {
     public static Vector3d XAxis => new(1, 0, 0);
     public static Vector3d YAxis => new(0, 1, 0);

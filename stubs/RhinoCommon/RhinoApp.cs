@@ -101,7 +101,7 @@ public static class RhinoApp
     }
 }
 
-public static class RhinoMath
+public static partial class RhinoMath
 {
     /// <summary>An index no table ever holds.</summary>
     public const int UnsetIntIndex = -2147483647;
@@ -112,6 +112,4 @@ public enum UnitSystem
 {
     None = 0, Microns = 1, Millimeters = 2, Centimeters = 3, Meters = 4, Kilometers = 5, Microinches = 6, Mils = 7,
     Inches = 8, Feet = 9, Miles = 10, Decimeters = 14, Dekameters = 15, Hectometers = 16, Yards = 19, NauticalMiles = 22,
-    /// <summary>Another name of <see cref="NauticalMiles"/> (older Rhino releases spell it so).</summary>
-    NauticalMile = NauticalMiles,
 }

@@ -14,7 +14,7 @@ using Rhino.Geometry;
 
 namespace Rhino;
 
-public sealed class RhinoDoc
+public sealed partial class RhinoDoc
 {
     private static RhinoDoc? _activeDoc;
     private uint _undoSerial, _openUndo;
@@ -127,7 +127,7 @@ public sealed class RhinoDoc
         BeginSaveDocument?.Invoke(null, new DocumentSaveEventArgs(this));
         var model = new
         {
-            layers = Layers.Select(l => new
+            layers = Layers.Where(l => !l.IsDeleted).Select(l => new
             {
                 name = l.Name,
                 color = $"#{l.Color.R:X2}{l.Color.G:X2}{l.Color.B:X2}",
@@ -141,6 +141,7 @@ public sealed class RhinoDoc
         };
         File.WriteAllText(Path, JsonSerializer.Serialize(model));
         Modified = false;
+        EndSaveDocument?.Invoke(null, new DocumentSaveEventArgs(this));
         return true;
     }
 }

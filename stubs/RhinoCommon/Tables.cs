@@ -8,7 +8,7 @@ using Rhino.Geometry;
 
 namespace Rhino.DocObjects.Tables;
 
-public sealed class ObjectTable : IEnumerable<RhinoObject>
+public sealed partial class ObjectTable : IEnumerable<RhinoObject>
 {
     private readonly RhinoDoc _doc;
     private readonly List<RhinoObject> _objects = new();
@@ -55,7 +55,7 @@ public sealed class ObjectTable : IEnumerable<RhinoObject>
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }
 
-public sealed class LayerTable : IEnumerable<Layer>
+public sealed partial class LayerTable : IEnumerable<Layer>
 {
     private readonly RhinoDoc _doc;
     private readonly List<Layer> _layers = new();
@@ -69,7 +69,7 @@ public sealed class LayerTable : IEnumerable<Layer>
     public int Add(Layer layer)
     {
         if (string.IsNullOrWhiteSpace(layer.Name) || _layers.Any(l =>
-                l.ParentLayerId == layer.ParentLayerId && string.Equals(l.Name, layer.Name, StringComparison.OrdinalIgnoreCase)))
+                !l.IsDeleted && l.ParentLayerId == layer.ParentLayerId && string.Equals(l.Name, layer.Name, StringComparison.OrdinalIgnoreCase)))
             return -1;
         if (layer.Id == Guid.Empty) layer.Id = Guid.NewGuid();
         layer.Index = _layers.Count;
@@ -85,7 +85,7 @@ public sealed class LayerTable : IEnumerable<Layer>
 
     /// <summary>The index of the layer whose full path ("Parent::Child") is <paramref name="layerPath"/>, ignoring case.</summary>
     public int FindByFullPath(string layerPath, int notFoundReturnValue) =>
-        _layers.FindIndex(l => string.Equals(l.FullPath, layerPath, StringComparison.OrdinalIgnoreCase)) is var i and >= 0
+        _layers.FindIndex(l => !l.IsDeleted && string.Equals(l.FullPath, layerPath, StringComparison.OrdinalIgnoreCase)) is var i and >= 0
             ? i
             : notFoundReturnValue;
 
@@ -94,7 +94,7 @@ public sealed class LayerTable : IEnumerable<Layer>
 }
 
 /// <summary>The document's user text, by section and entry.</summary>
-public sealed class StringTable
+public sealed partial class StringTable
 {
     private readonly RhinoDoc _doc;
     internal readonly Dictionary<string, Dictionary<string, string>> Sections = new();
@@ -123,12 +123,12 @@ public sealed class StringTable
     }
 }
 
-public class LayerTableEventArgs : EventArgs
+public partial class LayerTableEventArgs : EventArgs
 {
     internal LayerTableEventArgs() { }
 }
 
-public sealed class ViewTable
+public sealed partial class ViewTable
 {
     public RhinoView ActiveView { get; } = new();
 

@@ -79,9 +79,9 @@ public class GraphHostTests
         var g = GraphDefinition.LoadFromPath(path);
         g.AddNode("core.subnetwork", "Sub", 0, 0, nodeId: "sn").Subnetwork = new SubnetworkBody { InlineGraph = inner };
         g.SaveToPath(path);
+        var ng = Plugin.Ng;
         ShellRegistrar.TryLoadShellPublic(dir);
         var host = ShellRegistrar.AllHosts.Values.Single(h => h.ShellDir == dir);
-        var ng = Plugin.Ng;
         ShellRegistrar.SwitchActiveShell(host, ng);
         string[] view = ["sn"];
         NodeInstanceDef? Flat(string id) => ng.ActiveRuntime!.Graph.Nodes.FirstOrDefault(n => n.Id == id);

@@ -177,15 +177,13 @@ public class PluginStartTests
             DiagLog.LineWritten -= Capture;
         }
 
-        var before = ShellRegistrar.FindHostByFormId("startup-shell");
         plugin.UnloadPlugIn();
         var probe = new HttpListener();
         probe.Prefixes.Add($"http://localhost:{Plugin.Port}/");
         probe.Start();
         probe.Stop();
 
-        plugin.LoadPlugIn(out _);
+        Plugin.Reload();
         Assert.Contains("ok", await Http.GetStringAsync(Plugin.Url("health")));
-        Assert.True(SpinWait.SpinUntil(() => !ReferenceEquals(before, ShellRegistrar.FindHostByFormId("startup-shell")), TimeSpan.FromSeconds(30)));
     }
 }

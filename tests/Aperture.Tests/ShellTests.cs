@@ -123,12 +123,13 @@ public class ShellTests
     [Fact]
     public void NewShellLoadsEmptyAndIsListedInRecents()
     {
+        var ng = Plugin.Ng;
         var dir = ShellLibrary.CreateNew("Fresh study", TestEnv.NewDir());
         ShellRegistrar.TryLoadShellPublic(dir);
         var host = ShellRegistrar.AllHosts.Values.Single(h => h.ShellDir == dir);
         Assert.Equal("Fresh study", host.Schema.Title);
 
-        ShellRegistrar.SwitchActiveShell(host, Plugin.Ng);
+        ShellRegistrar.SwitchActiveShell(host, ng);
         Assert.Contains(ShellLibrary.GetRecents(), e => e.Dir == dir);
     }
 }

@@ -3,6 +3,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.Loader;
 using Aperture.NodeGraph.Shell;
 using Rhino.PlugIns;
+using Aperture.Core;
 using Aperture.NodeGraph.Conduit;
 using Aperture.NodeGraph.Core.Interfaces;
 using Aperture.NodeGraph.Core.Models;
@@ -27,8 +28,8 @@ internal static class TestEnv
     [ModuleInitializer]
     internal static void Init()
     {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, "local"));
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, "config"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Home, "local")).FullName);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Home, "config")).FullName);
         Environment.SetEnvironmentVariable("APERTURE_BASE_URL", LicenseServer.Start(0).TrimEnd('/'));
         AppDomain.CurrentDomain.ProcessExit += (_, _) => LicenseServer.Stop();
     }
@@ -60,6 +61,11 @@ internal static class Plugin
                     "outputs": [ { "name": "name", "nodeId": "name", "port": "Value" } ] } }
         """;
 
+    /// <summary>The scene file the Revit adapter reads, as if it were the model open in Revit.</summary>
+    public static readonly string RevitScene = Path.Combine(TestEnv.Home, "revit-model.json");
+
+    public static string Data(string name) => Path.Combine(AppContext.BaseDirectory, "data", name);
+
     private static readonly Lazy<PlugIn> _plugin = new(Start);
     public static PlugIn Loaded => _plugin.Value;
 
@@ -81,6 +87,9 @@ internal static class Plugin
         }
         ShellTests.WriteShell(Path.Combine(Dir, "shells"), "Startup", StartupShellSchema);
         Environment.SetEnvironmentVariable("APERTURE_MCP_PORT", Port.ToString());
+        File.Copy(Data("bim-scene.json"), RevitScene, true);
+        Environment.SetEnvironmentVariable("APERTURE_REVIT_SCENE", RevitScene);
+        Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "RevitAPI.dll"));
         AssemblyLoadContext.Default.Resolving += (ctx, name) =>
             File.Exists(Path.Combine(Dir, name.Name + ".dll")) ? ctx.LoadFromAssemblyPath(Path.Combine(Dir, name.Name + ".dll")) : null;
 
@@ -89,6 +98,20 @@ internal static class Plugin
         Assert.Equal(LoadReturnCode.Success, plugin.LoadPlugIn(out _));
         Assert.True(SpinWait.SpinUntil(() => ShellRegistrar.IsLoaded, TimeSpan.FromSeconds(60)), "the shells load");
         return plugin;
+    }
+
+    /// <summary>Loads the unloaded plug-in again, returning once its third start stage has run.</summary>
+    public static void Reload()
+    {
+        using var stage3 = new ManualResetEventSlim();
+        void Watch(string level, string message) { if (message.StartsWith("Stage3: Finalize total")) stage3.Set(); }
+        DiagLog.LineWritten += Watch;
+        try
+        {
+            Assert.Equal(LoadReturnCode.Success, Loaded.LoadPlugIn(out _));
+            Assert.True(stage3.Wait(TimeSpan.FromSeconds(60)), "the start runs its three stages");
+        }
+        finally { DiagLog.LineWritten -= Watch; }
     }
 
     /// <summary>The node-graph host of the started plug-in, its registry loaded from the plug-in folder.</summary>

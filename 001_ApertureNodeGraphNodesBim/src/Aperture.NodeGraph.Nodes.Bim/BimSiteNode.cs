@@ -66,8 +66,8 @@ public sealed class BimSiteNode : INode, IAlwaysDirtyNode
     });
 
     public IReadOnlyList<PortDefinition> Inputs { get; } = [
-        new("ScenePath", "Text", isRequired: false, defaultValue: null),
-        new("Stamp", "Text", isRequired: false, defaultValue: null)
+        new("ScenePath", "Text", IsOptional: true, Default: null),
+        new("Stamp", "Text", IsOptional: true, Default: null)
     ];
     public IReadOnlyList<PortDefinition> Outputs { get; } = [
         new("Latitude", "Number"),

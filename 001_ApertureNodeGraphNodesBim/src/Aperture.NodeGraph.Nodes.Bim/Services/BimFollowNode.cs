@@ -57,7 +57,7 @@ public sealed class BimFollowNode : IAlwaysDirtyNode
         {
             _refusal = null;
             _caughtUpFor = null;
-            if (session is not null && session.State != BimLiveState.Idle)
+            if (session is not null && session.State != BimLiveState.Stopped)
                 driver.Stop("you switched it off");
         }
         else if (blocked is not null)
@@ -68,7 +68,7 @@ public sealed class BimFollowNode : IAlwaysDirtyNode
             StartListening(ctx, driver, docKey);
 
         var following = driver.IsFollowing;
-        var state = driver.Session?.State ?? BimLiveState.Idle;
+        var state = driver.Session?.State ?? BimLiveState.Stopped;
         var status = blocked is not null && !following ? Capitalise(blocked)
             : _refusal is not null && asked && !following ? _refusal
             : driver.StatusAt(DateTime.UtcNow);
@@ -97,15 +97,15 @@ public sealed class BimFollowNode : IAlwaysDirtyNode
             ["message"] = status,
             ["state"] = state switch
             {
-                BimLiveState.Listening => "following",
-                BimLiveState.Backlog   => "paused",
+                BimLiveState.Following => "following",
+                BimLiveState.Paused    => "paused",
                 BimLiveState.Failed    => "failed",
                 _                      => "idle",
             },
         };
 
         return new FormFragment(nodeId, "core.form.banner", "control", status, properties,
-            new Dictionary<string, object?> { ["enabled"] = true, ["visible"] = visible }, Array.Empty<FormFragment>());
+            new Dictionary<string, object?> { ["enabled"] = true, ["visible"] = visible }, Array.Empty<FormFragment>(), null);
     }
 
     private static string Capitalise(string s) =>

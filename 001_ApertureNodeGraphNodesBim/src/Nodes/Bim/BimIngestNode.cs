@@ -99,7 +99,7 @@ public sealed class BimIngestNode : IManualTriggerNode
         // Ended in a `finally` because `Ingest` returns through many paths, and a
         // bar that stays live after Execute returns reads as a hang. An exception
         // anywhere still closes the bar.
-        NodeProgressState.Begin(1, cancellable: false, phase: "Reading model");
+        NodeProgressState.Begin(1, false, "Reading model");
         var outcome = "error";
         try
         {
@@ -306,23 +306,23 @@ public sealed class BimIngestNode : IManualTriggerNode
             .Where(w => !string.IsNullOrWhiteSpace(w)).ToList();
         var body = string.Join("\n", notes);
         return new FormFragment(
-            nodeId: nodeId,
-            surface: "core.form.banner",
-            kind: "control",
-            value: body,
-            data: new Dictionary<string, object?>
+            NodeId: nodeId,
+            TypeId: "core.form.banner",
+            Role: "control",
+            Value: body,
+            Params: new Dictionary<string, object?>
             {
                 ["intent"]  = "warn",
                 ["message"] = body,
                 // Whether there was anything to say.
                 ["state"]   = notes.Count > 0 ? "notes" : "silent",
             },
-            ui: new Dictionary<string, object?>
+            Meta: new Dictionary<string, object?>
             {
                 ["enabled"] = true,
                 ["visible"] = notes.Count > 0,
             },
-            children: Array.Empty<FormFragment>());
+            Children: Array.Empty<FormFragment>(), AddCommand: null);
     }
 
     /// <summary>

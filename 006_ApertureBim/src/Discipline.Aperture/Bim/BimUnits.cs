@@ -44,7 +44,7 @@ namespace Aperture.Bim
 			UnitSystem.Feet => 0.3048,
 			UnitSystem.Yards => 0.9144,
 			UnitSystem.Miles => 1609.344,
-			UnitSystem.NauticalMile => 1852,
+			UnitSystem.NauticalMiles => 1852,
 			_ => 0, // None / unset
 		};
 

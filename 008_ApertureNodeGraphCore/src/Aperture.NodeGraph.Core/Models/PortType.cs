@@ -9,4 +9,5 @@ public static class PortType
     public const string Integer = "Integer";
     public const string Object = "Object";
     public const string FormFragment = "FormFragment";
+    public const string Style = "Style";
 }

@@ -952,7 +952,7 @@ public static class SsLegacyCaptureEngine
                 .Append(layer.ReceivesShadow ? 'r' : '-')
                 .Append(layer.Occludes ? 'o' : '-')
                 .Append(layer.Ghost ? 'g' : '-')
-                .Append(layer.Cutaway ? 'k' : '-').Append('|')
+                .Append(layer.IsCutaway ? 'k' : '-').Append('|')
                 .Append(MeshHash(mesh)).Append(';');
         }
         sb.Append(MeshHash(baked.SceneReceiverMesh)).Append('|')
@@ -1043,7 +1043,7 @@ public static class SsLegacyCaptureEngine
         foreach (var (layer, mesh) in baked.CasterMeshes)
         {
             int index = layer.IsCaster ? casterIndex++ : -1;
-            parts.Add((mesh, index, layer.ReceivesShadow, layer.Occludes, layer.Ghost, layer.Cutaway));
+            parts.Add((mesh, index, layer.ReceivesShadow, layer.Occludes, layer.Ghost, layer.IsCutaway));
         }
         if (baked.GroundMesh is not null)
             parts.Add((baked.GroundMesh, -1, true, true, false, false));

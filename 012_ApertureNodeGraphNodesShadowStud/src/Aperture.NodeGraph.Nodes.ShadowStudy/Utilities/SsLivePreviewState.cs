@@ -214,7 +214,7 @@ internal static class SsLivePreviewState
                 foreach (var (ids, fill) in buckets)
                 {
                     if (ids.Count > 0)
-                        SsViewStyles.SetObjectColor(doc, ids, fill, forceColorChangeRepaint: true);
+                        SsViewStyles.SetObjectColor(doc, ids, fill, suppressRedraw: false);
                 }
 
                 // Opted-out layers get their snapshotted colours back.
@@ -226,7 +226,7 @@ internal static class SsLivePreviewState
                         if (_colorSnapshot.TryGetValue(id, out var v)) paintlessValues[id] = v;
                     }
                     if (paintlessValues.Count > 0)
-                        SsViewStyles.RestoreColors(doc, paintlessValues, forceColorChangeRepaint: true);
+                        SsViewStyles.RestoreColors(doc, paintlessValues, suppressRedraw: false);
                 }
             }
             finally { _applyingOurOwnChanges = false; }
@@ -255,7 +255,7 @@ internal static class SsLivePreviewState
             try
             {
                 using var quiet = new SsPaintQuietScope(doc);
-                if (_colorSnapshot != null) SsViewStyles.RestoreColors(doc, _colorSnapshot, forceColorChangeRepaint: true);
+                if (_colorSnapshot != null) SsViewStyles.RestoreColors(doc, _colorSnapshot, suppressRedraw: false);
                 if (_materialSourceSnapshot != null) SsViewStyles.RestoreMaterialSource(doc, _materialSourceSnapshot);
             }
             catch (Exception ex) { DiagLog.Warn($"[LivePreviewState] restore failed: {ex.Message}"); }
@@ -425,7 +425,7 @@ internal static class SsLivePreviewState
             try
             {
                 using var quiet = new SsPaintQuietScope(e.Document);
-                SsViewStyles.RestoreColors(e.Document, _colorSnapshot, forceColorChangeRepaint: true);
+                SsViewStyles.RestoreColors(e.Document, _colorSnapshot, suppressRedraw: false);
                 if (_materialSourceSnapshot != null)
                     SsViewStyles.RestoreMaterialSource(e.Document, _materialSourceSnapshot);
             }
@@ -460,7 +460,7 @@ internal static class SsLivePreviewState
                     // (Cut 9 root cause), so the repaint must restore layer
                     // material too.
                     SsViewStyles.ForceMaterialFromLayer(e.Document, objs);
-                    SsViewStyles.SetObjectColor(e.Document, objs, fill, forceColorChangeRepaint: true);
+                    SsViewStyles.SetObjectColor(e.Document, objs, fill, suppressRedraw: false);
                 }
             }
             finally { _applyingOurOwnChanges = false; }
@@ -650,7 +650,7 @@ internal static class SsLivePreviewState
                     SsViewStyles.ForceMaterialFromLayer(doc, newIds);
                 }
                 foreach (var (fill, bucket) in byFill)
-                    SsViewStyles.SetObjectColor(doc, bucket, fill, forceColorChangeRepaint: true);
+                    SsViewStyles.SetObjectColor(doc, bucket, fill, suppressRedraw: false);
             }
             finally { _applyingOurOwnChanges = false; }
             try { doc.Views.Redraw(); } catch { }
@@ -700,7 +700,7 @@ internal static class SsLivePreviewState
                         var dict = new Dictionary<Guid, (ObjectColorSource, System.Drawing.Color)>();
                         foreach (var id in objs)
                             if (_colorSnapshot.TryGetValue(id, out var v)) dict[id] = v;
-                        if (dict.Count > 0) SsViewStyles.RestoreColors(doc, dict, forceColorChangeRepaint: true);
+                        if (dict.Count > 0) SsViewStyles.RestoreColors(doc, dict, suppressRedraw: false);
                     }
                     _lastLayerFills?.Remove(layer.Name);
                     continue;
@@ -708,7 +708,7 @@ internal static class SsLivePreviewState
                 // No snapshot capture here — the layer's objects were
                 // snapshotted when the preview was entered.
                 var fill = ColorHelper.FromHex(layer.MassFill, System.Drawing.Color.White);
-                SsViewStyles.SetObjectColor(doc, objs, fill, forceColorChangeRepaint: true);
+                SsViewStyles.SetObjectColor(doc, objs, fill, suppressRedraw: false);
                 if (_lastLayerFills != null) _lastLayerFills[layer.Name] = fill;
             }
         }

@@ -7,4 +7,6 @@ public enum DocEventKinds
     None = 0,
     LayerTable = 1,
     Geometry = 2,
+    /// <summary>The model's north (the document's earth anchor) changed.</summary>
+    ModelNorth = 4,
 }

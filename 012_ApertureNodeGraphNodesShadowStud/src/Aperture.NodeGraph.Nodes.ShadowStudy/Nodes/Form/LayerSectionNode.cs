@@ -48,11 +48,11 @@ namespace Aperture.NodeGraph.Nodes.ShadowStudy.Nodes.Form
             new PortDefinition("fragment", "FormFragment", false, false, null, false, null),
         };
 
-        public DocEventKinds DocTriggerEvents => DocEventKinds.Layers | DocEventKinds.Objects;
+        public DocEventKinds DocTriggerEvents => DocEventKinds.LayerTable | DocEventKinds.Geometry;
         public int QuietMs => 400;
 
         public bool IsDocEventRelevant(in DocEventInfo info) =>
-            info.Kind == DocEventKinds.Layers
+            info.Kind == DocEventKinds.LayerTable
             || info.ObjectTypeFlags == 0u
             || (info.ObjectTypeFlags & (uint)DisplayTypes) != 0u;
 

@@ -2,7 +2,6 @@ using System.Text.Json;
 using Aperture.Bim;
 using Aperture.Core;
 using Aperture.NodeGraph.Core;
-using Aperture.NodeGraph.Core.Executor;
 using Aperture.NodeGraph.Core.Interfaces;
 using Aperture.NodeGraph.Core.Models;
 using Aperture.NodeGraph.Nodes.ShadowStudy.Utilities;
@@ -30,15 +29,15 @@ namespace Aperture.NodeGraph.Nodes.ShadowStudy.Nodes.Form
         public IReadOnlyList<FragmentAction> GetActions() => new[]
         {
             new FragmentAction("bim-setup-import", "Import…",
-                "Load a setup file someone sent you into your own library.", "secondary", server: false),
+                "Load a setup file someone sent you into your own library.", "secondary"),
             new FragmentAction("bim-setup-export", "Export…",
-                "Write the selected setup to a file you can hand to a colleague.", "secondary", server: false),
+                "Write the selected setup to a file you can hand to a colleague.", "secondary"),
             new FragmentAction("bim-setup-duplicate", "Duplicate",
-                "Copy the selected setup into your own library, where it can be renamed.", "secondary", server: false),
+                "Copy the selected setup into your own library, where it can be renamed.", "secondary"),
             new FragmentAction("bim-setup-rename", "Rename…",
-                "Give the selected setup a different name. Studies that loaded it are unaffected.", "secondary", server: false),
+                "Give the selected setup a different name. Studies that loaded it are unaffected.", "secondary"),
             new FragmentAction("bim-setup-delete", "Delete",
-                "Remove the selected setup from your library. Demo setups are untouched.", "danger", server: false),
+                "Remove the selected setup from your library. Demo setups are untouched.", "danger"),
         };
 
         public FormActionResult ExecuteAction(string actionId, JsonElement? args, RhinoDoc doc)
@@ -83,7 +82,7 @@ namespace Aperture.NodeGraph.Nodes.ShadowStudy.Nodes.Form
                     }
                     var res = BimSetupStore.Export(setup, path);
                     return res.Ok
-                        ? FormActionResult.Ok(message: res.Message)
+                        ? FormActionResult.Ok(feedback: res.Message)
                         : FormActionResult.Fail(res.Message);
                 }
 
@@ -94,7 +93,7 @@ namespace Aperture.NodeGraph.Nodes.ShadowStudy.Nodes.Form
                     string name = setup.Shipped ? setup.Name.Replace("(demo)", "").Trim()
                                                 : setup.Name + " copy";
                     return Written(BimSetupStore.Save(root, presetsRoot, name, setup.Description,
-                                                      setup.Rules, BimSetupSaveMode.Duplicate), select: true);
+                                                      setup.Rules, BimSetupSaveMode.CopyOfBase), select: true);
                 }
 
                 case "bim-setup-rename":
@@ -120,7 +119,7 @@ namespace Aperture.NodeGraph.Nodes.ShadowStudy.Nodes.Form
 
             GraphRefreshNotifier.RequestFormRefresh();
             DiagLog.Info($"[BimSetups] {result.Message} ('{result.Id}')");
-            return FormActionResult.Ok(selectedValue: select ? result.Id : "", message: result.Message);
+            return FormActionResult.Ok(newValue: select ? result.Id : "", feedback: result.Message);
         }
 
         private static string? Arg(JsonElement? args, string key) =>
@@ -132,14 +131,14 @@ namespace Aperture.NodeGraph.Nodes.ShadowStudy.Nodes.Form
 
         public IReadOnlyList<PortDefinition> Inputs { get; } = new[]
         {
-            new PortDefinition("Label",   Types.Text,    IsOptional: true),
-            new PortDefinition("Visible", Types.Boolean, IsOptional: true),
-            new PortDefinition("Enabled", Types.Boolean, IsOptional: true),
-            new PortDefinition("Style",   Types.Style,   IsOptional: true),
+            new PortDefinition("Label",   PortType.Text,    IsOptional: true),
+            new PortDefinition("Visible", PortType.Boolean, IsOptional: true),
+            new PortDefinition("Enabled", PortType.Boolean, IsOptional: true),
+            new PortDefinition("Style",   PortType.Style,   IsOptional: true),
         };
         public IReadOnlyList<PortDefinition> Outputs { get; } = new[]
         {
-            new PortDefinition("fragment", Types.FormFragment),
+            new PortDefinition("fragment", PortType.FormFragment),
         };
 
         /// <summary>
@@ -159,10 +158,10 @@ namespace Aperture.NodeGraph.Nodes.ShadowStudy.Nodes.Form
                 _selectedId = "";
 
             var fragment = new FormFragment(
-                NodeId: ctx.NodeId, NodeType: NodeTypeId,
-                Kind: FormFragmentKind.Control,
+                NodeId: ctx.NodeId, TypeId: NodeTypeId,
+                Role: FormFragmentKind.Control,
                 Value: _selectedId,
-                Props: new Dictionary<string, object?>
+                Params: new Dictionary<string, object?>
                 {
                     ["label"]      = ctx.Get<string>("Label", "Your BIM setups"),
                     ["setups"]     = listing.Setups.Select(Row).ToList(),
@@ -177,11 +176,12 @@ namespace Aperture.NodeGraph.Nodes.ShadowStudy.Nodes.Form
                         ["section"] = "sec-bim-setups",
                     },
                 },
-                Metadata: new Dictionary<string, object?>
+                Meta: new Dictionary<string, object?>
                 {
                     ["enabled"] = ctx.Get<bool>("Enabled", true),
                     ["visible"] = ctx.Get<bool>("Visible", true),
-                });
+                },
+                Children: Array.Empty<FormFragment>(), AddCommand: null);
 
             return NodeResult.Ok(new Dictionary<string, object?> { ["fragment"] = fragment });
         }

@@ -127,3 +127,13 @@ public sealed class LenientDoubleConverter : JsonConverter<double>
     public override void Write(Utf8JsonWriter writer, double value, JsonSerializerOptions options) =>
         writer.WriteNumberValue(value);
 }
+
+/// <summary>Reads an int from a number (rounded), a numeric string or a boolean; anything else reads as 0.</summary>
+public sealed class LenientIntConverter : JsonConverter<int>
+{
+    public override int Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options) =>
+        (int)Math.Round(new LenientDoubleConverter().Read(ref reader, typeof(double), options));
+
+    public override void Write(Utf8JsonWriter writer, int value, JsonSerializerOptions options) =>
+        writer.WriteNumberValue(value);
+}

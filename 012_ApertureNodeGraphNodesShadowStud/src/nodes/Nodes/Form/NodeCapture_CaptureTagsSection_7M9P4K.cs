@@ -539,7 +539,7 @@ public sealed partial class CaptureTagsSectionNode : IDerivedFormValue, IFormInp
             int seq = ArgInt(args, "seq", 0);
             bool refresh = ArgInt(args, "refresh", 0) != 0;
 
-            using Bitmap backdrop = Backdrop(frame, width, refresh, out int w, out int h);
+            using System.Drawing.Bitmap backdrop = Backdrop(frame, width, refresh, out int w, out int h);
             SsTagFacts facts = PreviewFacts(doc, frame, w);
 
             // The same planner the export runs, given the same facts, so the sidecar decision it
@@ -697,14 +697,14 @@ public sealed partial class CaptureTagsSectionNode : IDerivedFormValue, IFormInp
         return px >= 8 ? 1d : px / 8;
     }
 
-    private Bitmap Backdrop(SsExportFrame? frame, int width, bool refresh, out int w, out int h)
+    private System.Drawing.Bitmap Backdrop(SsExportFrame? frame, int width, bool refresh, out int w, out int h)
     {
         int renderW = Math.Max(1, _lastSettings?.Width ?? 1920);
         int renderH = Math.Max(1, _lastSettings?.Height ?? 1080);
         w = width;
         h = Math.Max(1, (int)Math.Round(width * (double)renderH / renderW));
 
-        Bitmap? real = SsViewportShot.Crop(RhinoDoc.ActiveDoc, frame, renderW, renderH, w, refresh);
+        System.Drawing.Bitmap? real = SsViewportShot.Crop(RhinoDoc.ActiveDoc, frame, renderW, renderH, w, refresh);
         if (real is not null)
         {
             h = real.Height;
@@ -719,9 +719,9 @@ public sealed partial class CaptureTagsSectionNode : IDerivedFormValue, IFormInp
     /// </summary>
     /// <param name="w">The width of the image.</param>
     /// <param name="h">The height of the image.</param>
-    private static Bitmap Neutral(int w, int h)
+    private static System.Drawing.Bitmap Neutral(int w, int h)
     {
-        var bmp = new Bitmap(w, h, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+        var bmp = new System.Drawing.Bitmap(w, h, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
         using Graphics g = Graphics.FromImage(bmp);
         using var fill = new System.Drawing.Drawing2D.LinearGradientBrush(
             new Rectangle(0, 0, w, h),

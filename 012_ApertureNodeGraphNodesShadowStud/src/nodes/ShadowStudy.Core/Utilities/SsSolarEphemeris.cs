@@ -2,8 +2,6 @@ namespace Aperture.NodeGraph.Nodes.ShadowStudy.Utilities;
 
 using System;
 
-using ComputeSharp;
-
 using Models;
 
 /// <summary>
@@ -143,7 +141,7 @@ public static class SsSolarEphemeris {
         double month = m < 14.0 ? m - 1.0 : m - 13.0;
         double year = month > 2.0 ? y - 4716.0 : y - 4715.0;
         double seconds = Math.Floor(d);
-        long ticks = (long)Math.Round((d - seconds) * DateTime.TicksPerDay);
+        long ticks = (long)Math.Round((d - seconds) * TimeSpan.TicksPerDay);
         return new DateTime((int)year, (int)month, (int)seconds, 0, 0, 0, DateTimeKind.Utc).AddTicks(ticks);
     }
 

@@ -101,7 +101,7 @@ public static class SsPresetDerivation
         IReadOnlyList<DateTime> dates = null, IReadOnlyList<TimeSpan> times = null,
         string sourcesText = null)
     {
-        var draft = SsPresetDraftMapper.ToDraft(parent, fresh: true);
+        var draft = SsPresetDraftMapper.ToDraft(parent, asDerivation: true);
         draft.Id = DeriveId(parent.Id, name);
         draft.Name = string.IsNullOrWhiteSpace(name) ? parent.Name : name.Trim();
         draft.Lat = lat;

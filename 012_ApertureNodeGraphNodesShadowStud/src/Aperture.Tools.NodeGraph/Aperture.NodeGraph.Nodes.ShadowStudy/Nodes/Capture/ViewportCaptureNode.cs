@@ -33,7 +33,7 @@ public sealed class ViewportCaptureNode : INode
         string displayMode = ctx.Get<string>("DisplayMode", "Shaded");
         bool transparent = ctx.Get<bool>("Transparent", false);
 
-        Bitmap? result = null;
+        System.Drawing.Bitmap? result = null;
         Exception? error = null;
         RhinoApp.InvokeOnUiThread(() =>
         {

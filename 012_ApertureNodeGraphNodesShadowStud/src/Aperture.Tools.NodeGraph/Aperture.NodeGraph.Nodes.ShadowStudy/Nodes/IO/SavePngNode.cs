@@ -28,7 +28,7 @@ public sealed class SavePngNode : INode
 
     public NodeResult Execute(NodeExecutionContext ctx)
     {
-        Bitmap? bmp = ctx.Get<Bitmap?>("Bitmap", null);
+        System.Drawing.Bitmap? bmp = ctx.Get<System.Drawing.Bitmap?>("Bitmap", null);
         string path = ctx.Get<string>("Path", "");
 
         if (bmp is null)

@@ -77,18 +77,19 @@ public sealed class SsDisplayModeBannerNode : INode
             NodeTypeId,
             "control",
             !hidden,
-            Data: new Dictionary<string, object?>
+            Params: new Dictionary<string, object?>
             {
                 ["state"] = state,
                 ["message"] = message,
                 ["actionLabel"] = action,
                 ["actionNodeId"] = actionNode,
             },
-            Presentation: new Dictionary<string, object?>
+            Meta: new Dictionary<string, object?>
             {
                 ["enabled"] = true,
                 ["visible"] = visible,
-            });
+            },
+            Children: Array.Empty<FormFragment>(), AddCommand: null);
 
         return NodeResult.Ok(new Dictionary<string, object?>
         {
@@ -99,10 +100,10 @@ public sealed class SsDisplayModeBannerNode : INode
 
     public IReadOnlyList<PortDefinition> Inputs { get; } = new[]
     {
-        new PortDefinition("RepairTarget", "Text", Required: false, HasMessageBoundaryDefault: true),
-        new PortDefinition("ReinstallTarget", "Text", Required: false, HasMessageBoundaryDefault: true),
-        new PortDefinition("Visible", "Boolean", Required: false, HasMessageBoundaryDefault: true),
-        new PortDefinition("Style", "Style", Required: false, HasMessageBoundaryDefault: true),
+        new PortDefinition("RepairTarget", "Text", IsOptional: true),
+        new PortDefinition("ReinstallTarget", "Text", IsOptional: true),
+        new PortDefinition("Visible", "Boolean", IsOptional: true),
+        new PortDefinition("Style", "Style", IsOptional: true),
     };
 
     public IReadOnlyList<PortDefinition> Outputs { get; } = new[]

@@ -1,6 +1,5 @@
 namespace Aperture.NodeGraph.Nodes.ShadowStudy.Utilities;
 
-using Aperture.NodeGraph.Nodes.ShadowStudy.Engine.V2;
 using Aperture.NodeGraph.Nodes.ShadowStudy.Models;
 using Rhino.Geometry;
 

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Aperture.NodeGraph.Nodes.ShadowStudy.Engine.V2;
 using Aperture.NodeGraph.Nodes.ShadowStudy.Models;
 
 namespace Aperture.NodeGraph.Nodes.ShadowStudy.Utilities;

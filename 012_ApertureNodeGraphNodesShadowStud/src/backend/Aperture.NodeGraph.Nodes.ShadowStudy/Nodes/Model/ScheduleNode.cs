@@ -18,22 +18,22 @@ public sealed class ScheduleNode : INode
 
     public IReadOnlyList<PortDefinition> Inputs { get; } = new[]
     {
-        new PortDefinition("Dates", "Text", IsInput: true),
-        new PortDefinition("StartHour", "Number", IsInput: true),
-        new PortDefinition("EndHour", "Number", IsInput: true),
-        new PortDefinition("IntervalMinutes", "Integer", IsInput: true),
-        new PortDefinition("SelectedTimeIndex", "Integer", IsInput: true),
-        new PortDefinition("SelectedDateIndex", "Integer", IsInput: true),
-        new PortDefinition("SelectedTimeIndices", "Text", IsInput: true),
-        new PortDefinition("SelectedDateIndices", "Text", IsInput: true),
-        new PortDefinition("Times", "Text", IsInput: true),         // custom clock times, "09:00, 11:30"
-        new PortDefinition("SkipAfterSunset", "Boolean", IsInput: true), // drop rows outside daylight
-        new PortDefinition("Location", "SsLocation", IsInput: true),
+        new PortDefinition("Dates", "Text"),
+        new PortDefinition("StartHour", "Number"),
+        new PortDefinition("EndHour", "Number"),
+        new PortDefinition("IntervalMinutes", "Integer"),
+        new PortDefinition("SelectedTimeIndex", "Integer"),
+        new PortDefinition("SelectedDateIndex", "Integer"),
+        new PortDefinition("SelectedTimeIndices", "Text"),
+        new PortDefinition("SelectedDateIndices", "Text"),
+        new PortDefinition("Times", "Text"),         // custom clock times, "09:00, 11:30"
+        new PortDefinition("SkipAfterSunset", "Boolean"), // drop rows outside daylight
+        new PortDefinition("Location", "SsLocation"),
     };
 
     public IReadOnlyList<PortDefinition> Outputs { get; } = new[]
     {
-        new PortDefinition("Times", "DateTime", IsCollection: true),
+        new PortDefinition("Times", "DateTime", IsList: true),
         new PortDefinition("Count", "Number"),
         new PortDefinition("DarkCount", "Number"),
         new PortDefinition("SelectedTime", "String"),

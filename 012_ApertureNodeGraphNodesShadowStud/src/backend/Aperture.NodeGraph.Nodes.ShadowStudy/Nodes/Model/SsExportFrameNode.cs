@@ -21,10 +21,10 @@ public sealed class SsExportFrameNode : INode
 
     public IReadOnlyList<PortDefinition> Inputs { get; } = new[]
     {
-        new PortDefinition("Frame", "Text", IsInput: true),
-        new PortDefinition("Enabled", "Boolean", IsInput: true, DefaultValue: true),
-        new PortDefinition("Settings", "OutputSettings", IsInput: true),
-        new PortDefinition("ShowOverlay", "Boolean", IsInput: true, DefaultValue: true)
+        new PortDefinition("Frame", "Text"),
+        new PortDefinition("Enabled", "Boolean", Default: true),
+        new PortDefinition("Settings", "OutputSettings"),
+        new PortDefinition("ShowOverlay", "Boolean", Default: true)
     };
 
     public IReadOnlyList<PortDefinition> Outputs { get; } = new[]

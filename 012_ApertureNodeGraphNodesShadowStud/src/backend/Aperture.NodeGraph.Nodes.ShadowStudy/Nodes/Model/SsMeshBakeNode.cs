@@ -245,7 +245,7 @@ public sealed class SsMeshBakeNode : IAlwaysDirtyNode, IDependsOnSideEffect, IDe
               // flags drive downstream studies' skip lists and have to be
               // in the key or those nodes never see them flip.
               .Append(l.AnalyzeGeometric).Append('|').Append(l.IsCaster).Append('|')
-              .Append(l.Occludes).Append('|').Append(l.Ghost).Append('|').Append(l.Cutaway).Append(';');
+              .Append(l.Occludes).Append('|').Append(l.Ghost).Append('|').Append(l.IsCutaway).Append(';');
         }
         return sb.ToString();
     }

@@ -103,9 +103,10 @@ public sealed class FormJurisdictionNode : INode, IFormInputNode, IFormValueSeed
 			["options"] = options,
 		};
 		var fragment = new FormFragment(
-			ctx.NodeId, NodeTypeId, kind: "control", value: value,
-			metadata: new Dictionary<string, object?> { ["label"] = label, ["helpText"] = helpText, ["options"] = options },
-			visual: new Dictionary<string, object?> { ["enabled"] = enabled, ["visible"] = visible });
+			ctx.NodeId, NodeTypeId, Role: "control", Value: value,
+			Params: new Dictionary<string, object?> { ["label"] = label, ["helpText"] = helpText, ["options"] = options },
+			Meta: new Dictionary<string, object?> { ["enabled"] = enabled, ["visible"] = visible },
+			Children: Array.Empty<FormFragment>(), AddCommand: null);
 
 		return NodeResult.Ok(new Dictionary<string, object?>
 		{

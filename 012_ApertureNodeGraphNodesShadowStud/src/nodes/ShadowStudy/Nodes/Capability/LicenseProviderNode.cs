@@ -32,7 +32,7 @@ public sealed class LicenseProviderNode : INode
         new("IsTrial",        "Boolean"),
         new("Tier",           "String"),
         new("DisplayName",    "String"),
-        new("Entitlements",   "String", IsCollection: true),
+        new("Entitlements",   "String", IsList: true),
         new("Status",         "String"),
         new("StatusText",     "String"),
         new("ShowAction",     "Boolean"),

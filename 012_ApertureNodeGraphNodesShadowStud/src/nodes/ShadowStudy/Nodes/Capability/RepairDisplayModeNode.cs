@@ -22,14 +22,14 @@ public sealed class RepairDisplayModeNode : IManualTriggerNode
 
     public IReadOnlyList<PortDefinition> Inputs { get; } = new PortDefinition[]
     {
-        new("Trigger", "Boolean", IsRequired: true),
+        new("Trigger", "Boolean", IsOptional: false),
     };
 
     public IReadOnlyList<PortDefinition> Outputs { get; } = Array.Empty<PortDefinition>();
 
     public NodeResult Execute(NodeExecutionContext ctx)
     {
-        NodeProgressState.Begin(totalSteps: 1, determinate: false, message: "Restoring");
+        NodeProgressState.Begin(totalItems: 1, isBatch: false, verb: "Restoring");
         try
         {
             RhinoUi.Invoke(() =>

@@ -28,14 +28,14 @@ public sealed class ResetDisplayModesNode : IManualTriggerNode
 
     public IReadOnlyList<PortDefinition> Inputs { get; } = new PortDefinition[]
     {
-        new("Trigger", "Boolean", IsRequired: true),
+        new("Trigger", "Boolean", IsOptional: false),
     };
 
     public IReadOnlyList<PortDefinition> Outputs { get; } = Array.Empty<PortDefinition>();
 
     public NodeResult Execute(NodeExecutionContext ctx)
     {
-        NodeProgressState.Begin(totalSteps: 1, determinate: false, message: "Resetting");
+        NodeProgressState.Begin(totalItems: 1, isBatch: false, verb: "Resetting");
         try
         {
             // Registry + file re-import run off the UI thread (same as the

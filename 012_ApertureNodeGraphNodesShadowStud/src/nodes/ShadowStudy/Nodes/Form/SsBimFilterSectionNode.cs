@@ -5,7 +5,6 @@ using System.Text.Json;
 using Aperture.Bim;
 using Aperture.Core;
 using Aperture.NodeGraph.Core;
-using Aperture.NodeGraph.Core.Enums;
 using Aperture.NodeGraph.Core.Interfaces;
 using Aperture.NodeGraph.Core.Models;
 using Aperture.NodeGraph.Shell;
@@ -37,23 +36,23 @@ public sealed class SsBimFilterSectionNode : INode, IFormInputNode, IFormActionH
 
     public IReadOnlyList<PortDefinition> Inputs { get; } = new[]
     {
-        new PortDefinition("Categories", PortDataType.Text, IsRequired: false),
-        new PortDefinition("Available", PortDataType.Boolean, IsRequired: false),
-        new PortDefinition("HostName", PortDataType.Text, IsRequired: false),
-        new PortDefinition("Status", PortDataType.Text, IsRequired: false),
-        new PortDefinition("Values", PortDataType.Text, IsRequired: false),
-        new PortDefinition("Visible", PortDataType.Boolean, IsRequired: false),
-        new PortDefinition("Enabled", PortDataType.Boolean, IsRequired: false),
-        new PortDefinition("Label", PortDataType.Text, IsRequired: false),
-        new PortDefinition("IngestNodeId", PortDataType.Text, IsRequired: false),
-        new PortDefinition("Style", PortDataType.Style, IsRequired: false),
+        new PortDefinition("Categories", PortType.Text, IsOptional: true),
+        new PortDefinition("Available", PortType.Boolean, IsOptional: true),
+        new PortDefinition("HostName", PortType.Text, IsOptional: true),
+        new PortDefinition("Status", PortType.Text, IsOptional: true),
+        new PortDefinition("Values", PortType.Text, IsOptional: true),
+        new PortDefinition("Visible", PortType.Boolean, IsOptional: true),
+        new PortDefinition("Enabled", PortType.Boolean, IsOptional: true),
+        new PortDefinition("Label", PortType.Text, IsOptional: true),
+        new PortDefinition("IngestNodeId", PortType.Text, IsOptional: true),
+        new PortDefinition("Style", PortType.Style, IsOptional: true),
     };
 
     public IReadOnlyList<PortDefinition> Outputs { get; } = new[]
     {
-        new PortDefinition("Rules", PortDataType.Text, false, false),
-        new PortDefinition("RuleCount", PortDataType.Integer, false, false),
-        new PortDefinition("fragment", PortDataType.FormFragment, false, false),
+        new PortDefinition("Rules", PortType.Text, false, false),
+        new PortDefinition("RuleCount", PortType.Integer, false, false),
+        new PortDefinition("fragment", PortType.FormFragment, false, false),
     };
 
     public NodeResult Execute(NodeExecutionContext ctx)
@@ -109,7 +108,7 @@ public sealed class SsBimFilterSectionNode : INode, IFormInputNode, IFormActionH
                 ["enabled"] = ctx.Get("Enabled", true),
                 ["visible"] = ctx.Get("Visible", true),
                 ["order"] = ctx.Get("Order", 0),
-            });
+            }, Array.Empty<FormFragment>(), null);
 
         return NodeResult.Ok(new Dictionary<string, object>
         {
@@ -231,7 +230,7 @@ public sealed class SsBimFilterSectionNode : INode, IFormInputNode, IFormActionH
         {
             "update" or "replace" => BimSetupSaveMode.UpdateExisting,
             "copy" => BimSetupSaveMode.CopyOfBase,
-            _ => BimSetupSaveMode.New,
+            _ => BimSetupSaveMode.SaveAsNew,
         };
 
         // The id this save is allowed to land on. CopyOfBase and New never ask.

@@ -37,13 +37,13 @@ namespace Aperture.NodeGraph.Nodes.ShadowStudy.Nodes.Form
                 ["helpText"] = ctx.Get<string>("HelpText", ""),
             };
             var fragment = new FormFragment(
-                Id: ctx.NodeId,
-                Type: "core.form.segmented",
+                NodeId: ctx.NodeId,
+                TypeId: "core.form.segmented",
                 Role: "control",
                 Value: asOption,
-                Props: props,
-                State: new Dictionary<string, object?> { ["enabled"] = enabled, ["visible"] = visible },
-                Array.Empty<FormFragment>());
+                Params: props,
+                Meta: new Dictionary<string, object?> { ["enabled"] = enabled, ["visible"] = visible },
+                Array.Empty<FormFragment>(), null);
 
             return NodeResult.Ok(new Dictionary<string, object?>
             {

@@ -8,7 +8,6 @@ using System.Threading;
 using System.Threading.Tasks;
 
 using System.IO;
-using System.Windows.Forms;
 using Font = System.Drawing.Font;
 
 namespace Aperture.NodeGraph.Nodes.ShadowStudy.Utilities;
