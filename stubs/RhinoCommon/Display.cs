@@ -48,7 +48,7 @@ public partial class RhinoViewport
 }
 
 /// <summary>Draws into every view while enabled.</summary>
-public class DisplayConduit
+public partial class DisplayConduit
 {
     private static readonly List<DisplayConduit> EnabledConduits = new();
 
@@ -102,7 +102,7 @@ public class CalculateBoundingBoxEventArgs : DrawEventArgs
 
 public enum PointStyle { Simple }
 
-public class DisplayMaterial
+public partial class DisplayMaterial
 {
     public Color Diffuse { get; set; }
     public Color Specular { get; set; }

@@ -37,7 +37,8 @@ public partial class RhinoObject
 [Flags]
 public enum ObjectType : uint
 {
-    None = 0, Curve = 0x4, Brep = 0x10, Mesh = 0x20, Annotation = 0x200, TextDot = 0x2000, Hatch = 0x10000,
+    None = 0, Curve = 0x4, Surface = 0x8, Brep = 0x10, Mesh = 0x20, Annotation = 0x200, TextDot = 0x2000, Hatch = 0x10000,
+    SubD = 0x1000000, Extrusion = 0x40000000,
     AnyObject = 0xFFFFFFFF,
 }
 

@@ -5,7 +5,7 @@
 // annotations hold no shape (their bounding box is empty).
 namespace Rhino.Geometry;
 
-public record struct Point3d(double X, double Y, double Z)
+public partial record struct Point3d(double X, double Y, double Z)
 {
     public static Point3d Origin => default;
     public readonly double DistanceTo(Point3d other) => (this - other).Length;
@@ -51,20 +51,20 @@ public record struct Interval(double T0, double T1)
     public readonly double Length => T1 - T0;
 }
 
-public record struct Line(Point3d From, Point3d To)
+public partial record struct Line(Point3d From, Point3d To)
 {
     public readonly double Length => From.DistanceTo(To);
     public readonly BoundingBox BoundingBox => new([From, To]);
 }
 
 /// <summary>An open or closed chain of points.</summary>
-public class Polyline : List<Point3d>
+public partial class Polyline : Rhino.Collections.RhinoList<Point3d>
 {
     public Polyline() { }
     public Polyline(IEnumerable<Point3d> collection) : base(collection) { }
 }
 
-public struct BoundingBox
+public partial struct BoundingBox
 {
     public BoundingBox(Point3d min, Point3d max) { Min = min; Max = max; }
 
@@ -106,7 +106,7 @@ public struct BoundingBox
     }
 }
 
-public struct Plane
+public partial struct Plane
 {
     /// <summary>A right-handed frame: X along <paramref name="xDirection"/>, Y in the plane of both directions.</summary>
     public Plane(Point3d origin, Vector3d xDirection, Vector3d yDirection)
@@ -136,7 +136,7 @@ public struct Plane
 }
 
 /// <summary>A 4×4 transformation matrix, M[row][column], acting on column vectors.</summary>
-public struct Transform
+public partial struct Transform
 {
     public double M00, M01, M02, M03, M10, M11, M12, M13, M20, M21, M22, M23, M30, M31, M32, M33;
 
@@ -158,14 +158,14 @@ public struct Transform
     }
 }
 
-public abstract class GeometryBase
+public abstract partial class GeometryBase
 {
     public virtual bool IsValid => true;
     public virtual BoundingBox GetBoundingBox(bool accurate) => BoundingBox.Empty;
 }
 
 /// <summary>A curve, held as the polyline through its points.</summary>
-public abstract class Curve : GeometryBase
+public abstract partial class Curve : GeometryBase
 {
     private protected readonly Point3d[] Points;
 
@@ -205,7 +205,7 @@ public class PolylineCurve : Curve
     public PolylineCurve(IEnumerable<Point3d> points) : base(points) { }
 }
 
-public abstract class Surface : GeometryBase
+public abstract partial class Surface : GeometryBase
 {
     public abstract Brep ToBrep();
     public abstract bool IsClosed(int direction);
@@ -214,16 +214,16 @@ public abstract class Surface : GeometryBase
 public enum EdgeAdjacency { None = 0, Naked = 1, Interior = 2, NonManifold = 3 }
 
 /// <summary>A polyhedral brep: planar polygon faces, each a loop of vertex indices anticlockwise seen from outside.</summary>
-public class Brep : GeometryBase
+public partial class Brep : GeometryBase
 {
     internal Brep(IReadOnlyList<Point3d> vertices, IEnumerable<int[]> faces)
     {
         Vertices = vertices.Select(p => new BrepVertex(p)).ToList();
-        Faces = faces.Select(f => new BrepFace(f)).ToList();
+        Faces = faces.Select(f => new BrepFace(f) { Brep = this }).ToList();
         Edges = Faces
-            .SelectMany(f => f.Loop.Select((v, i) => (v, w: f.Loop[(i + 1) % f.Loop.Length])))
+            .SelectMany((f, fi) => f.Loop.Select((v, i) => (v, w: f.Loop[(i + 1) % f.Loop.Length], fi)))
             .GroupBy(e => (Math.Min(e.v, e.w), Math.Max(e.v, e.w)))
-            .Select(g => new BrepEdge(vertices[g.Key.Item1], vertices[g.Key.Item2], g.Count()))
+            .Select((g, ei) => new BrepEdge(vertices[g.Key.Item1], vertices[g.Key.Item2], g.Count()) { EdgeIndex = ei, FaceIndices = g.Select(e => e.fi).ToArray() })
             .ToList();
     }
 
@@ -249,13 +249,13 @@ public sealed class BrepVertex
     public Point3d Location { get; }
 }
 
-public sealed class BrepFace
+public sealed partial class BrepFace
 {
     internal BrepFace(int[] loop) => Loop = loop;
     internal int[] Loop { get; }
 }
 
-public sealed class BrepEdge : Curve
+public sealed partial class BrepEdge : Curve
 {
     internal BrepEdge(Point3d from, Point3d to, int faceCount) : base([from, to]) =>
         Valence = faceCount switch { 1 => EdgeAdjacency.Naked, 2 => EdgeAdjacency.Interior, _ => EdgeAdjacency.NonManifold };

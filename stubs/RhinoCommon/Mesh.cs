@@ -17,7 +17,7 @@ public struct MeshFace
     public readonly bool IsQuad => C != D;
 }
 
-public class MeshVertexList : List<Point3f>
+public partial class MeshVertexList : List<Point3f>
 {
     public int Add(double x, double y, double z)
     {
@@ -26,7 +26,7 @@ public class MeshVertexList : List<Point3f>
     }
 }
 
-public class MeshFaceList : List<MeshFace>
+public partial class MeshFaceList : List<MeshFace>
 {
     public int AddFace(int vertex1, int vertex2, int vertex3) => AddFace(new MeshFace(vertex1, vertex2, vertex3));
     public int AddFace(int vertex1, int vertex2, int vertex3, int vertex4) => AddFace(new MeshFace(vertex1, vertex2, vertex3, vertex4));
@@ -38,11 +38,11 @@ public class MeshFaceList : List<MeshFace>
     }
 }
 
-public class MeshVertexNormalList : List<Vector3f> { }
+public partial class MeshVertexNormalList : List<Vector3f> { }
 
 public class MeshVertexColorList : List<Color> { }
 
-public class Mesh : GeometryBase
+public partial class Mesh : GeometryBase
 {
     public MeshVertexList Vertices { get; } = new();
     public MeshFaceList Faces { get; } = new();

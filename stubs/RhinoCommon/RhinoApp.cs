@@ -11,7 +11,7 @@ using Rhino.Commands;
 
 namespace Rhino;
 
-public static class RhinoApp
+public static partial class RhinoApp
 {
     private static readonly ConcurrentQueue<(Delegate Method, object[] Args)> Queue = new();
     private static readonly AutoResetEvent Wake = new(false);

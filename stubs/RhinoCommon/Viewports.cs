@@ -30,6 +30,7 @@ public partial class RhinoViewport
     /// <summary>The view frustum in camera coordinates; false when the camera has no direction or the view no size.</summary>
     public bool GetFrustum(out double left, out double right, out double bottom, out double top, out double nearDistance, out double farDistance)
     {
+        if (_frustum is { } f) { (left, right, bottom, top, nearDistance, farDistance) = f; return true; }
         var distance = CameraDirection.Length;
         nearDistance = IsParallelProjection ? Math.Max(distance * 1e-3, 1e-3) : 1;
         farDistance = Math.Max(distance * 10, nearDistance * 10);

@@ -58,7 +58,7 @@ public sealed class SsLiveRasterMaskCache : IDisposable
 
                 byte[]? ghostFill = SsLegacyCaptureEngine.GhostFillMask(masks, casters, i);
                 var tier = SsLegacyCaptureEngine.PrepareTraceMask(
-                    m, caster, opts, width, height, width, height, viewOverscan: 1, preRotated: null, ghostFillMask: ghostFill);
+                    m, caster, opts, width, height, width, height, 1, null, fillMask: ghostFill);
                 cache._layers.Add((tier, i));
                 cache._strokeWeights.Add(caster.ShadowStrokeWeight);
             }

@@ -48,7 +48,10 @@ public sealed class SsFilterLedger
         ExtentActive,
 
         /// <summary>The survivors after every stage.</summary>
-        Viable
+        Viable,
+
+        /// <summary>Planes whose receiver region came out non-empty.</summary>
+        Extraction
     }
 
     /// <summary>
@@ -95,7 +98,7 @@ public sealed class SsFilterLedger
     }
 
     /// <summary>Number of filter stages — the Stage enum's highest value + 1.</summary>
-    public const int StageCount = 10;
+    public const int StageCount = 11;
 
     private readonly byte[][] _verdict;
     private readonly byte[] _outcome;
@@ -207,7 +210,7 @@ public sealed class SsFilterLedgerReport
     {
         "00-orientation", "01-region", "02-sun-visible", "03-unlit",
         "04-interior-carve", "05-extent-landed", "06-sun-parallel", "07-viewport",
-        "08-extent-active", "09-viable"
+        "08-extent-active", "09-viable", "10-extraction"
     };
 
     /// <summary><see cref="SsFilterLedger.Outcome"/> names, index-aligned with the enum.</summary>

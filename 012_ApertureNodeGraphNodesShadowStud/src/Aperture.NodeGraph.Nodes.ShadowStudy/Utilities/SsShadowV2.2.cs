@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Aperture.Core;
-using Aperture.Core.Numerics;
 using Aperture.NodeGraph.Core.Profile;
 using Aperture.NodeGraph.Core.Progress;
 using Aperture.NodeGraph.Nodes.ShadowStudy.Models;
@@ -56,7 +55,7 @@ public static partial class SsShadowV2
 		if (receiver is null) return SsShadowV2PerTime.Empty(sunDir);
 
 		var solved = RunCore(baked, receiver, sunDir, includeHorizontal, includeVertical,
-			includeAngled, minRingAreaSceneUnits, profileTag: "batch", profile: profile);
+			includeAngled, minRingAreaSceneUnits, pathTag: "batch", profile: profile);
 		if (solved is null) return SsShadowV2PerTime.Empty(sunDir);
 		return new SsShadowV2PerTime(sunDir, solved.Reported, solved.Areas, solved.Full,
 			solved.ScopedLayers, solved.HiddenPlaneMask);
@@ -432,6 +431,28 @@ public static partial class SsShadowV2
 		using (ProfileTimer.Start(profile, "sun-occlusion.unlit-prime-ms"))
 			if (!exact && fullScene.Faces.Count > 0)
 				fullScene.ClosestMeshPoint(_FaceCenter(fullScene, 0), mapTol);
+
+		// A solve face's normal; null when the index is outside the solve mesh.
+		Vector3d? FaceNormal(int fi) =>
+			(uint)fi < (uint)solveReceiver.FaceNormals.Count ? solveReceiver.FaceNormals[fi] : null;
+
+		// A solve face's scene face (exact through the map, else the closest scene face to its centre), with
+		// whether that face's component is open and the scene face's normal; null when it cannot be mapped.
+		(bool mapped, Vector3d n)? FaceOutward(int fi)
+		{
+			int sf = identity ? fi : solveToScene is not null ? ((uint)fi < (uint)solveToScene.Count ? solveToScene[fi] : -1) : -2;
+			if (sf == -2 || (VerifyUnlitFaceMap && !identity))
+			{
+				diag_mapQueries++;
+				int probe = (uint)fi < (uint)solveReceiver.Faces.Count
+					? fullScene.ClosestMeshPoint(_FaceCenter(solveReceiver, fi), mapTol)?.FaceIndex ?? -1 : -1;
+				if (sf != -2 && sf != probe) { diag_mapMismatch++; _LogFaceMapMismatch(solveReceiver, fullScene, faceComponent, componentOpen, fi, sf, probe); }
+				if (sf == -2) sf = probe;
+			}
+			if (sf < 0 || sf >= fullScene.Faces.Count) return null;
+			int c = faceComponent[sf];
+			return (c >= 0 && c < componentOpen.Length && componentOpen[c], fullScene.FaceNormals[sf]);
+		}
 
 		for (int pi = 0; pi < planes.Count; pi++)
 		{

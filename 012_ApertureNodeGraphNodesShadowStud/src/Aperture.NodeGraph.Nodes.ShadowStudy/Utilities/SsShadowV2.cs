@@ -158,11 +158,9 @@ public static partial class SsShadowV2
         {
             var p = planes[i];
             var pf = p.Frame; // receiver-local XY plane basis in world
-            // Bind this receiver's region ledger entry for the duration of the pass.
-            using var _rOut = p.RegionLedger is { } _rPush ? _rPush.Bind(ledger, p.EnumeratorIndex) : default;
-            var pRegion = p.Region;
+            var pRegion = p.Region2D;
             var pRegionBbox = p.OccludingWorldBbox ?? p.WorldBbox
-                           ?? p.Region.SelectMany(l => l).Select(pt => pt).Aggregate(
+                           ?? pRegion.SelectMany(l => l).Select(pt => pt).Aggregate(
                                new { Min = new Point3d(double.MaxValue, double.MaxValue, double.MaxValue),
                                      Max = new Point3d(double.MinValue, double.MinValue, double.MinValue) },
                                (acc, pt) =>
@@ -188,14 +186,13 @@ public static partial class SsShadowV2
                         && q.Tier != SsShadowTier.Vertical
                         && (q.OccludingWorldBbox != null || q.WorldBbox != null)))
                 {
-                    _rOut.Passthrough();
+                    ledger?.Record(SsFilterLedger.Stage.SunVisible, i, SsFilterLedger.Verdict.Kept);
                     output[i] = p;
                     return;
                 }
-                output[i] = ApplyWallClip(planes, p, sunDir, profile, _rOut);
-                int candidatesV = output[i].SunClipOccluderCount;
+                (output[i], int candidatesV) = ApplyWallClip(planes, p, sunDir, profile);
                 if (candidatesV > 0) Interlocked.Increment(ref clippedPlanes);
-                if (candidatesV == 0) _rOut.Passthrough();
+                ledger?.Record(SsFilterLedger.Stage.SunVisible, i, candidatesV == 0 ? SsFilterLedger.Verdict.Kept : SsFilterLedger.Verdict.Reduced);
                 return;
             }
 
@@ -222,23 +219,24 @@ public static partial class SsShadowV2
                 // Z=0.1 m clearance gate. Short-circuit before touching qRegion.
                 if (wZ - pf.Origin.Z <= 0.1) continue;
 
-                var qRegion = q.Region;
+                var qRegion = q.Region2DOccluding ?? q.Region2D;
                 if (qRegion == null || qRegion.Count == 0) continue;
                 ProjectRegionOntoPlane(q, qRegion, pf, denom, pRegionBbox, pOuterRings);
             }
 
             if (pOuterRings.Count == 0)
             {
-                _rOut.Passthrough();
+                ledger?.Record(SsFilterLedger.Stage.SunVisible, i, SsFilterLedger.Verdict.Kept);
                 output[i] = p;
                 return;
             }
 
             var pOuter = pOuterRings;
-            List<Polyline> sunRegion = SsClipper2Ops.Difference(RegionToPathsD(p.Region), pOuter)
+            List<Polyline> sunRegion = PathsDToPolylines(SsClipper2Ops.Difference(RegionToPathsD(pRegion), pOuter))
                 .Where(seg => seg != null && seg.Count > 1 && seg.IsValid)
                 .ToList();
-            output[i] = p with { Region = sunRegion, StrictOccluderCount = pOuterRings.Count };
+            output[i] = p.WithSunVisible(sunRegion);
+            ledger?.Record(SsFilterLedger.Stage.SunVisible, i, sunRegion.Count == 0 ? SsFilterLedger.Verdict.Dropped : SsFilterLedger.Verdict.Reduced);
             if (pOuterRings.Count > 0)
                 Interlocked.Increment(ref clippedPlanes);
             return;
@@ -370,8 +368,8 @@ public static partial class SsShadowV2
         using (DiagLog.Time($"[SS-V2.Layer.Silhouette {li}]"))
         {
             var rich = SsSilhouetteExtractor.ExtractWithSources(caster, sunDir);
-            silhouettes = rich.ConvertAll(s => s.Polyline);
-            silhouetteFaceSources = rich.ConvertAll(s => s.FaceSources);
+            silhouettes = rich.ConvertAll(s => s.Loop);
+            silhouetteFaceSources = rich.ConvertAll(s => s.SourceFaces);
         }
         profile.Counter($"silh.layer-{li}.silhouettes-returned", silhouettes.Count);
         debugSilhouettes[li].AddRange(silhouettes);
@@ -505,7 +503,7 @@ public static partial class SsShadowV2
                     silhouetteMinLengthSceneUnits,
                     planesWithRegions, accumulated, profile,
                     perLayerNetClipped, debugAfterFootprint, debugAfterRegion,
-                    ledger, trace);
+                    ledger, trace, sunDir, offsetGroups, debugSilhouettes, debugProjections, debugFootprints, debugRawUnion);
             }
             extentsOut = null; // No extent build on the full-analysis path
             return;
@@ -575,7 +573,8 @@ public static partial class SsShadowV2
                     viewport: null, extent: null,
                     silhouetteMinLengthSceneUnits,
                     planesWithRegions, accumulated, profile,
-                    perLayerNetClipped, debugAfterFootprint, debugAfterRegion, ledger, trace);
+                    perLayerNetClipped, debugAfterFootprint, debugAfterRegion, ledger, trace,
+                    sunDir, offsetGroups, debugSilhouettes, debugProjections, debugFootprints, debugRawUnion);
                 continue;
             }
 
@@ -614,7 +613,8 @@ public static partial class SsShadowV2
                 precomputedShadows: null, viewport, extent: extents,
                 silhouetteMinLengthSceneUnits: 0.0,
                 planesWithRegions, accumulated, profile,
-                perLayerNetClipped, debugAfterFootprint, debugAfterRegion, ledger, trace);
+                perLayerNetClipped, debugAfterFootprint, debugAfterRegion, ledger, trace,
+                sunDir, offsetGroups, debugSilhouettes, debugProjections, debugFootprints, debugRawUnion);
         }
     }
 

@@ -2,7 +2,6 @@ using Clipper2Lib;
 using ComputeSharp;
 using Rhino.Geometry;
 using System.Numerics;
-using Aperture.NodeGraph.Nodes.ShadowStudy.Gpu;
 using Aperture.NodeGraph.Nodes.ShadowStudy.Models;
 
 namespace Aperture.NodeGraph.Nodes.ShadowStudy.Utilities;

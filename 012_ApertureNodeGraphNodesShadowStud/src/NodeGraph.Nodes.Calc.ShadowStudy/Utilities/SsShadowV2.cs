@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Rhino.Collections;
 using Clipper2Lib;
-using Earcut.NET;
 using Rhino.Geometry;
 using Aperture.Bim;
 using Aperture.Core;
@@ -64,8 +63,7 @@ public static partial class SsShadowV2
         IReadOnlyList<SsReceiverPlaneV2> fullPlanes;
         using (wall.Phase("core.cluster-ms"))
         using (DiagLog.Time("[SS-V2.Cluster]"))
-            fullPlanes = SsReceiverPlanesV2.Cluster(
-                receiver, minRegionAreaSceneUnits: DefaultMinRegionAreaM2);
+            fullPlanes = SsReceiverPlanesV2.Cluster(receiver);
 
         var kept = new List<SsReceiverPlaneV2>(fullPlanes.Count);
         foreach (var p in fullPlanes)
@@ -563,18 +561,18 @@ public static partial class SsShadowV2
                 profile,
                 tightViewport,
                 // A culled or filtered solve mesh cannot reuse the bake.
-                baked: culled || receiverSubsetChanged ? null : baked,
+                bakedKey: culled || receiverSubsetChanged ? null : baked,
                 silhouetteMinLengthSceneUnits: silhouetteMinLengthSceneUnits,
                 minRingAreaSceneUnits: minRingAreaSceneUnits,
                 trace: trace,
-                scene: receiver,
+                carveMesh: receiver,
                 casterStart: casterStart,
-                analyzedLocalIndices: localToGlobal,
+                analyzedIndices: localToGlobal,
                 receiverFaceContributes: ReceiverFaceContributes(
                     pipelineStack,
                     culled ? cullSolveFaceMap : null,
                     scene.Faces.Count),
-                solveFaceToReceiverFace: pipelineReceiverFaceMap);
+                receiverToCarveFaceMap: pipelineReceiverFaceMap);
 
         CancelSignal.ThrowIfRequested();
 

@@ -86,12 +86,12 @@ public static partial class SsShadowV2
 
 	internal static void _NoteClipBboxes(int li, int pi, PathsD union, PathsD region)
 	{
-		(double, double, double, double) unionBounds = _Bounds(union);
+		(double, double, double, double) unionBounds = _PathsBboxXY(union);
 		double uMinX = unionBounds.Item1;
 		double uMinY = unionBounds.Item2;
 		double uMaxX = unionBounds.Item3;
 		double uMaxY = unionBounds.Item4;
-		(double, double, double, double) regionBounds = _Bounds(region);
+		(double, double, double, double) regionBounds = _PathsBboxXY(region);
 		double rMinX = regionBounds.Item1;
 		double rMinY = regionBounds.Item2;
 		double rMaxX = regionBounds.Item3;

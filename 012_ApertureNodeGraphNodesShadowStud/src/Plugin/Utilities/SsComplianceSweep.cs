@@ -88,7 +88,7 @@ public static class SsComplianceSweep
                 using (ProfileTimer.Start(profile, "compliance.per-time-ms"))
                 {
                     result = SsShadowV2.RunPerTime(baked, location, ts, layers,
-                        readMassTable: true, includeMassInTable: true, hybrid: true, profile: profile);
+                        profile: profile);
                 }
 
                 if (CancelSignal.Requested) { cancelled = true; break; }
@@ -122,7 +122,7 @@ public static class SsComplianceSweep
                 try
                 {
                     SsShadowV2.RunPerTime(baked, location, t, layers,
-                        readMassTable: true, includeMassInTable: true, hybrid: true, profile: null);
+                        profile: null);
                 }
                 catch
                 {

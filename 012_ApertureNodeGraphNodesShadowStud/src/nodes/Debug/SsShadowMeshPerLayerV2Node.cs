@@ -109,7 +109,7 @@ public sealed class SsShadowMeshPerLayerV2Node : INode, IDependsOnSideEffect, ID
             SsShadowV2Result drawResult = fullResult ?? result;
             SsLivePreviewConduits.Update(drawResult, fullLayers ?? layersInOrder, sunDir, ctx.Profile,
                 SsShadowV2.HiddenReceiverPlaneMask(attributionFacePolys ?? drawResult.PerPlaneFacePolys, baked),
-                shedCurvesOnSolveAreas: true);
+                respectPreviewFlags: true);
         }
         else SsLivePreviewConduits.Clear();
         var combined = new Mesh();
@@ -294,7 +294,7 @@ public sealed class SsShadowMeshPerLayerV2Node : INode, IDependsOnSideEffect, ID
             // Solve in world space: targetZ stays null.
             result = SsShadowV2.RunCore(baked, filteredReceiver, sunDir,
                 includeH, includeV, includeA, minRegionAreaSceneUnits, "live",
-                targetZ: null, profile: ctx.Profile, progress: ctx.Progress, trace: trace, silMinLengthScene);
+                profile: ctx.Profile, progress: ctx.Progress, trace: trace, silhouetteMinLengthSceneUnits: silMinLengthScene);
         }
         catch
         {

@@ -5,9 +5,7 @@ using Aperture.NodeGraph.Core.Profile;
 using Aperture.NodeGraph.Nodes.ShadowStudy.Legacy;
 using Aperture.NodeGraph.Nodes.ShadowStudy.Models;
 using Aperture.NodeGraph.Nodes.ShadowStudy.Utilities;
-using Aperture.NodeGraph.Nodes.ShadowStudy.Utilities.Capture;
 using Aperture.NodeGraph.Nodes.ShadowStudy.Utilities.Export;
-using Aperture.NodeGraph.Nodes.ShadowStudy.Utilities.Raster;
 using Aperture.NodeGraph.Nodes.ShadowStudy.Utilities.Tags;
 using Aperture.NodeGraph.Shell.Threading;
 using Rhino;
@@ -30,20 +28,20 @@ namespace Aperture.NodeGraph.Nodes.ShadowStudy.Nodes.Capture
         {
             new("Stack",    "SsBakedStack",  false),
             new("Settings", "OutputSettings", false),
-            new("Times",    "DateTime",       allowMultiple: true),
-            new("Location", "SsLocation",   false, optional: true),
-            new("Resume",   "Boolean",      false, optional: true),
-            new("Mode",         "Text",       false, optional: true),
-            new("ShadedMode",   "Text",     false, optional: true),
-            new("TraceDevice",  "Text",     false, optional: true),
-            new("Tags",         "SsTagLayout",   false, optional: true),
-            new("Frame",        "SsExportFrame", false, optional: true),
-            new("Trigger",      "Boolean",       false, optional: true),
+            new("Times",    "DateTime",       IsList: true),
+            new("Location", "SsLocation",   false, IsOptional: true),
+            new("Resume",   "Boolean",      false, IsOptional: true),
+            new("Mode",         "Text",       false, IsOptional: true),
+            new("ShadedMode",   "Text",     false, IsOptional: true),
+            new("TraceDevice",  "Text",     false, IsOptional: true),
+            new("Tags",         "SsTagLayout",   false, IsOptional: true),
+            new("Frame",        "SsExportFrame", false, IsOptional: true),
+            new("Trigger",      "Boolean",       false, IsOptional: true),
         };
 
         public IReadOnlyList<PortDefinition> Outputs { get; } = new PortDefinition[]
         {
-            new("OutputPaths", "String", allowMultiple: true),
+            new("OutputPaths", "String", IsList: true),
             new("Count",       "Number"),
             new("Success",     "Boolean"),
             new("Progress",    "Number"),
@@ -54,7 +52,7 @@ namespace Aperture.NodeGraph.Nodes.ShadowStudy.Nodes.Capture
 
         public async Task<NodeResult> ExecuteAsync(NodeExecutionContext ctx, CancellationToken ct = default)
         {
-            if (!SsCaptureGate.IsActiveMode(ctx)) return NodeResult.Ok(new Dictionary<string, object?>
+            if (!SsCaptureGate.IsActiveMode(ctx, false)) return NodeResult.Ok(new Dictionary<string, object?>
             {
                 ["OutputPaths"] = new List<string>(),
                 ["Count"] = 0.0,
@@ -106,7 +104,7 @@ namespace Aperture.NodeGraph.Nodes.ShadowStudy.Nodes.Capture
             bool cancelled = false;
             int total = dateTimes.Count;
 
-            NodeProgressState.Begin(total, cancellable: true, phase: "Capturing");
+            NodeProgressState.Begin(total, isBatch: true, verb: "Capturing");
 
             var modeScope = RhinoUi.Invoke(() => SsLegacyCaptureEngine.BeginBatchCaptureScope(tagOpts), "LegacyBatch open scope");
 

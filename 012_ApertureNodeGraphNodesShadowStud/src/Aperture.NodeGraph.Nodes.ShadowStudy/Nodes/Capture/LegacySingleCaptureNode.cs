@@ -2,10 +2,10 @@ using System.Diagnostics;
 using Aperture.NodeGraph.Core.Interfaces;
 using Aperture.NodeGraph.Core.Models;
 using Aperture.NodeGraph.Core.Profile;
+using Aperture.NodeGraph.Core.Progress;
 using Aperture.NodeGraph.Nodes.ShadowStudy.Legacy;
 using Aperture.NodeGraph.Nodes.ShadowStudy.Models;
 using Aperture.NodeGraph.Nodes.ShadowStudy.Utilities;
-using Aperture.NodeGraph.Nodes.ShadowStudy.Utilities.Capture;
 using Aperture.NodeGraph.Nodes.ShadowStudy.Utilities.Tags;
 using Rhino;
 
@@ -24,18 +24,18 @@ namespace Aperture.NodeGraph.Nodes.ShadowStudy.Nodes.Capture
             new("Stack",    "SsBakedStack",  false),
             new("Settings", "OutputSettings", false),
             new("DateTime", "String",    false),
-            new("Location", "SsLocation",   false, optional: true),
-            new("Mode",         "Text",       false, optional: true),
-            new("ShadedMode",   "Text",     false, optional: true),
-            new("TraceDevice",  "Text",     false, optional: true),
-            new("TuneCaptureScale", "Number", false, optional: true),
-            new("TuneStrokeAa",     "Number", false, optional: true),
-            new("TuneMaskSoftness", "Number", false, optional: true),
-            new("TuneFrustumMatch",  "Number", false, optional: true),
-            new("TuneViewPipeline",  "Number", false, optional: true),
-            new("Tags",         "SsTagLayout",   false, optional: true),
-            new("Frame",        "SsExportFrame", false, optional: true),
-            new("Trigger",      "Boolean",       false, optional: true),
+            new("Location", "SsLocation",   false, IsOptional: true),
+            new("Mode",         "Text",       false, IsOptional: true),
+            new("ShadedMode",   "Text",     false, IsOptional: true),
+            new("TraceDevice",  "Text",     false, IsOptional: true),
+            new("TuneCaptureScale", "Number", false, IsOptional: true),
+            new("TuneStrokeAa",     "Number", false, IsOptional: true),
+            new("TuneMaskSoftness", "Number", false, IsOptional: true),
+            new("TuneFrustumMatch",  "Number", false, IsOptional: true),
+            new("TuneViewPipeline",  "Number", false, IsOptional: true),
+            new("Tags",         "SsTagLayout",   false, IsOptional: true),
+            new("Frame",        "SsExportFrame", false, IsOptional: true),
+            new("Trigger",      "Boolean",       false, IsOptional: true),
         };
 
         public IReadOnlyList<PortDefinition> Outputs { get; } = new PortDefinition[]
@@ -49,7 +49,7 @@ namespace Aperture.NodeGraph.Nodes.ShadowStudy.Nodes.Capture
 
         public async Task<NodeResult> ExecuteAsync(NodeExecutionContext ctx, CancellationToken ct = default)
         {
-            if (!SsCaptureGate.IsActiveMode(ctx)) return NodeResult.Ok(new Dictionary<string, object?>
+            if (!SsCaptureGate.IsActiveMode(ctx, false)) return NodeResult.Ok(new Dictionary<string, object?>
             {
                 ["OutputPath"] = "",
                 ["Success"]    = false,
@@ -81,7 +81,7 @@ namespace Aperture.NodeGraph.Nodes.ShadowStudy.Nodes.Capture
                 .WithFrustumMatch((int)ctx.Get<double>("TuneFrustumMatch", -1))
                 .WithViewPipeline((int)ctx.Get<double>("TuneViewPipeline", -1));
 
-            NodeProgressState.Begin(1, cancellable: false, phase: "Capturing");
+            NodeProgressState.Begin(1, isBatch: false, verb: "Capturing");
 
             // Run the whole pipeline on the UI thread and complete through a TaskCompletionSource;
             // the capture wall time is bounded at 10 minutes.
@@ -102,7 +102,7 @@ namespace Aperture.NodeGraph.Nodes.ShadowStudy.Nodes.Capture
                         SsSunControl.ApplySunForLocation(location, dt);
                     }
                     using (var t = ProfileTimer.Start(ctx.Profile, "cap.engine-total-ms"))
-                        result = SsLegacyCaptureEngine.RunCapturePipeline(stack.Source, settings, opts, dt, ctx.Profile, stack: stack);
+                        result = SsLegacyCaptureEngine.RunCapturePipeline(stack.Source, settings, opts, dt, ctx.Profile, baked: stack);
                     tcs.TrySetResult((result, null));
                 }
                 catch (Exception ex)

@@ -40,7 +40,7 @@ public sealed record SsShadowV2PerTime(
             new List<List<Polyline>>(),
             new List<List<SsClippedShadow2D>>(),
             new List<SsReceiverPlaneV2>()),
-        new SsShadowAreas(new List<SsLayerAreas>(), new List<SsRegionLabel>()));
+        new SsShadowAreas(new List<SsLayerAreas>(), new List<SsRegionLabel>(), null));
 }
 
 /// <summary>

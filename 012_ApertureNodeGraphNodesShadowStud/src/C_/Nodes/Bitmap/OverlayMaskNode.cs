@@ -36,7 +36,7 @@ public sealed class OverlayMaskNode : INode
         SsBitmapEngine.OverlayColorMask(
             baseBmp, maskBmp, dst, color, opacity,
             SsBitmapEngine.MaskMode.Luma, SsBitmapEngine.InvertMode.None,
-            useAlphaThreshold: true, alphaThreshold: 128, alphaSoftness: softness,
+            binarizeMask: true, binarizeThreshold: 128, binarizeSoftness: softness,
             SsBitmapEngine.ThresholdPolarity.BlackIfAbove);
 
         return NodeResult.Ok(new Dictionary<string, object?>

@@ -27,10 +27,10 @@ public sealed class StrokeMaskNode : INode
         var strokeMask = SsBitmapEngine.MakeStrokeMask(
             Ensure32bpp(maskBitmap),
             radius,
-            selectThreshold: 128,
-            invertMode: SsBitmapEngine.InvertMode.None,
-            aaPasses: aaPasses,
-            strokeSide: SsBitmapEngine.StrokeSide.Inner);
+            threshold: 128,
+            invert: SsBitmapEngine.InvertMode.None,
+            antialiasPasses: aaPasses,
+            side: SsBitmapEngine.StrokeSide.Inner);
 
         return NodeResult.Ok(new Dictionary<string, object?>
         {

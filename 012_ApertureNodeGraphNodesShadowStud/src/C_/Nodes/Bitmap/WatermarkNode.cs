@@ -31,7 +31,7 @@ public sealed class WatermarkNode : INode
 
         SsBitmapEngine.OverlayCenteredWatermarkText(
             src, dst, "TRIAL", "Arial", FontStyle.Bold,
-            alpha: 255, fontSizeFactor: 0.9f, SsBitmapEngine.OverlayQuality.HighQuality);
+            textOpacity: 255, widthCoverage: 0.9f, SsBitmapEngine.OverlayQuality.HighQuality);
 
         return NodeResult.Ok(new Dictionary<string, object?>
         {

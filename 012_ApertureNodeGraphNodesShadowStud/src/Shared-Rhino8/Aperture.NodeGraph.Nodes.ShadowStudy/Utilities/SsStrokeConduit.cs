@@ -10,7 +10,6 @@ using Rhino;
 using Rhino.Collections;
 using Rhino.DocObjects;
 using Rhino.Display;
-using Rhino.FileIO;
 using Rhino.Geometry;
 
 namespace Aperture.NodeGraph.Nodes.ShadowStudy.Utilities

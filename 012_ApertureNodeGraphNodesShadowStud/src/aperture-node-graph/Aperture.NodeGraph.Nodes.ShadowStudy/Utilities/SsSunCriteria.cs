@@ -169,11 +169,11 @@ public static class SsSunCriteria
             var dist = new SsSunDistribution(
                 indices.Count, unresolved > 0 ? 1 : 0, indices.Count * samples.AreaPerSample,
                 worst, worst, worst, met ? 1 : 0, met ? indices.Count : 0);
-            return V(unresolved > 0 ? SsCriterionState.Partial : SsCriterionState.Judged, dist, instant: assessment);
+            return V(unresolved > 0 ? SsCriterionState.Partial : SsCriterionState.Measured, dist, instant: assessment);
         }
 
         var d = timeline.Measure(indices, def.Measure, criterion.Value ?? 0, def.Minimum, samples.AreaPerSample);
-        return V(d.Unresolved > 0 ? SsCriterionState.Partial : SsCriterionState.Judged, d);
+        return V(d.Unresolved > 0 ? SsCriterionState.Partial : SsCriterionState.Measured, d);
 
         SsSunCriterionVerdict V(SsCriterionState state, SsSunDistribution dist,
                                 SsSunInstantResult? instant = null)

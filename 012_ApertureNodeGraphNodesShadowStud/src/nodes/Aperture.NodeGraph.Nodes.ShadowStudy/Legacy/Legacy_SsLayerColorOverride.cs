@@ -55,7 +55,7 @@ internal sealed class SsLayerColorOverride : IDisposable
             {
                 foreach (var kv in SsViewStyles.TakeColorSnapshot(doc, ids))
                     scope._straySnapshot.TryAdd(kv.Key, kv.Value);
-                SsViewStyles.SetObjectColor(doc, ids, fill, tracked: true);
+                SsViewStyles.SetObjectColor(doc, ids, fill, suppressRedraw: true);
             }
         }
         return scope;
@@ -109,7 +109,7 @@ internal sealed class SsLayerColorOverride : IDisposable
     {
         for (int i = _layers.Count - 1; i >= 0; i--)
             try { _layers[i].Layer.Color = _layers[i].Original; } catch { }
-        try { SsViewStyles.RestoreColors(_doc, _straySnapshot, trackedOnly: true); }
+        try { SsViewStyles.RestoreColors(_doc, _straySnapshot, suppressRedraw: true); }
         catch (Exception e) { DiagLog.Warn($"[SS] stray color restore: {e.Message}"); }
     }
 }

@@ -26,7 +26,7 @@ internal static class SsLiveRasterTestCard
         int w = view.ActiveViewport.Size.Width, h = view.ActiveViewport.Size.Height;
         if (w < 8 || h < 8) return false;
 
-        using var frame = SsLiveRasterFrame.FromComposite(Build(kind, w, h), imageToViewportScale: 1, hiddenZNdc: 0);
+        using var frame = SsLiveRasterFrame.FromComposite(Build(kind, w, h), 1, 0);
         SsLiveRasterConduit.Instance.SetFrame(frame, w, h, modeLabel: null);
         DiagLog.Info($"[SS] TEST CARD '{kind}' pushed {w}x{h} (1:1, driver must be stood down)");
         return true;

@@ -376,7 +376,8 @@ public sealed partial class CaptureTagsSectionNode : IDerivedFormValue, IFormInp
                 ["visible"] = visible,
                 ["order"] = ctx.Get("Order", 0),
             },
-            []);
+            [],
+            null);
 
         return NodeResult.Ok(new Dictionary<string, object?>
         {
@@ -458,13 +459,13 @@ public sealed partial class CaptureTagsSectionNode : IDerivedFormValue, IFormInp
 
         if (string.IsNullOrWhiteSpace(source))
         {
-            return FormActionResult.Ok(message: "");
+            return FormActionResult.Ok(feedback: "");
         }
 
         try
         {
             string uri = SsTagImage.Import(source!);
-            return FormActionResult.Ok(message: Path.GetFileName(source) + "|" + uri);
+            return FormActionResult.Ok(feedback: Path.GetFileName(source) + "|" + uri);
         }
         catch (Exception x)
         {
@@ -563,7 +564,7 @@ public sealed partial class CaptureTagsSectionNode : IDerivedFormValue, IFormInp
                     shortfall = FidelityShortfall(layout, h),
                 }, SsTagJson.Options);
 
-                return FormActionResult.Ok(message: seq + "|" + payload);
+                return FormActionResult.Ok(feedback: seq + "|" + payload);
             }
             finally
             {
@@ -811,7 +812,7 @@ public sealed partial class CaptureTagsSectionNode : IDerivedFormValue, IFormInp
             return FormActionResult.Fail("No viewport to capture.");
         }
 
-        return FormActionResult.Ok(message: seq + "|" + Describe(d, uri));
+        return FormActionResult.Ok(feedback: seq + "|" + Describe(d, uri));
     }
 
     /// <summary>The viewport's state, with no capture — the cheap thing to push on a view change.</summary>
@@ -820,7 +821,7 @@ public sealed partial class CaptureTagsSectionNode : IDerivedFormValue, IFormInp
     private static FormActionResult ViewportState(RhinoDoc? doc, JsonElement? args)
     {
         int seq = ArgInt(args, "seq", 0);
-        return FormActionResult.Ok(message: seq + "|" + Describe(doc ?? RhinoDoc.ActiveDoc, null));
+        return FormActionResult.Ok(feedback: seq + "|" + Describe(doc ?? RhinoDoc.ActiveDoc, null));
     }
 
     private FormActionResult ViewportWatch(JsonElement? args)

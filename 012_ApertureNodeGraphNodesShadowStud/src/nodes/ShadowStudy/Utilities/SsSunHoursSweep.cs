@@ -101,9 +101,7 @@ public static class SsSunHoursSweep
                 profile?.Counter("sunhours.times-solved");
                 SsShadowV2PerTime solve;
                 using (var perTimeTimer = Aperture.NodeGraph.Core.Profile.ProfileTimer.Start(profile, "sunhours.per-time-ms"))
-                    solve = SsShadowV2.RunPerTime(baked, location, t, layers,
-                        captureReceivers: true, captureOpenings: true, captureDebug: true,
-                        maxWorkMs: 0, profile: profile);
+                    solve = SsShadowV2.RunPerTime(baked, location, t, layers, profile: profile);
                 if (CancelSignal.Requested) { cancelled = true; break; }
                 var states = SsSunOccupancy.Classify(samples, solve.FullGeometry ?? solve.Geometry,
                                                      solve.SunDir, baked.SceneReceiverMesh, profile);
@@ -114,7 +112,7 @@ public static class SsSunHoursSweep
                 progress?.Invoke(solved, union.Count);
             }
         }
-        finally { if (restoreTime.HasValue) try { SsShadowV2.RunPerTime(baked, location, restoreTime.Value, layers, captureReceivers: true, captureOpenings: true, captureDebug: true, maxWorkMs: 0, profile: null); } catch { } SsSolverLockState.TransientHold = false; }
+        finally { if (restoreTime.HasValue) try { SsShadowV2.RunPerTime(baked, location, restoreTime.Value, layers, profile: null); } catch { } SsSolverLockState.TransientHold = false; }
         return (solved, cancelled);
     }
 

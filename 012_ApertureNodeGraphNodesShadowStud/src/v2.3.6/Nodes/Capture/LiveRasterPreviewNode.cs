@@ -123,39 +123,39 @@ namespace Aperture.NodeGraph.Nodes.ShadowStudy.Nodes.Capture
 
         public IReadOnlyList<PortDefinition> Inputs { get; } = new[]
         {
-            new PortDefinition("Stack",   "SsBakedStack", Required: false, HasDefault: false),
-            new PortDefinition("Enabled", "Boolean",      Required: false, DefaultValue: false),
-            new PortDefinition("Device",  "Text",         Required: false),  // "auto" | "cpu" | adapter name
-            new PortDefinition("DebounceMs", "Number", Required: false),
-            new PortDefinition("DeviceResolution", "Boolean", Required: false, DefaultValue: true),
-            new PortDefinition("AlphaGamma", "Number", Required: false),
-            new PortDefinition("MotionScale", "Number", Required: false),              // motion-tier trace scale; 0.1-1.0, default 0.5
-            new PortDefinition("GpuComposite", "Boolean", Required: false, DefaultValue: true),
-            new PortDefinition("SyncMotion", "Boolean", Required: false, DefaultValue: true),
-            new PortDefinition("SyncBudgetMs", "Number", Required: false),  // time budget per sync pump frame, ms; 1-200, default 30
-            new PortDefinition("AdaptiveMotion", "Boolean", Required: false, DefaultValue: true),
-            new PortDefinition("SyncTargetMs", "Number", Required: false),  // per-frame time target; 1-100, default 9
-            new PortDefinition("MotionSoftness", "Number", Required: false),  // motion-tier softness; 0 (default) - 255
-            new PortDefinition("SettleSoftness", "Number", Required: false),  // settle-tier softness; < 0 = the shader's own default
-            new PortDefinition("MotionStroke", "Boolean", Required: false),
-            new PortDefinition("AttachedShadows", "Boolean", Required: false),
-            new PortDefinition("ResetCadence", "Boolean", Required: false),  // clears the cadence and the sync state
-            new PortDefinition("Fiducial", "Boolean", Required: false),
-            new PortDefinition("MuteConduits", "Text", Required: false),  // empty = everything draws
-            new PortDefinition("DrawLedger", "Boolean", Required: false),  // SsDrawLedger master switch
+            new PortDefinition("Stack",   "SsBakedStack", IsOptional: true),
+            new PortDefinition("Enabled", "Boolean",      IsOptional: true, Default: false),
+            new PortDefinition("Device",  "Text",         IsOptional: true),  // "auto" | "cpu" | adapter name
+            new PortDefinition("DebounceMs", "Number", IsOptional: true),
+            new PortDefinition("DeviceResolution", "Boolean", IsOptional: true, Default: true),
+            new PortDefinition("AlphaGamma", "Number", IsOptional: true),
+            new PortDefinition("MotionScale", "Number", IsOptional: true),              // motion-tier trace scale; 0.1-1.0, default 0.5
+            new PortDefinition("GpuComposite", "Boolean", IsOptional: true, Default: true),
+            new PortDefinition("SyncMotion", "Boolean", IsOptional: true, Default: true),
+            new PortDefinition("SyncBudgetMs", "Number", IsOptional: true),  // time budget per sync pump frame, ms; 1-200, default 30
+            new PortDefinition("AdaptiveMotion", "Boolean", IsOptional: true, Default: true),
+            new PortDefinition("SyncTargetMs", "Number", IsOptional: true),  // per-frame time target; 1-100, default 9
+            new PortDefinition("MotionSoftness", "Number", IsOptional: true),  // motion-tier softness; 0 (default) - 255
+            new PortDefinition("SettleSoftness", "Number", IsOptional: true),  // settle-tier softness; < 0 = the shader's own default
+            new PortDefinition("MotionStroke", "Boolean", IsOptional: true),
+            new PortDefinition("AttachedShadows", "Boolean", IsOptional: true),
+            new PortDefinition("ResetCadence", "Boolean", IsOptional: true),  // clears the cadence and the sync state
+            new PortDefinition("Fiducial", "Boolean", IsOptional: true),
+            new PortDefinition("MuteConduits", "Text", IsOptional: true),  // empty = everything draws
+            new PortDefinition("DrawLedger", "Boolean", IsOptional: true),  // SsDrawLedger master switch
             // Arms/disarms the conduit's probes whenever this value changes.
-            new PortDefinition("ArmProbes", "Boolean", Required: false),
+            new PortDefinition("ArmProbes", "Boolean", IsOptional: true),
             // A named test card pushed in place of the trace; "off" re-enables
             // ordinary traces.
-            new PortDefinition("TestCard", "Text", Required: false),
+            new PortDefinition("TestCard", "Text", IsOptional: true),
             // Alternative upload routes; both false by default.
-            new PortDefinition("UploadViaFile", "Boolean", Required: false),
-            new PortDefinition("UploadViaHbitmap", "Boolean", Required: false),
+            new PortDefinition("UploadViaFile", "Boolean", IsOptional: true),
+            new PortDefinition("UploadViaHbitmap", "Boolean", IsOptional: true),
         };
 
         public IReadOnlyList<PortDefinition> Outputs { get; } = new[]
         {
-            new PortDefinition("Status", "String", Required: false, HasDefault: false),
+            new PortDefinition("Status", "String", IsOptional: true),
         };
     }
 }

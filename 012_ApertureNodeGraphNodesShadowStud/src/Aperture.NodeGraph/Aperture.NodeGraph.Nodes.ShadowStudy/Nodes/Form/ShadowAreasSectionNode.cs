@@ -106,11 +106,11 @@ public sealed class ShadowAreasSectionNode : IDerivedFormValue, IFormInputNode
 
         SsAreasLiveForm.Configure(
             ctx.NodeId,
-            areaUnitLabel: "m²",
-            areaFactor:    areaFactor,
-            includeH:      includeH,
-            includeV:      includeV,
-            includeA:      includeA);
+            unit:              "m²",
+            areaToM:           areaFactor,
+            includeHorizontal: includeH,
+            includeVertical:   includeV,
+            includeAngled:     includeA);
 
         // Drive the viewport highlights; clear them when hidden or without data.
         if (show && areas != null)
@@ -129,18 +129,18 @@ public sealed class ShadowAreasSectionNode : IDerivedFormValue, IFormInputNode
 
         var fragment = new FormFragment(
             NodeId: ctx.NodeId,
-            NodeType: "shadow.form.shadow-areas-section",
-            Kind: "section",
-            Value: formData)
-        {
-            Parameters = new Dictionary<string, object?> { ["label"] = "Shadow Areas" },
-            StyleHints = new Dictionary<string, object?>
+            TypeId: "shadow.form.shadow-areas-section",
+            Role: "section",
+            Value: formData,
+            Params: new Dictionary<string, object?> { ["label"] = "Shadow Areas" },
+            Meta: new Dictionary<string, object?>
             {
                 ["enabled"] = enabled,
                 ["visible"] = visible,
                 ["order"]   = ctx.Get<int>("Order", 0),
             },
-        };
+            Children: Array.Empty<FormFragment>(),
+            AddCommand: null);
 
         return NodeResult.Ok(new Dictionary<string, object?> { ["fragment"] = fragment });
     }

@@ -16,13 +16,13 @@ public sealed class LayerNode : INode
 
     public IReadOnlyList<PortDefinition> Inputs { get; } =
     [
-        new("MassIds", "GuidList", isOptional: true, isList: true),
+        new("MassIds", "GuidList", IsOptional: true, IsList: true),
     ];
 
     public IReadOnlyList<PortDefinition> Outputs { get; } =
     [
         new("Layer", "SsMassLayer"),
-        new("Geometry", "GeometryBase", isList: true),
+        new("Geometry", "GeometryBase", IsList: true),
     ];
 
     public NodeResult Execute(NodeExecutionContext ctx)
@@ -39,9 +39,9 @@ public sealed class LayerNode : INode
         bool overlay               = ctx.Get<bool>("Overlay", false);
         string role                = ctx.Get<string>("Role", "caster");
 
-        var layer = new SsMassLayer(name, massIds ?? new(), shadowFill, shadowOpacity,
+        var layer = new SsMassLayer(name, shadowFill, shadowOpacity,
             shadowStroke, shadowStrokeWeight, massFill, massStroke, massStrokeWeight,
-            overlay, role ?? "caster");
+            !overlay, 100, "", false, (role ?? "caster") == "caster", true, false, false, massStroke, massStrokeWeight);
 
         var geom = new List<object>();
         var doc = Rhino.RhinoDoc.ActiveDoc;

@@ -6,7 +6,6 @@ using System.Globalization;
 using System.IO;
 using System.Text;
 using Aperture.NodeGraph.Core.Profile;
-using Aperture.NodeGraph.Nodes.ShadowStudy.Engine.V2;
 using Aperture.NodeGraph.Nodes.ShadowStudy.Models;
 using Rhino;
 

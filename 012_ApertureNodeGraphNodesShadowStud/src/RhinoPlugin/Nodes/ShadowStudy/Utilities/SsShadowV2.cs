@@ -78,7 +78,7 @@ namespace Aperture.NodeGraph.Nodes.ShadowStudy.Utilities
 				planes = ApplyUnlitReceiverGate(planes, receiver, carveMesh ?? receiver, sunDir, profile, baseRegionsPerPlane, ledger,
 					carveMesh == null ? null : receiverToCarveFaceMap);
 			}
-			trace?.ResolvePlanes(receiver, planes, setback: 0.25);
+			trace?.ResolvePlanes(receiver, planes, pad: 0.25);
 
 			using (wall.Phase("core.interior-carve-ms")) using (DiagLog.Time($"[SS-V2.InteriorCarve] {planes.Count} planes"))
 			{

@@ -38,7 +38,7 @@ public sealed class AreasCsvExportNode : IManualTriggerNode
         new PortDefinition("Settings", "OutputSettings", false, true),
 
         // Optional file name (no folder). Falls back to "shadow-areas.csv".
-        new PortDefinition("FileName", "Text", false, true, DefaultValue: "shadow-areas.csv"),
+        new PortDefinition("FileName", "Text", false, true, Default: "shadow-areas.csv"),
 
         // Pass-through for provenance — the WHAT (baked stack) and WHERE (location) of the
         // sky targeting.
@@ -46,7 +46,7 @@ public sealed class AreasCsvExportNode : IManualTriggerNode
         new PortDefinition("Location", "SsLocation", false, true),
 
         new PortDefinition("Times", "DateTime", IsList: true, IsOptional: true),
-        new PortDefinition("MinRegionPercent", "Number", false, true, DefaultValue: 0.0),
+        new PortDefinition("MinRegionPercent", "Number", false, true, Default: 0.0),
     ];
 
     public IReadOnlyList<PortDefinition> Outputs { get; } =
@@ -62,7 +62,7 @@ public sealed class AreasCsvExportNode : IManualTriggerNode
             SsCaptureGate.CheckLicenseAndLock(ctx, "export areas", "export");
         if (gate is not null) return gate;
 
-        NodeProgressState.Begin(1, indeterminate: false, label: "Exporting");
+        NodeProgressState.Begin(1, isBatch: false, verb: "Exporting");
 
         // Upstream Areas (record per time) wins; else the last record from the AreasNode.
         SsShadowAreas? areas =

@@ -29,11 +29,11 @@ public sealed class BatchAreasCsvExportNode : IManualTriggerNode
         new PortDefinition("Times", "DateTime", IsList: true),
         new PortDefinition("SelectedTime", "String", false, true),
         new PortDefinition("Settings", "OutputSettings", false, true),
-        new PortDefinition("FileName", "Text", false, true, DefaultValue: "shadow-areas-batch.csv"),
-        new PortDefinition("IncludeHorizontal", "Boolean", false, true, DefaultValue: true),
-        new PortDefinition("IncludeVertical", "Boolean", false, true, DefaultValue: true),
-        new PortDefinition("IncludeAngled", "Boolean", false, true, DefaultValue: true),
-        new PortDefinition("MinRegionPercent", "Number", false, true, DefaultValue: 0.0),
+        new PortDefinition("FileName", "Text", false, true, Default: "shadow-areas-batch.csv"),
+        new PortDefinition("IncludeHorizontal", "Boolean", false, true, Default: true),
+        new PortDefinition("IncludeVertical", "Boolean", false, true, Default: true),
+        new PortDefinition("IncludeAngled", "Boolean", false, true, Default: true),
+        new PortDefinition("MinRegionPercent", "Number", false, true, Default: 0.0),
     ];
 
     public IReadOnlyList<PortDefinition> Outputs { get; } =
@@ -96,7 +96,7 @@ public sealed class BatchAreasCsvExportNode : IManualTriggerNode
         if (!string.IsNullOrWhiteSpace(selTimeStr) && DateTime.TryParse(selTimeStr, out var selT))
             whenTime = selT;
 
-        NodeProgressState.Begin(dateTimes.Count, indeterminate: true, label: "Exporting");
+        NodeProgressState.Begin(dateTimes.Count, isBatch: true, verb: "Exporting");
 
         string path;
         try
@@ -104,8 +104,8 @@ public sealed class BatchAreasCsvExportNode : IManualTriggerNode
             path = SsAreasCsvWriter.WriteForTimes(
                 stack, location, dateTimes, folder, fileName, overwrite,
                 minRegionAreaM2, includeH, includeV, includeA,
-                progressCallback: (done, _) => NodeProgressState.Advance(done),
-                selectedTime: whenTime,
+                progress: (done, _) => NodeProgressState.Advance(done),
+                restoreTime: whenTime,
                 profile: ctx.Profile);
         }
         catch (Exception ex)

@@ -157,7 +157,7 @@ public sealed class SsMeshBakeNode : IAlwaysDirtyNode, IDependsOnSideEffect, IDe
             }
 
             var fresh = new SsBakedStack(
-                stack: stack,
+                source: stack,
                 buildingMesh: _cachedBake.BuildingMesh,
                 casterMeshes: casterMeshesRemapped,
                 groundZ: _cachedBake.GroundZ,

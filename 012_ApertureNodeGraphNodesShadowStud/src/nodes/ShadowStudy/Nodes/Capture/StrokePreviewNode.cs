@@ -66,7 +66,7 @@ public sealed class StrokePreviewNode : INode, IDeferrableHeavyNode
     public IReadOnlyList<PortDefinition> Inputs { get; } = new PortDefinition[]
     {
         new("Stack",           "SsMassStack"),
-        new("Enabled",         "Boolean", IsRequired: true, DefaultValue: false),
+        new("Enabled",         "Boolean", IsOptional: false, Default: false),
         // Preview-only turbo bias. In turbo each mass is a thin TIME slab, so
         // its CONSTRUCTION EDGES are a project-independent 2D projection —
         // only the silhouette needs the run. BiasMode picks what the
@@ -74,8 +74,8 @@ public sealed class StrokePreviewNode : INode, IDeferrableHeavyNode
         // BiasFraction blends that tunable 0..1 (< -0.5 = Auto, from the
         // live preview). Neither changes a captured DXF. See
         // SsStrokeBias.ApplySkipBias / ApplySilhouetteOnlyBias.
-        new("BiasMode",        "Text",    IsRequired: true),
-        new("BiasFraction",    "Number",  IsRequired: true),
+        new("BiasMode",        "Text",    IsOptional: false),
+        new("BiasFraction",    "Number",  IsOptional: false),
     };
 
     public IReadOnlyList<PortDefinition> Outputs { get; } = Array.Empty<PortDefinition>();
@@ -184,7 +184,7 @@ public sealed class StrokePreviewNode : INode, IDeferrableHeavyNode
         RhinoUi.Invoke(() =>
         {
             if (_conduit is not null) _conduit.Enabled = false;
-            _conduit = new SsStrokeConduit(doc, entries, filled: true);
+            _conduit = new SsStrokeConduit(doc, entries);
             _conduit.Enabled = SsLivePreviewConduits.EffectiveDraw;
             // Appended conduits land BELOW the preview-setup ones in the
             // shell's vestigial-conduit range; re-pin so our preview ParkedMasses
@@ -233,7 +233,7 @@ public sealed class StrokePreviewNode : INode, IDeferrableHeavyNode
     {
         var result = new List<StyledLayer>();
         foreach (var r in SsMassLineStyle.Resolve(stack.Layers,
-                     1, cumulativeLineAdj: true))
+                     1, honourPreviewToggle: true))
             result.Add(new StyledLayer(r.LayerName, Color.Transparent, 0,
                 r.EdgeColor, r.EdgeWeight, r.CurveColor, r.CurveWeight,
                 r.CurveDash, r.CurveDashMm, r.CurveGapMm));

@@ -385,7 +385,7 @@ public sealed class SsComplianceNoticeNode : IFormActionHandler, INode
             _sunStamp == SunHoursStamp(preset, layers, _pendingBaked))
         {
             var measured = _sunVerdicts
-                .Where(v => v.State is SsCriterionState.InCompliance or SsCriterionState.OutOfCompliance)
+                .Where(v => v.State is SsCriterionState.Measured or SsCriterionState.Partial)
                 .ToList();
             if (measured.Count == 0)
             {
@@ -473,7 +473,7 @@ public sealed class SsComplianceNoticeNode : IFormActionHandler, INode
             var result = SsSunHoursSweep.Run(_pendingPreset, _pendingLocation, _pendingBaked,
                 _pendingLayers, year, modelUnitsPerMetre, 30d, _pendingActiveTime);
             var measured = result.Verdicts
-                .Where(v => v.State is SsCriterionState.InCompliance or SsCriterionState.OutOfCompliance)
+                .Where(v => v.State is SsCriterionState.Measured or SsCriterionState.Partial)
                 .ToList();
             if (measured.Count == 0)
             {
@@ -985,8 +985,8 @@ public sealed class SsComplianceNoticeNode : IFormActionHandler, INode
             ctx.NodeId, "core.form.banner", "control", message,
             new Dictionary<string, object?> { ["intent"] = intent, ["message"] = message, ["state"] = state.ToString().ToLowerInvariant() },
             new Dictionary<string, object?> { ["enabled"] = true, ["visible"] = show },
-            ChildFragments: [],
-            Add: null,
+            Children: [],
+            AddCommand: null,
             Actions: actions);
 
         return NodeResult.Ok(new Dictionary<string, object?>

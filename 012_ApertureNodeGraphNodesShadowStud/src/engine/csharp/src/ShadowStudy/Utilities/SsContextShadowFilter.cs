@@ -90,7 +90,7 @@ namespace Aperture.NodeGraph.Nodes.ShadowStudy.Utilities
                 if (outLayer.Count > 0)
                 {
                     SsShadowV2.TriangulateAndLift(
-                        result.Planes, outLayer, liftMesh, outwardOffset: 0.0, sunDir,
+                        result.Planes, outLayer, liftMesh, liftAlongNormal: 0.0, sunDir,
                         profile ?? NodeProfileReporter.Null, $"geo.context-lift-{li}", result.FaceSnap);
                     if (liftMesh.Vertices.Count > 0)
                     {

@@ -1172,6 +1172,206 @@ public static class SsBitmapEngine
 
 
 
+    // =============================================================================
+    //  BYTE MASKS
+    //  A mask is one byte per pixel, row-major, width×height: 0 = empty, 255 = full.
+    //  A mask of another size than the bitmap it is applied to is sampled nearest.
+    // =============================================================================
+
+    /// <summary>A raw 0/255 trace mask softened by <paramref name="softness"/> 3x3 mean passes (0 = a copy).</summary>
+    public static byte[] ConditionTraceMaskBytes(byte[] mask, int w, int h, int softness)
+    {
+        var result = mask.AsSpan(0, w * h).ToArray();
+        for (int p = 0; p < softness; p++) result = BoxBlur3(result, w, h);
+        return result;
+    }
+
+    /// <summary>Paints <paramref name="color"/> over <paramref name="dst"/> (source-over) with the mask as coverage,
+    /// scaled by <paramref name="opacity"/>.</summary>
+    public static void OverlayColorMaskFromBytes(Bitmap dst, byte[] mask, int maskW, int maskH, Color color, byte opacity)
+        => BlendMaskBytes(dst, mask, maskW, maskH, color, opacity, false);
+
+    /// <summary>Adds <paramref name="color"/> into a premultiplied (PArgb) layer with the mask as coverage, scaled by
+    /// <paramref name="opacity"/>: overlapping fills sum (capped at full) instead of covering each other.</summary>
+    public static void AddColorMaskFromBytes(Bitmap dst, byte[] mask, int maskW, int maskH, Color color, byte opacity)
+        => BlendMaskBytes(dst, mask, maskW, maskH, color, opacity, true);
+
+    private static unsafe void BlendMaskBytes(Bitmap dst, byte[] mask, int maskW, int maskH, Color color, byte opacity, bool add)
+    {
+        using var D = new Locked(dst, ImageLockMode.ReadWrite);
+        int w = D.Width, h = D.Height;
+        int[] c = { color.B, color.G, color.R };
+        Parallel.For(0, h, y =>
+        {
+            byte* row = (byte*)D.Scan0 + y * D.Stride;
+            int mRow = (int)((long)y * maskH / h) * maskW;
+            for (int x = 0; x < w; x++)
+            {
+                int a = (mask[mRow + (int)((long)x * maskW / w)] * opacity + 127) / 255;
+                if (a == 0) continue;
+                byte* p = row + x * 4;
+                for (int k = 0; k < 3; k++)
+                    p[k] = add ? (byte)Math.Min(255, p[k] + (c[k] * a + 127) / 255) : (byte)((p[k] * (255 - a) + c[k] * a + 127) / 255);
+                p[3] = add ? (byte)Math.Min(255, p[3] + a) : (byte)(p[3] + ((255 - p[3]) * a + 127) / 255);
+            }
+        });
+    }
+
+    /// <summary>The stroke ring (see <see cref="StrokeBytesFromBinary"/>) of a mask resampled to
+    /// <paramref name="dstW"/>×<paramref name="dstH"/>, the shape being where it reaches <paramref name="threshold"/>.</summary>
+    public static byte[] MakeStrokeBytesFromBytes(byte[] mask, int maskW, int maskH, int dstW, int dstH,
+        int radiusPixels, byte threshold, int antialiasPasses, StrokeSide side)
+    {
+        var bin = new byte[dstW * dstH];
+        for (int y = 0; y < dstH; y++)
+        {
+            int mRow = (int)((long)y * maskH / dstH) * maskW;
+            for (int x = 0; x < dstW; x++)
+                bin[y * dstW + x] = (byte)(mask[mRow + (int)((long)x * maskW / dstW)] >= threshold ? 1 : 0);
+        }
+        return StrokeBytesFromBinary(bin, dstW, dstH, radiusPixels, antialiasPasses, side);
+    }
+
+    /// <summary>
+    /// The outline of a binary mask (non-zero = shape), <paramref name="radiusPixels"/> wide on the given side, with
+    /// optional 3x3 mean passes: 0..255 coverage in the first w×h bytes of an array rented from ArrayPool.Shared.
+    /// </summary>
+    public static byte[] StrokeBytesFromBinary(byte[] binary, int w, int h, int radiusPixels, int antialiasPasses, StrokeSide side)
+    {
+        int n = w * h, r = Math.Max(1, radiusPixels);
+        var dil = side == StrokeSide.Inner ? null : Morph(binary, w, h, r, true);
+        var ero = side == StrokeSide.Outer ? null : Morph(binary, w, h, r, false);
+        var ring = new byte[n];
+        for (int i = 0; i < n; i++)
+        {
+            bool on = side switch
+            {
+                StrokeSide.Inner => binary[i] != 0 && ero![i] == 0,
+                StrokeSide.Outer => binary[i] == 0 && dil![i] != 0,
+                _ => dil![i] != 0 && ero![i] == 0,
+            };
+            ring[i] = on ? (byte)255 : (byte)0;
+        }
+        for (int p = 0; p < antialiasPasses; p++) ring = BoxBlur3(ring, w, h);
+        var rented = System.Buffers.ArrayPool<byte>.Shared.Rent(n);
+        Buffer.BlockCopy(ring, 0, rented, 0, n);
+        return rented;
+    }
+
+    /// <summary>An opaque grey picture of a mask (white = full), resampled to <paramref name="outW"/>×<paramref name="outH"/>.</summary>
+    public static unsafe Bitmap TraceMaskToBitmap(byte[] mask, int maskW, int maskH, int outW, int outH)
+    {
+        var bmp = new Bitmap(outW, outH, PixelFormat.Format32bppArgb);
+        using var D = new Locked(bmp, ImageLockMode.WriteOnly);
+        for (int y = 0; y < outH; y++)
+        {
+            byte* row = (byte*)D.Scan0 + y * D.Stride;
+            int mRow = (int)((long)y * maskH / outH) * maskW;
+            for (int x = 0; x < outW; x++)
+            {
+                byte v = mask[mRow + (int)((long)x * maskW / outW)];
+                row[x * 4] = row[x * 4 + 1] = row[x * 4 + 2] = v;
+                row[x * 4 + 3] = 255;
+            }
+        }
+        return bmp;
+    }
+
+    /// <summary>True when every pixel of a sampling grid is opaque and no channel exceeds <paramref name="tolerance"/>,
+    /// as a viewport read back before it has drawn.</summary>
+    public static unsafe bool LooksLikeBlackFrame(Bitmap bmp, int tolerance)
+    {
+        using var L = new Locked(bmp, ImageLockMode.ReadOnly);
+        int sx = Math.Max(1, L.Width / 64), sy = Math.Max(1, L.Height / 64);
+        for (int y = 0; y < L.Height; y += sy)
+        {
+            byte* row = (byte*)L.Scan0 + y * L.Stride;
+            for (int x = 0; x < L.Width; x += sx)
+            {
+                byte* p = row + x * 4;
+                if (p[3] <= tolerance || Math.Max(p[0], Math.Max(p[1], p[2])) > tolerance) return false;
+            }
+        }
+        return true;
+    }
+
+    /// <summary>
+    /// Box-filtered downsample: each output pixel is the mean of the source pixels it covers. The result keeps the
+    /// source's 32bpp pixel format.
+    /// </summary>
+    public static unsafe Bitmap DownsampleBitmapBoxParallel(Bitmap src, int width, int height)
+    {
+        var dst = new Bitmap(width, height, src.PixelFormat);
+        using var S = new Locked(src, ImageLockMode.ReadOnly);
+        using var D = new Locked(dst, ImageLockMode.WriteOnly);
+        int sw = S.Width, sh = S.Height;
+        Parallel.For(0, height, y =>
+        {
+            int y0 = (int)((long)y * sh / height), y1 = Math.Max(y0 + 1, (int)((long)(y + 1) * sh / height));
+            byte* dRow = (byte*)D.Scan0 + y * D.Stride;
+            for (int x = 0; x < width; x++)
+            {
+                int x0 = (int)((long)x * sw / width), x1 = Math.Max(x0 + 1, (int)((long)(x + 1) * sw / width));
+                long b = 0, g = 0, r = 0, a = 0;
+                for (int yy = y0; yy < y1; yy++)
+                {
+                    byte* p = (byte*)S.Scan0 + yy * S.Stride + x0 * 4;
+                    for (int xx = x0; xx < x1; xx++, p += 4) { b += p[0]; g += p[1]; r += p[2]; a += p[3]; }
+                }
+                long cnt = (long)(x1 - x0) * (y1 - y0);
+                byte* q = dRow + x * 4;
+                q[0] = (byte)((b + cnt / 2) / cnt); q[1] = (byte)((g + cnt / 2) / cnt);
+                q[2] = (byte)((r + cnt / 2) / cnt); q[3] = (byte)((a + cnt / 2) / cnt);
+            }
+        });
+        return dst;
+    }
+
+    // One 3x3 mean pass, clipped at the borders.
+    private static byte[] BoxBlur3(byte[] src, int w, int h)
+    {
+        var dst = new byte[w * h];
+        Parallel.For(0, h, y =>
+        {
+            for (int x = 0; x < w; x++)
+            {
+                int sum = 0, cnt = 0;
+                for (int yy = Math.Max(0, y - 1); yy <= Math.Min(h - 1, y + 1); yy++)
+                    for (int xx = Math.Max(0, x - 1); xx <= Math.Min(w - 1, x + 1); xx++) { sum += src[yy * w + xx]; cnt++; }
+                dst[y * w + x] = (byte)((sum + cnt / 2) / cnt);
+            }
+        });
+        return dst;
+    }
+
+    // Dilation (max) or erosion (min) of a binary mask by a (2r+1)² square, clipped at the borders: 1 = shape.
+    private static byte[] Morph(byte[] src, int w, int h, int r, bool max)
+    {
+        var tmp = new byte[w * h];
+        var dst = new byte[w * h];
+        Parallel.For(0, h, y =>
+        {
+            for (int x = 0; x < w; x++)
+            {
+                bool hit = !max;
+                for (int k = Math.Max(0, x - r); k <= Math.Min(w - 1, x + r); k++)
+                    if ((src[y * w + k] != 0) == max) { hit = max; break; }
+                tmp[y * w + x] = (byte)(hit ? 1 : 0);
+            }
+        });
+        Parallel.For(0, w, x =>
+        {
+            for (int y = 0; y < h; y++)
+            {
+                bool hit = !max;
+                for (int k = Math.Max(0, y - r); k <= Math.Min(h - 1, y + r); k++)
+                    if ((tmp[k * w + x] != 0) == max) { hit = max; break; }
+                dst[y * w + x] = (byte)(hit ? 1 : 0);
+            }
+        });
+        return dst;
+    }
+
     // --------------------------- Utilities ----------------------------------
 
     /// <summary>Locks bitmap memory (BGRA only) for fast pointer access in kernels.</summary>
