@@ -325,6 +325,7 @@ public sealed class ShellHost : IDisposable
         _ng.RebuildFromAuthoring = null;
 
         _ng = null;
+        if (_runtime != null) _bridge?.SetRuntime(_runtime);
         DiagLog.Info($"[Shell] Unsynced '{Schema.Title}' from canvas.");
     }
 

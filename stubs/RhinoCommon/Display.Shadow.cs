@@ -48,7 +48,7 @@ public partial class DisplayPipeline
 public partial class RhinoViewport
 {
     /// <summary>The camera frame: X to the right, Y up, Z backwards (away from where it looks).</summary>
-    public Vector3d CameraX => Vector3d.CrossProduct(CameraZ, CameraY);
+    public Vector3d CameraX => Vector3d.CrossProduct(CameraY, CameraZ);
     public Vector3d CameraY => CameraUp;
     public Vector3d CameraZ { get { var z = -CameraDirection; z.Unitize(); return z; } }
 

@@ -119,6 +119,7 @@ public class BimNodeTests
         try
         {
             Assert.True(BimLiveDriver.Instance.IsFollowing);
+            Assert.True(BimLiveGate.ApplyingAllowed, "the study lets edits apply (preview on, solver unlocked)");
             File.WriteAllText(Plugin.RevitScene, File.ReadAllText(Plugin.RevitScene).Replace("\"Z\": 18", "\"Z\": 24"));
             Assert.True(SpinWait.SpinUntil(() => doc.Objects.Any(o => !before.Contains(o.Id)), TimeSpan.FromSeconds(20)));
 

@@ -17,65 +17,48 @@ namespace Aperture.Tests;
 
 public class WebFormTests
 {
-    private sealed class ActionProbe : INode, IFormActionHandler
-    {
-        public static readonly List<string> Calls = new();
-        public string NodeTypeId => "test.action";
-        public string DisplayName => "Action";
-        public IReadOnlyList<PortDefinition> Inputs { get; } = [];
-        public IReadOnlyList<PortDefinition> Outputs { get; } = [];
-        public NodeResult Execute(NodeExecutionContext ctx) => NodeResult.Ok(new());
-        public FormActionResult ExecuteAction(string actionId, JsonElement? args, RhinoDoc? doc)
-        {
-            lock (Calls) Calls.Add(actionId);
-            return FormActionResult.Ok(feedback: "done " + actionId);
-        }
-    }
+    private const string ShadowForm = "f2a3b4c5-0002-0000-0000-000000000001";
 
-    /// <summary>Opens the window on a fresh shell, as the form opener does, and returns the browser core the page talks to.</summary>
-    private static (ShellHost Host, CoreWebView2 Page) OpenOnNewShell()
+    /// <summary>Opens the window as the start, the command and aperture_open do (on the shipped shadow-study shell),
+    /// and returns the browser core the page talks to.</summary>
+    private static async Task<(ShellHost Host, CoreWebView2 Page)> Open()
     {
-        Plugin.Registry.Register("test.action", () => new ActionProbe());
-        var dir = ShellTests.WriteShell(TestEnv.NewDir(), "Web");
-        var g = GraphDefinition.LoadFromPath(Path.Combine(dir, "graph.ngraph"));
-        g.AddNode("test.action", "Action", 0, 0, nodeId: "act");
-        g.SaveToPath(Path.Combine(dir, "graph.ngraph"));
-        ShellRegistrar.TryLoadShellPublic(dir);
-        var host = ShellRegistrar.AllHosts.Values.Single(h => h.ShellDir == dir);
-        ShellRegistrar.SwitchActiveShell(host, Plugin.Ng);
         WebFormWindow.CloseWindow();
-        WebFormWindow.Open(Plugin.Ng);
+        RhinoDoc.ActiveDoc = new RhinoDoc();
+        Assert.False((await PluginStartTests.Call("aperture_open")).IsError);
+        Assert.True(SpinWait.SpinUntil(() => WebFormWindow.Host != null, TimeSpan.FromSeconds(10)));
         var wv2 = (WebView2)typeof(WebFormHost).GetField("_wv2", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(WebFormWindow.Host)!;
-        return (host, wv2.CoreWebView2!);
+        wv2.CoreWebView2!.ReceiveFromPage("""{"action":"ready"}""");
+        return (ShellRegistrar.FindHostByFormId(ShadowForm)!, wv2.CoreWebView2!);
     }
 
     private static bool Posted(CoreWebView2 page, string action, string text) =>
         SpinWait.SpinUntil(() => page.PostedMessages.Any(m => m.Contains($"\"action\":\"{action}\"") && m.Contains(text)), TimeSpan.FromSeconds(10));
 
     [Fact]
-    public void OpeningTheWindowPostsTheFormTreeAndChangesPostUpdates()
+    public async Task OpeningTheWindowPostsTheFormTreeAndChangesPostUpdates()
     {
-        var (host, page) = OpenOnNewShell();
+        var (host, page) = await Open();
         Assert.True(SpinWait.SpinUntil(() => page.Source == "https://form.local/index.html", TimeSpan.FromSeconds(10)));
         var folder = page.VirtualHostMappings["form.local"].Folder;
         Assert.Equal(Path.Combine(Path.GetDirectoryName(typeof(WebFormWindow).Assembly.Location)!, "FormWebUI"), folder);
         Assert.True(File.Exists(Path.Combine(folder, "index.html")));
-        Assert.True(Posted(page, "tree", "\"Web-form\""));
+        Assert.True(Posted(page, "tree", ShadowForm));
 
-        Plugin.Ng.ActiveRuntime!.SetFormValue("name", "Grace", FormValueOrigin.Ui);
-        Assert.True(Posted(page, "update-fragments", "Grace"));
+        Plugin.Ng.ActiveRuntime!.SetFormValue("study-dates", "2026-03-21", FormValueOrigin.Ui);
+        Assert.True(Posted(page, "update-fragments", "2026-03-21"));
     }
 
     [Fact]
     public async Task PageMessagesReachTheRuntimeTheNodesAndTheConsentGate()
     {
-        var (host, page) = OpenOnNewShell();
-        page.ReceiveFromPage("""{"action":"set-value","data":{"nodeId":"name","value":"Lin"}}""");
-        Assert.True(SpinWait.SpinUntil(() => "Lin".Equals(host.ActiveBridge!.GetOutput("name", "Value")), TimeSpan.FromSeconds(10)));
+        var (host, page) = await Open();
+        page.ReceiveFromPage("""{"action":"set-value","data":{"nodeId":"study-dates","value":"2026-09-21"}}""");
+        Assert.True(SpinWait.SpinUntil(() => "2026-09-21".Equals(host.ActiveBridge!.GetOutput("study-dates", "Value")), TimeSpan.FromSeconds(10)));
 
-        page.ReceiveFromPage("""{"action":"formAction","data":{"nodeId":"act","actionId":"refresh","args":null}}""");
-        Assert.True(Posted(page, "action-result", "done refresh"));
-        Assert.Contains("refresh", ActionProbe.Calls);
+        page.ReceiveFromPage("""{"action":"formAction","data":{"nodeId":"capture-tags-section","actionId":"preview","args":null}}""");
+        Assert.True(Posted(page, "action-result", "\"actionId\":\"preview\""));
+        Assert.DoesNotContain(page.PostedMessages, m => m.Contains("does not implement IFormActionHandler"));
 
         var granted = McpChangeGate.Instance.ProposeAsync(new PendingChangeSet { ToolName = "nodegraph_clear" });
         page.ReceiveFromPage("""{"action":"consent-apply"}""");
@@ -93,10 +76,10 @@ public class WebFormTests
     }
 
     [Fact]
-    public void PageRendersTheTreeAndPostsSetValueInChromium()
+    public async Task PageRendersTheTreeAndPostsSetValueInChromium()
     {
-        var (_, page) = OpenOnNewShell();
-        Assert.True(Posted(page, "tree", "\"Web-form\""));
+        var (_, page) = await Open();
+        Assert.True(Posted(page, "tree", ShadowForm));
         var tree = page.PostedMessages.Last(m => m.Contains("\"action\":\"tree\""));
 
         var dir = TestEnv.NewDir();
@@ -115,9 +98,10 @@ public class WebFormTests
             <script src="file://{{formJs}}"></script>
             <script>
               listeners.forEach(fn => fn({ data: {{JsonSerializer.Serialize(tree)}} }));
-              const field = document.querySelector('[data-node-id="name"] input');
-              field.value = 'Typed';
+              const field = document.querySelector('[data-node-id="skip-after-sunset"] input');
+              field.checked = !field.checked;
               field.dispatchEvent(new Event('change'));
+              document.body.dataset.ticked = field.checked;
             </script>
             </body></html>
             """);
@@ -129,8 +113,9 @@ public class WebFormTests
         var dom = chromium.StandardOutput.ReadToEnd();
         chromium.WaitForExit(60_000);
 
-        Assert.Contains("data-node-id=\"Web-form\"", dom);
-        Assert.Contains("data-node-id=\"name\"", dom);
-        Assert.Contains("{\"action\":\"set-value\",\"data\":{\"nodeId\":\"name\",\"value\":\"Typed\"}}", System.Net.WebUtility.HtmlDecode(dom));
+        Assert.Contains($"data-node-id=\"{ShadowForm}\"", dom);
+        Assert.Contains("data-node-id=\"study-times\"", dom);
+        var ticked = dom.Contains("data-ticked=\"true\"") ? "true" : "false";
+        Assert.Contains("{\"action\":\"set-value\",\"data\":{\"nodeId\":\"skip-after-sunset\",\"value\":" + ticked + "}}", System.Net.WebUtility.HtmlDecode(dom));
     }
 }

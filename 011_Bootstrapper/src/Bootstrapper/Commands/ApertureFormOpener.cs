@@ -36,7 +36,7 @@ internal static class ApertureFormOpener
             // Ensure the shadow shell is synced to the live canvas before opening.
             var shadow = ShellRegistrar.FindHostByFormId(ShadowFormId);
             if (shadow is not null && !shadow.IsSyncedToCanvas)
-                shadow.SyncToCanvas(plugin);
+                ShellRegistrar.SwitchActiveShell(shadow, plugin);
 
             // Web-based UI (p5.js canvas + WebView2 form panel).
             try { WebFormWindow.Open(plugin); }

@@ -47,7 +47,7 @@ public sealed class SingleCaptureNode : IManualTriggerNode
             dt = parsedDt;
 
         // Progress mode shown in the graph panel while capturing.
-        NodeProgressState.Begin(1, cancelEnabled: false, modeText: "Capturing");
+        NodeProgressState.Begin(1, isBatch: false, verb: "Capturing");
         var tcs = new TaskCompletionSource<(string Path, Exception? Error)>(
             TaskCreationOptions.RunContinuationsAsynchronously);
         // The sun placement and the capture itself run on the UI thread.
@@ -85,23 +85,23 @@ public sealed class SingleCaptureNode : IManualTriggerNode
 
     public IReadOnlyList<PortDefinition> Inputs { get; } = new PortDefinition[]
     {
-        new("Stack", "SsBakedStack", Required: false, HasDefault: false),
-        new("Settings", "OutputSettings", Required: false, HasDefault: false),
-        new("DateTime", "String", Required: false, HasDefault: false),
+        new("Stack", "SsBakedStack", IsOptional: true),
+        new("Settings", "OutputSettings", IsOptional: true),
+        new("DateTime", "String", IsOptional: true),
         // Optional: location used for the sun and the capture composite.
-        new("Location", "SsLocation", Required: false),
+        new("Location", "SsLocation", IsOptional: true),
         // Optional explicit header text/coordinates.
-        new("Tags", "SsTagLayout", Required: false),
+        new("Tags", "SsTagLayout", IsOptional: true),
         // Optional export framing of the composite.
-        new("Frame", "SsExportFrame", Required: false),
-        new("IncludeAreas", "Boolean", Required: false, DefaultValue: false),
+        new("Frame", "SsExportFrame", IsOptional: true),
+        new("IncludeAreas", "Boolean", IsOptional: true, Default: false),
         // Capture gate mode.
-        new("Mode", "Text", Required: false),
+        new("Mode", "Text", IsOptional: true),
     };
 
     public IReadOnlyList<PortDefinition> Outputs { get; } = new PortDefinition[]
     {
-        new("OutputPath", "String", Required: false, HasDefault: false),
-        new("Success", "Boolean", Required: false, HasDefault: false),
+        new("OutputPath", "String", IsOptional: true),
+        new("Success", "Boolean", IsOptional: true),
     };
 }

@@ -35,7 +35,7 @@ public sealed class BatchCaptureNode : IManualTriggerNode
         new PortDefinition("Tags", "SsTagLayout", false, true),
         new PortDefinition("Frame", "SsExportFrame", false, true),
         new PortDefinition("Resume", "Boolean", false, true),
-        new PortDefinition("IncludeAreas", "Boolean", false, true, DefaultValue: false),
+        new PortDefinition("IncludeAreas", "Boolean", false, true, Default: false),
         new PortDefinition("Mode", "Text", false, true),  // "active" or "passive"
     ];
 
@@ -58,7 +58,7 @@ public sealed class BatchCaptureNode : IManualTriggerNode
         CancellationToken ct = default)
     {
         // Passive mode → consume the export signal as a no-op.
-        if (!SsCaptureGate.IsActiveMode(ctx, defaultIfUnwired: true))
+        if (!SsCaptureGate.IsActiveMode(ctx, nodeIsGeometric: true))
         {
             return NodeResult.Ok(new Dictionary<string, object?>
             {
@@ -114,7 +114,7 @@ public sealed class BatchCaptureNode : IManualTriggerNode
         var outputPaths = new List<string>();
         Exception? firstError = null;
         bool cancelled = false;
-        NodeProgressState.Begin(dateTimes.Count, indeterminate: true, label: "Capturing");
+        NodeProgressState.Begin(dateTimes.Count, isBatch: true, verb: "Capturing");
 
         for (int i = 0; i < dateTimes.Count; i++)
         {

@@ -1,0 +1,118 @@
+using Aperture.NodeGraph.Conduit;
+using Aperture.NodeGraph.Core.License;
+using Aperture.NodeGraph.Core.Models;
+using Aperture.NodeGraph.Runtime;
+using Aperture.NodeGraph.Shell;
+using LicenseServer;
+using Rhino;
+using Rhino.DocObjects;
+using Rhino.Geometry;
+using Xunit;
+using static Aperture.Tests.PluginStartTests;
+
+namespace Aperture.Tests;
+
+/// <summary>The shell the plug-in ships in its folder's shells/, which its start opens: the shadow study.</summary>
+public class ShippedShellTests
+{
+    private const string FormId = "f2a3b4c5-0002-0000-0000-000000000001";
+
+    private static ShellHost Shadow()
+    {
+        var host = ShellRegistrar.FindHostByFormId(FormId)!;
+        ShellRegistrar.SwitchActiveShell(host, Plugin.Ng);
+        return host;
+    }
+
+    /// <summary>The form tree the window shows, once it holds <paramref name="expected"/>.</summary>
+    private static async Task<string> Form(string expected)
+    {
+        string tree = "";
+        for (var i = 0; i < 100 && !tree.Contains(expected); i++, await Task.Delay(100))
+            tree = (await Call("nodegraph_inspect_form")).Text;
+        Assert.Contains(expected, tree);
+        return tree;
+    }
+
+    /// <summary>Sets a form value through MCP, granting the consent the call waits for.</summary>
+    private static async Task Set(string nodeId, object value)
+    {
+        var call = Call("nodegraph_set_form_value", new { nodeId, value });
+        Assert.True(SpinWait.SpinUntil(() => McpChangeGate.Instance.Pending != null, TimeSpan.FromSeconds(10)));
+        await Call("mcp_consent_grant");
+        Assert.False((await call).IsError);
+    }
+
+    [Fact]
+    public async Task StartLoadsTheShippedShellAndShowsItsFormAndValues()
+    {
+        var host = Shadow();
+        Assert.Equal(Path.Combine(Plugin.Dir, "shells", "ShadowStudy.shell"), host.ShellDir);
+        Assert.Equal("Aperture Shadow", host.Schema.Title);
+        Assert.Equal("licence", host.Schema.LicenseGate!.NodeId);
+
+        var tree = await Form($"core.form.root  ({FormId})");
+        foreach (var part in new[] { "(licence-section)", "(form-jurisdiction)", "(study-dates)", "(study-times)", "(layer-section)",
+                     "(shadow-areas)", "(compliance)", "(capture-tags-section)", "(output-folder)", "(capture-button)" })
+            Assert.Contains(part, tree);
+
+        var state = (await Call("get_shell_state", new { shellId = FormId })).Text;
+        Assert.Contains("\"title\": \"Aperture Shadow\"", state);
+        Assert.Contains("\"form-jurisdiction\": {", state);
+        Assert.Contains("\"typeId\": \"shadow.model.schedule\"", state);
+    }
+
+    [Fact]
+    public async Task SettingLocationDateAndTimeResolvesTheFormBehindTheLicence()
+    {
+        var host = Shadow();
+        await Set("form-jurisdiction", "toronto");
+        await Set("study-dates", "2026-06-21");
+        await Set("study-times", new { times = new[] { "12:00" } });
+
+        var rt = Plugin.Ng.ActiveRuntime!;
+        Assert.True(SpinWait.SpinUntil(() => rt.GetOutput("sun", "Altitude") is > 60.0, TimeSpan.FromSeconds(10)));
+        Assert.Equal("2026-06-21T12:00:00", rt.GetOutput("schedule", "SelectedTime"));
+        await Form("shadow.form.jurisdiction  (form-jurisdiction)  value=toronto");
+
+        // Signing in asks the licence stand-in, which refuses: the licence section says so.
+        host.ActiveBridge!.Trigger("sign-in");
+        var tree = await Form(LicenseServerStub.Reason);
+        Assert.Contains("(capture-button)  [label=Capture, buttonStyle=primary]  [disabled]", tree);
+        Assert.Null(rt.GetResult("shadow-solve"));
+        Assert.StartsWith("License required", LicenseGate.Check(rt.LicenseToken, "shadow-study"));
+    }
+
+    [Fact]
+    public void SolvesAModelUpToItsGatedNodes()
+    {
+        var registry = Plugin.Registry;
+        var doc = RhinoDoc.ActiveDoc = new RhinoDoc();
+        foreach (var (layer, b) in new[] { ("Towers", new[] { 0, 0, 0, 10, 10, 30 }), ("Towers", [20, 0, 0, 28, 8, 18]), ("Ground", [-50, -50, -1, 80, 80, 0]) })
+        {
+            var box = new Mesh();
+            foreach (var z in new[] { b[2], b[5] })
+            {
+                box.Vertices.Add(b[0], b[1], z); box.Vertices.Add(b[3], b[1], z); box.Vertices.Add(b[3], b[4], z); box.Vertices.Add(b[0], b[4], z);
+            }
+            foreach (var f in new[] { (0, 3, 2, 1), (4, 5, 6, 7), (0, 1, 5, 4), (1, 2, 6, 5), (2, 3, 7, 6), (3, 0, 4, 7) })
+                box.Faces.AddFace(f.Item1, f.Item2, f.Item3, f.Item4);
+            int index = doc.Layers.FindByFullPath(layer, -1) is var i and >= 0 ? i : doc.Layers.Add(new Layer { Name = layer });
+            doc.Objects.AddMesh(box, new ObjectAttributes { LayerIndex = index });
+        }
+        var g = GraphDefinition.LoadFromPath(Path.Combine(Plugin.Dir, "shells", "ShadowStudy.shell", "graph.ngraph"));
+        var rt = new GraphRuntime(g, registry);
+        rt.SetFormValues([("form-jurisdiction", "toronto"), ("study-dates", "2026-06-21"), ("study-times", """{"times":["15:00"]}""")],
+            FormValueOrigin.Ui);
+        rt.Execute();
+
+        Assert.Equal(["Default", "Towers", "Ground"], ((IEnumerable<dynamic>)rt.GetOutput("layer-section", "Layers")!).Select(l => (string)l.Name));
+        Assert.True((int)rt.GetOutput("mesh-bake", "FaceCount")! > 0);
+        Assert.False(((Vector3d)rt.GetOutput("sun", "Direction")!).IsZero);
+        rt.TriggerNode("capture-button");
+        rt.TriggerNode("capture-all-button");
+        // The licence gates the shadow solve and the two captures: each gets its inputs, then stops at the check.
+        foreach (var id in new[] { "shadow-solve", "capture", "capture-all" }) Assert.Null(rt.GetResult(id));
+        Assert.NotNull(rt.GetResult(FormId)!.Outputs["fragment"]);
+    }
+}
