@@ -323,4 +323,26 @@ public class ShadowStudyModelTests
         rt.RequestResolve("banner");
         Assert.Equal(true, rt.GetOutput("banner", "Healthy"));
     }
+
+    [Fact]
+    public void LayerSectionMirrorsTheDocumentLayersAndTheModuleInitialiserRanAtLoad()
+    {
+        var doc = RhinoDoc.ActiveDoc = new RhinoDoc();
+        var mesh = new Mesh();
+        mesh.Vertices.Add(0, 0, 0); mesh.Vertices.Add(1, 0, 0); mesh.Vertices.Add(0, 1, 0);
+        mesh.Faces.AddFace(0, 1, 2);
+        doc.Objects.AddMesh(mesh, new Rhino.DocObjects.ObjectAttributes { LayerIndex = doc.Layers.Add(new Rhino.DocObjects.Layer { Name = "Towers" }) });
+        var g = new GraphDefinition("layers");
+        g.AddNode("shadow.form.layer-section", "Layers", 0, 0, nodeId: "layers");
+        var rt = Plugin.Solve(g);
+
+        var layers = ((System.Collections.IEnumerable)rt.GetOutput("layers", "Layers")!).Cast<object>().ToList();
+        Assert.Contains(layers, l => (string)l.GetType().GetProperty("Name")!.GetValue(l)! == "Towers");
+        Assert.Contains("Towers", (string)rt.GetOutput("layers", "Records")!);
+        Assert.IsType<FormFragment>(rt.GetOutput("layers", "fragment"));
+
+        // SsModuleInit, run when the registry loaded the assembly: the preset validator and the live-apply gate.
+        Assert.NotNull(PresetValidationHub.Validator);
+        Assert.True(BimLiveGate.IsInstalled);
+    }
 }
