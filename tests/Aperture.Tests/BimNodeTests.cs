@@ -121,9 +121,10 @@ public class BimNodeTests
             Assert.True(BimLiveDriver.Instance.IsFollowing);
             Assert.True(BimLiveGate.ApplyingAllowed, "the study lets edits apply (preview on, solver unlocked)");
             File.WriteAllText(Plugin.RevitScene, File.ReadAllText(Plugin.RevitScene).Replace("\"Z\": 18", "\"Z\": 24"));
-            Assert.True(SpinWait.SpinUntil(() => doc.Objects.Any(o => !before.Contains(o.Id)), TimeSpan.FromSeconds(20)));
+            bool Followed(Rhino.DocObjects.RhinoObject o) => !before.Contains(o.Id) && o.Attributes.GetUserString("aperture.bim.elementId") != null;
+            Assert.True(SpinWait.SpinUntil(() => doc.Objects.Any(Followed), TimeSpan.FromSeconds(20)));
 
-            var added = doc.Objects.Where(o => !before.Contains(o.Id)).ToList();
+            var added = doc.Objects.Where(Followed).ToList();
             Assert.Single(added.Select(o => o.Attributes.GetUserString("aperture.bim.elementId")).Distinct());
             Assert.Equal(24, ((Rhino.Geometry.Mesh)added[0].Geometry).GetBoundingBox(true).Max.Z, 6);
             lock (undoSerials) Assert.Single(undoSerials.Distinct(), s => s != 0);
