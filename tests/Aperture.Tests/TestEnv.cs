@@ -32,6 +32,8 @@ internal static class TestEnv
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Home, "config")).FullName);
         Environment.SetEnvironmentVariable("APERTURE_BASE_URL", LicenseServer.Start(0).TrimEnd('/'));
         AppDomain.CurrentDomain.ProcessExit += (_, _) => LicenseServer.Stop();
+        // The plug-in starts before any test runs, as Rhino loads it before anything else happens.
+        _ = Plugin.Loaded;
     }
 
     public static string NewDir()
@@ -95,20 +97,21 @@ internal static class Plugin
 
         var assembly = Assembly.LoadFrom(Path.Combine(Dir, "Aperture.dll"));
         var plugin = (PlugIn)Activator.CreateInstance(assembly.GetExportedTypes().Single(t => t.IsSubclassOf(typeof(PlugIn))))!;
-        Assert.Equal(LoadReturnCode.Success, plugin.LoadPlugIn(out _));
-        Assert.True(SpinWait.SpinUntil(() => ShellRegistrar.IsLoaded, TimeSpan.FromSeconds(60)), "the shells load");
+        Load(plugin);
         return plugin;
     }
 
     /// <summary>Loads the unloaded plug-in again, returning once its third start stage has run.</summary>
-    public static void Reload()
+    public static void Reload() => Load(Loaded);
+
+    private static void Load(PlugIn plugin)
     {
         using var stage3 = new ManualResetEventSlim();
         void Watch(string level, string message) { if (message.StartsWith("Stage3: Finalize total")) stage3.Set(); }
         DiagLog.LineWritten += Watch;
         try
         {
-            Assert.Equal(LoadReturnCode.Success, Loaded.LoadPlugIn(out _));
+            Assert.Equal(LoadReturnCode.Success, plugin.LoadPlugIn(out _));
             Assert.True(stage3.Wait(TimeSpan.FromSeconds(60)), "the start runs its three stages");
         }
         finally { DiagLog.LineWritten -= Watch; }

@@ -45,7 +45,7 @@ public class WebFormTests
         Assert.True(File.Exists(Path.Combine(folder, "index.html")));
         Assert.True(Posted(page, "tree", ShadowForm));
 
-        Plugin.Ng.ActiveRuntime!.SetFormValue("study-dates", "2026-03-21", FormValueOrigin.Ui);
+        host.ActiveBridge!.SetNodeParameters("study-dates", [("Value", "2026-03-21")]);
         Assert.True(Posted(page, "update-fragments", "2026-03-21"));
     }
 
