@@ -10,12 +10,6 @@ namespace Aperture.Tests;
 
 public class BimNodeTests
 {
-    private static INode Node(string typeId)
-    {
-        Assert.True(Plugin.Registry.TryCreate(typeId, out var node));
-        return node!;
-    }
-
     private static NodeResult Run(string typeId, Dictionary<string, object?> inputs)
     {
         var g = new GraphDefinition("bim");
@@ -37,7 +31,7 @@ public class BimNodeTests
         Assert.StartsWith("Bringing a BIM model in needs an active Aperture licence", (string)detect.Outputs["Status"]!);
 
         var source = (IBimSource)Activator.CreateInstance(
-            Node("bim.source.detect").GetType().Assembly.GetType("Aperture.NodeGraph.Nodes.Bim.JsonBimSource")!, scene)!;
+            Plugin.Node("bim.source.detect").GetType().Assembly.GetType("Aperture.NodeGraph.Nodes.Bim.JsonBimSource")!, scene)!;
         Assert.True(source.Probe().Available);
         Assert.Contains(source.ListSources(new BimReadOptions(), default), s => s.Key == "Host");
         Assert.Equal(["Mass", "Walls", "Topography"], source.ListFilterValues(new BimReadOptions(), default)[BimFilterKind.Category]);
@@ -73,7 +67,7 @@ public class BimNodeTests
         rt.TriggerNode("ingest");
         Assert.Empty(doc.Objects);
 
-        var ingest = Node("bim.ingest.context");
+        var ingest = Plugin.Node("bim.ingest.context");
         Assert.True(Execute(ingest, inputs).Success);
         int Count(string layer) => doc.Objects.Count(o => doc.Layers[o.Attributes.LayerIndex].FullPath == layer);
         Assert.Equal(3, Count("BIM::Proposal Subject Site"));
@@ -107,13 +101,13 @@ public class BimNodeTests
         File.Copy(Plugin.Data("bim-scene.json"), Plugin.RevitScene, true);
         var doc = RhinoDoc.ActiveDoc = new RhinoDoc();
         var inputs = new Dictionary<string, object?> { ["LayerPrefix"] = "BIM", ["Roles"] = "Host=proposal" };
-        Assert.True(Execute(Node("bim.ingest.context"), inputs).Success);
+        Assert.True(Execute(Plugin.Node("bim.ingest.context"), inputs).Success);
         var before = doc.Objects.Select(o => o.Id).ToHashSet();
 
         var undoSerials = new List<uint>();
         EventHandler<Rhino.DocObjects.RhinoObjectEventArgs> record = (_, e) => { lock (undoSerials) undoSerials.Add(doc.CurrentUndoRecordSerialNumber); };
         RhinoDoc.AddRhinoObject += record;
-        var follow = Node("bim.live.follow");
+        var follow = Plugin.Node("bim.live.follow");
         follow.GetType().GetMethod("StartListening", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(follow,
             [new NodeExecutionContext(inputs, new Dictionary<string, object?>()), BimLiveDriver.Instance, Plugin.RevitScene]);
         try

@@ -25,33 +25,13 @@ public class CaptureTests
          { "Name": "Ground", "ReceivesShadow": true }]
         """;
 
-    private static Mesh Box(double x0, double y0, double z0, double x1, double y1, double z1)
-    {
-        var m = new Mesh();
-        foreach (var z in new[] { z0, z1 })
-        {
-            m.Vertices.Add(x0, y0, z); m.Vertices.Add(x1, y0, z); m.Vertices.Add(x1, y1, z); m.Vertices.Add(x0, y1, z);
-        }
-        m.Faces.AddFace(0, 3, 2, 1); m.Faces.AddFace(4, 5, 6, 7);
-        m.Faces.AddFace(0, 1, 5, 4); m.Faces.AddFace(1, 2, 6, 5); m.Faces.AddFace(2, 3, 7, 6); m.Faces.AddFace(3, 0, 4, 7);
-        return m;
-    }
-
-    private static INode Node(string typeId)
-    {
-        Assert.True(Plugin.Registry.TryCreate(typeId, out var node));
-        return node!;
-    }
-
-    private static Type T(string name) => Node("shadow.model.stack").GetType().Assembly.GetTypes().Single(t => t.Name == name);
-
     private static object? Call(Type type, string method, params object?[] args) =>
         type.GetMethod(method, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, args);
 
-    private static object Toronto() => Activator.CreateInstance(T("SsLocation"),
-        "Toronto", 43.6534, -79.3841, "America/Toronto", Enum.Parse(T("SsTimePolicy"), "LocalWithDst"))!;
+    private static object Toronto() => Activator.CreateInstance(Plugin.ShadowType("SsLocation"),
+        "Toronto", 43.6534, -79.3841, "America/Toronto", Enum.Parse(Plugin.ShadowType("SsTimePolicy"), "LocalWithDst"))!;
 
-    private static object Settings(string dir) => Activator.CreateInstance(T("OutputSettings"), dir, 160, 120, true, "#000000", 55)!;
+    private static object Settings(string dir) => Activator.CreateInstance(Plugin.ShadowType("OutputSettings"), dir, 160, 120, true, "#000000", 55)!;
 
     /// <summary>
     /// A fresh active document (metres): a 10×10×30 m tower on layer "Tower" standing on a ground slab on "Ground",
@@ -61,8 +41,8 @@ public class CaptureTests
     private static GraphRuntime Scene(Action<GraphDefinition>? more = null)
     {
         var doc = RhinoDoc.ActiveDoc = new RhinoDoc();
-        doc.Objects.AddMesh(Box(0, 0, 0, 10, 10, 30), new ObjectAttributes { LayerIndex = doc.Layers.Add(new Layer { Name = "Tower" }) });
-        doc.Objects.AddMesh(Box(-70, -50, -1, 70, 50, 0), new ObjectAttributes { LayerIndex = doc.Layers.Add(new Layer { Name = "Ground" }) });
+        doc.Objects.AddMesh(Plugin.Box(0, 0, 0, 10, 10, 30), new ObjectAttributes { LayerIndex = doc.Layers.Add(new Layer { Name = "Tower" }) });
+        doc.Objects.AddMesh(Plugin.Box(-70, -50, -1, 70, 50, 0), new ObjectAttributes { LayerIndex = doc.Layers.Add(new Layer { Name = "Ground" }) });
         var vp = doc.Views.ActiveView.ActiveViewport;
         (vp.Size, vp.IsParallelProjection, vp.CameraLocation, vp.Camera35mmLensLength) = (new Size(160, 120), true, new Point3d(0, 0, 100), 22.5);
         vp.ZoomBoundingBox(new BoundingBox(new Point3d(-1, -1, 0), new Point3d(1, 1, 0)));
@@ -80,15 +60,15 @@ public class CaptureTests
     private static string Capture(object baked, object settings, DateTime dt, object? tags = null, bool areas = false)
     {
         var toronto = Toronto();
-        Call(T("SsSunControl"), "ApplySunForLocation", toronto, dt);
-        return (string)Call(T("SsCaptureEngine"), "RunCapturePipeline", baked, settings, dt, false, areas, tags, toronto, null)!;
+        Call(Plugin.ShadowType("SsSunControl"), "ApplySunForLocation", toronto, dt);
+        return (string)Call(Plugin.ShadowType("SsCaptureEngine"), "RunCapturePipeline", baked, settings, dt, false, areas, tags, toronto, null)!;
     }
 
     /// <summary>What the batch capture node runs after its licence check: each time (skipped with
     /// <paramref name="resume"/> when its PNG is on disk) captured, then one areas table for them all.</summary>
     private static List<string> Batch(object baked, string dir, DateTime[] times, bool resume)
     {
-        var node = Node("shadow.capture.batch").GetType();
+        var node = Plugin.Node("shadow.capture.batch").GetType();
         var settings = Settings(dir);
         var paths = times.Select(dt => (resume ? (string?)Call(node, "FindExistingOutput", settings, dt) : null)
             ?? Capture(baked, settings, dt)).ToList();
@@ -171,11 +151,11 @@ public class CaptureTests
     {
         var baked = Baked();
         object source = ((dynamic)baked).Source;
-        var engine = T("SsLegacyCaptureEngine");
-        var opts = Activator.CreateInstance(T("SsLegacyCaptureOptions"))!;
+        var engine = Plugin.ShadowType("SsLegacyCaptureEngine");
+        var opts = Activator.CreateInstance(Plugin.ShadowType("SsLegacyCaptureOptions"))!;
         string Frame(object settings, DateTime dt, object? queue)
         {
-            Call(T("SsSunControl"), "ApplySunForLocation", Toronto(), dt);
+            Call(Plugin.ShadowType("SsSunControl"), "ApplySunForLocation", Toronto(), dt);
             return (string)Call(engine, "RunCapturePipeline", source, settings, opts, dt, null, queue, baked)!;
         }
 
@@ -183,7 +163,7 @@ public class CaptureTests
 
         // The batch: one capture scope around the frames, each composited and saved through the shared queue.
         var dir = TestEnv.NewDir();
-        var queue = Activator.CreateInstance(T("SsCompositeQueue"))!;
+        var queue = Activator.CreateInstance(Plugin.ShadowType("SsCompositeQueue"))!;
         List<string> pngs;
         using ((IDisposable)Call(engine, "BeginBatchCaptureScope", opts)!)
         {
@@ -212,7 +192,7 @@ public class CaptureTests
     {
         var baked = Baked();
         var settings = Settings(TestEnv.NewDir());
-        var tags = Call(T("SsTagLayout"), "Parse", DateAndLegend);
+        var tags = Call(Plugin.ShadowType("SsTagLayout"), "Parse", DateAndLegend);
         using var noon = new Bitmap(Capture(baked, settings, Noon, tags));
         using var later = new Bitmap(Capture(baked, settings, Noon.AddHours(3), tags));
 
@@ -237,7 +217,7 @@ public class CaptureTests
                 ["Jurisdiction"] = "", ["InUse"] = false, ["Visible"] = true, ["Enabled"] = true,
             }, "tags");
             g.AddEdge("bake", "BakedStack", "tags", "Stack");
-            Call(T("SsSunControl"), "ApplySunForLocation", Toronto(), Noon);  // the sun up: the legend shows the shadow
+            Call(Plugin.ShadowType("SsSunControl"), "ApplySunForLocation", Toronto(), Noon);  // the sun up: the legend shows the shadow
         });
 
         var preview = Assert.IsAssignableFrom<IFormActionHandler>(rt.TryGetNode("tags"))
@@ -327,7 +307,7 @@ public class CaptureTests
             rt.TriggerNode("capture");
             Assert.Null(rt.GetResult("capture"));
 
-            var refused = Node(type).Execute(new NodeExecutionContext(inputs, new Dictionary<string, object?>()) { NodeId = "capture" });
+            var refused = Plugin.Node(type).Execute(new NodeExecutionContext(inputs, new Dictionary<string, object?>()) { NodeId = "capture" });
             Assert.Equal((false, "Sign in to Aperture to run a capture."), (refused.Success, refused.Error));
         }
         Assert.Empty(Directory.EnumerateFileSystemEntries(dir));

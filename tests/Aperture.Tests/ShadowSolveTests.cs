@@ -19,18 +19,6 @@ public class ShadowSolveTests
     // sun is 10√2 wide across it; the ground shadow is that sweep less the footprint under the box.
     private static readonly double HandArea = 30 * 10 * Math.Sqrt(2);
 
-    private static Mesh Box(double x0, double y0, double x1, double y1, double height)
-    {
-        var m = new Mesh();
-        foreach (var z in new[] { 0.0, height })
-        {
-            m.Vertices.Add(x0, y0, z); m.Vertices.Add(x1, y0, z); m.Vertices.Add(x1, y1, z); m.Vertices.Add(x0, y1, z);
-        }
-        m.Faces.AddFace(0, 3, 2, 1); m.Faces.AddFace(4, 5, 6, 7);
-        m.Faces.AddFace(0, 1, 5, 4); m.Faces.AddFace(1, 2, 6, 5); m.Faces.AddFace(2, 3, 7, 6); m.Faces.AddFace(3, 0, 4, 7);
-        return m;
-    }
-
     private static Mesh Plate(double x0, double y0, double x1, double y1)
     {
         var m = new Mesh();
@@ -43,7 +31,7 @@ public class ShadowSolveTests
     private static RhinoDoc Scene(string receiver, Mesh plate)
     {
         var doc = RhinoDoc.ActiveDoc = new RhinoDoc();
-        doc.Objects.AddMesh(Box(0, 0, 10, 10, 30), new ObjectAttributes { LayerIndex = doc.Layers.Add(new Layer { Name = "Tower" }) });
+        doc.Objects.AddMesh(Plugin.Box(0, 0, 0, 10, 10, 30), new ObjectAttributes { LayerIndex = doc.Layers.Add(new Layer { Name = "Tower" }) });
         doc.Objects.AddMesh(plate, new ObjectAttributes { LayerIndex = doc.Layers.Add(new Layer { Name = receiver }) });
         return doc;
     }
@@ -65,20 +53,13 @@ public class ShadowSolveTests
         return new Vector3d(-Math.Sin(z) * Math.Cos(a), -Math.Cos(z) * Math.Cos(a), -Math.Sin(a));
     }
 
-    private static INode Node(string typeId)
-    {
-        Assert.True(Plugin.Registry.TryCreate(typeId, out var node));
-        return node!;
-    }
 
-    private static Type ShadowType(string name) => Node("shadow.model.stack").GetType().Assembly.GetTypes().Single(t => t.Name == name);
-
-    private static object Toronto() => Activator.CreateInstance(ShadowType("SsLocation"),
-        "Toronto", 43.6534, -79.3841, "America/Toronto", Enum.Parse(ShadowType("SsTimePolicy"), "LocalWithDst"))!;
+    private static object Toronto() => Activator.CreateInstance(Plugin.ShadowType("SsLocation"),
+        "Toronto", 43.6534, -79.3841, "America/Toronto", Enum.Parse(Plugin.ShadowType("SsTimePolicy"), "LocalWithDst"))!;
 
     /// <summary>What a gated node's guarded code does once the licence check has passed: the node's own Execute.</summary>
     private static NodeResult Execute(string typeId, Dictionary<string, object?> inputs) =>
-        Node(typeId).Execute(new NodeExecutionContext(inputs, new Dictionary<string, object?>()) { NodeId = "n" });
+        Plugin.Node(typeId).Execute(new NodeExecutionContext(inputs, new Dictionary<string, object?>()) { NodeId = "n" });
 
     /// <summary>The stack of <paramref name="layersJson"/>, baked from the active document, and what <paramref name="more"/> adds.</summary>
     private static GraphRuntime Bake(string layersJson, Action<GraphDefinition>? more = null)
@@ -171,7 +152,7 @@ public class ShadowSolveTests
         {
             var baked = Bake(Layers()).GetOutput("bake", "BakedStack")!;
             var areas = Solve(baked, Sun(45, 135)).Outputs["Areas"];
-            var writer = ShadowType("SsAreasCsvWriter");
+            var writer = Plugin.ShadowType("SsAreasCsvWriter");
             var dir = TestEnv.NewDir();
             const string header = "Time,Caster,Receiver,Object,Orientation,Region,Area (m²)";
 
@@ -197,7 +178,7 @@ public class ShadowSolveTests
     public void ComplianceNoticeChecksTheTriggerAndMeasuresSunHoursAgainstThePresetCriteria()
     {
         // The shipped Toronto preset with a park-shadow study and a park sun-hours criterion added (it states neither).
-        var layers = JsonSerializer.Deserialize(Layers("Park", "park"), typeof(List<>).MakeGenericType(ShadowType("SsMassLayer")));
+        var layers = JsonSerializer.Deserialize(Layers("Park", "park"), typeof(List<>).MakeGenericType(Plugin.ShadowType("SsMassLayer")));
         var presets = Path.Combine(Plugin.Dir, "presets", "jurisdictions");
         var preset = JsonNode.Parse(File.ReadAllText(Path.Combine(presets, "toronto.json")))!;
         preset["id"] = "toronto-parks";
@@ -269,7 +250,7 @@ public class ShadowSolveTests
                 new() { ["Stack"] = rt.GetOutput("stack", "Stack"), ["Enabled"] = true, ["BiasMode"] = "Off", ["BiasFraction"] = -1.0 }).Success);
             var edges = Assert.Single(Drawn(doc), c => c.Method == "DrawLines");
             Assert.Equal((Color.Black.ToArgb(), 1), (((Color)edges.Args[1]!).ToArgb(), (int)edges.Args[2]!));
-            var tower = Box(0, 0, 10, 10, 30).GetBoundingBox(true);
+            var tower = Plugin.Box(0, 0, 0, 10, 10, 30).GetBoundingBox(true);
             Assert.All((IEnumerable<Line>)edges.Args[0]!, l => Assert.True(tower.Contains(l.From) && tower.Contains(l.To)));
 
             Assert.StartsWith("preview: off (Rhino display)", (string)Execute("shadow.preview.master", new() { ["Enabled"] = false }).Outputs["Status"]!);

@@ -56,12 +56,6 @@ public class ShadowStudyModelTests
 
     private static List<Dictionary<string, object?>> Rows(object? list) => ((IEnumerable<object?>)list!).Cast<Dictionary<string, object?>>().ToList();
 
-    private static Type ShadowType(string name)
-    {
-        Assert.True(Plugin.Registry.TryCreate("shadow.model.stack", out var node));
-        return node!.GetType().Assembly.GetTypes().Single(t => t.Name == name);
-    }
-
     [Fact]
     public void JurisdictionListsTheShippedPresetsAndSeedsLocationDatesAndTimes()
     {
@@ -194,7 +188,7 @@ public class ShadowStudyModelTests
     [Fact]
     public void PresetValidatorPassesTheShippedPresetAndReportsAMalformedOne()
     {
-        var resolve = ShadowType("SsPresetValidator").GetMethod("Resolve")!;
+        var resolve = Plugin.ShadowType("SsPresetValidator").GetMethod("Resolve")!;
         PresetValidationReport Check(PresetValidationRequest request) => (PresetValidationReport)resolve.Invoke(null, [request])!;
 
         var shipped = Check(new PresetValidationRequest(Id: "toronto"));
@@ -220,7 +214,7 @@ public class ShadowStudyModelTests
         g.AddNode("shadow.model.stack", "Stack", 0, 0, new() { ["LayersJson"] = """[{ "Name": "Tower", "IsCaster": true, "Ghost": true }]""" }, "stack");
         g.AddNode("shadow.model.tag-settings", "Tags", 0, 0, new() { ["Layout"] = """{ "elements": [ { "kind": "north", "slot": "mat" } ] }""" }, "tags");
         g.AddNode("shadow.model.export-frame", "Frame", 0, 0, new()
-            { ["Frame"] = """{ "mode": "ratio", "ratioDenominator": 500, "scalePct": 80 }""", ["Settings"] = Activator.CreateInstance(ShadowType("OutputSettings"))! }, "frame");
+            { ["Frame"] = """{ "mode": "ratio", "ratioDenominator": 500, "scalePct": 80 }""", ["Settings"] = Activator.CreateInstance(Plugin.ShadowType("OutputSettings"))! }, "frame");
         g.AddNode("shadow.solver-lock", "Lock", 0, 0, nodeId: "lock");
         g.AddNode("shadow.form.capture-mode", "Capture", 0, 0, nodeId: "capture");
         g.AddNode("shadow.capability.shipped-modes-state", "Modes", 0, 0, new() { ["Shaded"] = "Shaded", ["Rendered"] = "shadowstudyrendered" }, "modes");

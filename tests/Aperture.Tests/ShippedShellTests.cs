@@ -90,13 +90,7 @@ public class ShippedShellTests
         var doc = RhinoDoc.ActiveDoc = new RhinoDoc();
         foreach (var (layer, b) in new[] { ("Towers", new[] { 0, 0, 0, 10, 10, 30 }), ("Towers", [20, 0, 0, 28, 8, 18]), ("Ground", [-50, -50, -1, 80, 80, 0]) })
         {
-            var box = new Mesh();
-            foreach (var z in new[] { b[2], b[5] })
-            {
-                box.Vertices.Add(b[0], b[1], z); box.Vertices.Add(b[3], b[1], z); box.Vertices.Add(b[3], b[4], z); box.Vertices.Add(b[0], b[4], z);
-            }
-            foreach (var f in new[] { (0, 3, 2, 1), (4, 5, 6, 7), (0, 1, 5, 4), (1, 2, 6, 5), (2, 3, 7, 6), (3, 0, 4, 7) })
-                box.Faces.AddFace(f.Item1, f.Item2, f.Item3, f.Item4);
+            var box = Plugin.Box(b[0], b[1], b[2], b[3], b[4], b[5]);
             int index = doc.Layers.FindByFullPath(layer, -1) is var i and >= 0 ? i : doc.Layers.Add(new Layer { Name = layer });
             doc.Objects.AddMesh(box, new ObjectAttributes { LayerIndex = index });
         }

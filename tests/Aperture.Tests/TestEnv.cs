@@ -121,6 +121,29 @@ internal static class Plugin
     public static NodeGraphPlugin Ng { get { _ = Loaded; return NodeGraphPlugin.Instance!; } }
 
     public static NodeRegistry Registry => Ng.Registry;
+
+    /// <summary>A node of <paramref name="typeId"/>, created by the registry from the plug-in folder.</summary>
+    public static INode Node(string typeId)
+    {
+        Assert.True(Registry.TryCreate(typeId, out var node));
+        return node!;
+    }
+
+    /// <summary>A type of the ShadowStudy node assembly, as the registry loaded it.</summary>
+    public static Type ShadowType(string name) => Node("shadow.model.stack").GetType().Assembly.GetTypes().Single(t => t.Name == name);
+
+    /// <summary>A closed box mesh between two corners, quad faces outward.</summary>
+    public static Rhino.Geometry.Mesh Box(double x0, double y0, double z0, double x1, double y1, double z1)
+    {
+        var m = new Rhino.Geometry.Mesh();
+        foreach (var z in new[] { z0, z1 })
+        {
+            m.Vertices.Add(x0, y0, z); m.Vertices.Add(x1, y0, z); m.Vertices.Add(x1, y1, z); m.Vertices.Add(x0, y1, z);
+        }
+        m.Faces.AddFace(0, 3, 2, 1); m.Faces.AddFace(4, 5, 6, 7);
+        m.Faces.AddFace(0, 1, 5, 4); m.Faces.AddFace(1, 2, 6, 5); m.Faces.AddFace(2, 3, 7, 6); m.Faces.AddFace(3, 0, 4, 7);
+        return m;
+    }
     /// <summary>A runtime over <paramref name="g"/>, solved once.</summary>
     public static GraphRuntime Solve(GraphDefinition g, INodeRegistry? registry = null)
     {
