@@ -5,7 +5,7 @@
   'use strict';
   const webview = window.chrome && window.chrome.webview;
   const formRoot = document.querySelector('.form-root');
-  const picks = {};
+  const picks = {}, shown = {}, edits = {};
   let errors = {}, pickCount = 0, lastConsent = null;
 
   function send(action, data) {
@@ -40,6 +40,45 @@
       onchange(boxes.flatMap((b, j) => b.checked ? [j] : []))));
     boxes.forEach((b, i) => box.append(el('label', {}, b, ' ' + items[i])));
     return box;
+  }
+
+  // A value that is JSON (an object or a list of records) as nested controls: records as rows, objects as labelled
+  // groups, booleans as checkboxes, numbers and text as inputs, a layer record's category as a select of the
+  // section's categories. Any edit posts the whole edited JSON text. Null where the value is not such JSON.
+  function json(f, p) {
+    let data = f.value;
+    if (typeof data === 'string' && /^\s*[[{]/.test(data)) try { data = JSON.parse(data); } catch (e) { return null; }
+    if (data == null || typeof data !== 'object') return null;
+    edits[f.nodeId] = data;
+    const post = () => setValue(f, JSON.stringify(data));
+    const field = (holder, key) => {
+      const v = holder[key], set = x => { holder[key] = x; post(); };
+      if (key === 'category' && p.categories) {
+        const e = el('select', { name: key }, el('option', { value: '' }),
+          ...p.categories.map(c => el('option', { value: c.key, textContent: c.label })));
+        e.value = v || '';
+        e.onchange = () => set(e.value);
+        return e;
+      }
+      if (v != null && typeof v === 'object') return group(v);
+      if (typeof v === 'boolean') return input('checkbox', v, e => set(e.checked), { name: key });
+      if (typeof v === 'number') return input('number', v, e => set(Number(e.value)), { name: key, step: 'any' });
+      return input('text', v, e => set(e.value), { name: key });
+    };
+    const group = obj => Array.isArray(obj)
+      ? el('div', { className: 'records' }, ...obj.map((_, i) => el('div', { className: 'record' }, field(obj, i))))
+      : el('div', { className: 'group' }, ...Object.keys(obj).map(k => obj[k] != null && typeof obj[k] === 'object'
+        ? el('fieldset', {}, el('legend', { textContent: k }), field(obj, k))
+        : el('label', {}, k + ' ', field(obj, k))));
+    return el('div', { className: 'json' }, group(data));
+  }
+
+  // The image an action answered with: a data URI, alone or after a "seq|" or "name|" prefix, or inside its JSON.
+  function image(text) {
+    const rest = String(text || '').slice(String(text || '').indexOf('|') + 1);
+    let found = rest.startsWith('data:image/') ? rest : null;
+    try { JSON.parse(rest, (k, v) => { if (!found && typeof v === 'string' && v.startsWith('data:image/')) found = v; return v; }); } catch (e) { }
+    return found;
   }
 
   function pick(kind, then) {
@@ -84,7 +123,8 @@
       const state = { startHour: p.startHour, endHour: p.endHour, intervalMinutes: p.intervalMinutes,
         selectedTimeIndex: p.selectedTimeIndex, selectedTimeIndices: p.selectedTimeIndices || [] };
       if (p.times) state.times = p.times;
-      const update = (key, v) => { state[key] = v; setValue(f, state); };
+      // An hour or interval edit posts no times: the node lets times win over them.
+      const update = (key, v) => { state[key] = v; if (key !== 'selectedTimeIndices') delete state.times; setValue(f, state); };
       return el('div', {},
         ...['startHour', 'endHour', 'intervalMinutes'].map(key =>
           el('label', {}, key.replace(/[A-Z].*/, '') + ' ', input('number', state[key], e => update(key, Number(e.value))))),
@@ -96,13 +136,14 @@
     'core.form.button': (f, p) => button(p.label || 'Run', () => send('trigger', { nodeId: f.nodeId }), { className: p.buttonStyle || '' }),
     'core.form.output': (f, p) => el('output', { textContent: p.displayText ?? f.value ?? '' }),
     'core.form.banner': (f, p) => el('div', { className: 'banner ' + (p.intent || ''), textContent: p.message ?? f.value ?? '' }),
-    other: f => f.value == null ? null
-      : el('output', { textContent: typeof f.value === 'object' ? JSON.stringify(f.value) : String(f.value) }),
+    other: (f, p) => json(f, p) || (f.value == null ? null
+      : el('output', { textContent: typeof f.value === 'object' ? JSON.stringify(f.value) : String(f.value) })),
   };
-  controls['core.form.display-mode'] = controls['core.form.segmented'] = controls['core.form.dropdown'];
+  controls['core.form.display-mode'] = controls['core.form.segmented'] = controls['shadow.form.jurisdiction'] = controls['core.form.dropdown'];
 
   function build(f) {
     const p = f.params || {}, meta = f.meta || {};
+    shown[f.nodeId] = f;
     const section = f.role === 'section';
     const box = el(section ? 'details' : 'div', { className: 'frag ' + f.typeId.replace('core.form.', ''), hidden: meta.visible === false });
     box.dataset.nodeId = f.nodeId;
@@ -113,7 +154,7 @@
     if (control) box.append(control);
     if (p.helpText) box.append(el('small', { textContent: p.helpText }));
     (f.actions || []).forEach(a => box.append(button(a.label, () =>
-      send('formAction', { nodeId: f.nodeId, actionId: a.id, args: null }), { disabled: !!a.disabled, className: a.style || '' })));
+      send('formAction', { nodeId: f.nodeId, actionId: a.id, args: edits[f.nodeId] || null }), { disabled: !!a.disabled, className: a.style || '' })));
     (f.children || []).forEach(c => box.append(build(c)));
     if (meta.enabled === false) box.querySelectorAll('input, select, textarea, button').forEach(c => { c.disabled = true; });
     return box;
@@ -124,7 +165,7 @@
     let n = box.querySelector(':scope > .' + kind);
     if (!text) { if (n) n.remove(); return; }
     if (!n) box.append(n = el('div', { className: kind }));
-    n.textContent = text;
+    n.replaceChildren(text);
   }
 
   function showErrors() {
@@ -142,7 +183,7 @@
       items.push(button('Read licence agreement', () => send('license-open-eula')),
         button('Accept licence agreement', () => send('license-accept-eula')));
     if (d.canRecheck) items.push(button('Check again', () => send('license-recheck'), { disabled: !!d.rechecking }));
-    if (d.recheckMessage) items.push(el('p', { textContent: d.recheckMessage }));
+    if (d.recheckMessage && d.recheckMessage !== d.statusText) items.push(el('p', { textContent: d.recheckMessage }));
     box.replaceChildren(...items);
   }
 
@@ -155,7 +196,7 @@
     box.replaceChildren(
       el('p', { textContent: (d.toolName || 'A tool') + ' asks to change the graph: ' + (d.summary || '') }),
       el('ul', {}, ...(d.diff || []).map(x => el('li', { textContent: [x.kind, x.label, x.param, x.newValue].filter(v => v != null && v !== '').join(' ') }))),
-      d.queueDepth > 1 ? el('p', { textContent: (d.queueDepth - 1) + ' more waiting' }) : null,
+      d.queueDepth > 0 ? el('p', { textContent: d.queueDepth + ' more waiting' }) : '',
       button('Apply', () => send('consent-apply')),
       button('Reject', () => send('consent-reject')));
   }
@@ -191,8 +232,13 @@
       if (then && m.data.result != null) then(m.data.result);
     },
     'action-result': m => {
-      const b = find(m.data.nodeId);
-      if (b) note(b, 'note', m.data.success ? m.data.feedback : m.data.error);
+      const b = find(m.data.nodeId), uri = m.data.success && image(m.data.feedback);
+      if (b) note(b, 'note', uri ? el('img', { src: uri, alt: m.data.actionId }) : m.data.success ? m.data.feedback : m.data.error);
+    },
+    'live-value': m => {
+      const old = find(m.data.nodeId), f = shown[m.data.nodeId];
+      if (old && f) old.replaceWith(build(Object.assign({}, f, { value: m.data.valueJson })));
+      showErrors();
     },
     'solver-progress': m => showProgress('solver', m.data.isRunning,
       'Solving ' + m.data.completedNodes + '/' + m.data.totalNodes + ' ' + (m.data.currentNodeDisplay || ''), 'cancel-solver'),

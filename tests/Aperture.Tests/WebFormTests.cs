@@ -1,6 +1,9 @@
 using System.Diagnostics;
 using System.Reflection;
 using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
+using Aperture.NodeGraph.Core.Diagnostics;
 using Aperture.Core;
 using Aperture.NodeGraph.Conduit;
 using Aperture.NodeGraph.Core.Interfaces;
@@ -75,33 +78,35 @@ public class WebFormTests
         Assert.Contains(lines, l => l.Contains("open-url refused"));
     }
 
-    [Fact]
-    public async Task PageRendersTheTreeAndPostsSetValueInChromium()
-    {
-        var (_, page) = await Open();
-        Assert.True(Posted(page, "tree", ShadowForm));
-        var tree = page.PostedMessages.Last(m => m.Contains("\"action\":\"tree\""));
+    /// <summary>The fragment <paramref name="id"/> of a form tree.</summary>
+    private static JsonNode? Fragment(JsonNode f, string id) =>
+        (string?)f["nodeId"] == id ? f : f["children"]?.AsArray().Select(c => Fragment(c!, id)).FirstOrDefault(c => c != null);
 
+    /// <summary>
+    /// Runs the plug-in folder's form.js in headless Chromium with a browser bridge that records what the page posts,
+    /// hands it the host's <paramref name="messages"/> as the window does, then runs <paramref name="script"/>, which
+    /// may use <c>edit(selector, set)</c> and fill <c>report</c>. Returns the posted messages and the report.
+    /// </summary>
+    private static (JsonNode[] Posted, JsonNode Report) InChromium(IEnumerable<string> messages, string script)
+    {
         var dir = TestEnv.NewDir();
         var formJs = Path.Combine(Plugin.BuildDir, "FormWebUI", "form.js");
         File.WriteAllText(Path.Combine(dir, "wrapper.html"), $$"""
             <!doctype html><html><body>
             <div id="license" hidden></div><div id="consent" hidden></div>
             <div id="solver" hidden></div><div id="batch" hidden></div>
-            <div class="form-root"></div><pre id="posted"></pre>
+            <div class="form-root"></div><pre id="posted"></pre><pre id="report"></pre>
             <script>
-              const listeners = [];
-              window.chrome = { webview: {
-                postMessage: m => document.getElementById('posted').textContent += m + '\n',
-                addEventListener: (type, fn) => listeners.push(fn) } };
+              const listeners = [], posted = [], report = {};
+              window.chrome = { webview: { postMessage: m => posted.push(m), addEventListener: (type, fn) => listeners.push(fn) } };
+              const edit = (selector, set) => { const e = document.querySelector(selector); set(e); e.dispatchEvent(new Event('change')); };
             </script>
             <script src="file://{{formJs}}"></script>
             <script>
-              listeners.forEach(fn => fn({ data: {{JsonSerializer.Serialize(tree)}} }));
-              const field = document.querySelector('[data-node-id="skip-after-sunset"] input');
-              field.checked = !field.checked;
-              field.dispatchEvent(new Event('change'));
-              document.body.dataset.ticked = field.checked;
+              {{JsonSerializer.Serialize(messages)}}.forEach(m => listeners.forEach(fn => fn({ data: m })));
+              {{script}}
+              document.getElementById('posted').textContent = '[' + posted.join(',') + ']';
+              document.getElementById('report').textContent = JSON.stringify(report);
             </script>
             </body></html>
             """);
@@ -112,10 +117,83 @@ public class WebFormTests
             { RedirectStandardOutput = true, RedirectStandardError = true })!;
         var dom = chromium.StandardOutput.ReadToEnd();
         chromium.WaitForExit(60_000);
-
         Assert.Contains($"data-node-id=\"{ShadowForm}\"", dom);
-        Assert.Contains("data-node-id=\"study-times\"", dom);
-        var ticked = dom.Contains("data-ticked=\"true\"") ? "true" : "false";
-        Assert.Contains("{\"action\":\"set-value\",\"data\":{\"nodeId\":\"skip-after-sunset\",\"value\":" + ticked + "}}", System.Net.WebUtility.HtmlDecode(dom));
+        string Pre(string id) => System.Net.WebUtility.HtmlDecode(Regex.Match(dom, $"<pre id=\"{id}\">(.*?)</pre>", RegexOptions.Singleline).Groups[1].Value);
+        return (JsonNode.Parse(Pre("posted"))!.AsArray().Select(m => m!).ToArray(), JsonNode.Parse(Pre("report"))!);
+    }
+
+    private static JsonNode? SetValue(JsonNode[] posted, string nodeId) =>
+        posted.LastOrDefault(m => (string?)m["action"] == "set-value" && (string?)m["data"]!["nodeId"] == nodeId)?["data"]!["value"];
+
+    [Fact]
+    public async Task PageEditsInChromiumPostValuesTheNodesTakeBack()
+    {
+        var (host, page) = await Open();
+        // Seeded times, as a location leaves them, are in the tree the page gets.
+        page.ReceiveFromPage("""{"action":"set-value","data":{"nodeId":"study-times","value":{"times":["12:00","13:00"]}}}""");
+        Assert.True(Posted(page, "update-fragments", "\"times\":[\"12:00\",\"13:00\"]"));
+        page.ReceiveFromPage("""{"action":"ready"}""");
+        Assert.True(Posted(page, "tree", "\"times\":[\"12:00\",\"13:00\"]"));
+        var tree = page.PostedMessages.Last(m => m.Contains("\"action\":\"tree\""));
+
+        var (posted, report) = InChromium([tree], """
+            edit('[data-node-id="form-jurisdiction"] select', e => e.value = 'toronto');
+            edit('[data-node-id="layer-section"] input[name="receivesShadow"]', e => e.checked = !e.checked);
+            edit('[data-node-id="study-times"] input[type="number"]', e => e.value = 10);
+            edit('[data-node-id="skip-after-sunset"] input', e => e.checked = !e.checked);
+            report.skip = document.querySelector('[data-node-id="skip-after-sunset"] input').checked;
+            [...document.querySelectorAll('[data-node-id="capture-tags-section"] > button')].find(b => b.textContent === 'Preview').click();
+            """);
+
+        Assert.Equal("toronto", (string?)SetValue(posted, "form-jurisdiction"));
+        Assert.Equal((bool)report["skip"]!, (bool?)SetValue(posted, "skip-after-sunset"));
+        var times = SetValue(posted, "study-times")!;
+        Assert.Equal(10, (double)times["startHour"]!);
+        Assert.Null(times["times"]);
+        // The layer section's records, whole, with the one flag changed.
+        var records = JsonNode.Parse((string)Fragment(JsonNode.Parse(tree)!["data"]!, "layer-section")!["value"]!)!;
+        records[0]!["receivesShadow"] = !(bool)records[0]!["receivesShadow"]!;
+        Assert.True(JsonNode.DeepEquals(records, JsonNode.Parse((string)SetValue(posted, "layer-section")!)));
+        var preview = posted.Single(m => (string?)m["action"] == "formAction");
+        Assert.Equal("preview", (string?)preview["data"]!["actionId"]);
+        Assert.NotNull(preview["data"]!["args"]!["layout"]);
+
+        // The host takes each posted message back as the window delivers it.
+        foreach (var m in posted) page.ReceiveFromPage(m.ToJsonString());
+        var rt = host.ActiveBridge!;
+        Assert.True(SpinWait.SpinUntil(() => "toronto".Equals(rt.GetOutput("form-jurisdiction", "Value"))
+            && 10.0.Equals(rt.GetOutput("study-times", "StartHour")) && "".Equals(rt.GetOutput("study-times", "Times")), TimeSpan.FromSeconds(10)));
+        Assert.True(SpinWait.SpinUntil(() => JsonNode.DeepEquals(records, JsonNode.Parse(rt.GetOutput("layer-section", "Records") as string ?? "null")), TimeSpan.FromSeconds(10)));
+        Assert.True(Posted(page, "action-result", "data:image/png;base64,"));
+    }
+
+    [Fact]
+    public async Task PageShowsLiveValuesActionImagesAndWaitingProposalsInChromium()
+    {
+        var (_, page) = await Open();
+        Assert.True(Posted(page, "tree", ShadowForm));
+        var tree = page.PostedMessages.Last(m => m.Contains("\"action\":\"tree\""));
+        var tags = JsonNode.Parse((string)Fragment(JsonNode.Parse(tree)!["data"]!, "capture-tags-section")!["value"]!)!;
+        tags["summary"] = "live summary";
+        FormLiveValueHub.Post("capture-tags-section", tags.ToJsonString());
+        Assert.True(Posted(page, "live-value", "live summary"));
+        page.ReceiveFromPage("""{"action":"formAction","data":{"nodeId":"capture-tags-section","actionId":"preview","args":null}}""");
+        Assert.True(Posted(page, "action-result", "data:image/png;base64,"));
+        // A proposal shown and one waiting behind it.
+        var proposals = new[] { "nodegraph_clear", "nodegraph_add" }.Select(t => McpChangeGate.Instance.ProposeAsync(new PendingChangeSet { ToolName = t })).ToArray();
+        Assert.True(Posted(page, "consent", "\"queueDepth\":1"));
+        McpChangeGate.Instance.Reject();
+        await Task.WhenAll(proposals);
+
+        var (_, report) = InChromium([tree, page.PostedMessages.Last(m => m.Contains("\"action\":\"live-value\"")),
+            page.PostedMessages.Last(m => m.Contains("\"action\":\"action-result\"")),
+            ..page.PostedMessages.Where(m => m.Contains("\"action\":\"consent\"") && !m.Contains("\"active\":false"))], """
+            report.summary = document.querySelector('[data-node-id="capture-tags-section"] input[name="summary"]').value;
+            report.image = document.querySelector('[data-node-id="capture-tags-section"] > .note img').src.slice(0, 22);
+            report.consent = document.getElementById('consent').textContent;
+            """);
+        Assert.Equal("live summary", (string?)report["summary"]);
+        Assert.Equal("data:image/png;base64,", (string?)report["image"]);
+        Assert.Equal("nodegraph_clear asks to change the graph: 1 more waitingApplyReject", (string?)report["consent"]);
     }
 }

@@ -377,7 +377,8 @@ public sealed partial class CaptureTagsSectionNode : IDerivedFormValue, IFormInp
                 ["order"] = ctx.Get("Order", 0),
             },
             [],
-            null);
+            null,
+            GetActions());
 
         return NodeResult.Ok(new Dictionary<string, object?>
         {
