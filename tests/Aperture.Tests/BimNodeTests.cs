@@ -81,6 +81,13 @@ public class BimNodeTests
     }
 
     [Fact]
+    public void FollowWithoutLicenceSaysWhyInOneSentence()
+    {
+        var follow = Run("bim.live.follow", new() { ["Follow"] = true });
+        Assert.Equal("Bringing a BIM model in needs an active Aperture licence. Sign in to enable it.", follow.Outputs["Status"]);
+    }
+
+    [Fact]
     public void StartLoadsTheRevitAdapterAndRefusesAnOldRevit()
     {
         Plugin.Loaded.UnloadPlugIn();

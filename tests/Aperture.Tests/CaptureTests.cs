@@ -64,12 +64,14 @@ public class CaptureTests
         return (string)Call(Plugin.ShadowType("SsCaptureEngine"), "RunCapturePipeline", baked, settings, dt, false, areas, tags, toronto, null)!;
     }
 
-    /// <summary>What the batch capture node runs after its licence check: each time (skipped with
-    /// <paramref name="resume"/> when its PNG is on disk) captured, then one areas table for them all.</summary>
+    /// <summary>What the batch capture node runs after its licence check, with no output folder set (the model saved
+    /// in <paramref name="dir"/>): each time (skipped with <paramref name="resume"/> when its PNG is on disk) captured,
+    /// then one areas table for them all.</summary>
     private static List<string> Batch(object baked, string dir, DateTime[] times, bool resume)
     {
         var node = Plugin.Node("shadow.capture.batch").GetType();
-        var settings = Settings(dir);
+        RhinoDoc.ActiveDoc!.Path = Path.Combine(dir, "model.3dm");
+        var settings = Settings("");
         var paths = times.Select(dt => (resume ? (string?)Call(node, "FindExistingOutput", settings, dt) : null)
             ?? Capture(baked, settings, dt)).ToList();
         Call(node, "WriteAreasCsv", baked, Toronto(), times.ToList(), settings);
@@ -124,9 +126,10 @@ public class CaptureTests
         DateTime[] times = [Noon.AddHours(-3), Noon, Noon.AddHours(3)];
         var pngs = Batch(Baked(), dir, times, resume: false);
 
-        Assert.Equal(times.Select(t => Path.Combine(dir, $"shadow_{t:yyyy-MM-dd_HHmm}.png")), pngs);
+        var frames = Path.Combine(dir, "shadowstudy");
+        Assert.Equal(times.Select(t => Path.Combine(frames, $"shadow_{t:yyyy-MM-dd_HHmm}.png")), pngs);
         AssertNoonFrame(pngs[1]);
-        var areas = Areas(Path.Combine(dir, "shadow-areas.csv"));
+        var areas = Areas(Path.Combine(frames, "shadow-areas.csv"));
         Assert.Equal(times.Select(t => t.ToString("yyyy-MM-dd HH:mm")), areas.Keys);
         foreach (var (png, area) in pngs.Zip(areas.Values))
             Assert.Equal(area, Shaded(png), area * 0.03);
@@ -136,12 +139,13 @@ public class CaptureTests
     public void BatchWithResumeSkipsATimeWhosePngExists()
     {
         var dir = TestEnv.NewDir();
-        var earlier = Path.Combine(dir, "shadow_2024-06-21_1619.png");
+        var earlier = Path.Combine(Directory.CreateDirectory(Path.Combine(dir, "shadowstudy")).FullName, "shadow_2024-06-21_1619.png");
         File.WriteAllText(earlier, "an earlier run's frame");
 
         var pngs = Batch(Baked(), dir, [Noon, Noon.AddHours(3)], resume: true);
 
         Assert.Equal(earlier, pngs[1]);
+        Assert.Equal(earlier, Call(Plugin.Node("shadow.capture.legacy.batch").GetType(), "FindExistingOutput", Settings(""), Noon.AddHours(3)));
         Assert.Equal("an earlier run's frame", File.ReadAllText(earlier));
         AssertNoonFrame(pngs[0]);
     }
@@ -285,10 +289,12 @@ public class CaptureTests
         g.AddNode("shadow.io.build-path", "Path", 0, 0, new() { ["Folder"] = dir, ["Stem"] = "plan", ["DateTime"] = "2024-06-21T13:19:00" }, "path");
         g.AddNode("shadow.io.save-png", "Save", 0, 0, new() { ["Bitmap"] = Image(3, 2, Color.Teal) }, "save");
         g.AddEdge("path", "Path", "save", "Path");
+        g.AddNode("shadow.io.build-path", "Undated", 0, 0, new() { ["Stem"] = "plan", ["DateTime"] = "not a date" }, "undated");
         var rt = Plugin.Solve(g);
 
         var file = Path.Combine(dir, "plan_2024-06-21_1319.png");
         Assert.Equal(file, rt.GetOutput("save", "SavedPath"));
+        Assert.StartsWith($"plan_{DateTime.Now:yyyy-MM-dd}_", (string)rt.GetOutput("undated", "Path")!);  // an unreadable date: now
         using var saved = new Bitmap(file);
         Assert.Equal((System.Drawing.Imaging.ImageFormat.Png, new Size(3, 2), Color.Teal.ToArgb()), (saved.RawFormat, saved.Size, saved.GetPixel(2, 1).ToArgb()));
     }

@@ -177,7 +177,10 @@ public class PluginStartTests
             DiagLog.LineWritten -= Capture;
         }
 
+        int sent = TestEnv.LicenseServer.TelemetryEvents;
+        Aperture.NodeGraph.Core.Telemetry.Telemetry.Track("unload_test");  // one event queued, whichever test unloaded first
         plugin.UnloadPlugIn();
+        Assert.True(TestEnv.LicenseServer.TelemetryEvents > sent, "the session's events reach the server before the unload returns");
         var probe = new HttpListener();
         probe.Prefixes.Add($"http://localhost:{Plugin.Port}/");
         probe.Start();

@@ -53,11 +53,14 @@ public class RuntimeTests
         g.AddEdge("not", "Result", "and", "A");
         g.AddEdge("and", "Result", "merge", "Input0");
         g.AddEdge("not", "Result", "merge", "Input1");
+        g.AddNode("core.list.merge", "Merge", 0, 0, new() { ["Input1"] = "x" }, "merged");
+        g.AddEdge("merge", "Result", "merged", "Input0");
         var rt = Plugin.Solve(g);
 
         Assert.Equal(true, rt.GetOutput("not", "Result"));
         Assert.Equal(true, rt.GetOutput("and", "Result"));
         Assert.Equal(new object?[] { true, true, 7 }, (IEnumerable<object?>)rt.GetOutput("merge", "Result")!);
+        Assert.Equal(new object?[] { true, true, 7, "x" }, (IEnumerable<object?>)rt.GetOutput("merged", "Result")!);
     }
 
     [Fact]
@@ -125,8 +128,14 @@ public class RuntimeTests
         rt.Execute();
         Assert.Empty(ran);
 
+        var eula = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Aperture", "eula_accepted_version.txt");
+        Directory.CreateDirectory(Path.GetDirectoryName(eula)!);
+        File.WriteAllText(eula, EulaManager.CurrentVersion);
+        Assert.True(EulaManager.IsAccepted);
+
         rt.TriggerNode("signout");
         Assert.Equal(new[] { "signout" }, ran);
+        Assert.False(EulaManager.IsAccepted);
     }
 
     [NodeComponent(RequiredEntitlement = "shadow-study")]

@@ -262,12 +262,18 @@ public class ShadowSolveTests
             doc.Lights.Sun.Altitude = 45;
             doc.Lights.Sun.Azimuth = 135;
             doc.Views.ActiveView.ActiveViewport.Size = new Size(120, 80);
+            doc.Views.ActiveView.ActiveViewport.Camera35mmLensLength = 150;  // close enough that the shadow has an inside beyond its stroke
             Assert.StartsWith("live-raster: settle 120x80, 1/1 caster(s) shadowing, trace cpu", (string)Execute("shadow.preview.live-raster",
                 new() { ["Stack"] = rt.GetOutput("bake", "BakedStack"), ["Enabled"] = true }).Outputs["Status"]!);
             calls = Drawn(doc);
             var raster = ((DisplayBitmap)Assert.Single(calls, c => c.Method == "DrawBitmap").Args[0]!).Bitmap;
             Assert.Equal(new Size(120, 80), raster.Size);
             Assert.Contains(Enumerable.Range(0, 120 * 80), i => raster.GetPixel(i % 120, i / 120).A > 0);
+            // Inside the shadow (its most common colour) the fill shows its own colour, to the unit, at its 60 % opacity.
+            var shade = Enumerable.Range(0, 120 * 80).Select(i => raster.GetPixel(i % 120, i / 120)).Where(c => c.A > 0)
+                .GroupBy(c => c.ToArgb()).MaxBy(c => c.Count())!.First();
+            Assert.Equal(153, shade.A);
+            Assert.All(new[] { shade.R - 0x20, shade.G - 0x30, shade.B - 0x40 }, d => Assert.InRange(d, -1, 1));
             Assert.Equal(["DrawLines"], calls.Select(c => c.Method).Where(preview.Contains));
         }
         finally { PreviewOff(); }

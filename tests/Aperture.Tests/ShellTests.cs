@@ -57,10 +57,16 @@ public class ShellTests
             { "formId": "tool-shell", "title": "Tooled",
               "tool": { "name": "greet", "description": "Sets a name",
                         "parameters": [ { "name": "who", "type": "string", "nodeId": "name", "parameter": "Value", "required": true } ],
-                        "outputs": [ { "name": "greeting", "nodeId": "name", "port": "Value" } ] } }
+                        "outputs": [ { "name": "greeting", "nodeId": "name", "port": "Value" },
+                                     { "name": "both", "nodeId": "both", "port": "Result" } ] } }
             """;
         var root = TestEnv.NewDir();
-        WriteShell(root, "Tooled", schema);
+        var graph = Path.Combine(WriteShell(root, "Tooled", schema), "graph.ngraph");
+        var g = GraphDefinition.LoadFromPath(graph);
+        g.AddNode("core.list.merge", "Both", 0, 0, nodeId: "both");
+        g.AddEdge("name", "Value", "both", "Input0");
+        g.AddEdge("shade", "Value", "both", "Input1");
+        g.SaveToPath(graph);
         var tools = new List<Aperture.Core.Interfaces.ITool>();
         var registry = Plugin.Registry;
         var registrar = ShellRegistrar.OnRegisterTool;
@@ -75,6 +81,7 @@ public class ShellTests
         Assert.True(response.Success, response.Error);
         var outputs = Assert.IsType<Dictionary<string, object?>>(response.Result);
         Assert.Equal("Ada", outputs["greeting"]);
+        Assert.Equal(new object?[] { "Ada", false }, Assert.IsAssignableFrom<IEnumerable<object?>>(outputs["both"]));
         Assert.Equal("Ada", Host("Tooled").ActiveBridge!.GetOutput("name", "Value"));
     }
 

@@ -88,7 +88,7 @@ public sealed class ShellTool : ITool {
         double d => d,
         int i => i,
         float f => (double)f,
-        IEnumerable<string> sl => sl.ToList(),
+        System.Collections.IEnumerable list => list.Cast<object?>().Select(FormatOutput).ToList(),
         System.Drawing.Bitmap => "[Bitmap]",
         _ => val.ToString()
     };

@@ -109,7 +109,7 @@ public sealed class BimFollowNode : IAlwaysDirtyNode
     }
 
     private static string Capitalise(string s) =>
-        s.Length == 0 ? s : char.ToUpperInvariant(s[0]) + s[1..] + ".";
+        s.Length == 0 ? s : char.ToUpperInvariant(s[0]) + s[1..] + (s.EndsWith('.') ? "" : ".");
 
     /// <summary>
     /// True when a stamp is given, or when the active document already holds

@@ -131,7 +131,7 @@ public static class Telemetry
             while (logical.Count < MaxBatch && _queue.TryDequeue(out Event? evt)) logical.Add(evt);
             if (logical.Count == 0) return;
 
-            _ = SendAsync(logical);
+            SendAsync(logical).Wait(); // held here, so Shutdown's bounded wait covers the send
         }
         catch { /* swallow */ }
         finally

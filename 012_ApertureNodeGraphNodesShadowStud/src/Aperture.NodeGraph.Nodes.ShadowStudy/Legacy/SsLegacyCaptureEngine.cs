@@ -587,7 +587,7 @@ public static class SsLegacyCaptureEngine
         DiagLog.Info("[Capture] night shade — sun below horizon, neutral scene-wide overlay");
     }
 
-    private static string ResolveOutputFolder(RhinoDoc doc, OutputSettings output)
+    internal static string ResolveOutputFolder(RhinoDoc doc, OutputSettings output)
     {
         var folder = output.Folder;
         if (!string.IsNullOrWhiteSpace(folder))

@@ -159,9 +159,9 @@ namespace Aperture.NodeGraph.Nodes.ShadowStudy.Trace {
                       | Byte8(acc[o + 1]) << 8
                       | Byte8(acc[o]);
             }
-            var bmp = new Bitmap(w, h, PixelFormat.Format32bppArgb);
+            var bmp = new Bitmap(w, h, PixelFormat.Format32bppPArgb);
             var data = bmp.LockBits(new Rectangle(0, 0, w, h),
-                ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
+                ImageLockMode.WriteOnly, PixelFormat.Format32bppPArgb);
             try {
                 for (int y = 0; y < h; y++)
                     Marshal.Copy(px, y * w, data.Scan0 + y * data.Stride, w);

@@ -19,6 +19,7 @@ namespace Aperture.NodeGraph.Nodes.License
         {
             Core.Progress.NodeProgressState.Begin(1, false, "Signing out");
             LicenseManager.SignOut();
+            EulaManager.ClearLocal();
             try { Core.GraphRefreshNotifier.RequestFormRefresh(); } catch { }
             Core.Progress.NodeProgressState.End("success");
             return NodeResult.Ok(new() { });

@@ -52,7 +52,7 @@ namespace Aperture.NodeGraph.Nodes.Lists
         }
 
         public IReadOnlyList<PortDefinition> Inputs  { get; } =
-            _keys.Select(k => new PortDefinition(k, "Object", IsOptional: true)).ToArray();
+            _keys.Select(k => new PortDefinition(k, "Object", IsList: true, IsOptional: true)).ToArray();
         public IReadOnlyList<PortDefinition> Outputs { get; } = new[]
         {
             new PortDefinition("Result", "Object", IsOptional: false)

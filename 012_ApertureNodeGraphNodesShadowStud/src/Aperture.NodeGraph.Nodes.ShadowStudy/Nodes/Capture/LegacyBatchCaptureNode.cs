@@ -181,7 +181,7 @@ namespace Aperture.NodeGraph.Nodes.ShadowStudy.Nodes.Capture
         // Expected output file: shadow_{yyyy-MM-dd_HHmm}.png in the settings folder.
         private static string? FindExistingOutput(OutputSettings settings, DateTime dt)
         {
-            string folder = settings.Folder;
+            string folder = SsLegacyCaptureEngine.ResolveOutputFolder(RhinoDoc.ActiveDoc!, settings);
             string expected = $"shadow_{dt:yyyy-MM-dd_HHmm}.png";
             string full = System.IO.Path.Combine(folder, expected);
             return System.IO.File.Exists(full) ? full : null;

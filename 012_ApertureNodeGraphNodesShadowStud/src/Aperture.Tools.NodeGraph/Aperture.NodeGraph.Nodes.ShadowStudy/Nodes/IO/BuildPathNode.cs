@@ -27,8 +27,8 @@ public sealed class BuildPathNode : INode
         string dt = ctx.Get<string>("DateTime", "");
 
         DateTime parsed = DateTime.Now;
-        if (!string.IsNullOrWhiteSpace(dt))
-            DateTime.TryParse(dt, null, System.Globalization.DateTimeStyles.RoundtripKind, out parsed);
+        if (!string.IsNullOrWhiteSpace(dt) && DateTime.TryParse(dt, null, System.Globalization.DateTimeStyles.RoundtripKind, out var given))
+            parsed = given;
 
         string name = $"{stem}_{parsed:yyyy-MM-dd_HHmm}.png";
         string path = string.IsNullOrWhiteSpace(folder) ? name : Path.Combine(folder, name);

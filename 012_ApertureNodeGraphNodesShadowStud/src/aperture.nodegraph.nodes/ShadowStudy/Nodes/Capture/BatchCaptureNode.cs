@@ -9,6 +9,7 @@ using Aperture.NodeGraph.Core.Interfaces;
 using Aperture.NodeGraph.Core.Models;
 using Aperture.NodeGraph.Core.Progress;
 using Aperture.NodeGraph.Core.Telemetry;
+using Aperture.NodeGraph.Nodes.ShadowStudy.Legacy;
 using Aperture.NodeGraph.Nodes.ShadowStudy.Models;
 using Aperture.NodeGraph.Nodes.ShadowStudy.Utilities;
 using Aperture.NodeGraph.Shell.Threading;
@@ -214,7 +215,7 @@ public sealed class BatchCaptureNode : IManualTriggerNode
         {
             var path = SsAreasCsvWriter.WriteForTimes(
                 stack, location, dateTimes,
-                settings.Folder, "shadow-areas.csv", settings.Overwrite);
+                SsLegacyCaptureEngine.ResolveOutputFolder(RhinoDoc.ActiveDoc!, settings), "shadow-areas.csv", settings.Overwrite);
             DiagLog.Info($"[BatchCapture] wrote {Path.GetFileName(path)}");
         }
         catch (Exception ex)
@@ -225,7 +226,7 @@ public sealed class BatchCaptureNode : IManualTriggerNode
 
     private static string? FindExistingOutput(OutputSettings settings, DateTime dt)
     {
-        var folder = settings.Folder;
+        var folder = SsLegacyCaptureEngine.ResolveOutputFolder(RhinoDoc.ActiveDoc!, settings);
 
         // Frames are named with ISO to the minute (shadow_yyyy-MM-dd_HHmm.png).
         var defaultName = $"shadow_{dt:yyyy-MM-dd_HHmm}.png";
