@@ -178,7 +178,7 @@ namespace Aperture.NodeGraph.Nodes.ShadowStudy.Nodes.Capture
             });
         }
 
-        // Expected output file: shadow_{yyyy-MM-dd_HHmm}.png in the settings folder.
+        // Expected output file: shadow_{yyyy-MM-dd_HHmm}.png in the folder the frames are written to.
         private static string? FindExistingOutput(OutputSettings settings, DateTime dt)
         {
             string folder = SsLegacyCaptureEngine.ResolveOutputFolder(RhinoDoc.ActiveDoc!, settings);
