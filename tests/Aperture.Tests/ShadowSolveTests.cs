@@ -19,7 +19,7 @@ public class ShadowSolveTests
     // sun is 10√2 wide across it; the ground shadow is that sweep less the footprint under the box.
     private static readonly double HandArea = 30 * 10 * Math.Sqrt(2);
 
-    private static Mesh Plate(double x0, double y0, double x1, double y1)
+    internal static Mesh Plate(double x0, double y0, double x1, double y1)
     {
         var m = new Mesh();
         m.Vertices.Add(x0, y0, 0); m.Vertices.Add(x1, y0, 0); m.Vertices.Add(x1, y1, 0); m.Vertices.Add(x0, y1, 0);
@@ -28,7 +28,7 @@ public class ShadowSolveTests
     }
 
     /// <summary>A fresh active document (metres) with the tower on layer "Tower" and <paramref name="receiver"/> on its own layer.</summary>
-    private static RhinoDoc Scene(string receiver, Mesh plate)
+    internal static RhinoDoc Scene(string receiver, Mesh plate)
     {
         var doc = RhinoDoc.ActiveDoc = new RhinoDoc();
         doc.Objects.AddMesh(Plugin.Box(0, 0, 0, 10, 10, 30), new ObjectAttributes { LayerIndex = doc.Layers.Add(new Layer { Name = "Tower" }) });
@@ -76,7 +76,7 @@ public class ShadowSolveTests
         Execute("shadow.v2.shadow-mesh-per-layer", new() { ["BakedStack"] = baked, ["SunDir"] = sun, ["Enabled"] = true });
 
     /// <summary>Turns the live preview off as its nodes do when disabled: no conduit content or shaded-mode claim outlives a test.</summary>
-    private static void PreviewOff()
+    internal static void PreviewOff()
     {
         Execute("shadow.preview.master", new() { ["Enabled"] = true });
         Execute("shadow.v2.shadow-mesh-per-layer", new() { ["Enabled"] = false });
@@ -174,12 +174,23 @@ public class ShadowSolveTests
         finally { PreviewOff(); }
     }
 
-    [Fact]
-    public void ComplianceNoticeChecksTheTriggerAndMeasuresSunHoursAgainstThePresetCriteria()
+    /// <summary>
+    /// The shipped Toronto preset with a park-shadow study and a park sun-hours criterion added (it states neither), beside
+    /// it in the plug-in folder and listed in its index as "toronto-parks".
+    /// </summary>
+    internal static string ParkPreset()
     {
-        // The shipped Toronto preset with a park-shadow study and a park sun-hours criterion added (it states neither).
-        var layers = JsonSerializer.Deserialize(Layers("Park", "park"), typeof(List<>).MakeGenericType(Plugin.ShadowType("SsMassLayer")));
         var presets = Path.Combine(Plugin.Dir, "presets", "jurisdictions");
+        var indexPath = Path.Combine(presets, "..", "index.json");
+        var index = JsonNode.Parse(File.ReadAllText(indexPath))!;
+        var rows = index["jurisdictions"]!.AsArray();
+        if (!rows.Any(r => (string?)r!["id"] == "toronto-parks"))
+        {
+            var row = rows.Single(r => (string?)r!["id"] == "toronto")!.DeepClone();
+            row["id"] = "toronto-parks";
+            rows.Add(row);
+            File.WriteAllText(indexPath, index.ToJsonString());
+        }
         var preset = JsonNode.Parse(File.ReadAllText(Path.Combine(presets, "toronto.json")))!;
         preset["id"] = "toronto-parks";
         preset["studies"]!.AsArray().Add(JsonNode.Parse("""
@@ -190,14 +201,20 @@ public class ShadowSolveTests
             [{ "id": "park-sun", "type": "min_cumulative_sun_hours", "receptor": "park", "value": 8, "unit": "hours", "machine_checkable": true }]
             """);
         File.WriteAllText(Path.Combine(presets, "toronto-parks.json"), preset.ToJsonString());
+        return "toronto-parks";
+    }
 
+    [Fact]
+    public void ComplianceNoticeChecksTheTriggerAndMeasuresSunHoursAgainstThePresetCriteria()
+    {
+        var layers = JsonSerializer.Deserialize(Layers("Park", "park"), typeof(List<>).MakeGenericType(Plugin.ShadowType("SsMassLayer")));
         // A park just north of the tower: in its shadow around noon.
         var doc = Scene("Park", Plate(-5, 12, 15, 32));
         var rt = Bake(Layers("Park", "park"), g =>
         {
             g.AddNode("shadow.form.compliance-notice", "Notice", 0, 0, new()
             {
-                ["Jurisdiction"] = "toronto-parks", ["InUse"] = true, ["ContradictsRegime"] = false, ["Areas"] = null,
+                ["Jurisdiction"] = ParkPreset(), ["InUse"] = true, ["ContradictsRegime"] = false, ["Areas"] = null,
                 ["Location"] = Toronto(), ["Dates"] = "2024-03-21", ["ActiveTime"] = "", ["Layers"] = layers,
                 ["LayerRecords"] = "", ["Visible"] = true, ["Style"] = null,
             }, "notice");

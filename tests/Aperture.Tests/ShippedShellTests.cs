@@ -53,8 +53,11 @@ public class ShippedShellTests
 
         var tree = await Form($"core.form.root  ({FormId})");
         foreach (var part in new[] { "(licence-section)", "(form-jurisdiction)", "(study-dates)", "(study-times)", "(layer-section)",
-                     "(shadow-areas)", "(compliance)", "(capture-tags-section)", "(output-folder)", "(capture-button)" })
+                     "(shadow-areas)", "(compliance)", "(capture-tags-section)", "(capture-button)", "(capture-all-button)" })
             Assert.Contains(part, tree);
+        // Unlicensed, the solve is skipped: the notice, fed no areas, still draws, and so does the whole form.
+        Assert.True(Plugin.Ng.ActiveRuntime!.GetResult(FormId)!.Success);
+        Assert.DoesNotContain("output-folder", tree);
 
         var state = (await Call("get_shell_state", new { shellId = FormId })).Text;
         Assert.Contains("\"title\": \"Aperture Shadow\"", state);
@@ -108,5 +111,43 @@ public class ShippedShellTests
         // The licence gates the shadow solve and the two captures: each gets its inputs, then stops at the check.
         foreach (var id in new[] { "shadow-solve", "capture", "capture-all" }) Assert.Null(rt.GetResult(id));
         Assert.NotNull(rt.GetResult(FormId)!.Outputs["fragment"]);
+    }
+
+    /// <summary>
+    /// Runs a node of the shell as its guarded code runs once the licence check has passed, fed as the shell's edges feed
+    /// it: from the nodes run here in <paramref name="ran"/>, else from the runtime; then its parameters and port defaults.
+    /// </summary>
+    private static NodeResult Run(GraphRuntime rt, GraphDefinition g, string id, Dictionary<string, NodeResult> ran)
+    {
+        var node = rt.TryGetNode(id)!;
+        var inputs = node.Inputs.Where(p => p.Default is not null).ToDictionary(p => p.Name, p => p.Default);
+        foreach (var e in g.Edges.Where(e => e.To.NodeId == id))
+            inputs[e.To.Port] = ran.TryGetValue(e.From.NodeId, out var r) ? r.Outputs[e.From.Port] : rt.GetOutput(e.From.NodeId, e.From.Port);
+        return node.Execute(new NodeExecutionContext(inputs, g.Nodes.Single(n => n.Id == id).Parameters) { NodeId = id });
+    }
+
+    [Fact]
+    public void BehindTheLicenceTheComplianceNoticeJudgesTheSolvesAreas()
+    {
+        // A park in the tower's shadow around noon, and a preset with a conditional park study.
+        var doc = ShadowSolveTests.Scene("Park", ShadowSolveTests.Plate(-5, 12, 15, 32));
+        var g = GraphDefinition.LoadFromPath(Path.Combine(Plugin.Dir, "shells", "ShadowStudy.shell", "graph.ngraph"));
+        var rt = new GraphRuntime(g, Plugin.Registry);
+        rt.SetFormValues([("form-jurisdiction", ShadowSolveTests.ParkPreset()), ("study-dates", "2024-03-21"), ("study-times", """{"times":["12:00"]}"""),
+            ("layer-section", """[{ "name": "Tower", "category": "proposal_subject_site", "analyzeGeometric": true }]""")], FormValueOrigin.Ui);
+        rt.Execute();
+        try
+        {
+            var solve = Run(rt, g, "shadow-solve", []);
+            var notice = Run(rt, g, "compliance", new() { ["shadow-solve"] = solve });
+            Assert.Contains(((FormFragment)notice.Outputs["fragment"]!).Actions!, a => a.Id == "compliance-check");
+
+            var check = ((IFormActionHandler)rt.TryGetNode("compliance")!).ExecuteAction("compliance-check", null, doc);
+            Assert.EndsWith("'park-shadow' applies.", check.Feedback);
+            notice = Run(rt, g, "compliance", new() { ["shadow-solve"] = solve });
+            Assert.Equal(true, notice.Outputs["Required"]);
+            Assert.Contains("requires “Park shadow study”", (string)notice.Outputs["Message"]!);
+        }
+        finally { ShadowSolveTests.PreviewOff(); }
     }
 }

@@ -667,7 +667,7 @@ public sealed class SsComplianceNoticeNode : IFormActionHandler, INode
     public IReadOnlyList<PortDefinition> Inputs { get; } =
     [
         new("Jurisdiction", "Text"), new("InUse", "Boolean"), new("ContradictsRegime", "Boolean"),
-        new("Areas", "SsShadowAreas"), new("BakedStack", "SsBakedStack"), new("Location", "SsLocation"),
+        new("Areas", "SsShadowAreas", IsOptional: true), new("BakedStack", "SsBakedStack"), new("Location", "SsLocation"),
         new("Dates", "Text"), new("ActiveTime", "String"), new("Layers", "SsMassLayer", true),
         new("LayerRecords", "Text"), new("Visible", "Boolean"), new("Style", "Style")
     ];
