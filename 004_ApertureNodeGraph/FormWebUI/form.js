@@ -5,7 +5,7 @@
   'use strict';
   const webview = window.chrome && window.chrome.webview;
   const formRoot = document.querySelector('.form-root');
-  const picks = {}, shown = {}, edits = {};
+  const picks = {};
   let errors = {}, pickCount = 0, lastConsent = null;
 
   function send(action, data) {
@@ -44,12 +44,12 @@
 
   // A value that is JSON (an object or a list of records) as nested controls: records as rows, objects as labelled
   // groups, booleans as checkboxes, numbers and text as inputs, a layer record's category as a select of the
-  // section's categories. Any edit posts the whole edited JSON text. Null where the value is not such JSON.
+  // section's categories. Any edit posts the whole edited JSON text; the control carries that JSON as its data.
+  // Null where the value is not such JSON.
   function json(f, p) {
     let data = f.value;
     if (typeof data === 'string' && /^\s*[[{]/.test(data)) try { data = JSON.parse(data); } catch (e) { return null; }
     if (data == null || typeof data !== 'object') return null;
-    edits[f.nodeId] = data;
     const post = () => setValue(f, JSON.stringify(data));
     const field = (holder, key) => {
       const v = holder[key], set = x => { holder[key] = x; post(); };
@@ -70,12 +70,12 @@
       : el('div', { className: 'group' }, ...Object.keys(obj).map(k => obj[k] != null && typeof obj[k] === 'object'
         ? el('fieldset', {}, el('legend', { textContent: k }), field(obj, k))
         : el('label', {}, k + ' ', field(obj, k))));
-    return el('div', { className: 'json' }, group(data));
+    return el('div', { className: 'json', data }, group(data));
   }
 
   // The image an action answered with: a data URI, alone or after a "seq|" or "name|" prefix, or inside its JSON.
   function image(text) {
-    const rest = String(text || '').slice(String(text || '').indexOf('|') + 1);
+    const whole = String(text || ''), rest = whole.slice(whole.indexOf('|') + 1);
     let found = rest.startsWith('data:image/') ? rest : null;
     try { JSON.parse(rest, (k, v) => { if (!found && typeof v === 'string' && v.startsWith('data:image/')) found = v; return v; }); } catch (e) { }
     return found;
@@ -143,10 +143,10 @@
 
   function build(f) {
     const p = f.params || {}, meta = f.meta || {};
-    shown[f.nodeId] = f;
     const section = f.role === 'section';
     const box = el(section ? 'details' : 'div', { className: 'frag ' + f.typeId.replace('core.form.', ''), hidden: meta.visible === false });
     box.dataset.nodeId = f.nodeId;
+    box.fragment = f;
     if (section) { box.open = !p.collapsed; box.append(el('summary', { textContent: p.label || '' })); }
     else if (p.label && f.role !== 'action') box.append(el('label', { textContent: p.label }));
     const make = controls[f.typeId] || (f.role === 'action' ? controls['core.form.button'] : controls.other);
@@ -154,7 +154,7 @@
     if (control) box.append(control);
     if (p.helpText) box.append(el('small', { textContent: p.helpText }));
     (f.actions || []).forEach(a => box.append(button(a.label, () =>
-      send('formAction', { nodeId: f.nodeId, actionId: a.id, args: edits[f.nodeId] || null }), { disabled: !!a.disabled, className: a.style || '' })));
+      send('formAction', { nodeId: f.nodeId, actionId: a.id, args: (control && control.data) || null }), { disabled: !!a.disabled, className: a.style || '' })));
     (f.children || []).forEach(c => box.append(build(c)));
     if (meta.enabled === false) box.querySelectorAll('input, select, textarea, button').forEach(c => { c.disabled = true; });
     return box;
@@ -236,8 +236,8 @@
       if (b) note(b, 'note', uri ? el('img', { src: uri, alt: m.data.actionId }) : m.data.success ? m.data.feedback : m.data.error);
     },
     'live-value': m => {
-      const old = find(m.data.nodeId), f = shown[m.data.nodeId];
-      if (old && f) old.replaceWith(build(Object.assign({}, f, { value: m.data.valueJson })));
+      const old = find(m.data.nodeId);
+      if (old) old.replaceWith(build(Object.assign({}, old.fragment, { value: m.data.valueJson })));
       showErrors();
     },
     'solver-progress': m => showProgress('solver', m.data.isRunning,

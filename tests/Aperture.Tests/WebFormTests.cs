@@ -78,9 +78,15 @@ public class WebFormTests
         Assert.Contains(lines, l => l.Contains("open-url refused"));
     }
 
+    /// <summary>The last message of <paramref name="action"/> the host posted to the page.</summary>
+    private static string Last(CoreWebView2 page, string action) => page.PostedMessages.Last(m => m.Contains($"\"action\":\"{action}\""));
+
     /// <summary>The fragment <paramref name="id"/> of a form tree.</summary>
     private static JsonNode? Fragment(JsonNode f, string id) =>
         (string?)f["nodeId"] == id ? f : f["children"]?.AsArray().Select(c => Fragment(c!, id)).FirstOrDefault(c => c != null);
+
+    /// <summary>The JSON value of the fragment <paramref name="id"/> in a posted tree message.</summary>
+    private static JsonNode Value(string tree, string id) => JsonNode.Parse((string)Fragment(JsonNode.Parse(tree)!["data"]!, id)!["value"]!)!;
 
     /// <summary>
     /// Runs the plug-in folder's form.js in headless Chromium with a browser bridge that records what the page posts,
@@ -134,7 +140,7 @@ public class WebFormTests
         Assert.True(Posted(page, "update-fragments", "\"times\":[\"12:00\",\"13:00\"]"));
         page.ReceiveFromPage("""{"action":"ready"}""");
         Assert.True(Posted(page, "tree", "\"times\":[\"12:00\",\"13:00\"]"));
-        var tree = page.PostedMessages.Last(m => m.Contains("\"action\":\"tree\""));
+        var tree = Last(page, "tree");
 
         var (posted, report) = InChromium([tree], """
             edit('[data-node-id="form-jurisdiction"] select', e => e.value = 'toronto');
@@ -151,7 +157,7 @@ public class WebFormTests
         Assert.Equal(10, (double)times["startHour"]!);
         Assert.Null(times["times"]);
         // The layer section's records, whole, with the one flag changed.
-        var records = JsonNode.Parse((string)Fragment(JsonNode.Parse(tree)!["data"]!, "layer-section")!["value"]!)!;
+        var records = Value(tree, "layer-section");
         records[0]!["receivesShadow"] = !(bool)records[0]!["receivesShadow"]!;
         Assert.True(JsonNode.DeepEquals(records, JsonNode.Parse((string)SetValue(posted, "layer-section")!)));
         var preview = posted.Single(m => (string?)m["action"] == "formAction");
@@ -172,8 +178,8 @@ public class WebFormTests
     {
         var (_, page) = await Open();
         Assert.True(Posted(page, "tree", ShadowForm));
-        var tree = page.PostedMessages.Last(m => m.Contains("\"action\":\"tree\""));
-        var tags = JsonNode.Parse((string)Fragment(JsonNode.Parse(tree)!["data"]!, "capture-tags-section")!["value"]!)!;
+        var tree = Last(page, "tree");
+        var tags = Value(tree, "capture-tags-section");
         tags["summary"] = "live summary";
         FormLiveValueHub.Post("capture-tags-section", tags.ToJsonString());
         Assert.True(Posted(page, "live-value", "live summary"));
@@ -185,8 +191,7 @@ public class WebFormTests
         McpChangeGate.Instance.Reject();
         await Task.WhenAll(proposals);
 
-        var (_, report) = InChromium([tree, page.PostedMessages.Last(m => m.Contains("\"action\":\"live-value\"")),
-            page.PostedMessages.Last(m => m.Contains("\"action\":\"action-result\"")),
+        var (_, report) = InChromium([tree, Last(page, "live-value"), Last(page, "action-result"),
             ..page.PostedMessages.Where(m => m.Contains("\"action\":\"consent\"") && !m.Contains("\"active\":false"))], """
             report.summary = document.querySelector('[data-node-id="capture-tags-section"] input[name="summary"]').value;
             report.image = document.querySelector('[data-node-id="capture-tags-section"] > .note img').src.slice(0, 22);
