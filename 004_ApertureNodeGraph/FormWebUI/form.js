@@ -5,7 +5,7 @@
   'use strict';
   const webview = window.chrome && window.chrome.webview;
   const formRoot = document.querySelector('.form-root');
-  const picks = {};
+  const picks = {}, toggled = {};
   let errors = {}, pickCount = 0, lastConsent = null;
 
   function send(action, data) {
@@ -63,7 +63,9 @@
       if (v != null && typeof v === 'object') return group(v);
       if (typeof v === 'boolean') return input('checkbox', v, e => set(e.checked), { name: key });
       if (typeof v === 'number') return input('number', v, e => set(Number(e.value)), { name: key, step: 'any' });
-      return input('text', v, e => set(e.value), { name: key });
+      // A field that came as null posts typed true, false or a number as that JSON value, and nothing as null.
+      const typed = t => v !== null ? t : (t = t.trim()) === '' ? null : /^(true|false|-?\d+(\.\d+)?([eE][+-]?\d+)?)$/.test(t) ? JSON.parse(t) : t;
+      return input('text', v, e => set(typed(e.value)), { name: key });
     };
     const group = obj => Array.isArray(obj)
       ? el('div', { className: 'records' }, ...obj.map((_, i) => el('div', { className: 'record' }, field(obj, i))))
@@ -153,8 +155,11 @@
     const control = make(f, p);
     if (control) box.append(control);
     if (p.helpText) box.append(el('small', { textContent: p.helpText }));
-    (f.actions || []).forEach(a => box.append(button(a.label, () =>
-      send('formAction', { nodeId: f.nodeId, actionId: a.id, args: (control && control.data) || null }), { disabled: !!a.disabled, className: a.style || '' })));
+    // Each press of an action button switches its "on" (1, then 0), kept across rebuilds of the box.
+    (f.actions || []).forEach(a => box.append(button(a.label, () => {
+      const key = f.nodeId + ' ' + a.id, on = toggled[key] = 1 - (toggled[key] || 0);
+      send('formAction', { nodeId: f.nodeId, actionId: a.id, args: Object.assign({}, control && control.data, { on }) });
+    }, { disabled: !!a.disabled, className: a.style || '' })));
     (f.children || []).forEach(c => box.append(build(c)));
     if (meta.enabled === false) box.querySelectorAll('input, select, textarea, button').forEach(c => { c.disabled = true; });
     return box;
@@ -183,7 +188,8 @@
       items.push(button('Read licence agreement', () => send('license-open-eula')),
         button('Accept licence agreement', () => send('license-accept-eula')));
     if (d.canRecheck) items.push(button('Check again', () => send('license-recheck'), { disabled: !!d.rechecking }));
-    if (d.recheckMessage && d.recheckMessage !== d.statusText) items.push(el('p', { textContent: d.recheckMessage }));
+    const sentence = t => (t || '').replace(/\.$/, '');
+    if (d.recheckMessage && sentence(d.recheckMessage) !== sentence(d.statusText)) items.push(el('p', { textContent: d.recheckMessage }));
     box.replaceChildren(...items);
   }
 

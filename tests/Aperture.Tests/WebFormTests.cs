@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -147,8 +148,10 @@ public class WebFormTests
             edit('[data-node-id="layer-section"] input[name="receivesShadow"]', e => e.checked = !e.checked);
             edit('[data-node-id="study-times"] input[type="number"]', e => e.value = 10);
             edit('[data-node-id="skip-after-sunset"] input', e => e.checked = !e.checked);
+            edit('[data-node-id="layer-section"] input[name="occludes"]', e => e.value = 'true');
             report.skip = document.querySelector('[data-node-id="skip-after-sunset"] input').checked;
-            [...document.querySelectorAll('[data-node-id="capture-tags-section"] > button')].find(b => b.textContent === 'Preview').click();
+            const press = label => [...document.querySelectorAll('[data-node-id="capture-tags-section"] > button')].find(b => b.textContent === label).click();
+            ['Preview', 'Show frame', 'Show frame', 'Watch viewport', 'Watch viewport'].forEach(press);
             """);
 
         Assert.Equal("toronto", (string?)SetValue(posted, "form-jurisdiction"));
@@ -157,15 +160,36 @@ public class WebFormTests
         Assert.Equal(10, (double)times["startHour"]!);
         Assert.Null(times["times"]);
         // The layer section's records, whole, with the one flag changed.
+        // The layer section's records, whole, with the flag changed and the null occludes typed as true.
         var records = Value(tree, "layer-section");
         records[0]!["receivesShadow"] = !(bool)records[0]!["receivesShadow"]!;
+        Assert.Null(records[0]!["occludes"]);
+        records[0]!["occludes"] = true;
         Assert.True(JsonNode.DeepEquals(records, JsonNode.Parse((string)SetValue(posted, "layer-section")!)));
-        var preview = posted.Single(m => (string?)m["action"] == "formAction");
-        Assert.Equal("preview", (string?)preview["data"]!["actionId"]);
-        Assert.NotNull(preview["data"]!["args"]!["layout"]);
+        // Preview posts the edited layout; Show frame and Watch viewport switch on, then off.
+        var actions = posted.Where(m => (string?)m["action"] == "formAction").Select(m => m["data"]!).ToArray();
+        Assert.Equal(["preview", "frame-overlay", "frame-overlay", "viewport-watch", "viewport-watch"], actions.Select(a => (string?)a["actionId"]));
+        Assert.NotNull(actions[0]["args"]!["layout"]);
+        Assert.Equal([1, 0, 1, 0], actions.Skip(1).Select(a => (int)a["args"]!["on"]!));
 
-        // The host takes each posted message back as the window delivers it.
-        foreach (var m in posted) page.ReceiveFromPage(m.ToJsonString());
+        // The host takes each posted message back as the window delivers it: the frame overlay goes on, then off,
+        // and while the viewport is watched a change of the view pushes a live value.
+        var conduit = Plugin.ShadowType("SsExportFrameConduit").GetField("Instance")!.GetValue(null)!;
+        bool FrameShown() => ((ITuple)conduit.GetType().GetMethod("Snapshot")!.Invoke(conduit, null)!)[0] != null;
+        var overlay = new List<bool>();
+        foreach (var m in posted)
+        {
+            if ((string?)m["data"]?["actionId"] == "viewport-watch" && (int)m["data"]!["args"]!["on"]! == 0)
+            {
+                var pushed = page.PostedMessages.Count(x => x.Contains("\"action\":\"live-value\""));
+                RhinoDoc.ActiveDoc!.Views.ActiveView.ActiveViewport.Size = new System.Drawing.Size(900, 600);
+                RhinoApp.ProcessUiQueue();
+                Assert.True(SpinWait.SpinUntil(() => page.PostedMessages.Count(x => x.Contains("\"action\":\"live-value\"")) > pushed, TimeSpan.FromSeconds(10)));
+            }
+            page.ReceiveFromPage(m.ToJsonString());
+            if ((string?)m["data"]?["actionId"] == "frame-overlay") overlay.Add(FrameShown());
+        }
+        Assert.Equal([true, false], overlay);
         var rt = host.ActiveBridge!;
         Assert.True(SpinWait.SpinUntil(() => "toronto".Equals(rt.GetOutput("form-jurisdiction", "Value"))
             && 10.0.Equals(rt.GetOutput("study-times", "StartHour")) && "".Equals(rt.GetOutput("study-times", "Times")), TimeSpan.FromSeconds(10)));
@@ -191,14 +215,17 @@ public class WebFormTests
         McpChangeGate.Instance.Reject();
         await Task.WhenAll(proposals);
 
-        var (_, report) = InChromium([tree, Last(page, "live-value"), Last(page, "action-result"),
+        var (_, report) = InChromium([tree, Last(page, "license"), Last(page, "live-value"), Last(page, "action-result"),
             ..page.PostedMessages.Where(m => m.Contains("\"action\":\"consent\"") && !m.Contains("\"active\":false"))], """
             report.summary = document.querySelector('[data-node-id="capture-tags-section"] input[name="summary"]').value;
             report.image = document.querySelector('[data-node-id="capture-tags-section"] > .note img').src.slice(0, 22);
             report.consent = document.getElementById('consent').textContent;
+            report.license = [...document.querySelectorAll('#license p')].map(p => p.textContent);
             """);
         Assert.Equal("live summary", (string?)report["summary"]);
         Assert.Equal("data:image/png;base64,", (string?)report["image"]);
+        // Unlicensed, the status and the recheck message differ only by a full stop: the sentence shows once.
+        Assert.Equal(["Sign in to activate your license"], report["license"]!.AsArray().Select(p => (string?)p));
         Assert.Equal("nodegraph_clear asks to change the graph: 1 more waitingApplyReject", (string?)report["consent"]);
     }
 }
