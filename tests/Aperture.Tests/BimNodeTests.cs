@@ -123,7 +123,8 @@ public class BimNodeTests
             Assert.True(BimLiveGate.ApplyingAllowed, "the study lets edits apply (preview on, solver unlocked)");
             File.WriteAllText(Plugin.RevitScene, File.ReadAllText(Plugin.RevitScene).Replace("\"Z\": 18", "\"Z\": 24"));
             bool Followed(Rhino.DocObjects.RhinoObject o) => !before.Contains(o.Id) && o.Attributes.GetUserString("aperture.bim.elementId") != null;
-            Assert.True(SpinWait.SpinUntil(() => doc.Objects.Any(Followed), TimeSpan.FromSeconds(20)));
+            // The table holds an object a moment before its add event has run on the follow's thread.
+            Assert.True(SpinWait.SpinUntil(() => { lock (undoSerials) return doc.Objects.Any(Followed) && undoSerials.Count >= doc.Objects.Count(Followed); }, TimeSpan.FromSeconds(20)));
 
             var added = doc.Objects.Where(Followed).ToList();
             Assert.Single(added.Select(o => o.Attributes.GetUserString("aperture.bim.elementId")).Distinct());

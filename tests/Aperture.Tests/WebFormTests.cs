@@ -8,6 +8,7 @@ using Aperture.NodeGraph.Core.Diagnostics;
 using Aperture.Core;
 using Aperture.NodeGraph.Conduit;
 using Aperture.NodeGraph.Core.Interfaces;
+using Aperture.NodeGraph.Core.License;
 using Aperture.NodeGraph.Core.Models;
 using Aperture.NodeGraph.Shell;
 using Aperture.NodeGraph.Runtime;
@@ -201,6 +202,11 @@ public class WebFormTests
     public async Task PageShowsLiveValuesActionImagesAndWaitingProposalsInChromium()
     {
         var (_, page) = await Open();
+        // Signed out, then Check again pressed: the host's two wordings of the one sentence.
+        LicenseManager.SignOut();
+        page.ReceiveFromPage("""{"action":"license-recheck"}""");
+        Assert.True(Posted(page, "license", "\"recheckMessage\":\"Sign in to activate your license.\""));
+        var license = Last(page, "license");
         Assert.True(Posted(page, "tree", ShadowForm));
         var tree = Last(page, "tree");
         var tags = Value(tree, "capture-tags-section");
@@ -215,7 +221,7 @@ public class WebFormTests
         McpChangeGate.Instance.Reject();
         await Task.WhenAll(proposals);
 
-        var (_, report) = InChromium([tree, Last(page, "license"), Last(page, "live-value"), Last(page, "action-result"),
+        var (_, report) = InChromium([tree, license, page.PostedMessages.Last(m => m.Contains("live summary")), Last(page, "action-result"),
             ..page.PostedMessages.Where(m => m.Contains("\"action\":\"consent\"") && !m.Contains("\"active\":false"))], """
             report.summary = document.querySelector('[data-node-id="capture-tags-section"] input[name="summary"]').value;
             report.image = document.querySelector('[data-node-id="capture-tags-section"] > .note img').src.slice(0, 22);
@@ -224,7 +230,7 @@ public class WebFormTests
             """);
         Assert.Equal("live summary", (string?)report["summary"]);
         Assert.Equal("data:image/png;base64,", (string?)report["image"]);
-        // Unlicensed, the status and the recheck message differ only by a full stop: the sentence shows once.
+        // The status and the recheck message differ only by a full stop: the sentence shows once.
         Assert.Equal(["Sign in to activate your license"], report["license"]!.AsArray().Select(p => (string?)p));
         Assert.Equal("nodegraph_clear asks to change the graph: 1 more waitingApplyReject", (string?)report["consent"]);
     }
