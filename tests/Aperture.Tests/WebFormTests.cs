@@ -160,7 +160,6 @@ public class WebFormTests
         var times = SetValue(posted, "study-times")!;
         Assert.Equal(10, (double)times["startHour"]!);
         Assert.Null(times["times"]);
-        // The layer section's records, whole, with the one flag changed.
         // The layer section's records, whole, with the flag changed and the null occludes typed as true.
         var records = Value(tree, "layer-section");
         records[0]!["receivesShadow"] = !(bool)records[0]!["receivesShadow"]!;
@@ -177,15 +176,16 @@ public class WebFormTests
         // and while the viewport is watched a change of the view pushes a live value.
         var conduit = Plugin.ShadowType("SsExportFrameConduit").GetField("Instance")!.GetValue(null)!;
         bool FrameShown() => ((ITuple)conduit.GetType().GetMethod("Snapshot")!.Invoke(conduit, null)!)[0] != null;
+        int LiveValues() => page.PostedMessages.Count(x => x.Contains("\"action\":\"live-value\""));
         var overlay = new List<bool>();
         foreach (var m in posted)
         {
             if ((string?)m["data"]?["actionId"] == "viewport-watch" && (int)m["data"]!["args"]!["on"]! == 0)
             {
-                var pushed = page.PostedMessages.Count(x => x.Contains("\"action\":\"live-value\""));
+                var pushed = LiveValues();
                 RhinoDoc.ActiveDoc!.Views.ActiveView.ActiveViewport.Size = new System.Drawing.Size(900, 600);
                 RhinoApp.ProcessUiQueue();
-                Assert.True(SpinWait.SpinUntil(() => page.PostedMessages.Count(x => x.Contains("\"action\":\"live-value\"")) > pushed, TimeSpan.FromSeconds(10)));
+                Assert.True(SpinWait.SpinUntil(() => LiveValues() > pushed, TimeSpan.FromSeconds(10)));
             }
             page.ReceiveFromPage(m.ToJsonString());
             if ((string?)m["data"]?["actionId"] == "frame-overlay") overlay.Add(FrameShown());
