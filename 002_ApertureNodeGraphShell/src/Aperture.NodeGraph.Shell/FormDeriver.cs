@@ -28,6 +28,17 @@ namespace Aperture.NodeGraph.Shell
             // Read form style from upstream StyleProvider
             schema.Style = ResolveStyle(graph, runtime, rootNode.Id);
 
+            // Collect sections wired into the root, in Order.
+            var seen = new HashSet<string>();
+            var sectionNodes = graph.Edges
+                .Where(e => e.To.NodeId == rootNode.Id)
+                .Select(e => graph.Nodes.FirstOrDefault(n => n.Id == e.From.NodeId))
+                .Where(n => n != null && n.TypeId == "core.form.section")
+                .OrderBy(n => ReadParam<int>(n, "Order", 0))
+                .ToList();
+            foreach (var sectionNode in sectionNodes)
+                AddSectionToSchema(graph, runtime, sectionNode, schema.Style, schema, seen);
+
             // Surface the licence provider as a form-level marker so the client
             // knows which ports report CanExecute / IsTrial.
             var licenseProvider = graph.Nodes.FirstOrDefault(n => n.TypeId == "core.license.provider");
