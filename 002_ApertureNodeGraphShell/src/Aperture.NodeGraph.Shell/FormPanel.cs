@@ -20,6 +20,7 @@ public sealed class FormPanel : Panel, IPanel
 
     private ShellHost? _activeHost;
     private Panel? _stablePanel;
+    private Control? _boundLayout;
     private McpConsentBar? _consentBar;
     private string? _lastSchemaSignature;
     private Label? _splashStatus;
@@ -105,6 +106,9 @@ public sealed class FormPanel : Panel, IPanel
 
         if (_instance._activeHost != null)
         {
+            if (_instance._boundLayout != null && _instance.Content != _instance._boundLayout)
+                _instance.Content = _instance._boundLayout;
+
             // Structure-aware path: if the shape of the form (sections, control
             // types, action ids — ignoring values + state) hasn't changed,
             // the host is told it's a data-only update. Only a differing shape
@@ -232,7 +236,7 @@ public sealed class FormPanel : Panel, IPanel
         // Wrap the render control + consent bar in a vertical layout.
         _instance._stablePanel = host.BuildPanel();
         _instance._consentBar = new McpConsentBar(() => host.ActiveBridge);
-        _instance.Content = new TableLayout
+        _instance.Content = _instance._boundLayout = new TableLayout
         {
             Rows =
             {
