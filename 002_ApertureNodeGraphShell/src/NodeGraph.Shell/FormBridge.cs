@@ -220,7 +220,7 @@ public sealed class FormBridge : IDisposable
             double d => d,
             float f => f,
             JsonElement je => je.TryGetDouble(out var d) ? d : fallback,
-            var other when other is not null => double.TryParse(other.ToString(), out var pd) ? pd : fallback,
+            var other when other is not null => double.TryParse(Convert.ToString(other, CultureInfo.InvariantCulture), NumberStyles.Any, CultureInfo.InvariantCulture, out var pd) ? pd : fallback,
             _ => fallback,
         };
     }
