@@ -279,7 +279,8 @@ public sealed class ShellHost : IDisposable
                 DiagLog.Error($"[Shell] Graph mutation failed: {err}", null);
                 return null;
             }
-            _graph = forMutation;   // keep the runtime-matched authoring graph current
+            if (!_graph.Nodes.Any(n => n.IsSubnetwork))
+                _graph = forMutation;   // keep the runtime-matched authoring graph current
             return ng.ActiveRuntime;
         };
 
@@ -353,7 +354,8 @@ public sealed class ShellHost : IDisposable
                     DiagLog.Error($"[Shell] Graph mutation failed: {err}", null);
                     return null;
                 }
-                _graph = forMutation;   // keep the runtime-matched authoring graph current
+                if (!_graph.Nodes.Any(n => n.IsSubnetwork))
+                    _graph = forMutation;   // keep the runtime-matched authoring graph current
                 return ng.ActiveRuntime;
             };
         }
@@ -1832,7 +1834,8 @@ public sealed class ShellHost : IDisposable
                             DiagLog.Error($"[Shell] Graph mutation failed: {err}", null);
                             return null;
                         }
-                        _graph = forMutation;   // keep the runtime-matched authoring graph current
+                        if (!_graph.Nodes.Any(n => n.IsSubnetwork))
+                            _graph = forMutation;   // keep the runtime-matched authoring graph current
                         return ng.ActiveRuntime;
                     };
                     Renderer.UpdateBridge(_bridge);
@@ -1878,8 +1881,10 @@ public sealed class ShellHost : IDisposable
             _runtime.ExecuteSkipHeavy(deferHeavyNodes: true);
             var oldBridge = _bridge;
             _bridge = new FormBridge(_runtime, _queue);
+            _bridge.OnParameterChanged = OnFormValueChanged;
             Renderer.UpdateBridge(_bridge);
             oldBridge?.Dispose();
+            ActiveBridgeProvider.SetActive(_bridge);
         }
 
         RaisePlaceholderWarnings();
@@ -2133,6 +2138,9 @@ public sealed class ShellHost : IDisposable
             // NEW runtime instance, not the old one.
             var oldBridge = _bridge;
             _bridge = new FormBridge(newRt, _queue);
+            _bridge.OnParameterChanged = OnFormValueChanged;
+            if (_ng is not null)
+                _bridge.MutateGraph = oldBridge?.MutateGraph;
             Renderer.UpdateBridge(_bridge);
             oldBridge?.Dispose();
             // Republish the bridge ref so anything reading
@@ -2357,7 +2365,8 @@ public sealed class ShellHost : IDisposable
         ResolvedModulePaths = want.ToArray();
 
         // Drop watchers for paths no longer in the resolved set.
-        var stale = _moduleWatchers.Keys.Where(k => !want.Contains(k)).ToList();
+        var stale = _moduleWatchers.Keys.Where(k => !want.Contains(
+            k.EndsWith("::params", StringComparison.Ordinal) ? k[..^"::params".Length] : k)).ToList();
         foreach (var k in stale)
         {
             try { _moduleWatchers[k].Dispose(); } catch { }
