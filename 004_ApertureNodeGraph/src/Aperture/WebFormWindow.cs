@@ -311,7 +311,7 @@ public sealed class WebFormWindow : Form
 
             plugin.IsFormNodeEnabled = flatId =>
             {
-                var frag = FindFragment(_host.LastTree, flatId);
+                var frag = FindFragment(_host?.LastTree, flatId);
                 if (frag == null) return true;
                 return !(frag.Meta.TryGetValue("enabled", out var ev) && ev is false);
             };
