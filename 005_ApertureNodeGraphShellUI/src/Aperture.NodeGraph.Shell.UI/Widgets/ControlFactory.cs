@@ -692,8 +692,10 @@ Control? widget = ctrl.Type switch
             }
         }
 
+        bool suppress = false;
         cp.ValueChanged += (_, _) =>
         {
+            if (suppress) return;
             var c = cp.Value;
             var hex = $"#{c.Rb:X2}{c.Gb:X2}{c.Bb:X2}";
             bridge.SetParameter(control, hex);
@@ -706,6 +708,7 @@ Control? widget = ctrl.Type switch
                 Eto.Forms.Application.Instance.Invoke(() =>
                 {
                     var output = bridge.GetOutput(control.NodeId!, control.OutputPort!);
+                    suppress = true;
                     if (output is string hex && hex.StartsWith("#"))
                     {
                         try
@@ -722,6 +725,7 @@ Control? widget = ctrl.Type switch
                     {
                         cp.Value = Color.FromArgb(dc.A, dc.R, dc.G, dc.B);
                     }
+                    suppress = false;
                 });
             };
         }
@@ -1141,8 +1145,10 @@ Control? widget = ctrl.Type switch
             cb.Checked = current.Equals("true", StringComparison.OrdinalIgnoreCase) || current == "True";
         }
 
+        bool suppress = false;
         cb.CheckedChanged += (_, _) =>
         {
+            if (suppress) return;
             bridge.SetParameter(control, cb.Checked ?? false);
         };
 
@@ -1153,7 +1159,9 @@ Control? widget = ctrl.Type switch
                 Eto.Forms.Application.Instance.Invoke(() =>
                 {
                     var output = bridge.GetOutput(control.NodeId!, control.OutputPort!);
+                    suppress = true;
                     cb.Checked = output is bool b && b;
+                    suppress = false;
                 });
             };
         }
@@ -1255,10 +1263,12 @@ Control? widget = ctrl.Type switch
         // Editable text boxes push typed text to the graph; read-only ones
         // are pure displays. Either way they refresh from the declared
         // output port on every graph execution.
+        bool suppress = false;
         if (!control.ReadOnly)
         {
             tb.TextChanged += (_, _) =>
             {
+                if (suppress) return;
                 bridge.SetParameter(control, tb.Text!);
             };
         }
@@ -1266,7 +1276,11 @@ Control? widget = ctrl.Type switch
         if (control.OutputPort != null)
         {
             void RefreshText() => Eto.Forms.Application.Instance.Invoke(() =>
-                tb.Text = bridge.GetOutputText(control.NodeId!, control.OutputPort!, "—"));
+            {
+                suppress = true;
+                try { tb.Text = bridge.GetOutputText(control.NodeId!, control.OutputPort!, "—"); }
+                finally { suppress = false; }
+            });
 
             bridge.GraphExecuted += RefreshText;
             RefreshText();
