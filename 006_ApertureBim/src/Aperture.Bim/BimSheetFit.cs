@@ -45,7 +45,7 @@ public static class BimSheetFit
         if (grid.Capacity < count) return false;
         if (legendW <= 0 || legendH <= 0) return true;
 
-        if (grid.Capacity > count) return true;
+        if (grid.Capacity > count && legendW <= cellW && legendH <= cellH) return true;
         if (grid.Cols * (cellW + gap) + legendW <= width && legendH <= height) return true;
         var rows = (int)Math.Ceiling((double)count / grid.Cols);
         return rows * (cellH + gap) + legendH <= height;
