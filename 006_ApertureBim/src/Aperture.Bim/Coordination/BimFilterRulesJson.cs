@@ -136,7 +136,8 @@ public static class BimFilterRulesJson
             {
                 if (c.ValueKind != JsonValueKind.Object) continue;
                 var parsed = ConditionOf(c);
-                if (parsed is not null) conditions.Add(parsed);
+                if (parsed is null) return new List<BimFilterCondition>();
+                conditions.Add(parsed);
             }
             return conditions;
         }
