@@ -19,6 +19,7 @@ public sealed class BimLiveDriver
     private BimLiveSession? _session;
     private BimLiveRequest? _request;
     private IBimWatcher? _watcher;
+    private string? _watchedKey;
     private Timer? _timer;
     private int _busy;
 
@@ -381,13 +382,31 @@ public sealed class BimLiveDriver
             return BimWatchResult.No("This BIM host cannot report its own edits. Confirm a filter to refresh by hand.");
 
         bool alreadyAttached;
-        lock (_gate) alreadyAttached = _watcher != null;
+        IBimWatcher? previous;
+        string? previousKey;
+        lock (_gate)
+        {
+            alreadyAttached = _watcher != null && string.Equals(_watchedKey, documentKey, StringComparison.Ordinal);
+            previous = alreadyAttached ? null : _watcher;
+            previousKey = _watchedKey;
+        }
 
         if (!alreadyAttached)
         {
+            if (previous != null)
+            {
+                lock (_gate) _watcher = null;
+                try { previous.Stop(); } catch { /* the new document still gets its own start */ }
+            }
             var started = watcher.Start(documentKey, Fan);
-            if (!started.Ok) return started;
-            lock (_gate) _watcher = watcher;
+            if (!started.Ok)
+            {
+                // The document watched before keeps its watch when the new one cannot be watched.
+                if (previous != null && previousKey != null && previous.Start(previousKey, Fan).Ok)
+                    lock (_gate) _watcher = previous;
+                return started;
+            }
+            lock (_gate) { _watcher = watcher; _watchedKey = documentKey; }
         }
 
         // Drain the journal as it fills, so a long session still applies in bounded steps rather than
