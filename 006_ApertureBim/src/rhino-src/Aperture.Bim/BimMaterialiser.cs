@@ -75,7 +75,7 @@ public static class BimMaterialiser
     /// which is what lets ingest replace by origin and delta apply target precisely.
     /// </summary>
     /// <returns>The count of written meshes and curves; invalid ones are dropped.</returns>
-    private static (int Meshes, int Curves) WriteLayer(RhinoDoc doc, BimLayer layer, string stamp, int layerIndex)
+    private static (int Meshes, int Curves) WriteLayer(RhinoDoc doc, BimLayer layer, string stamp, int layerIndex, bool identifiedOnly = false)
     {
         var baseAttrs = new ObjectAttributes { LayerIndex = layerIndex };
         baseAttrs.SetUserString(SourceKeyUserString, layer.SourceKey);
@@ -86,6 +86,7 @@ public static class BimMaterialiser
         for (var i = 0; i < layer.Meshes.Count; i++)
         {
             if (layer.Meshes[i] is not { } mesh || !mesh.IsValid) continue;
+            if (identifiedOnly && layer.ElementIdAt(i) is null) continue;
             BimMeshShading.Sharpen(mesh);
             var attrs = baseAttrs;
             if (layer.ElementIdAt(i) is { } id)
@@ -97,6 +98,7 @@ public static class BimMaterialiser
         }
 
         var curves = 0;
+        if (identifiedOnly) return (meshes, curves);
         foreach (var curve in layer.Curves)
         {
             if (curve is not { } c || !c.IsValid) continue;
@@ -109,7 +111,8 @@ public static class BimMaterialiser
     /// <summary>
     /// Folds a session's settled result into the host model: removes the objects whose
     /// source element ids changed, scoped to the origins the scene carries, then writes
-    /// the scene's layers again. Everything touched is one undo record, so a single
+    /// the scene's meshes that carry an element id again: nothing else can be matched to its
+    /// previous copy, so curves and id-less meshes wait for the next ingest. Everything touched is one undo record, so a single
     /// Ctrl+Z reverts the whole refinement.
     /// </summary>
     /// <param name="doc">The host model being refreshed.</param>
@@ -153,7 +156,7 @@ public static class BimMaterialiser
                 var layerIndex = BimLayerTable.FindOrCreate(doc, layer.Name);
                 if (layerIndex < 0) continue;
 
-                var written = WriteLayer(doc, layer, scene.Stamp.ContentHash, layerIndex);
+                var written = WriteLayer(doc, layer, scene.Stamp.ContentHash, layerIndex, identifiedOnly: true);
                 meshes += written.Meshes;
                 curves += written.Curves;
 
