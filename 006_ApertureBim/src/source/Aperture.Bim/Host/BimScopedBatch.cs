@@ -64,7 +64,6 @@ public static class BimChangeScope
             if (kind == BimChangeKind.Added || known.Contains(id)) allowed[id] = kind;
             else if (recheckBudget > 0 && kind == BimChangeKind.Modified) (unresolved ??= new()).Add(id);
         }
-        bool overBudget = allowed.Count > budget;
         int rechecked = 0;
         int skipped = unresolved?.Count ?? 0;
         //All-or-nothing: a bounded number of model reads is the point, and spending it partway
@@ -76,6 +75,7 @@ public static class BimChangeScope
             skipped = 0;
         }
         //OverBudget describes the kept batch, not the raw one.
+        bool overBudget = allowed.Count > budget;
         var folded = new BimChangeBatch(allowed, batch.NoticeCount, batch.FirstAtUtc, batch.LastAtUtc, false);
         return new BimScopedBatch(folded, considered, considered - allowed.Count, overBudget)
         { Rechecked = rechecked, RecheckSkipped = skipped };
