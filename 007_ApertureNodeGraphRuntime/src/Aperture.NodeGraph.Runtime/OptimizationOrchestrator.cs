@@ -46,7 +46,10 @@ public sealed class OptimizationOrchestrator
         // If no UI dispatcher provided, fall back to direct call (safe for unit tests / headless)
         var invoke = invokeOnUiThread ?? (action => action());
 
-        var result = solver.Solve(variables, objectiveFunction: values =>
+        OptimizationResult result;
+        try
+        {
+        result = solver.Solve(variables, objectiveFunction: values =>
         {
             double fitness = double.MaxValue;
             invoke(() =>
@@ -73,6 +76,14 @@ public sealed class OptimizationOrchestrator
             });
             return fitness;
         }, settings, ct, progress);
+        }
+        catch
+        {
+            // Restore original upstream inputs
+            foreach (var kv in capturedInputs)
+                _runtime.SetNodeParameter(kv.Key.nodeId, kv.Key.port, kv.Value);
+            throw;
+        }
 
         // Apply best values
         for (int i = 0; i < variables.Count; i++)
