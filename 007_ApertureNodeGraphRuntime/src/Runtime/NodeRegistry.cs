@@ -355,7 +355,8 @@ public sealed class NodeRegistry : INodeRegistry, IDisposable
                 catch (Exception ex)
                 {
                     Log($"[NodeGraph]   Could not instantiate {type.Name}: {ex.Message}");
-                    continue;
+                    TryUnload(ctx);
+                    return false;
                 }
 
                 var capturedType = type;
@@ -382,7 +383,8 @@ public sealed class NodeRegistry : INodeRegistry, IDisposable
                 catch (Exception ex)
                 {
                     Log($"[NodeGraph]   Could not instantiate provider {type.Name}: {ex.Message}");
-                    continue;
+                    TryUnload(ctx);
+                    return false;
                 }
 
                 foreach (var reg in provider.GetNodes())
@@ -606,6 +608,8 @@ public sealed class NodeRegistry : INodeRegistry, IDisposable
             var typeId = d.TypeId;
             var dllKeyLocal = dllKey;
 
+            if (!TryClaimLocked(typeId, dllKey)) continue;
+
             _factories[typeId] = () => MaterializeAndCreate(dllKeyLocal, typeId);
             _descriptors[typeId] = d;
             _typeIdToDll[typeId] = dllKey;
@@ -641,8 +645,11 @@ public sealed class NodeRegistry : INodeRegistry, IDisposable
 
             _factories.TryGetValue(typeId, out factory);
 
-            // Without a live context the factory is still the lazy one.
-            if (!_contexts.ContainsKey(dllKey))
+            // Without a live context, or when the loaded version did not
+            // register this type, the factory is still the lazy one.
+            if (!_contexts.ContainsKey(dllKey)
+                || !_dllTypeIds.TryGetValue(dllKey, out var liveIds)
+                || !liveIds.Contains(typeId))
             {
                 factory = null;
             }
@@ -1014,6 +1021,7 @@ public sealed class NodeRegistry : INodeRegistry, IDisposable
     private void InstallStagingWatcher(string stagingDir)
     {
         Log($"[NodeGraph] Watching staging directory: {stagingDir}");
+        _stagingDirectory = stagingDir;
 
         _stagingWatcher = new FileSystemWatcher(stagingDir, "Aperture.NodeGraph.*.dll")
         {
@@ -1039,6 +1047,8 @@ public sealed class NodeRegistry : INodeRegistry, IDisposable
     public void ScanStaging(string stagingDir, DateTime sinceUtc)
     {
         if (!Directory.Exists(stagingDir)) return;
+
+        _stagingDirectory = stagingDir;
 
         var dlls = Directory.GetFiles(stagingDir, "Aperture.NodeGraph.*.dll");
         int queued = 0;
