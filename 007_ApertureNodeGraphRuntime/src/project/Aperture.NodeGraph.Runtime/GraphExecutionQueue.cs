@@ -225,7 +225,21 @@ public sealed class GraphExecutionQueue : IDisposable
         var tcs = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         lock (_lock)
         {
-            if (_pending is { } prev) _adoptedTcs.Add(prev.tcs);
+            if (_pending is { } prev)
+            {
+                _adoptedTcs.Add(prev.tcs);
+                if (prev.triggerNodeId != null)
+                {
+                    var first = prev.action;
+                    var next = action;
+                    action = async t =>
+                    {
+                        await first(t).ConfigureAwait(false);
+                        await next(t).ConfigureAwait(false);
+                    };
+                    triggerNodeId ??= prev.triggerNodeId;
+                }
+            }
             seq = ++_seq;
             _pending = (action, tcs, triggerNodeId, seq);
             if (!_signaled)
