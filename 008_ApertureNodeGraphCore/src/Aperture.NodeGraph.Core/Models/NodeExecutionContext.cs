@@ -138,7 +138,7 @@ public sealed class NodeExecutionContext
 
         try
         {
-            return (T?)System.Convert.ChangeType(raw, typeof(T));
+            return (T?)System.Convert.ChangeType(raw, System.Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T), System.Globalization.CultureInfo.InvariantCulture);
         }
         catch
         {
@@ -191,7 +191,7 @@ public sealed class NodeExecutionContext
                     try { return System.Text.Json.JsonSerializer.Deserialize<T>(element.GetRawText()); }
                     catch { /* fall through to convert.ChangeType */ }
                 }
-                try { return (T?)System.Convert.ChangeType(live, typeof(T)); }
+                try { return (T?)System.Convert.ChangeType(live, System.Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T), System.Globalization.CultureInfo.InvariantCulture); }
                 catch { /* fall through */ }
             }
         }
