@@ -60,7 +60,7 @@ public static class TelemetrySettings
             {
                 File.WriteAllText(OptOutPath, DateTime.UtcNow.ToString("o"));
             }
-            _cachedEnabled = enabled;
+            _cachedEnabled = null;
         }
         catch { /* best-effort - a write failure leaves the previous state */ }
     }
