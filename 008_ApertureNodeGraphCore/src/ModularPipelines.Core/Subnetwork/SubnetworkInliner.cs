@@ -47,7 +47,7 @@ public static class SubnetworkInliner
         var prefix = idPrefix ?? subnetworkId + "_";
         var warnings = new List<string>();
         var usedNames = new HashSet<string>(
-            newGraph.Nodes.Where(n => n.Id != subnetworkId).Select(n => n.Id),
+            newGraph.Nodes.Select(n => n.Id),
             StringComparer.Ordinal);
 
         var idRemap = new Dictionary<string, string>(StringComparer.Ordinal);
@@ -56,18 +56,21 @@ public static class SubnetworkInliner
             if (!usedNames.Contains(inner.Id))
             {
                 idRemap[inner.Id] = inner.Id;
+                usedNames.Add(inner.Id);
                 continue;
             }
             var prefixed = prefix + inner.Id;
             if (!usedNames.Contains(prefixed))
             {
                 idRemap[inner.Id] = prefixed;
+                usedNames.Add(prefixed);
                 continue;
             }
             var i = 2;
             while (usedNames.Contains($"{prefixed}_{i}")) i++;
             prefixed = $"{prefixed}_{i}";
             idRemap[inner.Id] = prefixed;
+            usedNames.Add(prefixed);
             warnings.Add($"Inner node '{inner.Id}' collided; renamed to '{prefixed}'.");
         }
 
