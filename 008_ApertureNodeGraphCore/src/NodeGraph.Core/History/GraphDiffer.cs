@@ -137,12 +137,16 @@ public static class GraphDiffer
         var toById   = to.Edges.ToDictionary(e => e.Id,   StringComparer.Ordinal);
 
         foreach (var e in to.Edges)
-            if (!fromById.ContainsKey(e.Id))
+            if (!fromById.TryGetValue(e.Id, out var prev)
+                || !Equals(prev.From.NodeId, e.From.NodeId) || !Equals(prev.From.Port, e.From.Port)
+                || !Equals(prev.To.NodeId, e.To.NodeId) || !Equals(prev.To.Port, e.To.Port))
                 diff.EdgesAdded.Add(new EdgeAdded {
                     EdgeId = e.Id, FromNodeId = e.From.NodeId, FromPort = e.From.Port, ToNodeId = e.To.NodeId, ToPort = e.To.Port });
 
         foreach (var e in from.Edges)
-            if (!toById.ContainsKey(e.Id))
+            if (!toById.TryGetValue(e.Id, out var next)
+                || !Equals(next.From.NodeId, e.From.NodeId) || !Equals(next.From.Port, e.From.Port)
+                || !Equals(next.To.NodeId, e.To.NodeId) || !Equals(next.To.Port, e.To.Port))
                 diff.EdgesRemoved.Add(new EdgeRemoved {
                     EdgeId = e.Id, FromNodeId = e.From.NodeId, FromPort = e.From.Port, ToNodeId = e.To.NodeId, ToPort = e.To.Port });
     }
