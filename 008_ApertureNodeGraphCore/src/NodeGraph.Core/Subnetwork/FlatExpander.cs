@@ -75,14 +75,33 @@ public static class FlatExpander
             if (body is null) continue;
 
             foreach (var ex in body.ExposedInputs)
+            {
+                var r = ResolveExposure(body.InlineGraph, ex.InnerNodeId, ex.InnerPort, true);
                 map[(sn.Id, true, ex.OuterName)] = new EdgeEndpoint(
-                    sn.Id + FlatExpander.IdSeparator + ex.InnerNodeId, ex.InnerPort);
+                    sn.Id + FlatExpander.IdSeparator + r.NodeId, r.Port);
+            }
 
             foreach (var ex in body.ExposedOutputs)
+            {
+                var r = ResolveExposure(body.InlineGraph, ex.InnerNodeId, ex.InnerPort, false);
                 map[(sn.Id, false, ex.OuterName)] = new EdgeEndpoint(
-                    sn.Id + FlatExpander.IdSeparator + ex.InnerNodeId, ex.InnerPort);
+                    sn.Id + FlatExpander.IdSeparator + r.NodeId, r.Port);
+            }
         }
         return map;
+    }
+
+    private static EdgeEndpoint ResolveExposure(GraphDefinition? graph, string nodeId, string port, bool isInput)
+    {
+        var nested = graph?.Nodes.FirstOrDefault(n => n.Id == nodeId && n.IsSubnetwork)?.Subnetwork;
+        if (nested is not null)
+            foreach (var ex in isInput ? nested.ExposedInputs : nested.ExposedOutputs)
+                if (ex.OuterName == port)
+                {
+                    var inner = ResolveExposure(nested.InlineGraph, ex.InnerNodeId, ex.InnerPort, isInput);
+                    return new EdgeEndpoint(nodeId + FlatExpander.IdSeparator + inner.NodeId, inner.Port);
+                }
+        return new EdgeEndpoint(nodeId, port);
     }
 
     private static bool TryResolveEndpoint(
@@ -175,7 +194,7 @@ public static class FlatExpander
         foreach (var innerEdge in inner.Edges)
         {
             flat.Edges.Add(new EdgeDef(
-                innerEdge.Id,
+                snNode.Id + FlatExpander.IdSeparator + innerEdge.Id,
                 snNode.Id + FlatExpander.IdSeparator + innerEdge.From.NodeId,
                 innerEdge.From.Port,
                 snNode.Id + FlatExpander.IdSeparator + innerEdge.To.NodeId,
