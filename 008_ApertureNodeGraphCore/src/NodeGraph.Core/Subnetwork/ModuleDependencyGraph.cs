@@ -87,6 +87,7 @@ public sealed class ModuleDependencyGraph
                 _modules.Add(modBase);
                 _raw[modBase] = new List<DependencyEdge>();
             }
+            else continue;
 
             // Bound recursion via the path-since-root visited set.
             if (visited.Contains(modBase)) continue;
