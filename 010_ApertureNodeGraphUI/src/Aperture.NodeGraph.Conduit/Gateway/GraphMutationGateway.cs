@@ -527,14 +527,14 @@ public static class GraphMutationGateway
         if (rebuild is not null)
         {
             plugin.Session!.PushUndo();
-            view!.RemoveEdge(edgeId);
+            FindGraphContainingEdge(view, edgeId)!.RemoveEdge(edgeId);
             if (viewPath is { Count: > 0 })
                 CascadeRemoveBackingExposures(rootAuthoring!, viewPath, foundEdge);
             rebuild();
             error = string.Empty;
             return true;
         }
-        view!.RemoveEdge(edgeId);
+        FindGraphContainingEdge(view, edgeId)!.RemoveEdge(edgeId);
         if (viewPath is { Count: > 0 })
             CascadeRemoveBackingExposures(rootAuthoring!, viewPath, foundEdge);
         plugin.LiveRemoveEdge(edgeId, out _);
@@ -557,6 +557,21 @@ public static class GraphMutationGateway
             if (inner is null) continue;
             var innerFound = FindEdgeInAuthoringView(inner, edgeId);
             if (innerFound is not null) return innerFound;
+        }
+        return null;
+    }
+
+    /// <summary>
+    /// Finds the graph that directly holds the edge with the given ID, recursing into subnets.
+    /// </summary>
+    private static GraphDefinition? FindGraphContainingEdge(GraphDefinition? view, string edgeId)
+    {
+        if (view is null) return null;
+        if (view.Edges.Any(e => e.Id == edgeId)) return view;
+        foreach (var n in view.Nodes)
+        {
+            var owner = FindGraphContainingEdge(n.Subnetwork?.InlineGraph, edgeId);
+            if (owner is not null) return owner;
         }
         return null;
     }
