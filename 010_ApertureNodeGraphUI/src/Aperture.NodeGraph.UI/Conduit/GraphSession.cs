@@ -408,6 +408,7 @@ public sealed class GraphSession
     public bool Undo(out string error)
     {
         if (_undoStack.Count == 0) { error = "Nothing to undo."; return false; }
+        _paramUndoCaptured = false;
 
         var current = GetUndoSnapshot?.Invoke() ?? ActiveRuntime?.Graph?.ToJson();
         if (current is not null) _redoStack.Add(current);
@@ -431,6 +432,7 @@ public sealed class GraphSession
     public bool Redo(out string error)
     {
         if (_redoStack.Count == 0) { error = "Nothing to redo."; return false; }
+        _paramUndoCaptured = false;
 
         var current = GetUndoSnapshot?.Invoke() ?? ActiveRuntime?.Graph?.ToJson();
         if (current is not null) _undoStack.Add(current);
