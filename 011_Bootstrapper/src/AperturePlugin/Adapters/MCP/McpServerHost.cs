@@ -301,7 +301,15 @@ public sealed class McpServerHost : IDisposable
         var resp = ctx.Response;
         try
         {
-            resp.AddHeader("Access-Control-Allow-Origin", "*");
+            var origin = req.Headers["Origin"];
+            if (!string.IsNullOrEmpty(origin) && !IsLoopbackOrigin(origin))
+            {
+                resp.StatusCode = 403;
+                resp.Close();
+                return;
+            }
+            if (!string.IsNullOrEmpty(origin))
+                resp.AddHeader("Access-Control-Allow-Origin", origin);
             resp.AddHeader("Access-Control-Allow-Methods", "POST, GET, OPTIONS");
             resp.AddHeader("Access-Control-Allow-Headers", "Content-Type, Accept");
 
@@ -352,6 +360,9 @@ public sealed class McpServerHost : IDisposable
             try { resp.StatusCode = 500; resp.Close(); } catch { }
         }
     }
+
+    private static bool IsLoopbackOrigin(string origin)
+        => Uri.TryCreate(origin, UriKind.Absolute, out var uri) && uri.IsLoopback;
 
     // ── MCP endpoint ──────────────────────────────────────────────────────────
 
