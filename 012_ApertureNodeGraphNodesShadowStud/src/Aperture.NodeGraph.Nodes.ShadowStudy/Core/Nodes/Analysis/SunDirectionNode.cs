@@ -61,7 +61,7 @@ public sealed class SunDirectionNode : INode, IDependsOnSideEffect, IAlwaysDirty
         // The key includes the planar model north so a north change invalidates the cached result.
         var planarNorth = SsModelNorth.PlanarDirection(doc);
         var memoKey =
-            $"{location.Latitude:R}|{location.Longitude:R}|{location.TimeZoneId}|{location.TimePolicy}|{when}|{NorthKey(planarNorth)}";
+            $"{location.Latitude:R}|{location.Longitude:R}|{location.TimeZoneId}|{location.TimePolicy}|{localWhen:O}|{NorthKey(planarNorth)}";
         if (_memo is not null && _memoKey == memoKey)
             return _memo;
 
