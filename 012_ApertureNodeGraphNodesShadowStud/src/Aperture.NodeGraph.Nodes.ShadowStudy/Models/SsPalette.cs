@@ -48,7 +48,7 @@ public sealed class SsPaletteCategory
             object? value = v.ValueKind switch
             {
                 JsonValueKind.String => v.GetString(),
-                JsonValueKind.Number => v.TryGetInt32(out var i) ? i : v.GetDouble(),
+                JsonValueKind.Number => v.TryGetInt32(out var i) ? (object)i : v.GetDouble(),
                 JsonValueKind.True => true,
                 JsonValueKind.False => false,
                 _ => null,
