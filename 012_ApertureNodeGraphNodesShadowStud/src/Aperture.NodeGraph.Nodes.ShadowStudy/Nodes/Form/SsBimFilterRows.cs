@@ -150,7 +150,8 @@ internal static class SsBimFilterRows
   internal static List<object> Build(IReadOnlyList<BimFilterRule> rules, List<Category> categories)
   {
     var known = new HashSet<string>(categories.Select(c => c.Key), StringComparer.Ordinal);
-    var label = categories.ToDictionary(c => c.Key, c => c.Label, StringComparer.Ordinal);
+    var label = new Dictionary<string, string>(StringComparer.Ordinal);
+    foreach (var cat in categories) label[cat.Key] = cat.Label;
     return rules.Select((rule, index) =>
     {
       var excludes = rule.Excludes;
