@@ -244,7 +244,7 @@ namespace Aperture.NodeGraph.Nodes.ShadowStudy.Trace {
         }
 
         /// <summary>
-        /// Writes the parity report as <c>composite-parity_{stamp}.csv</c> in
+        /// Writes the parity report as <c>composite-parity_{candidate}_{stamp}.csv</c> in
         /// the resolved folder and returns the report with its CSV path.
         ///
         /// <para><c>CSV columns</c>: <c>metric,value,bar,verdict</c> header,
@@ -260,7 +260,7 @@ namespace Aperture.NodeGraph.Nodes.ShadowStudy.Trace {
             Directory.CreateDirectory(dir);
             string stamp = DateTime.Now.ToString("yyyy-MM-dd_HHmmss");
             string csvPath = Path.Combine(dir,
-                $"composite-parity_{stamp}.csv");
+                $"composite-parity_{r.Candidate}_{stamp}.csv");
 
             var sb = new StringBuilder();
             sb.AppendLine("metric,value,bar,verdict");
