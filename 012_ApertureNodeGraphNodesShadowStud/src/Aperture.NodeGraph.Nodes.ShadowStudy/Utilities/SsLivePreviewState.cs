@@ -209,6 +209,17 @@ internal static class SsLivePreviewState
                     SsViewStyles.ForceMaterialFromLayer(doc, allSsIds);
                     _entered = true;
                 }
+                else if (_colorSnapshot != null)
+                {
+                    var newIds = allSsIds.Where(id => !_colorSnapshot.ContainsKey(id)).ToList();
+                    if (newIds.Count > 0)
+                    {
+                        foreach (var kv in SsViewStyles.TakeColorSnapshot(doc, newIds)) _colorSnapshot[kv.Key] = kv.Value;
+                        if (_materialSourceSnapshot != null)
+                            foreach (var kv in SsViewStyles.TakeMaterialSourceSnapshot(doc, newIds)) _materialSourceSnapshot[kv.Key] = kv.Value;
+                        SsViewStyles.ForceMaterialFromLayer(doc, newIds);
+                    }
+                }
 
                 // Paint each layer's objects with its per-layer fill.
                 foreach (var (ids, fill) in buckets)
