@@ -88,7 +88,7 @@ public static class SsPresetValidator
         // cannot express. Either is what this bar is asking for: something here that can
         // actually be evaluated.
         var conditional = Items(root, "studies").Count(s =>
-            s.TryGetProperty("condition", out var c) && c.ValueKind == JsonValueKind.Object && Flag(c, "machine_checkable"));
+            s.ValueKind == JsonValueKind.Object && s.TryGetProperty("condition", out var c) && c.ValueKind == JsonValueKind.Object && Flag(c, "machine_checkable"));
         return checkable > 0 || conditional > 0
             ? new PresetCheck("bar-checkable", "Machine-checkable studies, or a plain statement that none are mandated",
                 "pass", $"{checkable} of {criteria.Count} criteria and {conditional} study condition(s) are machine-checkable")
@@ -263,7 +263,7 @@ public static class SsPresetValidator
     private static PresetCheck CheckQuotes(JsonElement root)
     {
         var unquoted = Items(root, "criteria")
-            .Where(c => c.TryGetProperty("value", out var v) && v.ValueKind == JsonValueKind.Number)
+            .Where(c => c.ValueKind == JsonValueKind.Object && c.TryGetProperty("value", out var v) && v.ValueKind == JsonValueKind.Number)
             .Where(c => string.IsNullOrWhiteSpace(Text(c, "quote")))
             .Select(c => "criterion '" + (Text(c, "id") ?? "?") + "' states a value with no quote")
             .ToList();
@@ -462,7 +462,7 @@ public static class SsPresetValidator
                      .Select(x => ($"study '{Text(x, "id") ?? "?"}'", x, "condition"))
                      .Concat(Items(root, "supplements").Select(x => ($"supplement '{Text(x, "preset") ?? "?"}'", x, "when"))))
         {
-            if (!when.TryGetProperty(field, out var cond) || cond.ValueKind != JsonValueKind.Object) continue;
+            if (when.ValueKind != JsonValueKind.Object || !when.TryGetProperty(field, out var cond) || cond.ValueKind != JsonValueKind.Object) continue;
             foreach (var r in Items(cond, "receptors"))
             {
                 if (r.ValueKind != JsonValueKind.String) continue;
