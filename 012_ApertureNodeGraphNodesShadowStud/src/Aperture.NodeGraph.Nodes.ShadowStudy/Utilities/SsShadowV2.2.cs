@@ -224,6 +224,21 @@ public static partial class SsShadowV2
 		}
 	}
 
+	/// <summary>Smallest outer ring containing the hole's first vertex, or null.</summary>
+	private static IReadOnlyList<Point2d>? _InnermostOuter(IReadOnlyList<Point2d> hole,
+		List<IReadOnlyList<Point2d>> outers)
+	{
+		IReadOnlyList<Point2d>? best = null;
+		double bestArea = double.MaxValue;
+		foreach (var o in outers)
+		{
+			if (!PointInRing(hole[0], o)) continue;
+			double a = Math.Abs(SignedArea(o));
+			if (a < bestArea) { bestArea = a; best = o; }
+		}
+		return best;
+	}
+
 	/// <summary>2D bbox of a path set as (xMin, yMin, xMax, yMax).</summary>
 	internal static (double xMin, double yMin, double xMax, double yMax) _PathsBboxXY(PathsD ps)
 	{
@@ -360,7 +375,7 @@ public static partial class SsShadowV2
 			foreach (var ring in outers)
 			{
 				var localHoles = new List<IReadOnlyList<Point2d>>();
-				foreach (var h in holes) if (PointInRing(h[0], ring)) localHoles.Add(h);
+				foreach (var h in holes) if (ReferenceEquals(_InnermostOuter(h, outers), ring)) localHoles.Add(h);
 				TriangulateOuter(ring, localHoles, plane, mesh, liftVec, faceSnap,
 					cs.PlaneIndex, eyeSunDir, traceThisPlane);
 			}
