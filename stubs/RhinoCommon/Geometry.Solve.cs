@@ -65,6 +65,13 @@ namespace Rhino.Geometry
 
         public void Union(Point3d point) => Union(new BoundingBox(point, point));
 
+        /// <summary>The 8 corners: the bottom four anticlockwise from Min, then the top four the same way.</summary>
+        public readonly Point3d[] GetCorners() =>
+        [
+            new(Min.X, Min.Y, Min.Z), new(Max.X, Min.Y, Min.Z), new(Max.X, Max.Y, Min.Z), new(Min.X, Max.Y, Min.Z),
+            new(Min.X, Min.Y, Max.Z), new(Max.X, Min.Y, Max.Z), new(Max.X, Max.Y, Max.Z), new(Min.X, Max.Y, Max.Z),
+        ];
+
         /// <summary>Moves the sides outwards by the amount on each axis; an invalid box stays as it is.</summary>
         public void Inflate(double xAmount, double yAmount, double zAmount)
         {

@@ -172,7 +172,7 @@ public static partial class SsShadowV2
                                acc => new BoundingBox(acc.Min, acc.Max));
             // No filtering work for this receiver: pass through unchanged. Drop bookkeeping
             // lives in the filter ledger, not on the surviving output.
-            if (pRegion == null || pRegion.Count == 0 || pRegionBbox.Max.Z <= pRegionBbox.Min.Z)
+            if (pRegion == null || pRegion.Count == 0 || pRegionBbox.Max.Z < pRegionBbox.Min.Z)
             {
                 output[i] = p;
                 return;
@@ -267,6 +267,17 @@ public static partial class SsShadowV2
         Clipper2Lib.PathsD outRings)
     {
         var qFrame = q.Frame;
+        // Receiver region bounds expressed in pf's local (u, v) coordinates.
+        double bLoU = double.PositiveInfinity, bHiU = double.NegativeInfinity;
+        double bLoV = double.PositiveInfinity, bHiV = double.NegativeInfinity;
+        foreach (var c in pRegionBbox.GetCorners())
+        {
+            double ox = c.X - pf.Origin.X, oy = c.Y - pf.Origin.Y, oz = c.Z - pf.Origin.Z;
+            double cu = ox * pf.XAxis.X + oy * pf.XAxis.Y + oz * pf.XAxis.Z;
+            double cv = ox * pf.YAxis.X + oy * pf.YAxis.Y + oz * pf.YAxis.Z;
+            bLoU = Math.Min(bLoU, cu); bHiU = Math.Max(bHiU, cu);
+            bLoV = Math.Min(bLoV, cv); bHiV = Math.Max(bHiV, cv);
+        }
         foreach (var ringL in qRegion)
         {
             int nP = ringL.Count;
@@ -293,8 +304,8 @@ public static partial class SsShadowV2
                 if (v < loV) loV = v; if (v > hiV) hiV = v;
             }
             // Drop rings whose bounds miss the receiver region.
-            if (hiU < pRegionBbox.Min.X || loU > pRegionBbox.Max.X) continue;
-            if (hiV < pRegionBbox.Min.Y || loV > pRegionBbox.Max.Y) continue;
+            if (hiU < bLoU || loU > bHiU) continue;
+            if (hiV < bLoV || loV > bHiV) continue;
             if (ring.Count > 0) outRings.Add(ring);
         }
     }
