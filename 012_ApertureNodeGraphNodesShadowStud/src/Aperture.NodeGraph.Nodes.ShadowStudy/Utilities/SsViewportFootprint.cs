@@ -112,6 +112,7 @@ public readonly struct SsViewportFootprint
             for (int p = 0; p < planeCount; p++)
             {
                 double t = (planesZ[p] - world.From.Z) / dz;
+                if (t < 0.0) return null;
                 double x = world.From.X + (world.To.X - world.From.X) * t;
                 double y = world.From.Y + (world.To.Y - world.From.Y) * t;
 
