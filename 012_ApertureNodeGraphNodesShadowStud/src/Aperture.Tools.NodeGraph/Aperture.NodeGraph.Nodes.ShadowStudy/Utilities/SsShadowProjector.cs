@@ -259,6 +259,16 @@ public static class SsShadowProjector
             return regions;
         }
 
+        // Merge overlapping shadows so shared area is counted only once
+        if (closedCurves.Length > 1)
+        {
+            var union = Curve.CreateBooleanUnion(closedCurves, tolerance);
+            if (union is not null && union.Length > 0)
+            {
+                closedCurves = union;
+            }
+        }
+
         // CreatePlanarBreps works for planar curve sets
         var breps = Brep.CreatePlanarBreps(closedCurves, tolerance);
         if (breps is not null)
