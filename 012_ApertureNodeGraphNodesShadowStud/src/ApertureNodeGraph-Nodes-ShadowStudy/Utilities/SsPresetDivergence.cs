@@ -85,8 +85,9 @@ public sealed record SsPresetDivergence(
         if (!SameDays(regime.Dates, stored)) changed.Add("dates");
         // The regime's hour is not a default to be compared against blank boxes; it is
         // only comparable once the box carries one.
-        if (regime.Times.Count > 0
-            && !regime.Times.SequenceEqual(SsScheduleFormValue.ReadTimes(storedTimes)))
+        var storedHours = SsScheduleFormValue.ReadTimes(storedTimes);
+        if (regime.Times.Count > 0 && storedHours.Any()
+            && !regime.Times.SequenceEqual(storedHours))
             changed.Add("times");
 
         return new SsPresetDivergence(
