@@ -349,9 +349,9 @@ public static class SsBitmapEngine
 
                 if (overlayPremultiplied)
                 {
-                    outB = sB + ((dB * invSrcA + 127) / 255);
-                    outG = sG + ((dG * invSrcA + 127) / 255);
-                    outR = sR + ((dR * invSrcA + 127) / 255);
+                    outB = ((sB * overlayOpacity + 127) / 255) + ((dB * invSrcA + 127) / 255);
+                    outG = ((sG * overlayOpacity + 127) / 255) + ((dG * invSrcA + 127) / 255);
+                    outR = ((sR * overlayOpacity + 127) / 255) + ((dR * invSrcA + 127) / 255);
                     outA = srcA + ((dA * invSrcA + 127) / 255);
                 }
                 else
