@@ -1,6 +1,6 @@
 // Stand-in for RhinoCommon (Rhino 8): what the shadow bake reads of the document (object serial numbers, enumerating
 // objects by layer and visibility) and the geometry kinds it meshes. Not the real library. Extrusions and SubDs are
-// never held here (both are abstract), so meshing a SubD is not supported.
+// never held here (both are abstract), so no SubD is ever converted to a brep.
 using Rhino.DocObjects;
 using Rhino.Geometry;
 
@@ -87,12 +87,12 @@ namespace Rhino.Geometry
     public abstract class SubD : GeometryBase
     {
         public abstract GeometryBase Duplicate();
+        public abstract Brep ToBrep(SubDToBrepOptions options);
     }
 
-    public partial class Mesh
+    public sealed class SubDToBrepOptions
     {
-        public static Mesh CreateFromSubD(SubD subd, int displayDensity) =>
-            throw new NotSupportedException("No SubD is held here.");
+        public static SubDToBrepOptions Default { get; } = new();
     }
 }
 

@@ -94,8 +94,8 @@ public static class SsSilhouette
             var sub = subD.IsDocumentControlled
                 ? (Rhino.Geometry.SubD)subD.Duplicate()
                 : subD;
-            var m = Rhino.Geometry.Mesh.CreateFromSubD(sub, 0);
-            return m is null || m.Faces.Count == 0 ? null : m;
+            var brepOfSubD = sub.ToBrep(Rhino.Geometry.SubDToBrepOptions.Default);
+            return brepOfSubD is null ? null : ToMesh(brepOfSubD, maxEdgeLength);
         }
 
         return null;
