@@ -91,7 +91,7 @@ public static class SsSilhouetteExtractor
             // is conceptually a SHADOW face beyond the rim.
             if (connectedFaces.Length == 1)
             {
-                if (LightSide(mesh, connectedFaces[0], sunDir) <= 0)
+                if (LightSide(mesh, connectedFaces[0], sunDir) >= 0)
                 {
                     silEdges.Add(i);
                     edgeToFaces[i] = connectedFaces;
