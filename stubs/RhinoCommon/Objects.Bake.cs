@@ -94,6 +94,18 @@ namespace Rhino.Geometry
     {
         public static SubDToBrepOptions Default { get; } = new();
     }
+
+    public partial class Brep
+    {
+        /// <summary>The brep form of a brep, surface or SubD; null for other geometry.</summary>
+        public static Brep? TryConvertBrep(GeometryBase geometry) => geometry switch
+        {
+            Brep brep => brep,
+            Surface surface => surface.ToBrep(),
+            SubD subD => subD.ToBrep(SubDToBrepOptions.Default),
+            _ => null,
+        };
+    }
 }
 
 namespace Rhino

@@ -237,6 +237,12 @@ namespace Aperture.NodeGraph.Nodes.ShadowStudy.Utilities
                 if (asBrep != null)
                     geom = asBrep;
             }
+            else if (geom is Surface || geom is SubD)
+            {
+                var asBrep = Brep.TryConvertBrep(geom);
+                if (asBrep != null)
+                    geom = asBrep;
+            }
             _geoCache[id] = geom;
             return geom;
         }
