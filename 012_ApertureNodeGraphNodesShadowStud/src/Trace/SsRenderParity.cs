@@ -128,7 +128,7 @@ public static class SsRenderParity
         try
         {
             byte[] preStroke = Dilate(preview, w, h, strokeRadius - 1);
-            byte[] covClose = Dilate(strokeCov, w, h, slop);
+            byte[] covClose = Dilate(strokeCov, w, h, slop + strokeRadius - 1);
             byte[] preClose = Dilate(preStroke, w, h, slop);
             long cov = 0, covS = 0, pre = 0, stray = 0, miss = 0;
             var cls = new byte[n];        // per-pixel class for the PNG: see Palette
