@@ -75,6 +75,22 @@ namespace Aperture.NodeGraph.Nodes.ShadowStudy.Utilities
         private static Timer? _watchdog;
         private static long   _quietSinceTicks;
 
+        // Serialises Changed so the listener sees the held states in the order they
+        // actually happened, and only on a real transition.
+        private static readonly object _changeGate = new();
+        private static bool _announced;
+
+        private static void _Announce()
+        {
+            lock (_changeGate)
+            {
+                bool now = IsHeld;
+                if (now == _announced) return;
+                _announced = now;
+                Changed?.Invoke(now);
+            }
+        }
+
         /// <summary>Fired with the NEW held state, exactly on a transition — not once a
         /// second while it stays held. The graph uses that to redraw a panel that would
         /// otherwise never notice a tool finishing (commit 6b806a3ce).</summary>
@@ -102,12 +118,12 @@ namespace Aperture.NodeGraph.Nodes.ShadowStudy.Utilities
                 if (_holds.ContainsKey(reason)) return;
                 first = _holds.Count == 0;
                 _holds[reason] = DateTime.UtcNow.Ticks;
+                if (first) _StartWatchdog();
             }
             DiagLog.Info($"[PreviewHold] hold {reason} — {Describe()}");
             if (first)
             {
-                _StartWatchdog();
-                Changed?.Invoke(true);
+                _Announce();
             }
         }
 
@@ -126,13 +142,13 @@ namespace Aperture.NodeGraph.Nodes.ShadowStudy.Utilities
                 if (reason == null) _holds.Clear();
                 else if (!_holds.Remove(reason)) return;
                 last = _holds.Count == 0;
+                if (last) _StopWatchdog();
             }
             DiagLog.Info($"[PreviewHold] {why}" + (last
                 ? " — picture restored" : " — still " + Describe()));
             if (last)
             {
-                _StopWatchdog();
-                Changed?.Invoke(false);
+                _Announce();
             }
         }
 
@@ -261,6 +277,7 @@ namespace Aperture.NodeGraph.Nodes.ShadowStudy.Utilities
             _StopWatchdog();
             lock (_gate) { _holds.Clear(); _working.Clear(); _lastStage = "(nothing yet)";
                            _quietSinceTicks = DateTime.UtcNow.Ticks; }
+            lock (_changeGate) _announced = false;
         }
 
         internal static void _SetQuietSinceForTests(double secondsAgo)
