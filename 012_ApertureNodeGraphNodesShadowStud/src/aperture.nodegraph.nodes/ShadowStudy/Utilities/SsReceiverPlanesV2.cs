@@ -66,14 +66,21 @@ public static class SsReceiverPlanesV2
             int ky  = (int)Math.Floor(fn.Y / gridCell);
             int kz  = (int)Math.Floor(fn.Z / gridCell);
             int kp  = (int)Math.Floor(hp / offsetCell);
+            int ax  = (int)Math.Floor(-fn.X / gridCell);
+            int ay  = (int)Math.Floor(-fn.Y / gridCell);
+            int az  = (int)Math.Floor(-fn.Z / gridCell);
+            int ap  = (int)Math.Floor(-hp / offsetCell);
 
             for (int dx = -1; dx <= 1 && hit < 0; dx++)
             for (int dy = -1; dy <= 1 && hit < 0; dy++)
             for (int dz = -1; dz <= 1 && hit < 0; dz++)
             for (int dp = -1; dp <= 1 && hit < 0; dp++)
+            for (int s = 0; s < 2 && hit < 0; s++)
             {
-                if (!hash.TryGetValue((kx + dx, ky + dy, kz + dz, kp + dp),
-                        out var bucket)) continue;
+                var key = s == 0
+                    ? (kx + dx, ky + dy, kz + dz, kp + dp)
+                    : (ax + dx, ay + dy, az + dz, ap + dp);
+                if (!hash.TryGetValue(key, out var bucket)) continue;
 
                 for (int bi = 0; bi < bucket.Count; bi++)
                 {
