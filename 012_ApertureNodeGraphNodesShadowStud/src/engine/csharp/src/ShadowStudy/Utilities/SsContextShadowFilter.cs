@@ -71,7 +71,7 @@ namespace Aperture.NodeGraph.Nodes.ShadowStudy.Utilities
             }
 
             using var t = ProfileTimer.Start(profile, "geo.context-filter-ms");
-            var unions = BuildAnalyzedUnions(result.PerLayerNetClipped, i => layersInOrder[i].AnalyzeGeometric, result.Planes, adjacencyTolSceneUnits);
+            var unions = BuildAnalyzedUnions(result.PerLayerNetClipped, i => i < count && layersInOrder[i].AnalyzeGeometric, result.Planes, adjacencyTolSceneUnits);
             int totalRegions = 0, keptCount = 0;
             Mesh[]? drawnMeshes = null;
             List<Polyline>[]? drawnLoops = null;
