@@ -188,30 +188,30 @@ public sealed class FormJurisdictionNode : INode, IFormInputNode, IFormValueSeed
 		});
 
 		// Schedule defaults, only where the jurisdiction's preset has them.
-		seeds.AddRange(ScheduleSeeds(id, picked, readValue));
+		seeds.AddRange(ScheduleSeeds(ownNodeId, id, picked, readValue));
 
 		// The tag layout from the same preset, only while the stored layout has nothing to do.
-		seeds.AddRange(SheetSeeds(id, readValue));
+		seeds.AddRange(SheetSeeds(ownNodeId, id, readValue));
 		return seeds;
 	}
 
 	// The dates and times defaults a pick owes, from the jurisdiction's own preset. Yields nothing for a
 	// jurisdiction without a preset or with an empty schedule.
-	private static IEnumerable<FormValueSeed> ScheduleSeeds(string id, SsJurisdictionIndexEntry entry, Func<string, object?> readValue)
+	private static IEnumerable<FormValueSeed> ScheduleSeeds(string ownNodeId, string id, SsJurisdictionIndexEntry entry, Func<string, object?> readValue)
 	{
 		var preset = ResolvePreset(id);
 		if (preset is null) yield break;
 
 		var city = new SsLocation(entry.Name, entry.Lat, entry.Lon, entry.Timezone,
 			SsTimePolicyParser.Parse(entry.TimePolicy));
-		var schedule = SsStudySchedule.Resolve(preset, city, StudyYear(readValue));
+		var schedule = SsStudySchedule.Resolve(preset, city, StudyYear(n => readValue(FormValueSeeding.SiblingId(ownNodeId, n)!)));
 		if (!schedule.Any) yield break;
 
-		yield return new FormValueSeed(DatesNodeId, SsScheduleFormValue.Dates(schedule.Dates));
+		yield return new FormValueSeed(FormValueSeeding.SiblingId(ownNodeId, DatesNodeId), SsScheduleFormValue.Dates(schedule.Dates));
 		if (schedule.Times.Count > 0)
-			yield return new FormValueSeed(TimesNodeId,
-				SsScheduleFormValue.Times(schedule.Times, readValue(TimesNodeId)));
-		yield return new FormValueSeed(SkipDarkNodeId,
+			yield return new FormValueSeed(FormValueSeeding.SiblingId(ownNodeId, TimesNodeId),
+				SsScheduleFormValue.Times(schedule.Times, readValue(FormValueSeeding.SiblingId(ownNodeId, TimesNodeId)!)));
+		yield return new FormValueSeed(FormValueSeeding.SiblingId(ownNodeId, SkipDarkNodeId),
 			SsStudyWindow.TruncatesToDaylight(preset));
 	}
 
@@ -245,14 +245,15 @@ public sealed class FormJurisdictionNode : INode, IFormInputNode, IFormValueSeed
 		return SsUserPresetStore.LoadCombinedIndex(root, user);
 	}
 
-	private static IEnumerable<FormValueSeed> SheetSeeds(string id, Func<string, object?> readValue)
+	private static IEnumerable<FormValueSeed> SheetSeeds(string ownNodeId, string id, Func<string, object?> readValue)
 	{
 		var preset = ResolvePreset(id);
 		if (preset is null) yield break;
 
 		// The graph's own stored layout owns every tick it holds; only an absent or idle layout is
 		// filled from the preset. The stored frame rides along with the new layout.
-		var stored = FormValueSeeding.AsText(readValue(TagsNodeId));
+		var tagsId = FormValueSeeding.SiblingId(ownNodeId, TagsNodeId);
+		var stored = FormValueSeeding.AsText(readValue(tagsId));
 		var (storedLayout, storedFrame) = SsTagLayoutSeed.FromStoredValue(stored);
 		if (!string.IsNullOrWhiteSpace(stored) && storedLayout is null)
 			yield break;
@@ -262,7 +263,7 @@ public sealed class FormJurisdictionNode : INode, IFormInputNode, IFormValueSeed
 		var layout = SsTagLayoutSeed.For(preset, InheritedDeliverable(preset));
 		if (layout is null || !layout.HasWork)
 			yield break;
-		yield return new FormValueSeed(TagsNodeId, SsTagLayoutSeed.ToStoredValue(layout, storedFrame));
+		yield return new FormValueSeed(tagsId, SsTagLayoutSeed.ToStoredValue(layout, storedFrame));
 	}
 
 	// The deliverable a preset takes from the preset it is based on. A preset with its own deliverable
