@@ -131,6 +131,7 @@ public sealed class SsPresetSaveNode : IFormInputNode, IFormActionHandler, IForm
         var updated = mode == ModeUpdate;
         _savedId = derived.Id;
         _libraryWrites++;
+        _loadedId = null;
         _notice = updated
             ? $"Updated \"{derived.Name}\"."
             : $"Saved as \"{derived.Name}\". It is in the picker now.";
