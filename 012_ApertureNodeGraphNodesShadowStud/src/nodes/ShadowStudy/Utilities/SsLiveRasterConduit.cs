@@ -74,11 +74,14 @@ public sealed partial class SsLiveRasterConduit : DisplayConduit
     protected override void DrawForeground(DrawEventArgs e)
     {
         DisplayBitmap? bitmap;
-        lock (_lock) bitmap = _bitmap;
-        if (bitmap is null) return;
-        var sw = Stopwatch.StartNew();
-        e.Display.DrawBitmap(bitmap, 0, 0);
-        if (_probes) DiagLog.Info($"[LiveRaster.probe] draw {bitmap.Size.Width}x{bitmap.Size.Height} in {sw.Elapsed.TotalMilliseconds:F2} ms");
+        lock (_lock)
+        {
+            bitmap = _bitmap;
+            if (bitmap is null) return;
+            var sw = Stopwatch.StartNew();
+            e.Display.DrawBitmap(bitmap, 0, 0);
+            if (_probes) DiagLog.Info($"[LiveRaster.probe] draw {bitmap.Size.Width}x{bitmap.Size.Height} in {sw.Elapsed.TotalMilliseconds:F2} ms");
+        }
     }
 
     private static DisplayBitmap Upload(Bitmap image)
