@@ -81,8 +81,9 @@ public sealed class FormTimeListNode : INode, IFormInputNode
         {
             for (double h = startHour; h <= endHour + 1e-9; h += intervalMinutes / 60.0)
             {
-                int hh = Math.Min((int)h, 23);
-                int mm = Math.Min((int)Math.Round((h - (int)h) * 60), 59);
+                int total = (int)Math.Round(h * 60);
+                int hh = Math.Min(total / 60, 23);
+                int mm = Math.Min(total % 60, 59);
                 slots.Add($"{hh:D2}:{mm:D2}");
             }
         }
@@ -113,7 +114,7 @@ public sealed class FormTimeListNode : INode, IFormInputNode
                 && DateTime.TryParse(dates[dateIndex], out var date))
             {
                 season = new List<double>(slots.Count);
-                for (double h = startHour; h <= endHour + 1e-9; h += intervalMinutes / 60.0)
+                foreach (var h in slots.Select(HourOf))
                 {
                     var alt = SolarAltitude.Compute(lat.Value, lon.Value, tz, date, h);
                     if (alt is null) { season = null; break; } // unresolvable zone -> omit all
