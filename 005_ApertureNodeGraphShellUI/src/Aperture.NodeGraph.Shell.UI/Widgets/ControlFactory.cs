@@ -1052,8 +1052,9 @@ Control? widget = ctrl.Type switch
             var timesList = new List<DateTime>();
             while (current <= endHour + 1e-9)
             {
-                int h = (int)Math.Min(current, 23);
-                int m = (int)Math.Round((current - (int)current) * 60);
+                int total = (int)Math.Round(current * 60);
+                int h = Math.Min(total / 60, 23);
+                int m = total % 60;
                 if (m > 59) m = 59;
                 timesList.Add(new DateTime(2000, 1, 1, h, m, 0));
                 current += step;

@@ -62,8 +62,9 @@ public sealed class ScheduleNode : INode
         {
             for (double h = startHour; h <= endHour + 1e-9; h += intervalMin / 60.0)
             {
-                int hh = Math.Min((int)h, 23);
-                int mm = Math.Min((int)Math.Round((h - (int)h) * 60), 59);
+                int total = (int)Math.Round(h * 60);
+                int hh = Math.Min(total / 60, 23);
+                int mm = Math.Min(total % 60, 59);
                 times.Add(new TimeSpan(hh, mm, 0));
             }
         }
