@@ -382,7 +382,7 @@ Control? widget = ctrl.Type switch
             float f => f,
             int i => i,
             System.Text.Json.JsonElement jel => jel.TryGetDouble(out var d) ? d : double.TryParse(jel.GetRawText(), out var r) ? r : fallback,
-            _ => double.TryParse(raw?.ToString(), out var p) ? p : fallback,
+            _ => double.TryParse(Convert.ToString(raw, CultureInfo.InvariantCulture), NumberStyles.Any, CultureInfo.InvariantCulture, out var p) ? p : fallback,
         };
     }
 
