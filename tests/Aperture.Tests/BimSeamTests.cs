@@ -82,4 +82,46 @@ public class BimSeamTests
         Assert.Equal(new[] { copy.Id }, BimSetupStore.List(shipped, user).Setups.Select(s => s.Id));
         Assert.False(BimSetupStore.Rename(user, saved.Id, "again").Ok);
     }
+
+    [Fact]
+    public void ARuleWithAConditionFromANewerVersionIsIgnoredWhole()
+    {
+        const string file = """
+            {"kind":"aperture.bim-filter-rules","version":2,"rules":[
+              {"id":"tall","category":"Mass","conditions":[{"kind":"category","arg":"Wall"},{"kind":"height","op":"atleast","arg":"10"}]},
+              {"id":"walls","category":"Context","conditions":[{"kind":"category","arg":"Wall"}]}]}
+            """;
+        Assert.True(BimFilterRulesJson.TryReadFile(file, out var rules, out var why), why);
+        Assert.Equal("walls", Assert.Single(rules).Id);
+        Assert.Equal("1 rule(s) came from a newer version and were ignored.", why);
+    }
+
+    [Fact]
+    public void ReCheckedElementsCountTowardsTheBudget()
+    {
+        var changes = new Dictionary<long, BimChangeKind> { [1] = BimChangeKind.Modified, [2] = BimChangeKind.Modified, [3] = BimChangeKind.Modified };
+        var batch = new BimChangeBatch(changes, 1, DateTime.UtcNow, DateTime.UtcNow, false);
+        var scoped = BimChangeScope.Restrict(batch, new HashSet<long> { 1 }, budget: 2, recheckBudget: 5);
+        Assert.Equal(3, scoped.Kept);
+        Assert.True(scoped.OverBudget);
+    }
+
+    [Fact]
+    public void ApplyingAnEditReplacesItsMeshAndLeavesTheLayersCurvesOnce()
+    {
+        var doc = new Rhino.RhinoDoc();
+        var contour = new Rhino.Geometry.LineCurve(new Rhino.Geometry.Line(new Rhino.Geometry.Point3d(0, 0, 0), new Rhino.Geometry.Point3d(10, 0, 0)));
+        BimMaterialiser.Materialise(doc, new BimScene([new BimLayer("Host::Mass", [Plugin.Box(0, 0, 0, 10, 10, 18)], [contour], elementIds: [101])],
+            null!, BimStamp.FromText("v1")));
+
+        // A scoped read sends the edited element's mesh alone; another source may send the layer's curves along.
+        BimMaterialiser.ApplyDelta(doc, new BimScene([new BimLayer("Host::Mass", [Plugin.Box(0, 0, 0, 10, 10, 24)], null, elementIds: [101])],
+            null!, BimStamp.FromText("v2")), readIds: [101]);
+        Assert.Single(doc.Objects, o => o.Geometry is Rhino.Geometry.Curve);
+        BimMaterialiser.ApplyDelta(doc, new BimScene([new BimLayer("Host::Mass", [Plugin.Box(0, 0, 0, 10, 10, 30)], [contour], elementIds: [101])],
+            null!, BimStamp.FromText("v3")), readIds: [101]);
+
+        Assert.Single(doc.Objects, o => o.Geometry is Rhino.Geometry.Curve);
+        Assert.Equal(30, ((Rhino.Geometry.Mesh)Assert.Single(doc.Objects, o => o.Geometry is Rhino.Geometry.Mesh).Geometry).GetBoundingBox(true).Max.Z, 6);
+    }
 }

@@ -81,6 +81,46 @@ public class CoreNodeTests
     }
 
     [Fact]
+    public void TimeListLabelsTwentyMinuteSlotsOnTheHour()
+    {
+        var g = new GraphDefinition("times");
+        g.AddNode("core.form.time-list", "Times", 0, 0, new() { ["StartHour"] = 6.0, ["EndHour"] = 8.0, ["IntervalMinutes"] = 20 }, "times");
+        var rt = Plugin.Solve(g);
+
+        Assert.Equal("06:00,06:20,06:40,07:00,07:20,07:40,08:00", rt.GetOutput("times", "EffectiveTimes"));
+    }
+
+    [Fact]
+    public void TimeListGivesOneAltitudePerCustomTime()
+    {
+        var g = new GraphDefinition("times");
+        g.AddNode("core.form.time-list", "Times", 0, 0, new()
+        {
+            ["Location"] = new { Latitude = 51.5074, Longitude = -0.1278, TimeZoneId = "Europe/London" },
+            ["Dates"] = "2024-06-21",
+        }, "times");
+        var rt = Plugin.Solve(g);
+
+        rt.SetFormValue("times", """{"times":["09:00","13:00","13:30"]}""", FormValueOrigin.Ui);
+
+        var altitudes = (List<double>)((FormFragment)rt.GetOutput("times", "fragment")!).Params["slotAltitudes"]!;
+        Assert.Equal(3, altitudes.Count);
+        Assert.InRange(altitudes[1], 61.6, 62.2);
+    }
+
+    [Fact]
+    public void NumberClampsToAWholeNumberMax()
+    {
+        var g = new GraphDefinition("number");
+        g.AddNode("core.form.number", "Number", 0, 0, new() { ["Max"] = 10 }, "n");
+        var rt = Plugin.Solve(g);
+
+        rt.SetFormValue("n", 50.0, FormValueOrigin.Ui);
+
+        Assert.Equal(10.0, rt.GetOutput("n", "Value"));
+    }
+
+    [Fact]
     public void ActivationAgainstTheLicenceStandInEndsRefused()
     {
         var g = new GraphDefinition("licence");

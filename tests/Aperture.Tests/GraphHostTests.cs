@@ -45,6 +45,20 @@ public class GraphHostTests
     }
 
     [Fact]
+    public void ParameterEditAfterUndoCanBeUndone()
+    {
+        var session = new GraphSession(Plugin.Registry);
+        Assert.True(session.StartGraph(OneNot(), out _));
+        session.LiveSetParameter("n1", "Value", true);
+        Assert.True(session.Undo(out _));
+
+        session.LiveSetParameter("n1", "Value", true);
+        Assert.Equal(false, session.ActiveRuntime!.GetOutput("n1", "Result"));
+        Assert.True(session.Undo(out _));
+        Assert.Equal(true, session.ActiveRuntime!.GetOutput("n1", "Result"));
+    }
+
+    [Fact]
     public async Task ConsentGateWaitsForGrantOrReject()
     {
         var gate = new McpChangeGate();
@@ -101,6 +115,28 @@ public class GraphHostTests
         Assert.Null(Flat("sn/b"));
         Assert.DoesNotContain(Nested().Nodes, n => n.Id == "b");
         Assert.DoesNotContain(ng.ActiveRuntime!.Graph.Edges, e => e.To.NodeId == "sn/b");
+    }
+
+    [Fact]
+    public void MutationGatewayRemovesAnEdgeNestedInASubnetwork()
+    {
+        var inner = new GraphDefinition("inner");
+        inner.AddNode("core.logic.not", "Not", 0, 0, nodeId: "a");
+        inner.AddNode("core.logic.not", "Not", 0, 0, nodeId: "b");
+        var wire = inner.AddEdge("a", "Result", "b", "Value");
+        var dir = ShellTests.WriteShell(TestEnv.NewDir(), "NestedEdge");
+        var path = Path.Combine(dir, "graph.ngraph");
+        var g = GraphDefinition.LoadFromPath(path);
+        g.AddNode("core.subnetwork", "Sub", 0, 0, nodeId: "sn").Subnetwork = new SubnetworkBody { InlineGraph = inner };
+        g.SaveToPath(path);
+        var ng = Plugin.Ng;
+        ShellRegistrar.TryLoadShellPublic(dir);
+        var host = ShellRegistrar.AllHosts.Values.Single(h => h.ShellDir == dir);
+        ShellRegistrar.SwitchActiveShell(host, ng);
+
+        Assert.True(GraphMutationGateway.TryRemoveEdge(ng, wire.Id, out _));
+        Assert.Empty(host.AuthoringGraph.Nodes.Single(n => n.Id == "sn").Subnetwork!.InlineGraph!.Edges);
+        Assert.DoesNotContain(ng.ActiveRuntime!.Graph.Edges, e => e.From.NodeId == "sn/a" && e.To.NodeId == "sn/b");
     }
 
     private sealed class BoxNode : INode

@@ -92,6 +92,30 @@ public class GraphModelTests
     }
 
     [Fact]
+    public void FlatExpanderWiresIntoNestedSubnetworksOfRepeatedBodies()
+    {
+        var nested = SubnetGraph().Nodes.Single(n => n.Id == "sn");
+        var g = new GraphDefinition("outer");
+        g.AddNode("core.logic.and", "And", 0, 0, nodeId: "src");
+        foreach (var id in new[] { "w1", "w2" })
+        {
+            var body = new GraphDefinition("wrap");
+            body.Nodes.Add(nested);
+            g.AddNode("core.subnetwork", "Wrap", 0, 0, nodeId: id).Subnetwork = new SubnetworkBody
+            {
+                InlineGraph = body,
+                ExposedInputs = { new PortExposure("In", "sn", "In", "Boolean") },
+            };
+            g.AddEdge("e" + id, "src", "Result", id, "In");
+        }
+
+        var flat = FlatExpander.Expand(g);
+
+        Assert.Contains(flat.Edges, e => e.From.NodeId == "src" && e.To.NodeId == "w1/sn/n1" && e.To.Port == "Value");
+        Assert.Equal(flat.Edges.Count, flat.Edges.Select(e => e.Id).Distinct().Count());
+    }
+
+    [Fact]
     public void HistoryCommitsAndRecoversFromIncompleteCommit()
     {
         var history = GraphHistory.ForGraphDir(TestEnv.NewDir());

@@ -179,4 +179,23 @@ public class RuntimeTests
         Assert.Equal(1, runs);
         Assert.Equal(true, rt.GetOutput("n1", "Result"));
     }
+
+    [Fact]
+    public async Task ExecutionQueueRunsAQueuedTriggerThatLaterSolvesCoalesceBehind()
+    {
+        var g = new GraphDefinition("queued-trigger");
+        g.AddNode("core.logic.not", "Not", 0, 0, new() { ["Value"] = false }, "t1");
+        g.AddNode("core.logic.not", "Not", 0, 0, new() { ["Value"] = true }, "n1");
+        var rt = new GraphRuntime(g, Plugin.Registry);
+        rt.RegisterManualTrigger("t1");
+        using var queue = new GraphExecutionQueue(() => rt);
+
+        queue.Hold();
+        var waits = new[] { queue.EnqueueTriggerAsync("t1"), queue.EnqueueAsync(), queue.EnqueueAsync() };
+        queue.Resume();
+        await Task.WhenAll(waits).WaitAsync(TimeSpan.FromSeconds(10));
+
+        Assert.Equal(true, rt.GetOutput("t1", "Result"));
+        Assert.Equal(false, rt.GetOutput("n1", "Result"));
+    }
 }

@@ -126,6 +126,60 @@ public class ShadowSolveTests
     }
 
     [Fact]
+    public void SolveCastsTheOutlineOfAnOpenCanopyTheSunLights()
+    {
+        // A 10×10 canopy 10 up, one face turned to the sun and no underside: its ground shadow is its own outline, 100 m².
+        var doc = RhinoDoc.ActiveDoc = new RhinoDoc();
+        var canopy = new Mesh();
+        canopy.Vertices.Add(0, 0, 10); canopy.Vertices.Add(10, 0, 10); canopy.Vertices.Add(10, 10, 10); canopy.Vertices.Add(0, 10, 10);
+        canopy.Faces.AddFace(0, 1, 2, 3);
+        doc.Objects.AddMesh(canopy, new ObjectAttributes { LayerIndex = doc.Layers.Add(new Layer { Name = "Tower" }) });
+        doc.Objects.AddMesh(Plate(-100, -100, 100, 100), new ObjectAttributes { LayerIndex = doc.Layers.Add(new Layer { Name = "Ground" }) });
+        try
+        {
+            dynamic areas = Solve(Bake(Layers()).GetOutput("bake", "BakedStack"), Sun(45, 135)).Outputs["Areas"]!;
+            Assert.Equal(100, (double)areas.ByCasterLayer[0].TotalArea, 0.2);
+        }
+        finally { PreviewOff(); }
+    }
+
+    [Fact]
+    public void SunVisibleRegionOfAFlatReceiverIsCarvedUnderASlopeAboveIt()
+    {
+        // A flat 20×20 plate whose frame sits away from the world origin, and a 45° slope rising from below it to
+        // 5.3 over the strip |x| < 4/√2: the plate's sun-visible part is the plate less that strip.
+        var planeType = Plugin.ShadowType("SsReceiverPlaneV2");
+        Polyline Square(double u0, double v0, double u1, double v1) =>
+            new([new(u0, v0, 0), new(u1, v0, 0), new(u1, v1, 0), new(u0, v1, 0), new(u0, v0, 0)]);
+        object Receiver(Plane frame, Polyline ring)
+        {
+            dynamic p = Activator.CreateInstance(planeType, frame, new List<int> { 0 })!;
+            var world = new BoundingBox(ring.Select(q => frame.Origin + frame.XAxis * q.X + frame.YAxis * q.Y));
+            return p.WithRegion(new List<Polyline> { ring }, new BoundingBox(ring), world);
+        }
+        var planes = Array.CreateInstance(planeType, 2);
+        planes.SetValue(Receiver(new Plane(new Point3d(50, 0, 0), Vector3d.XAxis, Vector3d.YAxis), Square(-60, -10, -40, 10)), 0);
+        planes.SetValue(Receiver(new Plane(new Point3d(0, 0, 2.5), new Vector3d(1, 0, 1), Vector3d.YAxis), Square(-4, -20, 4, 20)), 1);
+
+        var carve = Plugin.ShadowType("SsShadowV2").GetMethod("ComputeSunVisibleRegions")!;
+        var output = (System.Collections.IList)carve.Invoke(null, [planes, new Vector3d(0, 0, -1), BoundingBox.Empty, null, null])!;
+
+        var visible = (IReadOnlyList<Polyline>)((dynamic)output[0]!).Region2DSunVisible;
+        Assert.NotNull(visible);
+        Assert.Equal(400 - 20 * 8 / Math.Sqrt(2), visible.Sum(r => Area(r)), 0.1);
+    }
+
+    [Fact]
+    public void ReceiverPlanesKeepAFlatPlateWhoseFaceNormalsLeanBothWaysAsOnePlane()
+    {
+        var m = new Mesh();
+        m.Vertices.Add(0, 0, 0); m.Vertices.Add(10, 0, 1e-6); m.Vertices.Add(0, 10, 0); m.Vertices.Add(10, 10, -1e-6);
+        m.Faces.AddFace(0, 1, 2); m.Faces.AddFace(2, 1, 3);
+        var planes = (System.Collections.IList)Plugin.ShadowType("SsReceiverPlanesV2").GetMethod("Cluster")!.Invoke(null, [m, 1e-5, 0.1])!;
+        Assert.Single(planes.Cast<object>());
+    }
+
+    [Fact]
     public void MeshBakeBakesEachStackLayerAndRebakesOnlyAChangedOne()
     {
         var doc = TowerOnGround();

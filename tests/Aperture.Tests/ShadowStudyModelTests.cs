@@ -103,6 +103,23 @@ public class ShadowStudyModelTests
     }
 
     [Fact]
+    public void ScheduleSelectsTwentyMinuteSlotsOnTheHour()
+    {
+        var rt = Study(g =>
+        {
+            g.AddNode("shadow.model.schedule", "Hours", 0, 0, new()
+            {
+                ["Dates"] = "2024-06-21", ["StartHour"] = 6.0, ["EndHour"] = 8.0, ["IntervalMinutes"] = 20,
+                ["SelectedTimeIndex"] = 3, ["SelectedDateIndex"] = 0, ["SelectedTimeIndices"] = "", ["SelectedDateIndices"] = "",
+                ["Times"] = "", ["SkipAfterSunset"] = false,
+            }, "hours");
+            g.AddEdge("form-jurisdiction", "Location", "hours", "Location");
+        });
+
+        Assert.Equal("2024-06-21T07:00:00", rt.GetOutput("hours", "SelectedTime"));
+    }
+
+    [Fact]
     public void SunDirectionGivesTheSunAtSolarNoonAndRestoresTheDocumentSun()
     {
         var doc = RhinoDoc.ActiveDoc = new RhinoDoc();
@@ -153,6 +170,13 @@ public class ShadowStudyModelTests
         Assert.Equal(("Harbour Site", "User presets"), (listed["label"], listed["group"]));
         Assert.Equal(id, rt.GetFormValue("form-jurisdiction"));
         Assert.Equal(43.7001, rt.GetOutput("form-jurisdiction", "Lat"));
+
+        // Updating that preset in place leaves nothing diverged.
+        rt.SetFormValue("location-lat", 43.7202, FormValueOrigin.Ui);
+        Assert.Equal(true, rt.GetOutput("preset-save", "Diverged"));
+        var updated = Act(rt, "preset-save", "preset-save-as", new { name = "Harbour Site", mode = "update" });
+        Assert.True(updated.Success, updated.Error);
+        Assert.Equal(false, rt.GetOutput("preset-save", "Diverged"));
     }
 
     [Fact]
