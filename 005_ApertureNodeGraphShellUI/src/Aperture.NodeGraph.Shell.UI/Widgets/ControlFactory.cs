@@ -382,7 +382,7 @@ Control? widget = ctrl.Type switch
             float f => f,
             int i => i,
             System.Text.Json.JsonElement jel => jel.TryGetDouble(out var d) ? d : double.TryParse(jel.GetRawText(), out var r) ? r : fallback,
-            _ => double.TryParse(raw?.ToString(), out var p) ? p : fallback,
+            _ => double.TryParse(Convert.ToString(raw, CultureInfo.InvariantCulture), NumberStyles.Any, CultureInfo.InvariantCulture, out var p) ? p : fallback,
         };
     }
 
@@ -692,8 +692,10 @@ Control? widget = ctrl.Type switch
             }
         }
 
+        bool suppress = false;
         cp.ValueChanged += (_, _) =>
         {
+            if (suppress) return;
             var c = cp.Value;
             var hex = $"#{c.Rb:X2}{c.Gb:X2}{c.Bb:X2}";
             bridge.SetParameter(control, hex);
@@ -706,6 +708,7 @@ Control? widget = ctrl.Type switch
                 Eto.Forms.Application.Instance.Invoke(() =>
                 {
                     var output = bridge.GetOutput(control.NodeId!, control.OutputPort!);
+                    suppress = true;
                     if (output is string hex && hex.StartsWith("#"))
                     {
                         try
@@ -722,6 +725,7 @@ Control? widget = ctrl.Type switch
                     {
                         cp.Value = Color.FromArgb(dc.A, dc.R, dc.G, dc.B);
                     }
+                    suppress = false;
                 });
             };
         }
@@ -1048,8 +1052,9 @@ Control? widget = ctrl.Type switch
             var timesList = new List<DateTime>();
             while (current <= endHour + 1e-9)
             {
-                int h = (int)Math.Min(current, 23);
-                int m = (int)Math.Round((current - (int)current) * 60);
+                int total = (int)Math.Round(current * 60);
+                int h = Math.Min(total / 60, 23);
+                int m = total % 60;
                 if (m > 59) m = 59;
                 timesList.Add(new DateTime(2000, 1, 1, h, m, 0));
                 current += step;
@@ -1141,8 +1146,10 @@ Control? widget = ctrl.Type switch
             cb.Checked = current.Equals("true", StringComparison.OrdinalIgnoreCase) || current == "True";
         }
 
+        bool suppress = false;
         cb.CheckedChanged += (_, _) =>
         {
+            if (suppress) return;
             bridge.SetParameter(control, cb.Checked ?? false);
         };
 
@@ -1153,7 +1160,9 @@ Control? widget = ctrl.Type switch
                 Eto.Forms.Application.Instance.Invoke(() =>
                 {
                     var output = bridge.GetOutput(control.NodeId!, control.OutputPort!);
+                    suppress = true;
                     cb.Checked = output is bool b && b;
+                    suppress = false;
                 });
             };
         }
@@ -1255,10 +1264,12 @@ Control? widget = ctrl.Type switch
         // Editable text boxes push typed text to the graph; read-only ones
         // are pure displays. Either way they refresh from the declared
         // output port on every graph execution.
+        bool suppress = false;
         if (!control.ReadOnly)
         {
             tb.TextChanged += (_, _) =>
             {
+                if (suppress) return;
                 bridge.SetParameter(control, tb.Text!);
             };
         }
@@ -1266,7 +1277,11 @@ Control? widget = ctrl.Type switch
         if (control.OutputPort != null)
         {
             void RefreshText() => Eto.Forms.Application.Instance.Invoke(() =>
-                tb.Text = bridge.GetOutputText(control.NodeId!, control.OutputPort!, "—"));
+            {
+                suppress = true;
+                try { tb.Text = bridge.GetOutputText(control.NodeId!, control.OutputPort!, "—"); }
+                finally { suppress = false; }
+            });
 
             bridge.GraphExecuted += RefreshText;
             RefreshText();
