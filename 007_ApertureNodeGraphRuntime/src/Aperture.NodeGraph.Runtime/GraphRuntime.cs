@@ -224,7 +224,7 @@ public sealed class GraphRuntime
 
     private void _CascadeDownstream(string nodeId)
     {
-        // Preview-off gating (Spec G.2) and data-dam halt (Spec G.4): when the
+        // Preview-off gating and data-dam halt: when the
         // seed itself is preview-off or a data dam, downstream can't recompute
         // this output, so we skip the BFS entirely rather than dirty doomed
         // descendants.
@@ -261,7 +261,7 @@ public sealed class GraphRuntime
         if (target.Add(nodeId))
             NodesMarkedDirty?.Invoke(new[] { nodeId });
 
-        // Preview-off gating (Spec G.2) AND Data Dam halt (Spec G.4):
+        // Preview-off gating AND Data Dam halt:
         // never propagate the dirty state further downstream past this node —
         // this port is not producing new geometry, so downstream cannot recompute.
         var def = _graph.Nodes.FirstOrDefault(n => n.Id == nodeId);
@@ -341,8 +341,8 @@ public sealed class GraphRuntime
                     {
                         if (isFormControl || (port.IsOptional && !hasCached))
                         {
-                            // IsOptional: closed-optional-input contract (Spec
-                            // §4.1) — null the input and let the consumer's
+                            // IsOptional: closed-optional-input contract —
+                            // null the input and let the consumer's
                             // Eval decide.
                             inputs[port.Name] = null;
                             continue;
@@ -706,8 +706,8 @@ public sealed class GraphRuntime
         _timingMs[nodeId] = sw.Elapsed.TotalMilliseconds;
         _profiles[nodeId] = profiler.Build();
         // Track whether this Eval changed any output before we overwrite the
-        // cache — IAlwaysDirtyNode downstream cascade depends on this diff
-        // (Spec E.2). With it, unchanged outputs stop the explicit cascade
+        // cache — IAlwaysDirtyNode downstream cascade depends on this diff.
+        // With it, unchanged outputs stop the explicit cascade
         // at this node.
         _cache.TryGetValue(nodeId, out var previousResult);
         _cache[nodeId] = result;
@@ -809,7 +809,7 @@ public sealed class GraphRuntime
     }
 
     /// <summary>
-    /// Toggle the per-node Preview switch (Spec G.2). On the off→on transition,
+    /// Toggle the per-node Preview switch. On the off→on transition,
     /// when this node is currently dirty, its downstream closure is re-marked
     /// dirty so it catches up. Turning Preview off does not clean anything
     /// synchronously; <see cref="MarkDirtyAndCascade"/>'s preview-off guard
@@ -1308,7 +1308,7 @@ public sealed class GraphRuntime
     /// <summary>
     /// Enumerate every geometric output from the last execution, in node order.
     /// Yields (nodeId, portName, value) for each port whose TypeId is a geometry type.
-    /// Called by the WebUI geometry snapshot builder (Spec C.2).
+    /// Called by the WebUI geometry snapshot builder.
     /// </summary>
     public IEnumerable<(string NodeId, string Port, object Value)> GetAllGeometryOutputs()
     {
@@ -1318,7 +1318,7 @@ public sealed class GraphRuntime
         foreach (var nodeDef in _graph.Nodes)
         {
             if (!_cache.TryGetValue(nodeDef.Id, out var result) || !result.Success) continue;
-            // Preview gate (Spec §G.2): a preview-off node renders nothing in the
+            // Preview gate: a preview-off node renders nothing in the
             // viewport. A node without an explicit preview setting renders only
             // when nothing consumes it downstream.
             var nDef = _graph.Nodes.FirstOrDefault(n => n.Id == nodeDef.Id);
@@ -1337,8 +1337,8 @@ public sealed class GraphRuntime
 
     /// <summary>
     /// Enumerate geometric outputs for a specific set of node IDs.
-    /// Used by the WebUI geometry path to gate output by canvas selection
-    /// (Spec C.2): empty selection yields nothing; a selection yields only the
+    /// Used by the WebUI geometry path to gate output by canvas selection:
+    /// empty selection yields nothing; a selection yields only the
     /// selected nodes' outputs.
     /// </summary>
     public IEnumerable<(string NodeId, string Port, object Value)> GetSelectedGeometryOutputs(
@@ -1766,7 +1766,7 @@ public sealed class GraphRuntime
     /// </summary>
     public void TriggerNode(string nodeId, bool includeDownstreamManualTriggers = true)
     {
-        // Data Dam (Spec G.4): the dam itself is re-marked dirty and its
+        // Data Dam: the dam itself is re-marked dirty and its
         // immediate downstream is cascaded explicitly, since the ordinary
         // cascade halts at a dam.
         bool knownDef = _instances.TryGetValue(nodeId, out var definingNode);

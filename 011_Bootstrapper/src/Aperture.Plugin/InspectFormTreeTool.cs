@@ -7,7 +7,7 @@ namespace Aperture.Plugin;
 
 /// <summary>
 /// Returns the current form fragment tree as a readable string when
-/// Phase 3 WebView2 panel is active. Returns an informative message otherwise.
+/// the WebView2 panel is active. Returns an informative message otherwise.
 /// </summary>
 public sealed class InspectFormTreeTool : ITool
 {

@@ -3,7 +3,7 @@ namespace Aperture.NodeGraph.Core.Diagnostics;
 /// <summary>
 /// One display mode's build eligibility as the host sees it (a read-only view over
 /// <c>IDisplayModeManager.Modes</c>): the mode's name and whether its built-in provider reported it
-/// installed. Surface-gating cannot be read from the registry (its query was reverted GP-1-C), so
+/// installed. Surface-gating cannot be read from the registry (its query was reverted), so
 /// it is recorded as a tracked-unknown gap rather than guessed into this shape.
 /// The control center's build pane reads this to lead with the SHIP question (AUTHOR-VS-SHIP): an
 /// installness gap greys the self-contained path out rather than letting it fail blind.

@@ -8,7 +8,7 @@ namespace Aperture.NodeGraph.Core.Subnetwork;
 
 /// <summary>
 /// A subnetwork node whose resolved module version is OLDER than the module's current <c>LATEST</c> —
-/// i.e. a candidate <c>↑ upgrade</c> (Reusable_Subnetworks.md §Versioning resolution rules — an
+/// i.e. a candidate <c>↑ upgrade</c> (by the versioning resolution rules, an
 /// UNVERSIONED reference resolves to <c>LATEST</c>; pinning a version is the OPT-OUT that can then
 /// lag behind).
 /// </summary>

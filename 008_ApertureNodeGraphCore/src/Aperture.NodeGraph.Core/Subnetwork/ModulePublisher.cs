@@ -8,7 +8,7 @@ using Aperture.NodeGraph.Core.Models;
 namespace Aperture.NodeGraph.Core.Subnetwork;
 
 /// <summary>
-/// Publishes a subnetwork module (plan: Reusable_Subnetworks.md §Versioning, §The `.ngsubnet` format).
+/// Publishes a subnetwork module.
 /// Writes a new <c>versions/&lt;ver&gt;/</c> snapshot (<c>graph.ngraph</c> + <c>assets/</c>), updates the
 /// <c>LATEST</c> pointer and the optional <c>manifest.json</c>, records a DAG-commit chain under the
 /// version directory, and returns the new version string.
@@ -69,7 +69,7 @@ public static class ModulePublisher
         if (body is null)
             throw new ArgumentNullException(nameof(body));
 
-        // NEVER stamp a user into the shared body (plan §Identities — identity lives in the commit
+        // NEVER stamp a user into the shared body (identity lives in the commit
         // envelope / git canon). Also enforce the shared-module file-reference gate before committing.
         if (author == null)
             author = "system";
@@ -126,7 +126,7 @@ public static class ModulePublisher
         if (Directory.Exists(srcAssets))
             CopyDirectory(srcAssets, dstAssets);
 
-        // Record the DAG commit under the version directory (plan §Versioning — nested history
+        // Record the DAG commit under the version directory (nested history
         // proper. The author rides the envelope, never the body).
         var vhist = GraphHistory.ForGraphDir(newVersionDir);
 
@@ -181,7 +181,7 @@ public static class ModulePublisher
 
     /// <summary>
     /// Compute the next version from the current one given the bump kind. Null/empty current → 1.0.0.
-    /// Handles plan §Versioning.
+    /// Handles versioning.
     /// </summary>
     public static string BumpVersion(string? currentVersion, BumpKind bump)
     {

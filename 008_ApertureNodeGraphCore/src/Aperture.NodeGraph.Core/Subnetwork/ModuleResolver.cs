@@ -10,15 +10,15 @@ namespace Aperture.NodeGraph.Core.Subnetwork;
 
 /// <summary>
 /// Resolves a subnetwork node's <c>referencedPath</c> (+ optional <c>referencedVersion</c>) to a
-/// module version snapshot on disk (plan: Reusable_Subnetworks.md §Versioning, §The
-/// <c>.ngsubnet</c> format). Paths are relative to the containing graph's directory. A versioned
+/// module version snapshot on disk.
+/// Paths are relative to the containing graph's directory. A versioned
 /// path is <c>&lt;base&gt;/versions/&lt;ver&gt;/</c>; a pinned version (or a semver range) selects the
 /// version folder, otherwise <c>&lt;base&gt;/LATEST</c> is used.
 /// </summary>
 public sealed class ModuleResolver
 {
     /// <summary>
-    /// Marker prefix identifying a GLOBAL module reference (plan §@modules/ Global Namespace).
+    /// Marker prefix identifying a GLOBAL module reference.
     /// A graph stores its OWN module refs in format-invariant form, relative to its own module
     /// directory (see <see cref="ResolveVersionDirectory"/>); a GLOBAL module lives in a shared library
     /// folder instead, and its <see cref="SubnetworkBody.ReferencedPath"/> is stored with this prefix
@@ -169,8 +169,7 @@ public sealed class ModuleResolver
     }
 
     // ---------------------------------------------------------------------
-    // Load-time reference resolution (single global resolver; plan §DRY — the exhaustive module
-    // reference inventory in Subnetwork_Module_Path_Reference_Audit.md).
+    // Load-time reference resolution (single global resolver).
     // ---------------------------------------------------------------------
 
     /// <summary>

@@ -7,7 +7,7 @@ namespace Aperture.NodeGraph.Core.Subnetwork;
 /// <summary>
 /// Minimal semver-RANGE grammar used to resolve a subnetwork node's
 /// <c>SubnetworkBody.ReferencedVersion</c> when it's a range rather than a
-/// pinned <c>major.minor.patch</c> (plan §Versioning, §Version resolution). Supports:
+/// pinned <c>major.minor.patch</c>. Supports:
 /// <list type="bullet">
 ///   <item><description><c>^x.y.z</c> — compatible: same major as the base, &gt;= the base
 ///   (so <c>^1.4.2</c> matches <c>1.4.2</c>, <c>1.4.3</c>, <c>1.9.0</c>, but NOT <c>2.0.0</c>).</description></item>
@@ -94,8 +94,8 @@ public static class SemverRange
     }
 
     /// <summary>
-    /// True if the literal semver <paramref name="version"/> satisfies <paramref name="range"/>
-    /// (plan grammar). An unparseable <paramref name="version"/> never satisfies.
+    /// True if the literal semver <paramref name="version"/> satisfies <paramref name="range"/>.
+    /// An unparseable <paramref name="version"/> never satisfies.
     /// A bare version (no range operators) is treated as an exact match, so callers can feed
     /// pinned versions and ranges through the same API.
     /// </summary>

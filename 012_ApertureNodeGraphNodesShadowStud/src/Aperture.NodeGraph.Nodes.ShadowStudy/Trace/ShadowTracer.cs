@@ -17,7 +17,7 @@ public sealed class SsShadowTraceOptions
     public double Epsilon { get; set; }
     /// <summary>Degrees of parallelism. ≤ <c>0</c> = <c>CPU count − 1</c> (at least 1) for both passes.</summary>
     public int ThreadCount { get; set; }
-    /// <summary>IG-80 — how attached surfaces behave. <c>true</c> (default): a tagged surface in
+    /// <summary>How attached surfaces behave. <c>true</c> (default): a tagged surface in
     /// attached shadow is painted into its own tag's caster mask. <c>false</c>: tagged surfaces in
     /// attached shadow paint nothing. Untagged surfaces in attached shadow always go to the baseline
     /// mask.</summary>

@@ -17,10 +17,10 @@ using Rhino.Geometry;
 namespace Aperture.NodeGraph.Nodes.ShadowStudy.Trace;
 
 /// <summary>
-/// Live-raster M0 — can the shadow layer be rasterised into screen space at all,
-/// on the byte-identical trace BVH? <c>notes/AsyncCaptureMissionNote.md §11</c>.
+/// Live-raster — can the shadow layer be rasterised into screen space at all,
+/// on the byte-identical trace BVH?
 ///
-/// No frame is ever loaded and no result grid is read back (§11.1): every sample
+/// No frame is ever loaded and no result grid is read back: every sample
 /// is the raster work for a rendered target plus a shadow mask held resident.
 ///
 /// Same binary as the candidate: <see cref="SsLegacyCaptureEngine.GetOrBuildTraceBvh"/>
@@ -31,14 +31,14 @@ namespace Aperture.NodeGraph.Nodes.ShadowStudy.Trace;
 public static class SsLiveRasterSpike
 {
     /// <summary>Snapshot of what the UI holds — the one cross-thread read the
-    /// spike keeps (an active <c>DisplayPipeline</c> handed over is M0-S5).</summary>
+    /// spike keeps (an active <c>DisplayPipeline</c> handed over comes later).</summary>
     public readonly record struct UiSnapshot(
         SsTraceCamera Camera,
         Vector3d SunDir,
         ViewportProbe Viewport,
         double Scale);
 
-    /// <summary>Pipeline fields the spike reads on the UI thread (M0-S3): the
+    /// <summary>Pipeline fields the spike reads on the UI thread: the
     /// frame buffer in pixels, the screen port, and the DPI scale.</summary>
     public readonly record struct ViewportProbe(
         string ViewName,
@@ -58,7 +58,7 @@ public static class SsLiveRasterSpike
         var dpi = 1.0;
 
         // The frame buffer the target will blit into is, on a HiDPI display, NOT
-        // the viewport's screen rect (M0-S3).
+        // the viewport's screen rect.
         var frameW = w;
         var frameH = h;
         try
@@ -70,7 +70,7 @@ public static class SsLiveRasterSpike
         }
         catch
         {
-            // Probe only — absence falls back to the screen port, the M0-S4 estimate.
+            // Probe only — absence falls back to the screen port as an estimate.
         }
 
         var rw = Math.Max(16, (int)Math.Round(w * scale));
@@ -128,7 +128,7 @@ public static class SsLiveRasterSpike
             scrub.Add(Sample.From(scrubResult));
 
             // Re-blend — the mask->frame compose a background tile wave puts back
-            // on the UI every settle (§11.4, M0-S7).
+            // on the UI every settle.
             var composeSw = Stopwatch.StartNew();
             using SsLiveRasterMaskCache cache = SsLiveRasterMaskCache.Prepare(
                 s.CasterMasks, casters, options, s.Width, s.Height, true);
@@ -141,7 +141,7 @@ public static class SsLiveRasterSpike
             frame?.Dispose();
             frame = blended;
 
-            // Motion — the same frustum at the reduced motion scale (§11.5).
+            // Motion — the same frustum at the reduced motion scale.
             if (motionScale < 1.0)
             {
                 SsTraceCamera motionCam = Rescale(settleCam, motionScale);
@@ -249,7 +249,7 @@ public static class SsLiveRasterSpike
     }
 
     // ------------------------------------------------------------------
-    // CSV (M0-S9) — a reviewer can read PASS/MISS against each budget without
+    // CSV — a reviewer can read PASS/MISS against each budget without
     // running anything.
 
     /// <summary>Writes the per-pass table and the decision file; returns the report with

@@ -1,7 +1,7 @@
 namespace Aperture.NodeGraph.Nodes.ShadowStudy.Trace;
 
 /// <summary>
-/// Result of the IG-80 vexel-overlay-vs-shipped-cap render-parity probe. Passes when no vexel preview
+/// Result of the vexel-overlay-vs-shipped-cap render-parity probe. Passes when no vexel preview
 /// stroke falls outside the shipped caps (StrayPreviewPx == 0), no segment was dropped
 /// (DroppedSegments == 0), and the shipped cap is non-empty
 /// (so the probe didn't vacuously pass because the caps were zeroed).

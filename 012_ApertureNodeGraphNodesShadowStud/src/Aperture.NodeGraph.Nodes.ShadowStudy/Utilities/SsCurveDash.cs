@@ -3,7 +3,7 @@ using System;
 namespace Aperture.NodeGraph.Nodes.ShadowStudy.Utilities;
 
 /// <summary>
-/// Dash / dot patterns for contour and boundary curves (issue #198).
+/// Dash / dot patterns for contour and boundary curves.
 ///
 /// The patterns are stated in MILLIMETRES ON THE SHEET, not model units, so a drawn dash keeps
 /// its size at every exhibit scale.

@@ -5,7 +5,7 @@ using Rhino.Geometry;
 namespace Aperture.NodeGraph.Nodes.ShadowStudy.Utilities;
 
 /// <summary>
-/// Pattern materialisation for SS contour and boundary curves (issue #198). The caller converts
+/// Pattern materialisation for SS contour and boundary curves. The caller converts
 /// the pattern's mm spans into world units with <see cref="WorldPerMm"/> before materialising.
 /// </summary>
 internal static class SsCurveDashGeometry
@@ -15,7 +15,7 @@ internal static class SsCurveDashGeometry
     /// real, separate <see cref="Line"/> segments.
     /// </summary>
     /// <remarks>
-    /// <para><b>Continuous phase (issue #250).</b> The span cursor runs across the whole polyline,
+    /// <para><b>Continuous phase.</b> The span cursor runs across the whole polyline,
     /// edge by edge, so an edge shorter than a dash or gap simply has the pattern pass through it.</para>
     /// <para><b>Safety valve.</b> If the polyline length over the pattern period exceeds
     /// <paramref name="budget"/>, or the period is not positive, the curve is drawn solid instead.

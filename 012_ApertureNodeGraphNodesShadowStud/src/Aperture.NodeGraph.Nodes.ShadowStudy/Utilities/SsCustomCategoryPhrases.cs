@@ -7,13 +7,13 @@ namespace Aperture.NodeGraph.Nodes.ShadowStudy.Utilities;
 
 /// <summary>
 /// One palette-declared custom category: the key it maps to and every normalised phrase counted
-/// as that kind of feature. Phrases are ordered key first, then label (#164).
+/// as that kind of feature. Phrases are ordered key first, then label.
 /// </summary>
 public readonly record struct SsCustomCategory(string Key, IReadOnlyList<string> Phrases);
 
 /// <summary>
 /// Builds the custom categories of a palette: every category whose key is not part of the
-/// built-in vocabulary, with its key and label normalised into match phrases (#164).
+/// built-in vocabulary, with its key and label normalised into match phrases.
 /// </summary>
 public static class SsCustomCategoryPhrases
 {

@@ -10,7 +10,7 @@ using Rhino.Display;
 namespace Aperture.NodeGraph.Nodes.ShadowStudy.Utilities;
 
 /// <summary>
-/// Installs every SS-owned Rhino display mode (issue #107) from the embedded .ini resources.
+/// Installs every SS-owned Rhino display mode from the embedded .ini resources.
 ///
 /// A mode this install has written carries a per-machine stamp — the embedded .ini's SHA-256,
 /// written after a successful install. On every load each shipped mode resolves to one of:
@@ -137,7 +137,7 @@ public static class SsDisplayModeInstaller
     }
 
     /// <summary>
-    /// "Reset display mode to defaults" (issue #118): delete every shipped SS display mode that
+    /// "Reset display mode to defaults": delete every shipped SS display mode that
     /// currently exists, re-import it from the current embedded .ini and refresh its stamp.
     /// Imports currently-missing shipped modes too.
     /// </summary>
@@ -157,7 +157,7 @@ public static class SsDisplayModeInstaller
     /// <summary>
     /// Shared per-mode reset: delete the current mode when one exists, then re-import the embedded
     /// .ini. The single path behind <see cref="ResetAllShipped"/> and the upgrade branch of
-    /// <see cref="InstallIfMissing"/> (#168).
+    /// <see cref="InstallIfMissing"/>.
     /// </summary>
     private static void ResetSingle(string modeName, string resourceFile)
     {
@@ -178,14 +178,14 @@ public static class SsDisplayModeInstaller
     }
 
     /// <summary>
-    /// Display-mode health over the entire shipped set — one probe per .ini (#230).
+    /// Display-mode health over the entire shipped set — one probe per .ini.
     /// </summary>
     public static IReadOnlyList<Aperture.NodeGraph.Core.Diagnostics.DisplayModeHealth> Health()
         => _shipped.Select(m => new Aperture.NodeGraph.Core.Diagnostics.DisplayModeHealth(m.Name, ModeExists(m.Name))).ToList();
 
     private static bool ModeExists(string name) => FindModeByName(name) is not null;
 
-    /// <summary>OrdinalIgnoreCase lookup over the full mode list by English or local name (#170).</summary>
+    /// <summary>OrdinalIgnoreCase lookup over the full mode list by English or local name.</summary>
     private static DisplayModeDescription? FindModeByName(string name)
     {
         string n = name?.Trim() ?? "";
@@ -196,7 +196,7 @@ public static class SsDisplayModeInstaller
 
     /// <summary>
     /// Rhino's ImportFromFile only takes a path, so the embedded .ini is spilled to a temp file,
-    /// imported and deleted (issue #107).
+    /// imported and deleted.
     /// </summary>
     private static bool ImportEmbeddedMode(string resourceFile, out string error)
     {

@@ -5,7 +5,7 @@ namespace Aperture.NodeGraph.Nodes.ShadowStudy.Utilities;
 
 /// <summary>
 /// Document-change counter over object add/delete/undelete/replace/attribute-modify/transform,
-/// layer-table changes and document open (issue #239). It bumps when such an event fires,
+/// layer-table changes and document open. It bumps when such an event fires,
 /// except while the live preview applies its own changes, so a reader of scene content may
 /// cache on it.
 /// </summary>

@@ -8,7 +8,7 @@ using Aperture.NodeGraph.Nodes.ShadowStudy.Trace;
 
 namespace Aperture.NodeGraph.Nodes.ShadowStudy.Utilities;
 
-/// <summary>PW-5 - mathematically-checkable push for the A/B contract. Fills the released conduit with a known pattern at the EXACT viewport size.</summary>
+/// <summary>Mathematically-checkable push for the A/B contract. Fills the released conduit with a known pattern at the EXACT viewport size.</summary>
 internal static class SsLiveRasterTestCard
 {
     public const string Alpha = "alpha";

@@ -8,7 +8,7 @@ using Aperture.NodeGraph.Nodes.ShadowStudy.Models;
 namespace Aperture.NodeGraph.Nodes.ShadowStudy.Utilities;
 
 /// <summary>
-/// PW-48 (F-01) - the single resolver of "what line does this mass layer want".
+/// The single resolver of "what line does this mass layer want".
 /// </summary>
 internal static class SsMassLineStyle
 {

@@ -8,9 +8,9 @@ using Aperture.NodeGraph.Core.Diagnostics;
 namespace Aperture.NodeGraph.Nodes.ShadowStudy.Utilities;
 
 /// <summary>
-/// Checks a jurisdiction preset for over-claiming — Phase 98 §98.10.
+/// Checks a jurisdiction preset for over-claiming.
 ///
-/// Everything this tool ships is checked against its sources by hand (Part H §H.1.7); a preset
+/// Everything this tool ships is checked against its sources by hand; a preset
 /// someone else writes is not, and arrives asserting more than it has earned. So the check is the
 /// one <see cref="SsJurisdictionPresetLoader"/> already applies — every threshold carries a quote,
 /// every receptor is one the tool knows, the <c>status</c> vocabulary is the one it documents — and
@@ -21,10 +21,10 @@ namespace Aperture.NodeGraph.Nodes.ShadowStudy.Utilities;
 /// <para>Reached two ways: the agents call it on a preset's JSON passed inline, before the file is
 /// written anywhere; and the user-preset store runs the same report when it saves one
 /// (<see cref="SsUserPresetStore"/>), so an imported preset reads the same way a human-authored one
-/// does (Phase 92C.3). Both paths go through <see cref="Validate"/>, so neither can say something
+/// does. Both paths go through <see cref="Validate"/>, so neither can say something
 /// the other would not.</para>
 ///
-/// <para>The report says what it could not check as plainly as what it could (Phase 98 §98.11 #46):
+/// <para>The report says what it could not check as plainly as what it could:
 /// no presets tree on this machine means supplement ids are not resolved, and no bundled copy of
 /// the jurisdiction schema means the schema checks are said to have been skipped — never silently
 /// passed. Nothing here imports a rule; it is a report.</para>
@@ -40,7 +40,7 @@ public static class SsPresetValidator
     // --- the ship bar ----------------------------------------------------------------------
 
     /// <summary>
-    /// §98.7 — the checks a shipping decision rests on, said as checklist lines rather than as
+    /// The checks a shipping decision rests on, said as checklist lines rather than as
     /// assertions. Those a machine can settle pass or fail here; the rest are marked for a person.
     /// </summary>
     private static IReadOnlyList<PresetCheck> ShipBar(JsonElement root, IReadOnlyList<PresetCheck> validity)
@@ -84,7 +84,7 @@ public static class SsPresetValidator
         var criteria = Items(root, "criteria");
         var checkable = criteria.Count(c => Flag(c, "machine_checkable"));
         // A study can carry the machine-checkable condition instead of a named value — the
-        // conditional-supplement case (§98.11 #22), a flag plus prose, which a criterion's value
+        // conditional-supplement case, a flag plus prose, which a criterion's value
         // cannot express. Either is what this bar is asking for: something here that can
         // actually be evaluated.
         var conditional = Items(root, "studies").Count(s =>
@@ -170,13 +170,13 @@ public static class SsPresetValidator
     /// <summary>
     /// Validate a single preset given its JSON directly. This is the path a caller outside the
     /// store reaches by — the agents check a <c>ss_define_jurisdiction</c> answer here, before the
-    /// user has anywhere to put it (Phase 98 §98.10).
+    /// user has anywhere to put it.
     /// </summary>
     /// <param name="source">Shown back in the report, so the answer says where each fact came from.</param>
     /// <param name="presetsRoot">
     /// Where the shipped tree lives, for the schema file and for resolving <c>supplement_of</c> /
     /// <c>supplements[].preset</c>. Passed explicitly because a single preset has no root of its own
-    /// and because load order is the wrong layer to find it in (not an assembly path — Phase 91 §91.2).
+    /// and because load order is the wrong layer to find it in (not an assembly path).
     /// </param>
     public static PresetValidationReport Validate(
         string json, bool userAuthored, string? source, string? presetsRoot = null)
@@ -216,10 +216,10 @@ public static class SsPresetValidator
         }
     }
 
-    // --- the schema and the policy it does not carry (Phase 98 §98.10) ----------------------
+    // --- the schema and the policy it does not carry ---------------------------------------
 
     /// <summary>
-    /// §98.7/§98.16.11 — every cited source carries a url and a retrieved date that parses and does
+    /// Every cited source carries a url and a retrieved date that parses and does
     /// not lie in the future. A preset that cites nothing passes this check, with a note that it
     /// cannot ship as-is; the ship bar is where that is held against it.
     ///
@@ -257,7 +257,7 @@ public static class SsPresetValidator
             : new PresetCheck("sources", "Every source carries a URL and a retrieved date", "fail", string.Join("; ", problems));
     }
 
-    /// <summary>§98.7.1 — the quote that earns a threshold says so in the data, not in a comment.
+    /// <summary>The quote that earns a threshold says so in the data, not in a comment.
     /// Only a numeric criterion earns one; a qualitative criterion states its value as words, and
     /// the criterion's own <c>quote</c> is what the person reads around it.</summary>
     private static PresetCheck CheckQuotes(JsonElement root)
@@ -274,7 +274,7 @@ public static class SsPresetValidator
 
     /// <summary>The three-word vocabulary the user-preset store enforces, and the one constraint the
     /// ship bar cannot stand for: a preset the tool did not check may never present itself as
-    /// <c>verified</c>, whatever it cites (Part H §H.1.7).</summary>
+    /// <c>verified</c>, whatever it cites.</summary>
     private static PresetCheck CheckStatus(JsonElement root, bool userAuthored, IReadOnlyList<PresetCheck> earlier)
     {
         var status = Text(root, "status") ?? "stub";
@@ -389,7 +389,7 @@ public static class SsPresetValidator
     }
 
     /// <summary>
-    /// "Validate against jurisdiction.schema.json" (Phase 98 §98.10), for real — not only "fields
+    /// "Validate against jurisdiction.schema.json", for real — not only "fields
     /// exist in roughly the right shape".
     /// <para>Two halves, kept apart so the report can say so: the loader's own parse of the preset,
     /// and the schema found under the presets root. When no copy of the schema is found, or it
@@ -420,7 +420,7 @@ public static class SsPresetValidator
         catch (Exception ex)
         {
             // A file the tool cannot read is not a verdict on the preset, so it is not a failure
-            // in it either — but it is not a pass (§98.10's whole point is saying this).
+            // in it either — but it is not a pass (saying this is the whole point).
             return new PresetCheck("schema", SchemaTitle, "manual",
                 $"the schema at '{path}' could not be read: {ex.Message}");
         }
@@ -439,7 +439,7 @@ public static class SsPresetValidator
     }
 
     /// <summary>
-    /// §98.6 — a receptor is named by the same vocabulary a siting role is; a name the tool does
+    /// A receptor is named by the same vocabulary a siting role is; a name the tool does
     /// not know would bind to nothing and quietly monitor, so it is refused here rather than there.
     ///
     /// <para>A criterion's receptor, a study's condition and a supplement's <c>when</c> are all held
@@ -481,9 +481,9 @@ public static class SsPresetValidator
                 + "because the massing categories in that list are casters, not things a rule can be about.");
     }
 
-    /// <summary>Every supplement link resolves and both ends agree (Phase 98 §98.7).
+    /// <summary>Every supplement link resolves and both ends agree.
     ///
-    /// <para>"Resolves" needs the presets tree, and per the report's own candour (§98.10, item 46) a
+    /// <para>"Resolves" needs the presets tree, and per the report's own candour, a
     /// machine without one is said to have <i>not</i> been checked rather than passed — while the
     /// shape of the links is still checked here, since no tree can excuse a malformed one.</para></summary>
     private static PresetCheck CheckSupplements(JsonElement root, string? presetsRoot)
@@ -507,7 +507,7 @@ public static class SsPresetValidator
 
         if (presetsRoot is null)
         {
-            // Not passed: there is nothing to resolve the ids *against* here (§98.10, item 46).
+            // Not passed: there is nothing to resolve the ids *against* here.
             return problems.Count > 0
                 ? new PresetCheck("supplements", "Every supplement link resolves, and both ends agree", "fail", string.Join("; ", problems))
                 : new PresetCheck("supplements", "Every supplement link resolves, and both ends agree", "manual",

@@ -21,11 +21,11 @@ public static class SsSilhouetteExtractor
     }
 
     /// <summary>
-    /// Slice-H2: variant of <see cref="Extract"/> that also returns the set
+    /// Variant of <see cref="Extract"/> that also returns the set
     /// of caster face indices contributing to each walked chain. Means the
     /// HLR pipeline can compute a per-chain projected area directly from the
-    /// chain's own caster faces (no AABB-of-chain approximation — closes the
-    /// gap #6 review item), so the receiver-carrier sizing stops over-
+    /// chain's own caster faces (no AABB-of-chain approximation), so the
+    /// receiver-carrier sizing stops over-
     /// providing on irregular casters.
     /// <para>
     /// The face contribution per chain is the set of caster faces whose edges
@@ -48,7 +48,7 @@ public static class SsSilhouetteExtractor
     }
 
     /// <summary>
-    /// SL-04 rewrite: 4-class face classifier + open-mesh emission + crease handling.
+    /// 4-class face classifier + open-mesh emission + crease handling.
     /// <para>
     /// Each face is classified once into one of:
     /// </para>

@@ -180,7 +180,7 @@ public sealed class StrokePreviewNode : INode, IDeferrableHeavyNode
         // Marshal the conduit WITH its plumbing (disable old + swap reference)
         // to the Rhino thread so the old conduit's teardown can't race the new
         // conduit's Display the way two separate RunOnUi posts could. Doc
-        // mutations stay on the UI thread per CLAUDE.md.
+        // mutations stay on the UI thread.
         RhinoUi.Invoke(() =>
         {
             if (_conduit is not null) _conduit.Enabled = false;
@@ -188,7 +188,7 @@ public sealed class StrokePreviewNode : INode, IDeferrableHeavyNode
             _conduit.Enabled = SsLivePreviewConduits.EffectiveDraw;
             // Appended conduits land BELOW the preview-setup ones in the
             // shell's vestigial-conduit range; re-pin so our preview ParkedMasses
-            // can't fall under the dimmed placed conduit (CLAUDE.md §6).
+            // can't fall under the dimmed placed conduit.
             SsLivePreviewConduits.RepinDrawOrder();
             doc.Views.Redraw();
         }, "StrokePreview conduit swap");
