@@ -267,28 +267,35 @@ public sealed class ShellHost : IDisposable
         // re-execs + refreshes documents) keeping `_graph`/runtime/flat in sync,
         // and returns the new active runtime. Identical to the canvas's own
         // GraphChanged → ReplaceGraph path, so the embedded canvas reflects it.
-        _bridge.MutateGraph = mutator =>
-        {
-            var currentAuth = ng.ActiveRuntime?.Graph;
-            if (currentAuth == null)
-                return null;
-            var forMutation = GraphDefinition.FromJson(currentAuth.ToJson());
-            mutator(forMutation);
-            if (!ng.ReplaceGraph(forMutation, out var err))
-            {
-                DiagLog.Error($"[Shell] Graph mutation failed: {err}", null);
-                return null;
-            }
-            if (!_graph.Nodes.Any(n => n.IsSubnetwork))
-                _graph = forMutation;   // keep the runtime-matched authoring graph current
-            return ng.ActiveRuntime;
-        };
+        _bridge.MutateGraph = mutator => MutateThroughCanvas(ng, mutator);
 
         Renderer.UpdateBridge(_bridge);
         oldBridge?.Dispose();
         ActiveBridgeProvider.SetActive(_bridge);
 
         DiagLog.Info($"[Shell] Synced '{Schema.Title}' to canvas runtime.");
+    }
+
+    /// <summary>
+    /// A panel's add/remove applied through NG's ReplaceGraph (which re-execs and refreshes documents) on a copy
+    /// of the active graph; returns the new active runtime, or null when it could not be applied. The authoring
+    /// graph follows, unless it holds subnetworks that the flat runtime graph has lost.
+    /// </summary>
+    private GraphRuntime? MutateThroughCanvas(NodeGraphPlugin ng, Action<GraphDefinition> mutator)
+    {
+        var currentAuth = ng.ActiveRuntime?.Graph;
+        if (currentAuth == null)
+            return null;
+        var forMutation = GraphDefinition.FromJson(currentAuth.ToJson());
+        mutator(forMutation);
+        if (!ng.ReplaceGraph(forMutation, out var err))
+        {
+            DiagLog.Error($"[Shell] Graph mutation failed: {err}", null);
+            return null;
+        }
+        if (!_graph.Nodes.Any(n => n.IsSubnetwork))
+            _graph = forMutation;   // keep the runtime-matched authoring graph current
+        return ng.ActiveRuntime;
     }
 
     /// <summary>
@@ -342,22 +349,7 @@ public sealed class ShellHost : IDisposable
         if (_ng is not null)
         {
             var ng = _ng;
-            _bridge.MutateGraph = mutator =>
-            {
-                var currentAuth = ng.ActiveRuntime?.Graph;
-                if (currentAuth == null)
-                    return null;
-                var forMutation = GraphDefinition.FromJson(currentAuth.ToJson());
-                mutator(forMutation);
-                if (!ng.ReplaceGraph(forMutation, out var err))
-                {
-                    DiagLog.Error($"[Shell] Graph mutation failed: {err}", null);
-                    return null;
-                }
-                if (!_graph.Nodes.Any(n => n.IsSubnetwork))
-                    _graph = forMutation;   // keep the runtime-matched authoring graph current
-                return ng.ActiveRuntime;
-            };
+            _bridge.MutateGraph = mutator => MutateThroughCanvas(ng, mutator);
         }
         Renderer.UpdateBridge(_bridge);
         oldBridge?.Dispose();
@@ -1823,21 +1815,7 @@ public sealed class ShellHost : IDisposable
                     var ng = _ng; // capture for lambda
                     _bridge = new FormBridge(ng.ActiveRuntime!, _queue);
                     _bridge.OnParameterChanged = OnFormValueChanged;
-                    _bridge.MutateGraph = mutator =>
-                    {
-                        var currentAuth = ng.ActiveRuntime?.Graph;
-                        if (currentAuth == null) return null;
-                        var forMutation = GraphDefinition.FromJson(currentAuth.ToJson());
-                        mutator(forMutation);
-                        if (!ng.ReplaceGraph(forMutation, out var err))
-                        {
-                            DiagLog.Error($"[Shell] Graph mutation failed: {err}", null);
-                            return null;
-                        }
-                        if (!_graph.Nodes.Any(n => n.IsSubnetwork))
-                            _graph = forMutation;   // keep the runtime-matched authoring graph current
-                        return ng.ActiveRuntime;
-                    };
+                    _bridge.MutateGraph = mutator => MutateThroughCanvas(ng, mutator);
                     Renderer.UpdateBridge(_bridge);
                     ActiveBridgeProvider.SetActive(_bridge);
                     DiagLog.Info("[Shell] Bridge created in ReplaceGraphInShell (SyncToCanvas had returned early).");
