@@ -517,7 +517,8 @@ public static class GraphMutationGateway
     {
         GraphDefinition? rootAuthoring = plugin.GetAuthoringGraph?.Invoke();
         GraphDefinition? view = ResolveAuthoringView(rootAuthoring, viewPath);
-        EdgeDef? foundEdge = FindEdgeInAuthoringView(view, edgeId);
+        GraphDefinition? owner = FindGraphContainingEdge(view, edgeId);
+        EdgeDef? foundEdge = owner?.Edges.FirstOrDefault(e => e.Id == edgeId);
         if (foundEdge is null)
         {
             error = $"No edge with id '{edgeId}'.";
@@ -527,38 +528,20 @@ public static class GraphMutationGateway
         if (rebuild is not null)
         {
             plugin.Session!.PushUndo();
-            FindGraphContainingEdge(view, edgeId)!.RemoveEdge(edgeId);
+            owner!.RemoveEdge(edgeId);
             if (viewPath is { Count: > 0 })
                 CascadeRemoveBackingExposures(rootAuthoring!, viewPath, foundEdge);
             rebuild();
             error = string.Empty;
             return true;
         }
-        FindGraphContainingEdge(view, edgeId)!.RemoveEdge(edgeId);
+        owner!.RemoveEdge(edgeId);
         if (viewPath is { Count: > 0 })
             CascadeRemoveBackingExposures(rootAuthoring!, viewPath, foundEdge);
         plugin.LiveRemoveEdge(edgeId, out _);
         plugin.RaiseGraphChanged(GraphChangeKind.Topology);
         error = string.Empty;
         return true;
-    }
-
-    /// <summary>
-    /// Finds an edge by ID in the authoring view, recursing into subnets.
-    /// </summary>
-    private static EdgeDef? FindEdgeInAuthoringView(GraphDefinition? view, string edgeId)
-    {
-        if (view is null) return null;
-        var found = view.Edges.FirstOrDefault(e => e.Id == edgeId);
-        if (found is not null) return found;
-        foreach (var n in view.Nodes)
-        {
-            var inner = n.Subnetwork?.InlineGraph;
-            if (inner is null) continue;
-            var innerFound = FindEdgeInAuthoringView(inner, edgeId);
-            if (innerFound is not null) return innerFound;
-        }
-        return null;
     }
 
     /// <summary>
