@@ -137,21 +137,22 @@ public static class GraphDiffer
         var toById   = to.Edges.ToDictionary(e => e.Id,   StringComparer.Ordinal);
 
         foreach (var e in to.Edges)
-            if (!fromById.TryGetValue(e.Id, out var prev)
-                || !Equals(prev.From.NodeId, e.From.NodeId) || !Equals(prev.From.Port, e.From.Port)
-                || !Equals(prev.To.NodeId, e.To.NodeId) || !Equals(prev.To.Port, e.To.Port))
+            if (!fromById.TryGetValue(e.Id, out var prev) || !SameEnds(prev, e))
                 diff.EdgesAdded.Add(new EdgeAdded {
                     EdgeId = e.Id, FromNodeId = e.From.NodeId, FromPort = e.From.Port, ToNodeId = e.To.NodeId, ToPort = e.To.Port });
 
         foreach (var e in from.Edges)
-            if (!toById.TryGetValue(e.Id, out var next)
-                || !Equals(next.From.NodeId, e.From.NodeId) || !Equals(next.From.Port, e.From.Port)
-                || !Equals(next.To.NodeId, e.To.NodeId) || !Equals(next.To.Port, e.To.Port))
+            if (!toById.TryGetValue(e.Id, out var next) || !SameEnds(next, e))
                 diff.EdgesRemoved.Add(new EdgeRemoved {
                     EdgeId = e.Id, FromNodeId = e.From.NodeId, FromPort = e.From.Port, ToNodeId = e.To.NodeId, ToPort = e.To.Port });
     }
 
     // ─── helpers ───────────────────────────────────────────────────────
+
+    /// <summary>Whether two edges join the same ports; an edge kept under its id but rewired is a change.</summary>
+    private static bool SameEnds(EdgeDef a, EdgeDef b) =>
+        a.From.NodeId == b.From.NodeId && a.From.Port == b.From.Port
+        && a.To.NodeId == b.To.NodeId && a.To.Port == b.To.Port;
 
     private static string ValueToCanonicalJson(object? v)
     {
