@@ -208,9 +208,9 @@ public sealed class FormJurisdictionNode : INode, IFormInputNode, IFormValueSeed
 		if (!schedule.Any) yield break;
 
 		yield return new FormValueSeed(FormValueSeeding.SiblingId(ownNodeId, DatesNodeId), SsScheduleFormValue.Dates(schedule.Dates));
+		var timesId = FormValueSeeding.SiblingId(ownNodeId, TimesNodeId)!;
 		if (schedule.Times.Count > 0)
-			yield return new FormValueSeed(FormValueSeeding.SiblingId(ownNodeId, TimesNodeId),
-				SsScheduleFormValue.Times(schedule.Times, readValue(FormValueSeeding.SiblingId(ownNodeId, TimesNodeId)!)));
+			yield return new FormValueSeed(timesId, SsScheduleFormValue.Times(schedule.Times, readValue(timesId)));
 		yield return new FormValueSeed(FormValueSeeding.SiblingId(ownNodeId, SkipDarkNodeId),
 			SsStudyWindow.TruncatesToDaylight(preset));
 	}
