@@ -167,6 +167,11 @@ public class ShadowSolveTests
         var visible = (IReadOnlyList<Polyline>)((dynamic)output[0]!).Region2DSunVisible;
         Assert.NotNull(visible);
         Assert.Equal(400 - 20 * 8 / Math.Sqrt(2), visible.Sum(r => Area(r)), 0.1);
+
+        // A sun 45° off the vertical, along the slope's rise, casts the strip along its rays: twice as wide.
+        output = (System.Collections.IList)carve.Invoke(null, [planes, new Vector3d(1, 0, -1), BoundingBox.Empty, null, null])!;
+        visible = (IReadOnlyList<Polyline>)((dynamic)output[0]!).Region2DSunVisible;
+        Assert.Equal(400 - 20 * 16 / Math.Sqrt(2), visible.Sum(r => Area(r)), 0.2);
     }
 
     [Fact]

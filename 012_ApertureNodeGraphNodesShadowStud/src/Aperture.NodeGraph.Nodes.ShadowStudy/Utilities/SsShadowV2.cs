@@ -221,7 +221,7 @@ public static partial class SsShadowV2
 
                 var qRegion = q.Region2DOccluding ?? q.Region2D;
                 if (qRegion == null || qRegion.Count == 0) continue;
-                ProjectRegionOntoPlane(q, qRegion, pf, denom, pRegionBbox, pOuterRings);
+                ProjectRegionOntoPlane(q, qRegion, pf, d, denom, pRegionBbox, pOuterRings);
             }
 
             if (pOuterRings.Count == 0)
@@ -253,8 +253,8 @@ public static partial class SsShadowV2
 
     /// <summary>
     /// Projects each ring of <paramref name="q"/>'s region from its own frame into world
-    /// space, moves it along the receiver normal by the offset scaled with
-    /// <paramref name="denom"/>, expresses it in <paramref name="pf"/>'s local (u, v)
+    /// space, moves it along <paramref name="d"/> onto <paramref name="pf"/> (the offset
+    /// scaled with <paramref name="denom"/>), expresses it in <paramref name="pf"/>'s local (u, v)
     /// coordinates, and appends every ring whose bounds overlap
     /// <paramref name="pRegionBbox"/> to <paramref name="outRings"/>.
     /// </summary>
@@ -262,6 +262,7 @@ public static partial class SsShadowV2
         SsReceiverPlaneV2 q,
         IReadOnlyList<Polyline>? qRegion,
         Plane pf,
+        Vector3d d,
         double denom,
         BoundingBox pRegionBbox,
         Clipper2Lib.PathsD outRings)
@@ -295,7 +296,7 @@ public static partial class SsShadowV2
                 double dt = -((wx - pf.Origin.X) * pf.ZAxis.X
                             + (wy - pf.Origin.Y) * pf.ZAxis.Y
                             + (wz - pf.Origin.Z) * pf.ZAxis.Z) / denom;
-                double px = wx, py = wy, pz = wz + dt;
+                double px = wx + dt * d.X, py = wy + dt * d.Y, pz = wz + dt * d.Z;
                 double cx = px - pf.Origin.X, cy = py - pf.Origin.Y, cz = pz - pf.Origin.Z;
                 double u = cx * pf.XAxis.X + cy * pf.XAxis.Y + cz * pf.XAxis.Z;
                 double v = cx * pf.YAxis.X + cy * pf.YAxis.Y + cz * pf.YAxis.Z;
