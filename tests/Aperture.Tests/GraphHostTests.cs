@@ -1,3 +1,4 @@
+using System.Reflection;
 using Aperture.NodeGraph.Conduit;
 using Aperture.NodeGraph.Core.Interfaces;
 using Aperture.NodeGraph.Core.Models;
@@ -76,6 +77,29 @@ public class GraphHostTests
         gate.Reject();
         Assert.Equal(ConsentResult.Rejected, await second);
         Assert.Equal(ConsentResult.QueueFlushed, await third);
+        Assert.Null(gate.Pending);
+
+        // Proposals that timed out while queued are passed over by a grant and left as they are by a flush.
+        var proposals = new[] { "a", "timed-out", "b", "timed-out", "c" }
+            .Select(t => gate.ProposeAsync(new PendingChangeSet { ToolName = t })).ToArray();
+        var queue = ((System.Collections.IEnumerable)typeof(McpChangeGate)
+            .GetField("_queue", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(gate)!).Cast<object>().ToArray();
+        foreach (var i in new[] { 0, 2 })
+            ((TaskCompletionSource<ConsentResult>)((dynamic)queue[i]).Item2).TrySetResult(ConsentResult.Rejected);
+        gate.Grant();
+        Assert.Equal("b", gate.Pending!.ToolName);
+        gate.Reject();
+        Assert.Equal(new[] { ConsentResult.Granted, ConsentResult.Rejected, ConsentResult.Rejected, ConsentResult.Rejected, ConsentResult.QueueFlushed },
+            await Task.WhenAll(proposals));
+
+        // Proposals from several threads while grants come in: each is shown once and answered.
+        var racing = Enumerable.Range(0, 8).Select(_ => Task.Run(() =>
+            Enumerable.Range(0, 200).Select(_ => gate.ProposeAsync(new PendingChangeSet())).ToArray())).ToArray();
+        Assert.True(SpinWait.SpinUntil(() =>
+        {
+            gate.Grant();
+            return racing.All(t => t.IsCompleted && t.Result.All(p => p.IsCompleted));
+        }, TimeSpan.FromSeconds(10)));
         Assert.Null(gate.Pending);
 
         gate.AutoGrant = true;

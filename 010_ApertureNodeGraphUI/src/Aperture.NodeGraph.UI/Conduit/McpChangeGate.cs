@@ -7,6 +7,7 @@ namespace Aperture.NodeGraph.Conduit;
 /// <summary>
 /// Approval checkpoint for MCP-authored destructive graph changes.
 /// The stdio client thread proposes; the UI thread calls Grant/Reject.
+/// The queue and the pending slot change under one lock.
 /// </summary>
 public sealed class McpChangeGate
 {
@@ -24,6 +25,7 @@ public sealed class McpChangeGate
 
     private readonly Queue<(PendingChangeSet Change, TaskCompletionSource<ConsentResult> Tcs)> _queue = new();
     private TaskCompletionSource<ConsentResult>? _pendingTcs;
+    private readonly object _lock = new();
     private static readonly TimeSpan _proposeTimeout = TimeSpan.FromMinutes(5);
 
     /// <summary>The change currently awaiting human consent, or null.</summary>
@@ -42,24 +44,30 @@ public sealed class McpChangeGate
             return Task.FromResult(ConsentResult.Granted);
 
         var tcs = new TaskCompletionSource<ConsentResult>(TaskCreationOptions.RunContinuationsAsynchronously);
-        if (Pending is null)
+        lock (_lock)
         {
-            Pending = change;
-            _pendingTcs = tcs;
-            OnPendingChanged?.Invoke(change, _queue.Count);
-        }
-        else
-        {
-            _queue.Enqueue((change, tcs));
-            OnQueued?.Invoke(_queue.Count);
+            if (Pending is null)
+            {
+                Pending = change;
+                _pendingTcs = tcs;
+                OnPendingChanged?.Invoke(change, _queue.Count);
+            }
+            else
+            {
+                _queue.Enqueue((change, tcs));
+                OnQueued?.Invoke(_queue.Count);
+            }
         }
 
         _ = Task.Delay(_proposeTimeout).ContinueWith(_ =>
         {
-            if (tcs.Task.IsCompleted) return;
-            tcs.TrySetResult(ConsentResult.Rejected);
-            if (ReferenceEquals(_pendingTcs, tcs))
-                AdvanceQueue(granted: false);
+            lock (_lock)
+            {
+                if (tcs.Task.IsCompleted) return;
+                tcs.TrySetResult(ConsentResult.Rejected);
+                if (ReferenceEquals(_pendingTcs, tcs))
+                    AdvanceQueue(granted: false);
+            }
         }, TaskScheduler.Default);
 
         return tcs.Task;
@@ -68,42 +76,48 @@ public sealed class McpChangeGate
     /// <summary>Approve the pending change, then surface the next queued proposal (or clear).</summary>
     public void Grant()
     {
-        if (Pending is null || _pendingTcs is null) return;
-        var tcs = _pendingTcs;
-        AdvanceQueue(granted: true);
-        tcs.SetResult(ConsentResult.Granted);
+        lock (_lock)
+        {
+            if (Pending is null || _pendingTcs is null) return;
+            var tcs = _pendingTcs;
+            AdvanceQueue(granted: true);
+            tcs.SetResult(ConsentResult.Granted);
+        }
     }
 
     /// <summary>Reject the pending change, flushing the queue. The UI must restore its Undo snapshot after a flush to keep the undo stack clean.</summary>
     public void Reject()
     {
-        if (Pending is null || _pendingTcs is null) return;
-        var tcs = _pendingTcs;
+        lock (_lock)
+        {
+            if (Pending is null || _pendingTcs is null) return;
+            var tcs = _pendingTcs;
 
-        var queued = new List<TaskCompletionSource<ConsentResult>>();
-        while (_queue.TryDequeue(out var entry))
-            queued.Add(entry.Tcs);
+            var queued = new List<TaskCompletionSource<ConsentResult>>();
+            while (_queue.TryDequeue(out var entry))
+                queued.Add(entry.Tcs);
 
-        AdvanceQueue(granted: false);
-        tcs.SetResult(ConsentResult.Rejected);
-        foreach (var q in queued)
-            q.SetResult(ConsentResult.QueueFlushed);
+            AdvanceQueue(granted: false);
+            tcs.SetResult(ConsentResult.Rejected);
+            foreach (var q in queued)
+                q.TrySetResult(ConsentResult.QueueFlushed);
+        }
     }
 
     private void AdvanceQueue(bool granted)
     {
         Pending = null;
         _pendingTcs = null;
-        if (_queue.TryDequeue(out var next))
+        while (_queue.TryDequeue(out var next))
         {
+            // A proposal that timed out while queued is already answered: skip it.
+            if (next.Tcs.Task.IsCompleted) continue;
             Pending = next.Change;
             _pendingTcs = next.Tcs;
             OnPendingChanged?.Invoke(next.Change, _queue.Count);
+            return;
         }
-        else
-        {
-            OnResolved?.Invoke(granted);
-        }
+        OnResolved?.Invoke(granted);
     }
 }
 
