@@ -51,7 +51,9 @@ public sealed class OptimizationOrchestrator
         {
         result = solver.Solve(variables, objectiveFunction: values =>
         {
-            double fitness = double.MaxValue;
+            // A failed evaluation scores worst in the direction the settings ask for.
+            double failed = settings.Minimize ? double.MaxValue : double.MinValue;
+            double fitness = failed;
             invoke(() =>
             {
                 // Apply variable values
@@ -71,7 +73,7 @@ public sealed class OptimizationOrchestrator
                     double d => d,
                     float f => f,
                     int i => i,
-                    _ => double.MaxValue
+                    _ => failed
                 };
             });
             return fitness;
