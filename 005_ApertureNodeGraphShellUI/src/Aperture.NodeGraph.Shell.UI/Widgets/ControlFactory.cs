@@ -97,7 +97,7 @@ public static class ControlFactory
 
         cancelBtn.Click += (_, _) => NodeProgressState.RequestCancel();
 
-        btn.Click += (_, _) =>
+        btn.Click += async (_, _) =>
         {
             bar.Value = 0;
             bar.Visible = true;
@@ -108,15 +108,16 @@ public static class ControlFactory
 
             // Hook progress updates to the bar while the trigger runs
             var prevHandler = NodeProgressState.OnProgressChanged;
-            NodeProgressState.OnProgressChanged = () =>
+            NodeProgressState.OnProgressChanged = () => Eto.Forms.Application.Instance.Invoke(() =>
             {
                 bar.Value = (int)(NodeProgressState.Progress * 100);
                 statusLabel.Text = $"{NodeProgressState.CompletedItems} / {NodeProgressState.TotalItems}";
-            };
+            });
 
+            // The queued run goes on off the UI thread; the bar and Cancel stay up until it has finished.
             try
             {
-                bridge.TriggerExecute(action.TriggerNodeId);
+                await bridge.TriggerExecuteAsync(action.TriggerNodeId);
             }
             finally
             {
