@@ -1,6 +1,7 @@
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.Loader;
+using Aperture.NodeGraph.Core.License;
 using Aperture.NodeGraph.Shell;
 using Rhino.PlugIns;
 using Aperture.Core;
@@ -97,7 +98,23 @@ internal static class Plugin
 
         var assembly = Assembly.LoadFrom(Path.Combine(Dir, "Aperture.dll"));
         var plugin = (PlugIn)Activator.CreateInstance(assembly.GetExportedTypes().Single(t => t.IsSubclassOf(typeof(PlugIn))))!;
-        Load(plugin);
+        // The window the start opens re-checks the licence, and the licence gate then shows the product surface again.
+        // Heard after the gate (which subscribes just before the surface opens), that re-check ends the start.
+        using var rechecked = new ManualResetEventSlim();
+        void Rechecked() => rechecked.Set();
+        int subscribed = 0;
+        void Watch(string level, string message)
+        {
+            if (message.StartsWith("[Shell] RunAfterLoad immediate") && Interlocked.Exchange(ref subscribed, 1) == 0)
+                LicenseManager.StateChanged += Rechecked;
+        }
+        DiagLog.LineWritten += Watch;
+        try
+        {
+            Load(plugin);
+            Assert.True(rechecked.Wait(TimeSpan.FromSeconds(10)), "the opened window re-checks the licence");
+        }
+        finally { DiagLog.LineWritten -= Watch; LicenseManager.StateChanged -= Rechecked; }
         return plugin;
     }
 
